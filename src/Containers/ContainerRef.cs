@@ -1,0 +1,4 @@
+namespace DrataFen.Source.Containers;
+
+/// <summary>A container's ID and its name.</summary>
+internal sealed record ContainerRef(string Id, string Name);
