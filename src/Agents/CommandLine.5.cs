@@ -1,4 +1,3 @@
-using DrataFen.Source.Build;
 using DrataFen.Source.Containers;
 
 namespace DrataFen.Source.Agents;

@@ -2,7 +2,6 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using DrataFen.Source.MCP;
 using DrataFen.Source.Containers;
 
 namespace DrataFen.Source.Agents;

@@ -17,7 +17,7 @@ static class ContainerSignIn
         {
             try
             {
-                using RegistryKey? key = Registry.CurrentUser.OpenSubKey(Key);
+                using RegistryKey? key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Key);
                 // Only a string value counts as on.
                 return key?.GetValue(Name) is string;
             }
@@ -30,7 +30,7 @@ static class ContainerSignIn
     {
         try
         {
-            using RegistryKey key = Registry.CurrentUser.CreateSubKey(Key);
+            using RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(Key);
             if (on)
                 key.SetValue(Name, $"\"{ContainerProcess.Executable}\" --containers --service");
             else

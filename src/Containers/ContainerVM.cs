@@ -5,7 +5,7 @@ using System.Net.Sockets;
 using System.Security.Principal;
 using System.Text;
 using System.Threading;
-using DrataFen.Source.Machines.GuestTools;
+using static DrataFen.Source.Machines.GuestTools;
 using DrataFen.Source.Windows.Machine;
 namespace DrataFen.Source.Containers;
 

@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using Agent;
 
 namespace DrataFen.Source.Containers;
 

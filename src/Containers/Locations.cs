@@ -8,17 +8,11 @@ enum ContainerJobPhase { Pulling, Creating, Starting, Running }
 
 enum ContainerJobState { Running, Exited, Failed, TimedOut, Cancelled }
 
-enum ContainerResource { Container, Image, Volume }
-
 /// <summary>
 /// These are the shell's exit codes: 127 for a command that was not found and 126 for one that
 /// could not be executed.
 /// </summary>
 enum ExecStartFailure { NotFound = 127, NotExecutable = 126 }
-
-enum MadeBy { Agent, Dratafen }
-
-enum PullPolicy { Missing, Always, Never }
 
 enum PullProblem { NotFound, Denied, RateLimited, NoPlatform, Unreachable, Other }
 

@@ -235,7 +235,3 @@ internal sealed record ExecSpec
     public string? User { get; init; }
 }
 
-/// <summary>
-/// What the container's stderr means when exec could not run the command at all.
-/// </summary>
-internal enum ExecStartFailure { NotFound, NotExecutable }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
-using DrataFen.Source.Remote.ActivityHistory;
 using DrataFen.Source.Service;
 
 namespace DrataFen.Source.Remote;

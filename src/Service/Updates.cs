@@ -121,7 +121,7 @@ internal static class Updates
             win_sparkle_set_host_update_error_callback(UpdateError);
             win_sparkle_set_host_update_error_details_callback(UpdateErrorDetails);
             win_sparkle_set_user_run_installer_callback(RunInstaller);
-            using (var settings = Registry.CurrentUser.OpenSubKey(RegistryPath))
+            using (var settings = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RegistryPath))
             {
                 // Automatic checking is switched on only when no stored choice exists yet. A user
                 // who turned it off keeps that setting across restarts.
@@ -260,7 +260,7 @@ internal static class Updates
     {
         get
         {
-            using var uninstall = Registry.CurrentUser.OpenSubKey(
+            using var uninstall = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(
                 @"Software\Microsoft\Windows\CurrentVersion\Uninstall\DrataFen_is1");
             // Trailing backslashes are trimmed and case is ignored. For example, "C:\Apps\DrataFen\"
             // matches "c:\apps\dratafen", so only a per-user uninstall entry that points at this very

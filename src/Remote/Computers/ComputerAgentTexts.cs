@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Microsoft.Win32;
-using DrataFen.Source.Core.Text;
 using DrataFen.Source.Models;
 
 namespace DrataFen.Source.Remote.Computers;

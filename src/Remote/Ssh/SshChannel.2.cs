@@ -2,12 +2,6 @@ using System.Net.Sockets;
 
 namespace DrataFen.Source.Remote.Ssh;
 
-interface ISshChannelOwner
-{
-    void Send(byte[] payload);
-    void CloseChannel(SshChannel channel);
-}
-
 interface ISshHost
 {
     bool CheckPassword(string user, string password);

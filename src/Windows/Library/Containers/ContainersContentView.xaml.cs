@@ -13,7 +13,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using DrataFen.Source.Containers;
 using DrataFen.Source.Service;
-using DrataFen.Source.Settings;
 using DrataFen.Source.Windows.Layout;
 using DrataFen.Source.Windows.Settings;
 
