@@ -368,6 +368,34 @@ internal abstract class SshClientKey
     }
 
     /// <summary>
+    /// The keys the agent holds, in its order; none when there's no agent or it won't answer.
+    /// </summary>
+    public static IEnumerable<SshClientKey> FromAgent() {
+        byte[] answer;
+        try {
+            using System.IO.Pipes.NamedPipeClientStream pipe = new(".", AgentPipe, System.IO.Pipes.PipeDirection.InOut);
+            pipe.Connect(1000);
+            answer = AgentAsk(pipe, [11 /* SSH2_AGENTC_REQUEST_IDENTITIES */]);
+        } catch (Exception caught) when (caught is IOException or TimeoutException or UnauthorizedAccessException) {
+            return [];
+        }
+        if (answer.Length == 0 || answer[0] != 12 /* SSH2_AGENT_IDENTITIES_ANSWER */) {
+            return [];
+        }
+        try {
+            // After the count, each key is its public blob and its comment.
+            SshReader read = new(answer, 1);
+            List<SshClientKey> keys = [];
+            for (uint left = read.UInt32(); left > 0; left--) {
+                keys.Add(new AgentKey(read.String(), read.Utf8()));
+            }
+            return keys;
+        } catch (SshProtocolException) {
+            return [];
+        }
+    }
+
+    /// <summary>
     /// The named pipe of OpenSSH for Windows' agent.
     /// </summary>
     private const string AgentPipe = "openssh-ssh-agent";

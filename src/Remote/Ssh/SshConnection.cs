@@ -269,6 +269,69 @@ internal sealed partial class SshConnection : ISshChannelOwner
             .ToArray();
     }
 
+    /// <summary>
+    /// The client's KEXINIT: the first method on its list that DrataFen has, for the exchange and
+    /// each direction's cipher, and then DrataFen's own KEXINIT if it hasn't gone yet.
+    /// </summary>
+    private void HandleKexInit(byte[] payload)
+    {
+        if (this.clientExchanging)
+            throw new SshProtocolException("A second KEXINIT in one key exchange.",
+                                           SshDisconnectReason.ProtocolError);
+
+        // The 16-byte cookie after the type isn't used.
+
+        var reader = new SshReader(payload, 17);
+        string[] exchanges = reader.Utf8().Split(',');
+        string[] hostKeys = reader.Utf8().Split(',');
+        string[] ciphersIn = reader.Utf8().Split(',');
+        string[] ciphersOut = reader.Utf8().Split(',');
+
+        // GCM carries its own tag, so the MAC lists don't matter.
+
+        reader.Utf8();
+        reader.Utf8();
+        string[] compressionIn = reader.Utf8().Split(',');
+        string[] compressionOut = reader.Utf8().Split(',');
+        reader.Utf8();
+        reader.Utf8();
+        bool guessFollows = reader.Bool();
+
+        // Strict key exchange and the extensions count from the client's first KEXINIT only.
+
+        if (!this.initialDone)
+        {
+            this.strict = exchanges.Contains(StrictClient);
+            this.clientTakesExtensions = exchanges.Contains("ext-info-c");
+        }
+
+        this.kexName = exchanges.FirstOrDefault(SshKeyExchange.Names.Contains)
+            ?? throw new SshProtocolException("No key exchange method in common.",
+                                              SshDisconnectReason.KeyExchangeFailed);
+
+        if (!hostKeys.Contains(SshHostKey.Algorithm))
+            throw new SshProtocolException($"The client doesn't take {SshHostKey.Algorithm} host keys.",
+                                           SshDisconnectReason.KeyExchangeFailed);
+
+        this.cipherIn = ciphersIn.FirstOrDefault(name => name is Aes128 or Aes256)
+            ?? throw new SshProtocolException("No cipher in common.", SshDisconnectReason.KeyExchangeFailed);
+        this.cipherOut = ciphersOut.FirstOrDefault(name => name is Aes128 or Aes256)
+            ?? throw new SshProtocolException("No cipher in common.", SshDisconnectReason.KeyExchangeFailed);
+
+        if (!compressionIn.Contains("none") || !compressionOut.Contains("none"))
+            throw new SshProtocolException("DrataFen doesn't compress.", SshDisconnectReason.KeyExchangeFailed);
+
+        // A guessed first exchange packet that follows is wrong when either side's first choice
+        // of method or host key differs, and then it is dropped.
+
+        this.skipGuessedPacket = guessFollows
+            && (exchanges[0] != SshKeyExchange.Names[0] || hostKeys[0] != SshHostKey.Algorithm);
+
+        this.clientKexInit = payload;
+        this.clientExchanging = true;
+        this.SendKexInit();
+    }
+
     private void SendKexInit()
     {
         lock (this.gate)
@@ -729,6 +792,34 @@ internal sealed partial class SshConnection : ISshChannelOwner
         }
     }
 
+
+    /// <summary>
+    /// Ends the connection, from its own thread or from the server's Dispose: threads waiting to
+    /// send wake and fail, the channels read their end, and the server forgets it.
+    /// </summary>
+    public void Close()
+    {
+        lock (this.gate)
+        {
+            if (this.isClosed)
+                return;
+            this.isClosed = true;
+            Monitor.PulseAll(this.gate);
+        }
+
+        List<SshChannel> open;
+        lock (this.channels)
+        {
+            open = [.. this.channels.Values];
+            this.channels.Clear();
+        }
+
+        foreach (SshChannel channel in open)
+            channel.MarkClosed();
+
+        this.socket.Dispose();
+        this.ended(this);
+    }
 
     /// <summary>
     /// This is a last, best-effort message: write errors are swallowed because the connection is

@@ -15,7 +15,7 @@ internal sealed class SshHostKey : IDisposable
 
     private readonly ECDsa key;
 
-    private SshHostKey(ECDsa key)
+    internal SshHostKey(ECDsa key)
     {
         this.key = key;
 
