@@ -260,6 +260,13 @@ internal sealed class SshClient : ISshChannelOwner
         try
         {
             step();
+
+            // A timeout that fell just as the step ended has still cut the stream.
+
+            registration.Dispose();
+            if (bounded.IsCancellationRequested)
+                throw new SshClientException(cancel.IsCancellationRequested ? SshClientFailure.Closed
+                                                                              : SshClientFailure.TimedOut, "");
         }
         catch (SshClientException)
         {

@@ -25,13 +25,12 @@ internal sealed class SshProtocolException : Exception
 }
 
 /// <summary>
-/// The DISCONNECT reason codes of RFC 4253 §11.1 that DrataFen sends.
+/// The DISCONNECT reason codes of RFC 4253 §11.1 that DrataFen names.
 /// </summary>
 internal enum SshDisconnectReason : uint
 {
     ProtocolError = 2,
     KeyExchangeFailed = 3,
-    HostKeyNotVerifiable = 9,
     ServiceNotAvailable = 7,
     ByApplication = 11,
     NoMoreAuthMethodsAvailable = 14
