@@ -113,7 +113,7 @@ static class ContainerMachine
     /// and deleted again when the VM fails to start.
     public static RunningMachine Start(
         System.Guid id, Files files, int processors, int memoryMB, string commandLine,
-        string macAddress, System.Security.Principal.SecurityIdentifier user, System.Action<string> log,
+        string? macAddress, System.Security.Principal.SecurityIdentifier user, System.Action<string> log,
         bool grantFiles
     )
     {

@@ -18,6 +18,14 @@ internal sealed partial class HostComputeException : Exception
     /// <summary>The HRESULT Hyper-V returned.</summary>
     public int Result { get; }
 
+    /// <summary>What was being done, the HRESULT, and what Hyper-V wrote about it, if anything.</summary>
+    public HostComputeException(int result, string action, string? detail)
+        : base($"{action}: Hyper-V said 0x{result:X8}" + (string.IsNullOrWhiteSpace(detail) ? "." : $" ({detail.Trim()})."))
+    {
+        Result = result;
+        HResult = result;
+    }
+
     /// <summary>
     /// Two HRESULTs count as not found, one with the warning severity and one with the error
     /// severity; any other code is a real failure.
@@ -82,9 +90,9 @@ internal sealed class ComputeSystem : IDisposable
     /// <summary>Gets a handle on a VM that already exists, or null if there is not one by that name.</summary>
     public static ComputeSystem? Open(string id)
     {
-        // This asks for execute access only. A not-found result maps to null; every other failure
-        // is thrown.
-        int result = HcsOpenComputeSystem(id, 0x10000000 /* GENERIC_EXECUTE */, out nint found);
+        // This asks for all access, as the API expects. A not-found result maps to null; every
+        // other failure is thrown.
+        int result = HcsOpenComputeSystem(id, 0x10000000 /* GENERIC_ALL */, out nint found);
         if (result >= 0) return new ComputeSystem(id, found);
 
         // There is no JSON error text on this path, so the exception carries only the number.

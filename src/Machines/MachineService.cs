@@ -61,10 +61,10 @@ internal static partial class MachineService
     public static void Pause(Guid id) => Ask(new JsonObject { ["call"] = "pause", ["id"] = id.ToString() }, null);
 
     /// <summary>Whether the VM in the folder was saved, and so goes on instead of booting.</summary>
-    public static bool IsSuspended(string folder) => File.Exists(Path.Combine(folder, "Saved.vmrs"));
+    public static bool IsSuspended(string folder) => File.Exists(Path.Combine(folder, HyperVMachine.SavedStateFile));
 
     /// <summary>Forgets its saved state, so it boots next time.</summary>
-    public static void DiscardSavedState(string folder) => File.Delete(Path.Combine(folder, "Saved.vmrs"));
+    public static void DiscardSavedState(string folder) => File.Delete(Path.Combine(folder, HyperVMachine.SavedStateFile));
 
     /// <summary>Starts the user's containers' VM; gives the ID it runs under and its MAC.</summary>
     public static (Guid RuntimeId, string Mac) StartContainers(string kernel, string root, string data, int cpus,
