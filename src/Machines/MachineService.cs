@@ -220,8 +220,13 @@ internal static partial class MachineService
         JsonObject answer;
         try
         {
-            answer = Answer(JsonNode.Parse(line)!.AsObject(), user, asCaller, host,
-                progress => Write(stream, new JsonObject { ["log"] = progress }));
+            // A caller that went away stops hearing the progress, but what was asked is finished,
+            // so no VM is left half started.
+            answer = Answer(JsonNode.Parse(line)!.AsObject(), user, asCaller, host, progress =>
+            {
+                try { Write(stream, new JsonObject { ["log"] = progress }); }
+                catch (IOException) { }
+            });
         }
         catch (Exception error) when (error is not OutOfMemoryException)
         {
