@@ -18,7 +18,7 @@ internal static class VirtualDisk
     private const uint AccessNone = 0, AccessMetaOps = 0x200000;
     private const int InfoParentLocation = 3, InfoProviderSubtype = 7;
     private const uint DifferencingSubtype = 4;
-    private const int SetParentPath = 1;
+    private const int SetParentPathWithDepth = 4;
     private const int InsufficientBuffer = 122;
 
     /// <summary>Opens a disk without its parents, to read or change what it says of itself.</summary>
@@ -54,16 +54,19 @@ internal static class VirtualDisk
     }
 
     /// <summary>Points a differencing disk at its parent's new place.</summary>
-    public static void SetParent(string path, string parent)
+    public static unsafe void SetParent(string path, string parent)
     {
         using SafeFileHandle disk = Open(path, false);
-        // The parameters are the version, then the parent's path, at a pointer's alignment.
+        // The parameters are the version, then, at a pointer's alignment, the depth of the disk
+        // whose parent this is (the disk itself) and the parent's path.
         nint text = Marshal.StringToHGlobalUni(parent);
-        nint info = Marshal.AllocHGlobal(16);
+        nint info = Marshal.AllocHGlobal(32);
         try
         {
-            Marshal.WriteInt32(info, SetParentPath);
-            Marshal.WriteIntPtr(info, 8, text);
+            new Span<byte>((void*)info, 32).Clear();
+            Marshal.WriteInt32(info, SetParentPathWithDepth);
+            Marshal.WriteInt32(info, 8, 1);
+            Marshal.WriteIntPtr(info, 16, text);
             Check(SetVirtualDiskInformation(disk, info), "set the parent of", path);
         }
         finally
