@@ -104,7 +104,7 @@ internal static class LicenseFiles
         {
             var license = json.Deserialize<License>(Json);
             if (license != null) license = license with { };
-            if (license != null) license.Policy = LicensePolicy.From(json["policy"]);
+            if (license != null) license = license with { Policy = LicensePolicy.From(json["policy"]) };
             return license;
         }
         catch (Exception e) when (e is JsonException or InvalidOperationException)
@@ -259,9 +259,9 @@ internal static class LicenseFiles
 
         var text = DecodeText(bytes);
         if (text == null) return LicenseKeyFileState.Unreadable;
-        // Key files in the shared folder are parsed as preinstalled; a null log falls back to this
+        // Key files in the shared folder are parsed as managed; a null log falls back to this
         // class's log.
-        return LicenseKeyFile.Parse(text, preinstalled: location == LicenseLocation.Shared, log ?? Log);
+        return LicenseKeyFile.Parse(text, isManaged: location == LicenseLocation.Shared, log ?? Log);
     }
 
     /// The key file's text: UTF-16 by its byte order mark, else strict UTF-8;

@@ -468,7 +468,7 @@ namespace DrataFen.Source.Service
             {
                 return;
             }
-            _ = AlertWindow.Show(Owner(), Locale.Localized("LicenseManagedTitle"),
+            AlertWindow.Show(Owner(), Locale.Localized("LicenseManagedTitle"),
                 string.Format(Locale.Localized("LicenseTakeoverMessage"), LicenseKeyFile.Masked(key)),
                 [new AlertButton(Locale.Localized("OK"), null, true)]);
         }
@@ -517,7 +517,7 @@ namespace DrataFen.Source.Service
             {
                 return;
             }
-            _ = AlertWindow.Show(Owner(), Locale.Localized("LicenseManagedTitle"),
+            AlertWindow.Show(Owner(), Locale.Localized("LicenseManagedTitle"),
                 string.Format(Locale.Localized("LicenseRefusalMessage"), LicenseKeyFile.Masked(managedKey.Key)),
                 [new AlertButton(Locale.Localized("OK"), null, true)]);
         }
@@ -558,7 +558,7 @@ namespace DrataFen.Source.Service
             if (license == null)
             {
                 // Forget the policy of a key file that's gone.
-                foreach (LicenseLocation location in [LicenseLocation.Shared, LicenseLocation.User])
+                foreach (LicenseLocation location in new[] { LicenseLocation.Shared, LicenseLocation.User })
                 {
                     if (LicenseFiles.KeyFileState(location, LicenseFiles.Quiet).Kind == LicenseKeyFileKind.Removed)
                     {
@@ -651,7 +651,7 @@ namespace DrataFen.Source.Service
                     return;
                 }
                 keyFilesSeen = states;
-                Store.Check(includeDevice: true);
+                Store.Check(always: true);
             };
             timer.Start();
             keyFileTimer = timer;
@@ -690,7 +690,7 @@ namespace DrataFen.Source.Service
                     UpdateCheckTimer();
                     return;
                 }
-                Store.Check(includeDevice: true);
+                Store.Check(always: true);
             };
             timer.Start();
             checkTimer = timer;
@@ -951,7 +951,7 @@ namespace DrataFen.Source.Service
             }
             // The default button. Without a license it keeps the free version.
             buttons.Add(new AlertButton(licensed || managed ? Locale.Localized("OK") : Locale.Localized("LicenseUseFreeVersion"), null, true));
-            _ = AlertWindow.Show(Owner(),
+            AlertWindow.Show(Owner(),
                 string.Format(Locale.Localized("LicenseActivateKey"), LicenseKeyFile.Masked(failure.Key)),
                 reason,
                 buttons.ToArray());
