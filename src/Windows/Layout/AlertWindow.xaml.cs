@@ -50,7 +50,7 @@ public partial class AlertWindow : ChromeWindow
 
     /// <summary>Shows the dialog; the chosen button's <see cref="AlertButton.Action"/> then runs.
     /// Escape takes the cancel-marked button when there is one, otherwise just closes.</summary>
-    public static void Show(Window owner, string title, string message, params AlertButton[] buttons)
+    public static void Show(Window? owner, string title, string message, params AlertButton[] buttons)
     {
         var window = new AlertWindow(title, message, buttons);
         if (owner is not null && owner.IsVisible)
