@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -9,6 +10,49 @@ public static class Locale
 {
 	static readonly string[] Languages = ["zh-Hans", "ja", "de", "fr", "es", "vi"];
 	static string? loadedLanguage;
+	const string Strings = "/DrataFen;component/DrataFen/Strings/";
+
+	/// <summary>
+	/// Puts the strings of the user's language, when Languages lists it, at the top level of the
+	/// application's resources, where Localized looks; English otherwise. The en-US dictionary
+	/// stays merged, where English finds it.
+	/// </summary>
+	public static void Load()
+	{
+		ResourceDictionary resources = Application.Current.Resources;
+		ResourceDictionary? english = resources.MergedDictionaries.FirstOrDefault(dictionary =>
+			dictionary.Source?.OriginalString.EndsWith("en-US.xaml", StringComparison.Ordinal) == true);
+		if (english == null)
+		{
+			english = new ResourceDictionary { Source = new Uri(Strings + "en-US.xaml", UriKind.Relative) };
+			resources.MergedDictionaries.Add(english);
+		}
+		ResourceDictionary chosen = english;
+		if (Language(CultureInfo.CurrentUICulture) is { } language)
+		{
+			// A language with no translation built in is shown in English.
+			try
+			{
+				chosen = new ResourceDictionary { Source = new Uri(Strings + language + ".xaml", UriKind.Relative) };
+				loadedLanguage = language;
+			}
+			catch (IOException) { }
+		}
+		foreach (object key in chosen.Keys)
+			resources[key] = chosen[key];
+	}
+
+	/// <summary>
+	/// The listed language of the culture or of its nearest parent, for example de for de-AT and
+	/// zh-Hans for zh-CN; null for any other (English is the default).
+	/// </summary>
+	internal static string? Language(CultureInfo culture)
+	{
+		for (CultureInfo each = culture; each.Name.Length > 0; each = each.Parent)
+			if (Languages.FirstOrDefault(language => string.Equals(language, each.Name, StringComparison.OrdinalIgnoreCase)) is { } listed)
+				return listed;
+		return null;
+	}
 
 	/// <summary>
 	/// Chinese and Japanese sentences are joined without spaces; empty sentences are dropped in all
