@@ -231,6 +231,32 @@ unsafe sealed class ContainerLog
             nanoseconds / 100,
             (ulong)(DateTime.MaxValue - DateTime.UnixEpoch).Ticks));
 
+    /// <summary>Adds one record, the 13-byte header and then the data, and wakes the readers waiting in WaitForMore.</summary>
+    public void Append(byte[] data, byte stream)
+    {
+        var record = new byte[HeaderSize + data.Length];
+        record[0] = stream;
+        BinaryPrimitives.WriteUInt64BigEndian(record.AsSpan(1, 8), (ulong)((DateTime.UtcNow - DateTime.UnixEpoch).Ticks * 100));
+        BinaryPrimitives.WriteUInt32BigEndian(record.AsSpan(9, 4), (uint)data.Length);
+        data.CopyTo(record, HeaderSize);
+        lock (gate)
+        {
+            try
+            {
+                handle ??= new FileStream(path, FileMode.Append, FileAccess.Write, Sharing);
+                handle.Write(record);
+                handle.Flush();
+            }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+            {
+                // A record that can't be written is lost; the next one opens the file again.
+                handle?.Dispose();
+                handle = null;
+            }
+            Monitor.PulseAll(gate);
+        }
+    }
+
     /// <summary>Waits for output after a byte position until new bytes appear, removal ends waiting, or the shutdown grace ends.</summary>
     public void WaitForMore(long offset, double seconds)
     {

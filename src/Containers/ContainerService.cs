@@ -697,7 +697,7 @@ sealed class ContainerService : INotifyPropertyChanged
 		{
 			// Another engine holds the folder: this release takes it over, but only while it
 			// runs no containers and no VM.
-			if (status.ContainersRunning != 0 || status.Vm != ContainerEngineStatus.VmState.Off) { checkedEngine = null; return; }
+			if (status.ContainersRunning != 0 || status.Vm != ContainerEngineStatus.VmState.Stopped) { checkedEngine = null; return; }
 			EngineLog($"the engine is another DrataFen's, {status.Executable}: this one's takes over");
 			if (Paths.IsDefault) ContainerSignIn.Set(true);
 		}

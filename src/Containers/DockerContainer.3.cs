@@ -442,8 +442,8 @@ sealed partial class DockerContainer
 	// an entrypoint of one empty string means none.
 	public (List<string> ENTRYPOINT, List<string> CMD) MergedCommand(DockerImage image)
 	{
-		List<string> entrypoint = Steps("Entrypoint");
-		List<string> command = Steps("Cmd");
+		List<string> entrypoint = ConfigTexts("Entrypoint");
+		List<string> command = ConfigTexts("Cmd");
 		// The image's Cmd is taken only when the container sets no entrypoint (null or empty); a
 		// container entrypoint of its own drops the image's Cmd unless the container gave one.
 		if (entrypoint == null || entrypoint.Count == 0)

@@ -124,8 +124,8 @@ internal sealed partial class DockerContainer
         ];
         // Pid and ipc namespaces may be replaced by joining another one, according to PidMode and
         // IpcMode.
-        JoinIf(host, "PidMode", "pid", namespaces);
-        JoinIf(host, "IpcMode", "ipc", namespaces);
+        JoinNamespace("pid", Text(host["PidMode"]), ref namespaces);
+        JoinNamespace("ipc", Text(host["IpcMode"]), ref namespaces);
 
         switch (network.Mode)
         {

@@ -563,7 +563,7 @@ internal sealed partial class DockerContainer
         {
             foreach ((string port, string address, int low, int high) in Bindings(image))
             {
-                if (ParseSpec(port) is not (int number, bool udp))
+                if (ParsePortSpec(port) is not (int number, bool udp))
                 {
                     continue;
                 }
@@ -614,7 +614,7 @@ internal sealed partial class DockerContainer
         {
             foreach (string port in Keys(config["ExposedPorts"]).Concat(Keys(image?.Config["ExposedPorts"])).Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal).ToList())
             {
-                if (ParseSpec(port) is (int number, bool udp))
+                if (ParsePortSpec(port) is (int number, bool udp))
                 {
                     try
                     {

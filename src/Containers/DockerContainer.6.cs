@@ -176,7 +176,7 @@ internal sealed partial class DockerContainer
             ["Status"] = StatusText,
             ["HostConfig"] = new JsonObject { ["NetworkMode"] = NetworkMode ?? "bridge" },
             ["NetworkSettings"] = new JsonObject { ["Networks"] = NetworksJson() },
-            ["Mounts"] = JsonArrayOf(Mounts(includeAnonymous: true).Select(MountJson))
+            ["Mounts"] = JsonArrayOf(Mounts(true).Select(MountJson))
         };
     }
 
@@ -336,7 +336,7 @@ internal sealed partial class DockerContainer
                     ["MergedDir"] = Rootfs
                 }
             },
-            ["Mounts"] = JsonArrayOf(Mounts(includeAnonymous: true).Select(MountJson)),
+            ["Mounts"] = JsonArrayOf(Mounts(true).Select(MountJson)),
             ["Config"] = configJson,
             ["NetworkSettings"] = NetworkSettingsJson()
         };

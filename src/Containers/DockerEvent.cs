@@ -29,7 +29,7 @@ internal sealed record DockerEvent(
             var record = new JsonObject {
                 ["Type"] = Type,
                 ["Action"] = Action,
-                ["Actor"] = new JsonObject { ["ID"] = Id, ["Attributes"] = JsonValues.Map(Attributes) },
+                ["Actor"] = new JsonObject { ["ID"] = Id, ["Attributes"] = ImageJson.Object(Attributes) },
                 ["scope"] = "local",
                 ["time"] = nano / 1_000_000_000,
                 ["timeNano"] = nano,

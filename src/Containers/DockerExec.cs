@@ -36,26 +36,26 @@ internal sealed class DockerExec
 		{
 			lock (gate)
 			{
-				var command = JSON.Strings(Options["Cmd"]) ?? [];
+				var command = ImageJson.Strings(Options["Cmd"]) ?? [];
 				return new JsonObject
 				{
 					["ID"] = Id,
 					["Running"] = running,
 					["ExitCode"] = exitCode,
 					["ContainerID"] = Container.Id,
-					["OpenStdin"] = JSON.Bool(Options["AttachStdin"]) ?? false,
-					["OpenStdout"] = JSON.Bool(Options["AttachStdout"]) ?? true,
-					["OpenStderr"] = JSON.Bool(Options["AttachStderr"]) ?? true,
+					["OpenStdin"] = ImageJson.Bool(Options["AttachStdin"]) ?? false,
+					["OpenStdout"] = ImageJson.Bool(Options["AttachStdout"]) ?? true,
+					["OpenStderr"] = ImageJson.Bool(Options["AttachStderr"]) ?? true,
 					["CanRemove"] = false,
 					["DetachKeys"] = "",
 					["Pid"] = Pid,
 					["ProcessConfig"] = new JsonObject
 					{
-						["tty"] = JSON.Bool(Options["Tty"]) ?? false,
+						["tty"] = ImageJson.Bool(Options["Tty"]) ?? false,
 						["entrypoint"] = command.FirstOrDefault() ?? "",
-						["arguments"] = JSON.Array(command.Skip(1)),
-						["privileged"] = JSON.Bool(Options["Privileged"]) ?? false,
-						["user"] = JSON.Str(Options["User"]) ?? "",
+						["arguments"] = ImageJson.Array(command.Skip(1)),
+						["privileged"] = ImageJson.Bool(Options["Privileged"]) ?? false,
+						["user"] = ImageJson.String(Options["User"]) ?? "",
 					},
 				};
 			}
@@ -68,10 +68,10 @@ internal sealed class DockerExec
 		var engine = Container.Engine;
 		var image = engine.Images.Lookup(Container.ImageID)
 			?? throw new ContainerError("No such image: " + Container.Image, (int)System.Net.HttpStatusCode.NotFound);
-		var environmentList = ((Func<List<string>>)(() => { var __l = new List<string>(); if (JSON.Bool(Options["Tty"]) == true) __l.Add("TERM=xterm"); return __l; }))();
+		var environmentList = ((Func<List<string>>)(() => { var __l = new List<string>(); if (ImageJson.Bool(Options["Tty"]) == true) __l.Add("TERM=xterm"); return __l; }))();
 		environmentList.AddRange(Container.LinkEnvironment([.. Container.CurrentEndpoints]));
 		var environment = new List<string>(Container.Environment(image, [.. environmentList]));
-		foreach (var pair in JSON.Strings(Options["Env"]) ?? [])
+		foreach (var pair in ImageJson.Strings(Options["Env"]) ?? [])
 		{
 			// The key is the part before the first '='; a pair like "A=1" replaces any inherited
 			// "A=..." so the exec's own variables win.
@@ -84,13 +84,13 @@ internal sealed class DockerExec
 		long user = 0, group = 0;
 		// The exec's user wins over the container's, which wins over the image's; an empty string
 		// counts as unset.
-		var user_ = JSON.NonEmpty(JSON.Str(Options["User"])) ?? JSON.NonEmpty(JSON.Str(Container.Config["User"])) ?? JSON.NonEmpty(JSON.Str(image.Config["User"]));
+		var user_ = ImageJson.NonEmpty(ImageJson.String(Options["User"])) ?? ImageJson.NonEmpty(ImageJson.String(Container.Config["User"])) ?? ImageJson.NonEmpty(ImageJson.String(image.Config["User"]));
 		if (user_ != null)
 		{
 			var parts = user_.Split([':'], StringSplitOptions.RemoveEmptyEntries);
 			if (parts.Length > 0)
 			{
-				if (JSON.Integer(parts[0]) is { } id)
+				if (ImageJson.Integer(parts[0]) is { } id)
 					user = id;
 				else
 				{
@@ -101,25 +101,25 @@ internal sealed class DockerExec
 						.FirstOrDefault(value => value.Length > 3 && value[0] == parts[0])) ?? [];
 					if (entry.Length <= 3)
 						throw new ContainerError("unable to find user " + parts[0] + ": no matching entries in passwd file", (int)System.Net.HttpStatusCode.InternalServerError);
-					user = JSON.Integer(entry[2]) ?? 0;
-					group = JSON.Integer(entry[3]) ?? 0;
+					user = ImageJson.Integer(entry[2]) ?? 0;
+					group = ImageJson.Integer(entry[3]) ?? 0;
 				}
 				// An explicit numeric group overrides the one found in passwd.
-				if (parts.Length > 1 && JSON.Integer(parts[1]) is { } id2)
+				if (parts.Length > 1 && ImageJson.Integer(parts[1]) is { } id2)
 					group = id2;
 			}
 		}
 
 		// Privileged execs get every capability; others keep the container's set.
-		var capabilities = JSON.Bool(Options["Privileged"]) == true ? DockerContainer.AllCapabilities : (IReadOnlyList<string>)Container.Capabilities;
+		var capabilities = ImageJson.Bool(Options["Privileged"]) == true ? DockerContainer.AllCapabilities : (IReadOnlyList<string>)Container.Capabilities;
 		var process = new JsonObject
 		{
 			["terminal"] = false,
 			["user"] = new JsonObject { ["uid"] = user, ["gid"] = group },
-			["args"] = JSON.Array(JSON.Strings(Options["Cmd"]) ?? []),
-			["env"] = JSON.Array(environment),
-			["cwd"] = JSON.NonEmpty(JSON.Str(Options["WorkingDir"])) ?? Container.WorkingDirectory(image),
-			["capabilities"] = new JsonObject { ["bounding"] = JSON.Array(capabilities), ["effective"] = JSON.Array(capabilities), ["permitted"] = JSON.Array(capabilities) },
+			["args"] = ImageJson.Array(ImageJson.Strings(Options["Cmd"]) ?? []),
+			["env"] = ImageJson.Array(environment),
+			["cwd"] = ImageJson.NonEmpty(ImageJson.String(Options["WorkingDir"])) ?? Container.WorkingDirectory(image),
+			["capabilities"] = new JsonObject { ["bounding"] = ImageJson.Array(capabilities), ["effective"] = ImageJson.Array(capabilities), ["permitted"] = ImageJson.Array(capabilities) },
 			["rlimits"] = new JsonArray(new JsonObject { ["type"] = "RLIMIT_NOFILE", ["hard"] = 1048576L, ["soft"] = 1048576L }),
 			["noNewPrivileges"] = false,
 		};
@@ -138,11 +138,52 @@ internal sealed class DockerExec
 		if (process > 0) Container.Engine.Agent.Resize(process, rows, columns);
 	}
 
+	/// Runs the session's process in its container. <paramref name="open"/> is called once the process
+	/// is under way and gives the connection its output goes to (null when detached); its input comes
+	/// from that connection. Returns when the process has ended, or at once when detached.
+	public void Start(bool detach, bool tty, (int rows, int columns)? size, Func<HttpConnection?> open)
+	{
+		lock (gate)
+		{
+			if (running) throw new ContainerError("Exec command " + Id + " is already running", (int)System.Net.HttpStatusCode.Conflict);
+			if (exitCode != null) throw new ContainerError("Exec command " + Id + " has already run", (int)System.Net.HttpStatusCode.Conflict);
+		}
+		if (!Container.IsRunning)
+			throw new ContainerError("Container " + Container.Id + " is not running", (int)System.Net.HttpStatusCode.Conflict);
+		var file = ProcessFile();
+		AgentStream stream;
+		try { stream = Container.Engine.Agent.Stream("EXEC", Container.Id, ContainerFolders.VmPath(file), tty ? size ?? Container.ConsoleSize : null); }
+		catch { ImageFiles.TryDelete(file); throw; }
+		lock (gate) { running = true; hasTerminal = tty; detached = detach; }
+		var command = ImageJson.Strings(Options["Cmd"]) ?? [];
+		Container.Engine.Emit("container", "exec_start: " + string.Join(' ', command), Container.Id,
+			new Dictionary<string, string>(Container.EventAttributes) { ["execID"] = Id });
+		var connection = open();
+		if (connection != null && ImageJson.Bool(Options["AttachStdin"]) == true)
+		{
+			// The client's input goes to the process until the client ends it.
+			new Thread(() =>
+			{
+				while (connection.Read(64 * 1024) is { } data)
+					if (!stream.WriteStdin(data)) return;
+				stream.CloseStdin();
+			}) { IsBackground = true, Name = "exec " + Id[..12] + " input" }.Start();
+		}
+		else stream.CloseStdin();
+		if (connection == null)
+		{
+			new Thread(() => { Pump(stream, null, tty); ImageFiles.TryDelete(file); }) { IsBackground = true, Name = "exec " + Id[..12] }.Start();
+			return;
+		}
+		Pump(stream, connection, tty);
+		ImageFiles.TryDelete(file);
+	}
+
 	/// Sends the output to the HTTP client, till the process ends. Non-terminal sessions are multiplexed, as Docker's exec is.
 	private void Pump(AgentStream stream, HttpConnection? connection, bool raw)
 	{
-		var stdout = JSON.Bool(Options["AttachStdout"]) ?? true;
-		var stderr = JSON.Bool(Options["AttachStderr"]) ?? true;
+		var stdout = ImageJson.Bool(Options["AttachStdout"]) ?? true;
+		var stderr = ImageJson.Bool(Options["AttachStderr"]) ?? true;
 		var status = 255;
 		var tail = Array.Empty<byte>();
 		bool keep = true;
@@ -269,7 +310,7 @@ internal sealed class DockerExec
 	{
 		var session = new DockerExec(DockerID.Make(), container, new JsonObject
 		{
-			["Cmd"] = JSON.Array(command), ["AttachStdout"] = true, ["AttachStderr"] = true,
+			["Cmd"] = ImageJson.Array(command), ["AttachStdout"] = true, ["AttachStderr"] = true,
 		});
 		string file;
 		try { file = session.ProcessFile(); }
@@ -279,7 +320,7 @@ internal sealed class DockerExec
 		// The process file is removed if the stream can't open, as the finally below only covers a
 		// started check.
 		try { stream = container.Engine.Agent.Stream("EXEC", container.Id, ContainerFolders.VmPath(file)); }
-		catch (Exception) { JSON.TryDelete(file); return (-1, "the check couldn't start"); }
+		catch (Exception) { ImageFiles.TryDelete(file); return (-1, "the check couldn't start"); }
 		var boot = container.Engine.Vm.Boot;
 
 		try
@@ -318,7 +359,7 @@ internal sealed class DockerExec
 			// check.
 			return !timedOut && result.Status is { } status ? (status, result.Text) : (-1, "Health check exceeded timeout (" + (int)timeout + "s)");
 		}
-		finally { JSON.TryDelete(file); }
+		finally { ImageFiles.TryDelete(file); }
 	}
 }
 internal sealed class CheckResult
@@ -372,7 +413,7 @@ internal sealed class HealthState
 	{
 		var image = container.Engine.Images.Lookup(container.ImageID);
 		var check = (container.Config["Healthcheck"] as JsonObject) ?? (image?.Config["Healthcheck"] as JsonObject) ?? new JsonObject();
-		var test = JSON.Strings(check["Test"]);
+		var test = ImageJson.Strings(check["Test"]);
 		if (test == null || test.Count == 0 || test[0] == "NONE")
 		{
 			lock (gate) current = "";
@@ -386,12 +427,12 @@ internal sealed class HealthState
 
 		// Durations arrive in nanoseconds; zero, negative or missing falls back to the default in
 		// seconds, e.g. 30000000000 becomes 30.
-		double seconds(string key, double fallback) => JSON.Number(check[key]) is { } value && value > 0 ? value / 1e9 : fallback;
+		double seconds(string key, double fallback) => ImageJson.Long(check[key]) is { } value && value > 0 ? value / 1e9 : fallback;
 		var interval = seconds("Interval", 30);
 		var timeout = seconds("Timeout", 30);
 		var startPeriod = seconds("StartPeriod", 0);
 		var startInterval = seconds("StartInterval", 5);
-		var retries = JSON.Int(check["Retries"]) is { } given && given > 0 ? given : 3;
+		var retries = (int?)ImageJson.Long(check["Retries"]) is { } given && given > 0 ? given : 3;
 
 		int mine;
 		lock (gate)

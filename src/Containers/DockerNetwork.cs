@@ -40,9 +40,9 @@ internal sealed class DockerNetwork
     /// </summary>
     public string Bridge => $"br-{Id[..Math.Min(12, Id.Length)]}";
 
-    public bool IsInternal => ab.Bool(this.Options["Internal"]) == true || Driver is "macvlan" or "ipvlan";
+    public bool IsInternal => ImageJson.Bool(this.Options["Internal"]) == true || Driver is "macvlan" or "ipvlan";
 
-    private Dictionary<string, string> DriverOptions => ab.StringMap(Options["Options"]);
+    private Dictionary<string, string> DriverOptions => ImageJson.StringMap(Options["Options"]) ?? [];
 
     /// <summary>
     /// An unparsable or missing MTU option falls back to 1500; parsed values are clamped, so
@@ -64,12 +64,12 @@ internal sealed class DockerNetwork
     /// </summary>
     public List<IPv4> AuxiliaryAddresses =>
         IpamConfigs()
-            .SelectMany(config => ab.StringMap(config["AuxiliaryAddresses"]).Values)
+            .SelectMany(config => (ImageJson.StringMap(config["AuxiliaryAddresses"]) ?? []).Values)
             .Select(value => IPv4.Parse(value))
             .OfType<IPv4>().ToList();
 
     private IEnumerable<JsonObject> IpamConfigs() =>
-        ab.Objects((this.Options["IPAM"] as JsonObject)?["Config"]);
+        ImageJson.Objects((this.Options["IPAM"] as JsonObject)?["Config"]);
 
     /// <summary>
     /// The line that describes this network's bridge. null when the network has no subnet
@@ -98,11 +98,14 @@ internal sealed class DockerNetwork
             $"DrataFen's containers can't join this PC's own network: on this {Driver} "
             + "network they reach each other only. To reach them from this PC, use a bridge "
             + "network and publish ports (-p).",
-        _ when ab.Bool(this.Options["EnableIPv6"]) == true =>
+        _ when ImageJson.Bool(this.Options["EnableIPv6"]) == true =>
             "DrataFen's container networks have IPv4 only for now: this network has no IPv6 "
             + "addresses.",
         _ => "",
     };
+
+    /// <summary>Whether containers can get addresses here: a subnet and a gateway.</summary>
+    public bool HasAddresses => Subnet != null && Gateway != null;
 
     public bool CreatedBefore(string until) => DockerTime.Created(this.Created, until);
 
@@ -123,9 +126,9 @@ internal sealed class DockerNetwork
 
         // The first IPAM entry that is not an IPv6 subnet.
         JsonObject? user = IpamConfigs().FirstOrDefault(entry
-            => ab.String(entry["Subnet"])?.Contains(':') != true);
+            => ImageJson.String(entry["Subnet"])?.Contains(':') != true);
 
-        if (ab.String(user?["Subnet"]) is { Length: > 0 } text)
+        if (ImageJson.String(user?["Subnet"]) is { Length: > 0 } text)
         {
             if (Containers.Subnet.Parse(text) is not { } chosen)
             {
@@ -142,7 +145,7 @@ internal sealed class DockerNetwork
 
             // Without a given gateway, the subnet's first host becomes the gateway.
             IPv4 gateway = chosen.FirstHost;
-            if (ab.String(user?["Gateway"]) is { Length: > 0 } gatewayText)
+            if (ImageJson.String(user?["Gateway"]) is { Length: > 0 } gatewayText)
             {
                 if (IPv4.Parse(gatewayText) is not { } given
                     || !chosen.Contains(given))
@@ -152,7 +155,7 @@ internal sealed class DockerNetwork
                 }
                 gateway = given;
             }
-            if (ab.String(user?["IPRange"]) is { Length: > 0 } rangeText)
+            if (ImageJson.String(user?["IPRange"]) is { Length: > 0 } rangeText)
             {
                 // The range must start inside the subnet and be no wider than it; together these
                 // keep the whole range within the subnet.
@@ -212,21 +215,21 @@ internal sealed class DockerNetwork
 
     public static DockerNetwork? FromRecord(JsonObject record)
     {
-        if (ab.String(record["Id"]) is not { } id
-            || ab.String(record["Name"]) is not { } name)
+        if (ImageJson.String(record["Id"]) is not { } id
+            || ImageJson.String(record["Name"]) is not { } name)
         {
             return null;
         }
         // A missing driver defaults to "bridge", and a missing or unparsable creation time becomes
         // the current time.
-        DockerNetwork network = new(id, name, ab.String(record["Driver"]) ?? "bridge",
-                             ab.StringMap(record["Labels"]),
-                             DockerTime.Parse(ab.String(record["Created"]) ?? "") ?? DateTime.UtcNow,
-                             ab.Copy(record["Options"]), false);
+        DockerNetwork network = new(id, name, ImageJson.String(record["Driver"]) ?? "bridge",
+                             ImageJson.StringMap(record["Labels"]) ?? [],
+                             DockerTime.Parse(ImageJson.String(record["Created"]) ?? "") ?? DateTime.UtcNow,
+                             ImageJson.Copy(record["Options"]), false);
         // Stored addresses that fail to parse become null instead of rejecting the record.
-        network.Subnet = Containers.Subnet.Parse(ab.String(record["Subnet"]));
-        network.Gateway = IPv4.Parse(ab.String(record["Gateway"]));
-        network.IPRange = Containers.Subnet.Parse(ab.String(record["IPRange"]));
+        network.Subnet = Containers.Subnet.Parse(ImageJson.String(record["Subnet"]));
+        network.Gateway = IPv4.Parse(ImageJson.String(record["Gateway"]));
+        network.IPRange = Containers.Subnet.Parse(ImageJson.String(record["IPRange"]));
         return network;
     }
 
@@ -236,7 +239,7 @@ internal sealed class DockerNetwork
         {
             JsonObject value = new()
             {
-                ["Id"] = Id, ["Name"] = Name, ["Driver"] = Driver, ["Labels"] = ab.Map(Labels),
+                ["Id"] = Id, ["Name"] = Name, ["Driver"] = Driver, ["Labels"] = ImageJson.Object(Labels),
                 ["Created"] = DockerTime.String(this.Created), ["Options"] = this.Options.DeepClone(),
             };
             if (this.Subnet is { } subnet)
@@ -310,7 +313,7 @@ internal sealed class DockerNetwork
         }
         JsonObject? ipam = this.Options["IPAM"] as JsonObject;
         // Only entries with a subnet are reported; entries without one are left out of Config.
-        List<JsonObject> pinned = [.. IpamConfigs().Where(entry => ab.String(entry["Subnet"]) is { Length: > 0 })];
+        List<JsonObject> pinned = [.. IpamConfigs().Where(entry => ImageJson.String(entry["Subnet"]) is { Length: > 0 })];
         JsonArray entries = [];
         // IPv4 entries first, then IPv6 ones.
         foreach (JsonObject entry in pinned.Where(entry => !IsIPv6(entry))
@@ -319,14 +322,14 @@ internal sealed class DockerNetwork
             JsonObject item = [];
             foreach (string field in new[] { "Subnet", "IPRange", "Gateway" })
             {
-                if (ab.String(entry[field]) is { Length: > 0 } value)
+                if (ImageJson.String(entry[field]) is { Length: > 0 } value)
                 {
                     item[field] = value;
                 }
             }
-            if (ab.StringMap(entry["AuxiliaryAddresses"]) is { Count: > 0 } aux)
+            if (ImageJson.StringMap(entry["AuxiliaryAddresses"]) is { Count: > 0 } aux)
             {
-                item["AuxiliaryAddresses"] = ab.Map(aux);
+                item["AuxiliaryAddresses"] = ImageJson.Object(aux);
             }
             entries.Add(item);
         }
@@ -343,23 +346,23 @@ internal sealed class DockerNetwork
         return new JsonObject
         {
             ["Name"] = this.Name, ["Id"] = this.Id, ["Created"] = DockerTime.String(this.Created),
-            ["Scope"] = "local", ["Driver"] = this.Driver, ["EnableIPv4"] = ab.Bool(this.Options["EnableIPv4"]) ?? true,
-            ["EnableIPv6"] = ab.Bool(this.Options["EnableIPv6"]) ?? false,
+            ["Scope"] = "local", ["Driver"] = this.Driver, ["EnableIPv4"] = ImageJson.Bool(this.Options["EnableIPv4"]) ?? true,
+            ["EnableIPv6"] = ImageJson.Bool(this.Options["EnableIPv6"]) ?? false,
             ["IPAM"] = new JsonObject
             {
-                ["Driver"] = ab.String(ipam?["Driver"]) is { Length: > 0 } driver ? driver : "default",
+                ["Driver"] = ImageJson.String(ipam?["Driver"]) is { Length: > 0 } driver ? driver : "default",
                 ["Options"] = ipam?["Options"]?.DeepClone(), ["Config"] = entries,
             },
-            ["Internal"] = ab.Bool(this.Options["Internal"]) ?? false,
-            ["Attachable"] = ab.Bool(this.Options["Attachable"]) ?? false, ["Ingress"] = false,
+            ["Internal"] = ImageJson.Bool(this.Options["Internal"]) ?? false,
+            ["Attachable"] = ImageJson.Bool(this.Options["Attachable"]) ?? false, ["Ingress"] = false,
             ["ConfigFrom"] = new JsonObject { ["Network"] = "" }, ["ConfigOnly"] = false,
-            ["Containers"] = containers, ["Options"] = ab.Copy(this.Options["Options"]),
-            ["Labels"] = ab.Map(this.Labels),
+            ["Containers"] = containers, ["Options"] = ImageJson.Copy(this.Options["Options"]),
+            ["Labels"] = ImageJson.Object(this.Labels),
         };
     }
 
     /// <summary>
     /// A subnet containing ':' counts as IPv6, and a missing subnet counts as IPv4.
     /// </summary>
-    private static bool IsIPv6(JsonObject entry) => ab.String(entry["Subnet"])?.Contains(':') ?? false;
+    private static bool IsIPv6(JsonObject entry) => ImageJson.String(entry["Subnet"])?.Contains(':') ?? false;
 }

@@ -32,15 +32,15 @@ internal sealed class DockerVolume
 
     public static DockerVolume? FromRecord(JsonObject record)
     {
-        if (ab.String(record["Name"]) is not { } name)
+        if (ImageJson.String(record["Name"]) is not { } name)
         {
             return null;
         }
         // A missing or unparsable creation time becomes the current time, and Anonymous is true
         // only when stored as true.
-        return new DockerVolume(name, ab.StringMap(record["Labels"]),
-                          DockerTime.Parse(ab.String(record["CreatedAt"]) ?? "") ?? DateTime.UtcNow,
-                          ab.Bool(record["Anonymous"]) == true);
+        return new DockerVolume(name, ImageJson.StringMap(record["Labels"]) ?? [],
+                          DockerTime.Parse(ImageJson.String(record["CreatedAt"]) ?? "") ?? DateTime.UtcNow,
+                          ImageJson.Bool(record["Anonymous"]) == true);
     }
 
     public string Mountpoint => $"/data/volumes/{Name}/_data";
@@ -59,7 +59,7 @@ internal sealed class DockerVolume
 
     public JsonObject Record => new()
     {
-        ["Name"] = Name, ["Labels"] = ab.Map(Labels), ["CreatedAt"] = DockerTime.String(Created),
+        ["Name"] = Name, ["Labels"] = ImageJson.Object(Labels), ["CreatedAt"] = DockerTime.String(Created),
         ["Anonymous"] = Anonymous,
     };
 
@@ -89,7 +89,7 @@ internal sealed class DockerVolume
     {
         JsonObject value = new()
         {
-            ["Name"] = Name, ["Driver"] = "local", ["Mountpoint"] = Mountpoint, ["Labels"] = ab.Map(Labels),
+            ["Name"] = Name, ["Driver"] = "local", ["Mountpoint"] = Mountpoint, ["Labels"] = ImageJson.Object(Labels),
             ["Scope"] = "local", ["CreatedAt"] = DockerTime.String(Created), ["Options"] = null,
         };
         // UsageData appears only when usage was measured.

@@ -62,6 +62,22 @@ static class ImageJson
         return values;
     }
 
+    public static bool? Bool(JsonNode? node) =>
+        node is JsonValue value && value.GetValueKind() is JsonValueKind.True or JsonValueKind.False
+            ? value.GetValue<bool>() : null;
+
+    /// <summary>A whole number written as text, such as a uid; null when it isn't one.</summary>
+    public static long? Integer(string? text) =>
+        long.TryParse(text, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out long value) ? value : null;
+
+    /// <summary>The objects of an array, skipping other items; empty when the node is not an array.</summary>
+    public static IEnumerable<JsonObject> Objects(JsonNode? node) =>
+        node is JsonArray array ? array.OfType<JsonObject>().ToList() : [];
+
+    /// <summary>A copy of an object; an empty object when the node is not one.</summary>
+    public static JsonObject Copy(JsonNode? node) =>
+        node is JsonObject obj ? (JsonObject) obj.DeepClone() : new JsonObject();
+
     // -- emitting ----------------------------------------------------------
 
     public static JsonArray Array(IEnumerable<string> items) => ArrayOf(items.Select(item => (JsonNode?) item));

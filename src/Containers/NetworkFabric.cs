@@ -310,9 +310,9 @@ internal sealed class NetworkFabric(DockerEngine engine) {
       }
       // Port 53 is left out because redirecting it would take over the DNS traffic for the host
       // alias.
-      foreach(var port in DockerContainer.RelayedPorts(ports).Where(port => port.port != 53))
-        rules.Add($"-A DRATAFEN-HOST -p {port.proto} -m {port.proto} --dport {port.port} "
-          + $"-j REDIRECT --to-ports {port.port}");
+      foreach(var port in DockerContainer.RelayedPorts(ports).Where(port => port.VM != 53))
+        rules.Add($"-A DRATAFEN-HOST -p {port.Proto} -m {port.Proto} --dport {port.VM} "
+          + $"-j REDIRECT --to-ports {port.VM}");
     }
     var list = rules.ToList();
     (int boot, List<string> rules)? written;

@@ -147,7 +147,7 @@ internal sealed class PublishedPort
         }
 
         Relay.Join(new NetworkStream(client, ownsSocket: true), guest,
-            shutdown: () =>
+            endClient: () =>
             {
                 try { client.Shutdown(SocketShutdown.Both); }
                 catch (Exception e) when (e is SocketException or ObjectDisposedException) { }
@@ -213,7 +213,7 @@ internal sealed class PublishedPort
                         // With no target, the datagram is dropped and no peer is recorded, so the
                         // next datagram from that address tries again.
                         if (name is null) continue;
-                        guest = agent.Datagram(containerPort, name);
+                        guest = agent.Datagrams(containerPort, name);
                     }
                     catch (ContainerError) { continue; }
                     peer = new(guest);
