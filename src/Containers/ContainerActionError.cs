@@ -13,67 +13,67 @@ internal abstract class ContainerActionError(string message) : Exception(message
         public ContainerEngineState State { get; } = state;
     }
 
-    public sealed class NoSuchContainer() : ContainerActionError("There's no such container.")
+    public sealed class NoSuchContainer(string name) : ContainerActionError("There's no such container.")
     {
-        public string Name { get; }
+        public string Name { get; } = name;
     }
 
-    public sealed class NoSuchImage() : ContainerActionError("There's no such image.")
+    public sealed class NoSuchImage(string name) : ContainerActionError("There's no such image.")
     {
-        public string Name { get; }
+        public string Name { get; } = name;
     }
 
-    public sealed class NoSuchVolume() : ContainerActionError("There's no such volume.")
+    public sealed class NoSuchVolume(string name) : ContainerActionError("There's no such volume.")
     {
-        public string Name { get; }
+        public string Name { get; } = name;
     }
 
-    public sealed class NotRunning() : ContainerActionError("That container isn't running.")
+    public sealed class NotRunning(string name) : ContainerActionError("That container isn't running.")
     {
-        public string Name { get; }
+        public string Name { get; } = name;
     }
 
-    public sealed class Running() : ContainerActionError("That container is running.")
+    public sealed class Running(string name) : ContainerActionError("That container is running.")
     {
-        public string Name { get; }
+        public string Name { get; } = name;
     }
 
-    public sealed class NameInUse() : ContainerActionError("That name is already in use.")
+    public sealed class NameInUse(string name) : ContainerActionError("That name is already in use.")
     {
-        public string Name { get; }
+        public string Name { get; } = name;
     }
 
-    public sealed class InUse() : ContainerActionError("That's still in use.")
+    public sealed class InUse(ContainerResource kind, string name, IReadOnlyList<string> users, bool running) : ContainerActionError("That's still in use.")
     {
-        public ContainerResource Kind { get; }
-        public string Name { get; }
+        public ContainerResource Kind { get; } = kind;
+        public string Name { get; } = name;
         /// <summary>
         /// Starts as an empty list, so callers can enumerate it without a null check.
         /// </summary>
-        public IReadOnlyList<string> Users { get; } = [];
-        public bool Running { get; }
+        public IReadOnlyList<string> Users { get; } = users ?? [];
+        public bool Running { get; } = running;
     }
 
-    public sealed class StartFailed() : ContainerActionError("The container didn't start.")
+    public sealed class StartFailed(string name, string? message, bool removed) : ContainerActionError("The container didn't start.")
     {
-        public string Name { get; }
-        public string? EngineMessage { get; }
-        public bool Removed { get; }
+        public string Name { get; } = name;
+        public string? EngineMessage { get; } = message;
+        public bool Removed { get; } = removed;
     }
 
-    public sealed class PullFailed() : ContainerActionError("The image couldn't be downloaded.")
+    public sealed class PullFailed(string name, string? message) : ContainerActionError("The image couldn't be downloaded.")
     {
-        public string Name { get; }
-        public string? EngineMessage { get; }
+        public string Name { get; } = name;
+        public string? EngineMessage { get; } = message;
     }
 
     /// <summary>
     /// Status and EngineMessage hold the engine's own reply; the message stays generic.
     /// </summary>
-    public sealed class Refused() : ContainerActionError("The container engine refused that.")
+    public sealed class Refused(int status, string? message) : ContainerActionError("The container engine refused that.")
     {
-        public int Status { get; }
-        public string? EngineMessage { get; }
+        public int Status { get; } = status;
+        public string? EngineMessage { get; } = message;
     }
 
     /// <summary>
@@ -81,19 +81,19 @@ internal abstract class ContainerActionError(string message) : Exception(message
     /// </summary>
     public sealed class OutdatedEngine() : ContainerActionError("The container engine is an older DrataFen's.");
 
-    public sealed class UnknownJob() : ContainerActionError("There's no such job.")
+    public sealed class UnknownJob(string id) : ContainerActionError("There's no such job.")
     {
-        public string Id { get; }
+        public string Id { get; } = id;
     }
 
-    public sealed class TooManyJobs() : ContainerActionError("There are too many jobs running.")
+    public sealed class TooManyJobs(int count) : ContainerActionError("There are too many jobs running.")
     {
-        public int Count { get; }
+        public int Count { get; } = count;
     }
 
-    public sealed class NotCancellable() : ContainerActionError("That job can't be cancelled.")
+    public sealed class NotCancellable(ContainerJobKind kind) : ContainerActionError("That job can't be cancelled.")
     {
-        public ContainerJobKind Kind { get; }
+        public ContainerJobKind Kind { get; } = kind;
     }
 
     /// <summary>
@@ -118,16 +118,16 @@ internal abstract class ContainerActionError(string message) : Exception(message
     /// <summary>
     /// The message is fixed; the details of what Docker Hub said are only in Error.
     /// </summary>
-    public sealed class Hub() : ContainerActionError("Docker Hub reported a problem.")
+    public sealed class Hub(DockerHubError error) : ContainerActionError("Docker Hub reported a problem.")
     {
-        public DockerHubError Error { get; }
+        public DockerHubError Error { get; } = error;
     }
 
     /// <summary>
     /// The message is fixed; what the registry said is only in Error.
     /// </summary>
-    public sealed class Registry() : ContainerActionError("The registry reported a problem.")
+    public sealed class Registry(RegistryError error) : ContainerActionError("The registry reported a problem.")
     {
-        public RegistryError Error { get; }
+        public RegistryError Error { get; } = error;
     }
 }

@@ -39,9 +39,9 @@ internal sealed class ContainerExitWait
                 $"/containers/{ContainerActions.Segment(id)}/wait",
                 actions.Pipe,
                 // It is finished once a code turns up, whatever else is still in the reply.
-                accumulate: data => !(found = lines.Append<DockerWaitResponse>(data).Select(answer => answer.StatusCode).FirstOrDefault(statusCode => statusCode is not null)).HasValue,
+                onData: data => !(found = lines.Append<DockerWaitResponse>(data).Select(answer => answer.StatusCode).FirstOrDefault(statusCode => statusCode is not null)).HasValue,
                 query: [("condition", condition)],
-                cancel: Handle,
+                handle: Handle,
                 timeout: 10,
                 onHead: _ =>
                 {

@@ -46,7 +46,7 @@ internal sealed record ContainerDetails
 		Ports = summary is null ? [] : DockerPorts.Links(summary, details);
 		ExposedPorts = config?.ExposedPortNames ?? [];
 		Mounts = details.Mounts ?? [];
-		Networks = (details.NetworkSettings?.Networks ?? []).ToDictionary(pair => pair.Key, pair => pair.Value.IpAddress ?? "");
+		Networks = (details.NetworkSettings?.Networks ?? new Dictionary<string, DockerContainerSummary.Network>()).ToDictionary(pair => pair.Key, pair => pair.Value.IpAddress ?? "");
 
 		RestartCount = details.RestartCount ?? 0;
 		var restartPolicy = details.HostConfig?.RestartPolicy;

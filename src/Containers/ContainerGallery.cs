@@ -181,7 +181,7 @@ internal static class ContainerGallery
     }
     // Any other reference only matches when the strict parse yields an explicit registry, and it
     // is then compared by its full reference, as with the mssql entry.
-    var link = ImageLink.FromReference(reference, strict: true);
+    var link = ImageLink.FromReference(reference);
     return link?.Registry is null
       ? null
       : KnownImages.FirstOrDefault(image2 => image2.Reference == link.Reference);
@@ -198,7 +198,7 @@ internal static class ContainerGallery
   /// Extra container info: its default tag on the registry
   public static async Task<string> DefaultTag(string reference, CancellationToken cancel = default) =>
     Known(reference) is { DefaultTag: var known and not null } ? known :
-    ImageLink.FromReference(reference, strict: true) is { Registry: { } } link
+    ImageLink.FromReference(reference) is { Registry: { } } link
       ? await ContainerRegistry.DefaultTag(link.Registry, link.Repository, cancel)
       : DockerHub.Repository(reference) is (var repository, var image)
         ? await DockerHub.DefaultTag(repository, image, cancel) ?? "latest"

@@ -185,7 +185,7 @@ internal sealed partial class ContainerJobs {
 			if (failure != null && (failure is not OperationCanceledException || job.Ending == null)) job.Error = failure as ContainerActionError ?? new ContainerActionError.Io(failure.Message);
 			// An ending asked for (cancelled or timed out) takes precedence over success or
 			// failure.
-			job.State = job.Ending ?? (job.Error == null ? ContainerJobState.Succeeded : ContainerJobState.Failed);
+			job.State = job.Ending ?? (job.Error == null ? ContainerJobState.Exited : ContainerJobState.Failed);
 			job.Phase = null;
 			job.Handles.Clear();
 			job.Finished = DateTime.UtcNow;

@@ -78,7 +78,7 @@ sealed class ContainerOutputReader
                     }
                     return true;
                 },
-                query: query, body: json, handle: Handle, timeout: 30,
+                query: query, json: json, handle: Handle, timeout: 30,
                 onHead: head =>
                 {
                     // The decoder is rebuilt from the response content type, so the framing

@@ -39,6 +39,9 @@ sealed class ContainerProcess(ContainerPaths paths)
 
     public bool IsWaitingToRestart { get; private set; }
 
+    /// <summary>Whether an engine runs, or is about to run again.</summary>
+    public bool IsActive => Pid is not null || IsWaitingToRestart;
+
     public string Arguments => paths.IsDefault
         ? "--containers --service"
         : "--containers --service --root \"" + paths.Root + "\"";

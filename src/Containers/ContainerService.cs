@@ -697,7 +697,7 @@ sealed class ContainerService : INotifyPropertyChanged
 		{
 			// Another engine holds the folder: this release takes it over, but only while it
 			// runs no containers and no VM.
-			if (status.ContainersRunning != 0 || status.Vm != ContainerEngineStatus.VmState.Off) { checkedEngine = null; return; }
+			if (status.ContainersRunning != 0 || status.Vm != ContainerEngineStatus.VmState.Stopped) { checkedEngine = null; return; }
 			EngineLog($"the engine is another DrataFen's, {status.Executable}: this one's takes over");
 			if (Paths.IsDefault) ContainerSignIn.Set(true);
 		}
@@ -734,7 +734,7 @@ sealed class ContainerService : INotifyPropertyChanged
 
 	/// <summary>Sets up the Docker integration; the Settings window's buttons do this, one at
 	/// a time. Off the UI thread; a failure shows on the card, not in the phase.</summary>
-	public async Task SetUpDocker(bool use)
+	public async Task SetUpDocker(bool replaceLogin)
 	{
 		if (DockerChanging is not null) return;
 		DockerChanging = DockerChange.SettingUp;
@@ -742,9 +742,9 @@ sealed class ContainerService : INotifyPropertyChanged
 		var setup = DockerSetup;
 		try
 		{
-			await Task.Run(() => setup.SetUp(use));
+			await Task.Run(() => setup.SetUp(replaceLogin));
 			LastDockerResult = new DockerResult(
-				Locale.Localized(!use ? "DockerSetUpNotUsed" : isEnabled ? "DockerSetUpUsed" : "DockerSetUpUsedOff"),
+				Locale.Localized(!replaceLogin ? "DockerSetUpNotUsed" : isEnabled ? "DockerSetUpUsed" : "DockerSetUpUsedOff"),
 				false);
 		}
 		catch (Exception e) when (e is DockerSetup.Problem or DotFile.Problem or IOException or UnauthorizedAccessException)

@@ -31,7 +31,7 @@ internal sealed partial class ContainerTools
         ContainerJobs? jobs = null,
         Func<bool>? isTurnedOn = null) =>
         (Actions, Jobs, CommandLine) =
-        (new ContainerActions(pipe, paths, commandLine ? MadeBy.Cli : MadeBy.Dratafen, isTurnedOn),
+        (new ContainerActions(pipe, paths, commandLine ? MadeBy.Agent : MadeBy.Dratafen, isTurnedOn),
             jobs ?? ContainerJobs.Shared,
             commandLine);
 

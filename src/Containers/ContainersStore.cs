@@ -387,10 +387,10 @@ internal sealed class ContainersStore
         {
             DockerClient.Stream("GET", "/events", pipe,
                 query: [("filters", filters)],
-                cancellation: handle,
+                handle: handle,
                 timeout: 10.0,
-                handshake: _ => connected(),
-                on: data =>
+                onHead: _ => connected(),
+                onData: data =>
                 {
                     // The lines buffer holds a JSON message that is split across chunks until it
                     // is complete.
@@ -612,7 +612,7 @@ internal sealed class ContainersStore
     {
         // This is only a placeholder until the handshake: the answer's content type tells whether
         // the stream is multiplexed.
-        var decoder = new DockerLogDecoder(demultiplex: false);
+        var decoder = new DockerLogDecoder(raw: true);
         var lines = new DockerLines();
         List<string>? Collect(ReadOnlySpan<byte> data)
         {
@@ -631,10 +631,10 @@ internal sealed class ContainersStore
         {
             DockerClient.Stream("GET", $"/containers/{Segment(id)}/logs", pipe,
                 query: [("stdout", "1"), ("stderr", "1"), ("follow", follows ? "1" : "0"), ("tail", tail.ToString(System.Globalization.CultureInfo.InvariantCulture))],
-                cancellation: cancellation,
+                handle: cancellation,
                 timeout: 15.0,
-                handshake: head => decoder = new DockerLogDecoder(head.ContentType),
-                on: data =>
+                onHead: head => decoder = new DockerLogDecoder(head.ContentType),
+                onData: data =>
                 {
                     var complete = Collect(data);
                     if (complete is not null) { deliver(complete); }

@@ -38,6 +38,11 @@ internal static partial class DockerHub
 
 	public static readonly HttpClient Client = Make();
 
+	/// <summary>Where Docker Hub and its index answer: the environment's DRATAFEN_DOCKER_HUB points both at a
+	/// stand-in (the tests' on this machine), else they are Docker's own.</summary>
+	private static string HubAddress => Environment.GetEnvironmentVariable("DRATAFEN_DOCKER_HUB") is { Length: > 0 } stand ? stand.TrimEnd('/') : "https://hub.docker.com";
+	private static string IndexAddress => Environment.GetEnvironmentVariable("DRATAFEN_DOCKER_HUB") is { Length: > 0 } stand ? stand.TrimEnd('/') : "https://index.docker.io";
+
 	/// <summary>
 	/// Each kind of answer has its own cache, keyed by the full request address, including the
 	/// query.
@@ -104,11 +109,11 @@ internal static partial class DockerHub
 		{
 			options.Add(("badges", "official,verified_publisher,open_source,none"));
 		}
-		return Url("https://hub.docker.com/api/search/v4", options);
+		return Url(HubAddress + "/api/search/v4", options);
 	}
 
 	public static Uri IndexSearchUrl(string query, int size) =>
-		Url("https://index.docker.io/v1/search", new[]
+		Url(IndexAddress + "/v1/search", new[]
 		{
 			("q", query),
 			("n", Math.Min(size, PageLimit).ToString(CultureInfo.InvariantCulture)),
@@ -222,7 +227,7 @@ internal static partial class DockerHub
 	public static async Task<ImageLink?> ListedElsewhere(ImageLink link, CancellationToken cancel = default)
 	{
 		if (link.Registry is not null || !link.Repository.StartsWith("microsoft/", StringComparison.Ordinal)
-			|| !Uri.TryCreate("https://hub.docker.com/v2/repositories/" + link.Repository + "/", UriKind.Absolute, out var url))
+			|| !Uri.TryCreate(HubAddress + "/v2/repositories/" + link.Repository + "/", UriKind.Absolute, out var url))
 			return null;
 		byte[] data;
 		// Any Hub failure simply means no other repository is known.
@@ -436,7 +441,7 @@ internal static partial class DockerHub
 	}
 
 	private static string TagsPath(string @namespace, string name) =>
-		$"https://hub.docker.com/v2/namespaces/{Escape(@namespace)}/repositories/{Escape(name)}/tags";
+		$"{HubAddress}/v2/namespaces/{Escape(@namespace)}/repositories/{Escape(name)}/tags";
 
 	private static async Task<byte[]> Get(Uri url, CancellationToken cancel)
 	{

@@ -2,11 +2,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
-using DrataFen.Source.Cli;
-using DrataFen.Source.Core;
-using DrataFen.Source.FileSystem;
-using DrataFen.Source.Platform;
-using static DrataFen.Source.Core.Values;
 
 namespace DrataFen.Source.Containers;
 
