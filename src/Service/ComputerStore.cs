@@ -8,7 +8,7 @@ namespace DrataFen.Source.Service;
 
 /// <summary>
 /// The user's computers, kept in Computers.json, with how each one's connection stands at the moment
-/// (which is never saved). Changes and events reach the UI's thread when there is one.
+/// (which is never saved). Changes and events reach the thread it was loaded on, when that is the UI's.
 /// </summary>
 public sealed class ComputerStore
 {
@@ -21,6 +21,8 @@ public sealed class ComputerStore
     private readonly string path;
     private readonly object sync = new();
     private readonly Dictionary<Guid, ComputerState> states = new();
+    /// <summary>The UI's thread, when the store was loaded on one.</summary>
+    private readonly SynchronizationContext? ui = SynchronizationContext.Current;
 
     private ComputerStore(string path, IEnumerable<Computer> computers)
     {
@@ -104,10 +106,9 @@ public sealed class ComputerStore
         File.Move(staging, path, true);
     }
 
-    private static void OnUi(Action action)
+    private void OnUi(Action action)
     {
-        var dispatcher = System.Windows.Application.Current?.Dispatcher;
-        if (dispatcher is null || dispatcher.CheckAccess()) action();
-        else dispatcher.Invoke(action);
+        if (ui is null || SynchronizationContext.Current == ui) action();
+        else ui.Send(_ => action(), null);
     }
 }
