@@ -123,7 +123,7 @@ internal sealed class ControlChannel(LinkLines lines, LinkRequest request, Remot
             // has switched off.
             ["hostName"] = ConnectionInfo.ComputerName,
             ["addresses"] = ConnectionInfo.Addresses.ToArray(),
-            ["missing"] = (RemoteFeature[]) [RemoteFeature.SeeScreen, RemoteFeature.Input]
+            ["missing"] = ((RemoteFeature[])[RemoteFeature.SeeScreen, RemoteFeature.Input])
                 .Where(f => !settings.Allows(f)).Select(f => f.RawValue()).ToArray()
         };
         return JsonSerializer.Serialize(reply);

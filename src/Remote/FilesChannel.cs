@@ -21,6 +21,143 @@ internal sealed class FilesChannel(LinkLines lines, LinkRequest request, RemoteC
     /// what we will not hear
     private const int LongestData = 4 * 1 << 20;
 
+    /// <summary>The longest clipboard the Mac may put here, as much as it takes from here.</summary>
+    private const int LongestClipboard = 64 * 1024 * 1024;
+
+    /// <summary>
+    /// Answers the Mac's lines until it closes the channel: copies out (get-*), copies in and drops
+    /// (put-*, each acknowledged with "got" and the bytes written so far, ended with "done"), and the
+    /// clipboard both ways.
+    /// </summary>
+    public void Run()
+    {
+        Drop? drop = null;
+        var failed = false;   // a put that failed: what follows of it is read and dropped until its end
+        try
+        {
+            while (lines.ReadLine(16384) is { } line)
+            {
+                var words = line.Split(' ');
+                try
+                {
+                    switch (words[0])
+                    {
+                        case "copy-out" when words.Length == 3:
+                            if (!remote.Settings.Allows(RemoteFeature.Commands))
+                            {
+                                lines.Send("get-fail " + RemoteFeature.Commands.Refusal(ConnectionInfo.ComputerName));
+                                break;
+                            }
+                            if (!SendCopy(words[1], words[2]))
+                                return;
+                            break;
+                        case "copy-in" when words.Length == 4:
+                            drop?.Discard();
+                            drop = null;
+                            failed = false;
+                            if (!remote.Settings.Allows(RemoteFeature.Commands))
+                                throw new FilesFailure(RemoteFeature.Commands.Refusal(ConnectionInfo.ComputerName));
+                            drop = Drop.Begin(words[1]);
+                            drop.Copy = (CopyPaths.Destination(Decoded(words[2])), words[3] == "c");
+                            lines.Send("ok " + words[1]);
+                            break;
+                        case "put-dir" when words.Length == 2:
+                            if (!failed)
+                                (drop ??= Receiving()).Folder(words[1]);
+                            break;
+                        case "put-file" when words.Length == 5 && long.TryParse(words[2], out var size) && size >= 0:
+                            if (!failed)
+                                (drop ??= Receiving()).File(words[1], size, long.TryParse(words[3], out var modified) ? modified : 0);
+                            break;
+                        case "put-data":
+                            var bytes = ReadData(words) ?? throw Bad(line);
+                            if (failed)
+                                break;
+                            if (drop is null)
+                                throw Bad(line);
+                            drop.Write(bytes);
+                            lines.Send("got " + drop.Written);
+                            break;
+                        case "put-end" when words.Length == 2:
+                            if (!failed && drop is not null)
+                                Finish(drop, words[1]);
+                            drop = null;
+                            failed = false;
+                            break;
+                        case "put-cancel":
+                            drop?.Discard();
+                            drop = null;
+                            failed = false;
+                            break;
+                        case "clip-put" when words.Length == 2 && int.TryParse(words[1], out var length) && length is > 0 and <= LongestClipboard:
+                            var text = lines.ReadBytes(length);
+                            if (text is null)
+                                return;
+                            if (ClipboardRefusal() is { } refusal)
+                                lines.Send("clip-no " + refusal);
+                            else
+                            {
+                                RemoteClipboard.Put(text);
+                                lines.Send("clip-ok");
+                            }
+                            break;
+                        case "clip-get" when words.Length == 1:
+                            if (ClipboardRefusal() is { } refused)
+                                lines.Send("clip-no " + refused);
+                            else if (RemoteClipboard.Take() is { Length: > 0 } taken)
+                                lines.Send("clip-data " + taken.Length, taken);
+                            else
+                                lines.Send("clip-none");
+                            break;
+                        default:
+                            throw Bad(line);
+                    }
+                }
+                catch (Exception e) when (e is FilesFailure or IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException or FormatException)
+                {
+                    // The Mac hears why and stops sending; what it still has on the way is read past.
+                    drop?.Discard();
+                    drop = null;
+                    failed = true;
+                    if (!lines.Send("no " + e.Message))
+                        return;
+                }
+            }
+        }
+        finally
+        {
+            drop?.Discard();
+        }
+
+        // A drop from the Mac, which lands on the desktop, once the user lets files in.
+        Drop Receiving() => remote.Settings.Allows(RemoteFeature.ReceiveFiles)
+            ? Drop.Begin("")
+            : throw new FilesFailure(RemoteFeature.ReceiveFiles.Refusal(ConnectionInfo.ComputerName));
+    }
+
+    /// <summary>Puts what arrived in place: where a copy in asked, or on the desktop for a drop.</summary>
+    private void Finish(Drop drop, string id)
+    {
+        if (drop.Copy is { } copy)
+        {
+            var landed = drop.LandCopy(copy.Folder, copy.InPlace);
+            RemoteLog.Write($"{request.MacName} ({request.MacId}): an agent copied {Path.GetFileName(landed)} to {Path.GetDirectoryName(landed)}");
+            ActivityLog.Append(ActivityKind.Received, request.MacName, string.Format(Locale.Localized("ActivityCopiedIn"), Path.GetFileName(landed), Path.GetDirectoryName(landed)));
+            lines.Send($"done {id} {Convert.ToBase64String(Encoding.UTF8.GetBytes(landed))}");
+            return;
+        }
+        var all = drop.Land();
+        ActivityLog.Append(ActivityKind.Received, request.MacName, string.Format(Locale.Localized("ActivityDropped"), all.Count));
+        lines.Send("done " + id);
+        Show(all);
+    }
+
+    /// <summary>Why the clipboard can't be shared now, or null when it can.</summary>
+    private string? ClipboardRefusal() =>
+        LicensePolicy.IsOff(LicenseFeature.Clipboard) ? string.Format(Locale.Localized("LicenseDragAndDropOff"), ConnectionInfo.ComputerName)
+        : !remote.Settings.Allows(RemoteFeature.Clipboard) ? RemoteFeature.Clipboard.Refusal(ConnectionInfo.ComputerName)
+        : null;
+
     /// <summary>
     /// A path from the Mac, sent as Base64 of UTF-8 text; one that does not decode, is empty or
     /// holds a NUL is refused.
@@ -126,6 +263,14 @@ internal sealed class FilesChannel(LinkLines lines, LinkRequest request, RemoteC
         private FileStream? file;
         private string? filePath;
         private long fileLeft, fileModified;
+
+        /// <summary>A drop under its own new folder among the incoming ones.</summary>
+        public static Drop Begin(string id)
+        {
+            var folder = Path.Combine(Incoming, Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return new Drop(id, folder);
+        }
 
         private Drop(string id, string folder)
         {

@@ -235,6 +235,14 @@ public sealed class RemoteControl : INotifyPropertyChanged, ISshHost
         Changed();
     }
 
+    /// <summary>Hands the settings to the tunnels, with the port the server listens on; not while the app quits.</summary>
+    void ApplyTunnels()
+    {
+        if (quitting) return;
+        var port = ListeningPort;
+        Tunnels.Shared.Apply(Settings, port is not null, port ?? Settings.Port);
+    }
+
     void Changed()
     {
         // With no Application, as during shutdown or outside the UI, no change is raised at all.
