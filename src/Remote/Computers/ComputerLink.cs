@@ -78,9 +78,9 @@ internal sealed partial class ComputerLink(Models.Computer computer, SshCredenti
         DateTime wait = DateTime.UtcNow + TimeSpan.FromSeconds(20);
         while (true)
         {
-            TunnelPhase phase = DrataFen.Source.Tunnels.Shared.Tailscale.Phase;
+            TunnelPhase phase = DrataFen.Source.Remote.Tunnels.Shared.Tailscale.Phase;
             // Both have to hold: Running alone is not enough without a dial to go through.
-            if (phase == TunnelPhase.Running && DrataFen.Source.Tunnels.Shared.Dial is { } dial)
+            if (phase == TunnelPhase.Running && DrataFen.Source.Remote.Tunnels.Shared.Dial is { } dial)
             {
                 return SshClient.StartThroughTailnet(dial.Item1, dial.Item2, host, port, ConnectTimeout,
                     this.closing.Token);
@@ -88,7 +88,7 @@ internal sealed partial class ComputerLink(Models.Computer computer, SshCredenti
 
             // NeedsApproval and Off are not in this list, so those phases keep being polled until
             // the deadline, and only then are reported as "approval" or "off".
-            if (phase is TunnelPhase.NeedsLogin or TunnelPhase.Faulted || DateTime.UtcNow > wait ||
+            if (phase is TunnelPhase.NeedsLogin or TunnelPhase.Failed || DateTime.UtcNow > wait ||
                 this.closing.IsCancellationRequested)
             {
                 throw new SshClientException(SshClientFailure.Tunnel, phase.ToString(), null, null,
@@ -347,13 +347,13 @@ internal sealed partial class ComputerLink(Models.Computer computer, SshCredenti
                 IReadOnlyList<string> offered = failure.Methods;
                 // Only when the server listed its methods: an empty list gives no grounds to say
                 // passwords are off there.
-                if (this.Computer.SignIn == SignInOption.Password && offered.Count > 0 &&
+                if (this.Computer.SignIn == ComputerSignIn.Password && offered.Count > 0 &&
                     !offered.Contains("password") && !offered.Contains("keyboard-interactive"))
                 {
                     return this.Error(ComputerLinkException.Kinds.SignIn, "LinkNoPasswords", name);
                 }
 
-                return this.Computer.SignIn == SignInOption.Password
+                return this.Computer.SignIn == ComputerSignIn.Password
                     ? this.Error(ComputerLinkException.Kinds.SignIn, "LinkWrongPassword", this.Computer.Account, name)
                     : this.Error(ComputerLinkException.Kinds.SignIn, "LinkKeyRefused", name, this.Computer.Account);
             }

@@ -120,7 +120,7 @@ internal sealed partial class ComputerSession : IDisposable
     static internal SshCredential Credential(Computer computer, string? password = null, Func<string, string>? words = null)
     {
         words ??= Locale.Localized;
-        if (computer.SignIn == SignIn.Password)
+        if (computer.SignIn == ComputerSignIn.Password)
         {
             // A password passed in wins over the kept one.
             var kept = password ?? ComputerPasswords.Load(computer.Id);
