@@ -102,7 +102,7 @@ internal static partial class AgentTools
             // The computer states come from the running DrataFen with a 5-second limit; if it doesn't
             // answer or fails, every computer is listed as disconnected instead of the whole list
             // failing.
-            if (await AskDrataFen(new JsonObject { ["op"] = "list" }, false, TimeSpan.FromSeconds(5)) is { } answer && answer["computers"] is JsonArray found)
+            if (await AskMachineAsync(new JsonObject { ["op"] = "list" }, TimeSpan.FromSeconds(5), false) is { } answer && answer["computers"] is JsonArray found)
                 states = found.OfType<JsonObject>().ToList();
         }
         catch (AgentException) { }
@@ -150,7 +150,7 @@ internal static partial class AgentTools
     {
         // A null answer means DrataFen had nothing to say about the computer, which is reported as
         // disconnected rather than as an error.
-        JsonObject answer = await AskDrataFen(new JsonObject { ["op"] = "status", ["computer"] = computer.Id.ToString() }, false, TimeSpan.FromSeconds(10))
+        JsonObject answer = await AskMachineAsync(new JsonObject { ["op"] = "status", ["computer"] = computer.Id.ToString() }, TimeSpan.FromSeconds(10), false)
             ?? ComputerAgentTexts.Disconnected(computer);
         answer["note"] = ComputerNote;
         return answer;
@@ -171,7 +171,7 @@ internal static partial class AgentTools
         if (computer.HostKey.Length == 0) throw new AgentException($"“{name}” hasn't connected from DrataFen yet: ask the user to connect to it once in DrataFen's Remote section, which asks them to trust it.");
         // 40 seconds, well above the other requests, since connecting may wait for ssh to sign in;
         // passing true here, unlike the other calls, suits a connect that may need DrataFen's window.
-        JsonObject answer = await AskDrataFen(new JsonObject { ["op"] = "connect", ["computer"] = computer.Id.ToString() }, true, TimeSpan.FromSeconds(40));
+        JsonObject answer = await AskMachineAsync(new JsonObject { ["op"] = "connect", ["computer"] = computer.Id.ToString() }, TimeSpan.FromSeconds(40), true);
         switch ((string)answer["state"])
         {
             case "connected":
@@ -197,7 +197,7 @@ internal static partial class AgentTools
     /// </summary>
     private static async Task<JsonObject> Disconnect(Computer computer)
     {
-        JsonObject answer = await AskDrataFen(new JsonObject { ["op"] = "disconnect", ["computer"] = computer.Id.ToString() }, false, TimeSpan.FromSeconds(10))
+        JsonObject answer = await AskMachineAsync(new JsonObject { ["op"] = "disconnect", ["computer"] = computer.Id.ToString() }, TimeSpan.FromSeconds(10), false)
             ?? ComputerAgentTexts.Disconnected(computer);
         answer["message"] = $"DrataFen isn't connected to “{computer.DisplayName}” now. The computer keeps running, as it was.";
         return answer;
@@ -222,7 +222,7 @@ internal static partial class AgentTools
             ["timeoutSeconds"] = seconds,
         };
         if ((string)arguments["cwd"] is { } cwd) request["cwd"] = cwd;
-        JsonObject answer = await AskDrataFen(new JsonObject { ["op"] = "exec", ["computer"] = computer.Id.ToString(), ["request"] = request, ["administrator"] = administrator }, false, TimeSpan.FromSeconds(15))
+        JsonObject answer = await AskMachineAsync(new JsonObject { ["op"] = "exec", ["computer"] = computer.Id.ToString(), ["request"] = request, ["administrator"] = administrator }, TimeSpan.FromSeconds(15), false)
             ?? throw new AgentException(ComputerAgentTexts.NotConnected(name));
         string job = (string)answer["jobId"] ?? throw new AgentException($"DrataFen didn't start the command on “{name}”: try again.");
         Task<JsonObject> running = Task.Run(async () =>
@@ -233,7 +233,7 @@ internal static partial class AgentTools
             // the state stays running, however long the command takes.
             do
             {
-                result = await AskDrataFen(new JsonObject { ["op"] = "exec-result", ["jobId"] = job, ["wait"] = 20 }, false, TimeSpan.FromSeconds(35))
+                result = await AskMachineAsync(new JsonObject { ["op"] = "exec-result", ["jobId"] = job, ["wait"] = 20 }, TimeSpan.FromSeconds(35), false)
                     ?? throw new AgentException($"DrataFen quit, which ended the command on “{name}”: its outcome is unknown.");
             } while ((string)result["state"] == "running");
             // An error only counts as a failure when no exit code came with it: a command that ran
@@ -329,7 +329,7 @@ internal static partial class AgentTools
                     break;
             }
         }
-        JsonObject answer = await AskDrataFen(request, false, TimeSpan.FromSeconds(seconds + 15))
+        JsonObject answer = await AskMachineAsync(request, TimeSpan.FromSeconds(seconds + 15), false)
             ?? throw new AgentException(ComputerAgentTexts.NotConnected(name));
         switch ((string)answer["state"])
         {
@@ -359,7 +359,7 @@ internal static partial class AgentTools
         // doesn't raise a second error.
         try
         {
-            await AskDrataFen(new JsonObject { ["op"] = "copy", ["jobId"] = job, ["cancel"] = true, ["wait"] = 5 }, false, TimeSpan.FromSeconds(15));
+            await AskMachineAsync(new JsonObject { ["op"] = "copy", ["jobId"] = job, ["cancel"] = true, ["wait"] = 5 }, TimeSpan.FromSeconds(15), false);
         }
         catch (AgentException) { }
     }
