@@ -222,13 +222,14 @@ internal sealed class SshClient : ISshChannelOwner
         }
         catch (WebSocketException error)
         {
+            HttpStatusCode status = socket.HttpStatusCode;
             socket.Dispose();
 
             // An answer that isn't the switch to a WebSocket is Access or Cloudflare saying no.
 
-            if (socket.HttpStatusCode is not 0 and not HttpStatusCode.SwitchingProtocols)
+            if (status is not 0 and not HttpStatusCode.SwitchingProtocols)
                 throw new SshClientException(SshClientFailure.Tunnel, error.Message, null, null,
-                                             $"http-{(int)socket.HttpStatusCode}");
+                                             $"http-{(int)status}");
 
             SocketException? failed = error.InnerException as SocketException
                                    ?? error.InnerException?.InnerException as SocketException;
