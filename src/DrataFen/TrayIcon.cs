@@ -30,8 +30,9 @@ public sealed class TrayIcon : IDisposable
 		this.open = open;
 		this.remoteControlOff = remoteControlOff;
 		this.quit = quit;
-		// A message-only window receives the icon's clicks.
-		window = new HwndSource(new HwndSourceParameters("DrataFen tray") { ParentWindow = new IntPtr(-3), WindowStyle = 0 });
+		// A hidden window receives the icon's clicks. It is a top-level one, not message-only,
+		// so that it hears TaskbarCreated, which Windows sends to top-level windows only.
+		window = new HwndSource(new HwndSourceParameters("DrataFen tray") { WindowStyle = 0, Width = 0, Height = 0 });
 		window.AddHook(Hook);
 		// The program's own icon; Windows' application icon when the file has none.
 		icon = Environment.ProcessPath is { } path ? ExtractIcon(IntPtr.Zero, path, 0) : IntPtr.Zero;
