@@ -67,6 +67,12 @@ public class ResourceKeyTests
 		}
 		foreach (string key in Chosen)
 			if (!defined.Contains(key)) missing.Add(key);
+		// RemoteFeatures.Title and Detail look up RemoteFeature{name} and RemoteFeature{name}Detail.
+		string features = Files("*.cs").Select(File.ReadAllText)
+			.Select(code => Regex.Match(code, @"enum RemoteFeature\s*\{([^}]*)\}")).First(match => match.Success).Groups[1].Value;
+		foreach (Match feature in Regex.Matches(features, @"\w+"))
+			foreach (string key in new[] { "RemoteFeature" + feature.Value, "RemoteFeature" + feature.Value + "Detail" })
+				if (!defined.Contains(key)) missing.Add(key);
 		Assert.Empty(missing);
 	}
 
