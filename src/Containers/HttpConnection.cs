@@ -21,13 +21,16 @@ internal sealed class HttpConnection(Stream stream)
     private int position;
     private int length;
     private bool inputEnded;
+    // A write failed: the client has gone.
     private volatile bool closedByPeer;
+    // The watched input ended: the client has left, though a write may still get through.
+    private volatile bool peerLeft;
     private bool closed;
     // A chunked response is open: writes are framed as chunks until EndStream.
     private bool chunked;
 
     /// <summary>Whether the client has gone: a write failed, or the input ended while watched.</summary>
-    public bool IsClosedByPeer => closedByPeer;
+    public bool IsClosedByPeer => closedByPeer || peerLeft;
 
     /// <summary>The connection was handed to a stream (attach, exec): it is closed by whoever holds it.</summary>
     public bool IsTaken { get; private set; }
@@ -221,7 +224,7 @@ internal sealed class HttpConnection(Stream stream)
             while (!closed && Read(buffer.Length) != null)
             {
             }
-            closedByPeer = true;
+            peerLeft = true;
         })
         { IsBackground = true, Name = "API client watch" }.Start();
     }
@@ -251,6 +254,7 @@ internal sealed class HttpConnection(Stream stream)
     /// </summary>
     public HttpRequest? ReadRequest()
     {
+        HasAnswered = false;
         string? line;
         // Blank lines between requests are allowed.
         do
