@@ -734,7 +734,7 @@ sealed class ContainerService : INotifyPropertyChanged
 
 	/// <summary>Sets up the Docker integration; the Settings window's buttons do this, one at
 	/// a time. Off the UI thread; a failure shows on the card, not in the phase.</summary>
-	public async Task SetUpDocker(bool use)
+	public async Task SetUpDocker(bool replaceLogin)
 	{
 		if (DockerChanging is not null) return;
 		DockerChanging = DockerChange.SettingUp;
@@ -742,9 +742,9 @@ sealed class ContainerService : INotifyPropertyChanged
 		var setup = DockerSetup;
 		try
 		{
-			await Task.Run(() => setup.SetUp(use));
+			await Task.Run(() => setup.SetUp(replaceLogin));
 			LastDockerResult = new DockerResult(
-				Locale.Localized(!use ? "DockerSetUpNotUsed" : isEnabled ? "DockerSetUpUsed" : "DockerSetUpUsedOff"),
+				Locale.Localized(!replaceLogin ? "DockerSetUpNotUsed" : isEnabled ? "DockerSetUpUsed" : "DockerSetUpUsedOff"),
 				false);
 		}
 		catch (Exception e) when (e is DockerSetup.Problem or DotFile.Problem or IOException or UnauthorizedAccessException)
