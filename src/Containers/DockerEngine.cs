@@ -62,6 +62,8 @@ internal sealed partial class DockerEngine
             (command, timeout) => Agent.ShellQuietly(command, timeout),
             (kinds, buildKitSize) => DockerDiskUsage.MeasureCommand(kinds, buildKitSize,
                 "own() { pgrep -x \"$1\" >/dev/null 2>&1; }; ", "unix://" + BuildKitSocket));
+        // A measurement that held the VM's idle stop lets it be checked again when it is done.
+        meter.IdleMeasured = vm.CheckIdleSoon;
         vm.IsBusy = () => IsBusy;
         vm.OnStop = VmStopped;
         vm.OnDockerSocketConnection = stream => Serve(stream, "/run/docker.sock");

@@ -148,6 +148,7 @@ internal sealed class HttpConnection(Stream stream)
         StringBuilder head = new($"HTTP/1.1 {status} {Reason(status)}\r\n");
         head.Append("Api-Version: ").Append(ApiVersion).Append("\r\n");
         head.Append("Server: Docker/").Append(ServerVersion).Append(" (linux)\r\n");
+        head.Append("Ostype: linux\r\n");
         foreach (var (name, value) in headers)
         {
             head.Append(name).Append(": ").Append(value).Append("\r\n");
