@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.IO;
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
@@ -20,10 +19,6 @@ internal sealed partial class DockerEngine
 
     /// <summary>Exit code that asks the app to start a new engine at once.</summary>
     private const int RestartCode = 75;
-
-    /// <summary>The release's build, which the app compares with the engine it finds running.</summary>
-    public static string BuildNumber =>
-        (typeof(DockerEngine).Assembly.GetName().Version ?? new Version(0, 0, 0, 0)).Revision.ToString(CultureInfo.InvariantCulture);
 
     /// <summary>Where buildkitd listens in the VM.</summary>
     private const string BuildKitSocket = "/run/buildkit/buildkitd.sock";
@@ -424,15 +419,6 @@ internal sealed partial class DockerEngine
         meter.Forget(name);
         Emit("volume", "destroy", name, new Dictionary<string, string> { ["driver"] = "local" });
         SaveState();
-    }
-
-    /// <summary>A bind source that names Docker's own socket, which the container gets as /run/docker.sock.</summary>
-    public static bool IsDockerSocket(string path)
-    {
-        string normal = path.Replace('\\', '/').TrimEnd('/');
-        return normal is "/var/run/docker.sock" or "/run/docker.sock"
-            || normal.StartsWith("//./pipe/docker_engine", StringComparison.OrdinalIgnoreCase)
-            || normal.StartsWith("//./pipe/dratafen-docker", StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>Checks a client's endpoint settings for a network before they are recorded.</summary>
