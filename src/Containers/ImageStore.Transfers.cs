@@ -110,9 +110,9 @@ internal sealed partial class ImageStore
 
 	/// <summary>
 	/// POST /images/load: the images of an archive docker save made (plain or gzipped), their
-	/// blobs filed by digest. Says one line per image, as docker load does.
+	/// blobs filed by digest. Gives each image's id and the names it came with.
 	/// </summary>
-	public List<string> Load(string archive)
+	public List<(string Id, List<string> Tags)> Load(string archive)
 	{
 		string folder = Path.Combine(Paths.Transfers, "load-" + DockerID.Make()[..8]);
 		Directory.CreateDirectory(folder);
@@ -136,7 +136,7 @@ internal sealed partial class ImageStore
 				|| ImageFiles.ReadJson(manifestFile) is not JsonArray manifest)
 				throw new ContainerError("The archive has no manifest.json: it isn't one docker save makes.", 400);
 			Directory.CreateDirectory(Paths.Blobs);
-			List<string> said = [];
+			List<(string Id, List<string> Tags)> loaded = [];
 			// A layer two images share is filed once, and the second finds it by its path.
 			Dictionary<string, string> kept = [];
 			foreach (JsonObject entry in manifest.OfType<JsonObject>())
@@ -168,9 +168,9 @@ internal sealed partial class ImageStore
 					Save();
 				}
 				engine.Emit("image", "load", id, new Dictionary<string, string> { ["name"] = tags.FirstOrDefault() ?? id });
-				said.AddRange(tags.Count > 0 ? tags.Select(tag => "Loaded image: " + tag) : ["Loaded image ID: " + id]);
+				loaded.Add((id, tags));
 			}
-			return said;
+			return loaded;
 		}
 		finally { ImageFiles.DeleteFolder(folder); }
 	}

@@ -99,8 +99,9 @@ internal sealed partial class ImageStore
 	{
 		ImageName name = ImageName.Parse(reference);
 		Registry registry = new(name, auth);
-		progress(Status("Pulling from " + name.Repository, name.Digest ?? name.Tag ?? "latest"));
 		Registry.Manifest manifest = registry.GetManifest(name.Reference);
+		// Said once the registry has the image, so that a name it hasn't fails before any progress.
+		progress(Status("Pulling from " + name.Repository, name.Digest ?? name.Tag ?? "latest"));
 		string manifestDigest = manifest.Digest;
 		if (manifest.Json["manifests"] is JsonArray entries)
 		{
