@@ -57,7 +57,7 @@ internal sealed partial class DockerEngine
         Vm = vm;
         Agent = new ContainerAgent(vm);
         Fabric = new NetworkFabric(this);
-        Images = new ImageStore(this);
+        Images = new ImageStore(paths, (command, failure) => Agent.Run(command, failure), path => Agent.RemoveInVm(path), Emit);
         meter = new DiskUsageMeter(paths.DiskUsage, paths.DataDisk, VmRun,
             (command, timeout) => Agent.ShellQuietly(command, timeout),
             (kinds, buildKitSize) => DockerDiskUsage.MeasureCommand(kinds, buildKitSize,

@@ -63,7 +63,7 @@ internal sealed partial class ImageStore
 			if (!image.RepoDigests.Contains(repoDigest)) image.RepoDigests.Add(repoDigest);
 			Save();
 		}
-		engine.Emit("image", "push", name.Familiar, new Dictionary<string, string> { ["name"] = name.Familiar });
+		emit("image", "push", name.Familiar, new Dictionary<string, string> { ["name"] = name.Familiar });
 		progress(Status($"{tag}: digest: {pushed} size: {manifest.Length}"));
 		progress(new JsonObject
 		{
@@ -105,7 +105,7 @@ internal sealed partial class ImageStore
 		})];
 		writer.WriteEntry(new PaxTarEntry(TarEntryType.RegularFile, "manifest.json") { DataStream = new MemoryStream(Json.Data(manifest)) });
 		foreach (var (image, _) in chosen)
-			engine.Emit("image", "save", image.Id, new Dictionary<string, string> { ["name"] = image.RepoTags.FirstOrDefault() ?? image.Id });
+			emit("image", "save", image.Id, new Dictionary<string, string> { ["name"] = image.RepoTags.FirstOrDefault() ?? image.Id });
 	}
 
 	/// <summary>
@@ -167,7 +167,7 @@ internal sealed partial class ImageStore
 					foreach (string tag in tags) Name(image, tag);
 					Save();
 				}
-				engine.Emit("image", "load", id, new Dictionary<string, string> { ["name"] = tags.FirstOrDefault() ?? id });
+				emit("image", "load", id, new Dictionary<string, string> { ["name"] = tags.FirstOrDefault() ?? id });
 				loaded.Add((id, tags));
 			}
 			return loaded;

@@ -16,13 +16,26 @@ internal sealed partial class ImageStore
 	/// <summary>A digest that can name a blob file: nothing a registry or an archive says gets further.</summary>
 	private static readonly Regex BlobDigest = new("^sha256:[a-f0-9]{64}\\z", RegexOptions.CultureInvariant);
 
-	private readonly DockerEngine engine;
 	private readonly object gate = new();
+	private readonly Action<string, string> run;
+	private readonly Action<string> removeInVm;
+	private readonly Action<string, string, string, Dictionary<string, string>> emit;
 	private List<DockerImage>? images;
 
-	public ImageStore(DockerEngine engine) => this.engine = engine;
+	/// <summary>
+	/// The store of an engine's root. What it does in the VM (a shell command that must succeed, and
+	/// a removal) and the events it tells go through the engine's agent and event bus.
+	/// </summary>
+	public ImageStore(ContainerPaths paths, Action<string, string> run, Action<string> removeInVm,
+		Action<string, string, string, Dictionary<string, string>> emit)
+	{
+		Paths = paths;
+		this.run = run;
+		this.removeInVm = removeInVm;
+		this.emit = emit;
+	}
 
-	private ContainerPaths Paths => engine.Paths;
+	private ContainerPaths Paths { get; }
 
 	public static string ContentDigest(byte[] data) => "sha256:" + Convert.ToHexStringLower(SHA256.HashData(data));
 
@@ -166,7 +179,7 @@ internal sealed partial class ImageStore
 			if (!image.RepoDigests.Contains(repoDigest)) image.RepoDigests.Add(repoDigest);
 			Save();
 		}
-		engine.Emit("image", "pull", name.Familiar, new Dictionary<string, string> { ["name"] = name.Familiar });
+		emit("image", "pull", name.Familiar, new Dictionary<string, string> { ["name"] = name.Familiar });
 		progress(Status("Digest: " + manifestDigest));
 		progress(Status((newer ? "Status: Downloaded newer image for " : "Status: Image is up to date for ") + name.Familiar));
 		return image;
@@ -206,7 +219,7 @@ internal sealed partial class ImageStore
 			Name(image, familiar);
 			Save();
 		}
-		engine.Emit("image", "tag", image.Id, new Dictionary<string, string> { ["name"] = familiar });
+		emit("image", "tag", image.Id, new Dictionary<string, string> { ["name"] = familiar });
 	}
 
 	/// <summary>
@@ -247,13 +260,13 @@ internal sealed partial class ImageStore
 		foreach (string each in untagged)
 		{
 			done.Add(new JsonObject { ["Untagged"] = each });
-			engine.Emit("image", "untag", deleted?.Id ?? each, new Dictionary<string, string> { ["name"] = each });
+			emit("image", "untag", deleted?.Id ?? each, new Dictionary<string, string> { ["name"] = each });
 		}
 		if (deleted is not null)
 		{
 			Forget(deleted);
 			done.Add(new JsonObject { ["Deleted"] = deleted.Id });
-			engine.Emit("image", "delete", deleted.Id, new Dictionary<string, string> { ["name"] = deleted.Id });
+			emit("image", "delete", deleted.Id, new Dictionary<string, string> { ["name"] = deleted.Id });
 		}
 		return done;
 	}
@@ -265,7 +278,7 @@ internal sealed partial class ImageStore
 		lock (gate) kept = [.. Loaded.SelectMany(other => other.Layers.Append(other.Id))];
 		foreach (string digest in image.Layers.Append(image.Id).Where(digest => !kept.Contains(digest)))
 			ImageFiles.TryDelete(Paths.Blob(digest));
-		engine.Agent.RemoveInVm("/data/images/" + image.Key);
+		removeInVm("/data/images/" + image.Key);
 	}
 
 	/// <summary>
@@ -288,7 +301,7 @@ internal sealed partial class ImageStore
 			Forget(image);
 			foreach (string tag in image.RepoTags) deleted.Add(new JsonObject { ["Untagged"] = tag });
 			deleted.Add(new JsonObject { ["Deleted"] = image.Id });
-			engine.Emit("image", "delete", image.Id, new Dictionary<string, string> { ["name"] = image.Id });
+			emit("image", "delete", image.Id, new Dictionary<string, string> { ["name"] = image.Id });
 		}
 		return new JsonObject { ["ImagesDeleted"] = deleted, ["SpaceReclaimed"] = reclaimed };
 	}
@@ -309,7 +322,7 @@ internal sealed partial class ImageStore
 		];
 		foreach (string layer in image.Layers)
 		{
-			steps.Add("f=" + ContainerAgent.Quote(ContainerFolders.VmPath(Paths.Blob(layer))));
+			steps.Add("f=" + Quote(ContainerFolders.VmPath(Paths.Blob(layer))));
 			steps.Add("if gzip -t \"$f\" 2>/dev/null; then z=-z; else z=; fi");
 			steps.Add("tar $z -tf \"$f\" | grep -E '(^|/)\\.wh\\.' | while IFS= read -r w; do d=$(dirname \"$w\"); b=$(basename \"$w\"); "
 				+ "if [ \"$b\" = .wh..wh..opq ]; then [ ! -d \"$r/$d\" ] || find \"$r/$d\" -mindepth 1 -maxdepth 1 -exec rm -rf {} +; "
@@ -318,7 +331,8 @@ internal sealed partial class ImageStore
 			steps.Add("find \"$r\" -name '.wh.*' -exec rm -rf {} + 2>/dev/null || true");
 		}
 		steps.Add($"mv {folder}/unpacking {folder}/rootfs");
+		static string Quote(string text) => "'" + text.Replace("'", "'\\''") + "'";
 		// Two containers starting from one image unpack it once between them.
-		lock (image) engine.Agent.Run(string.Join("\n", steps), "The image " + (image.RepoTags.FirstOrDefault() ?? ImageJson.Short(image.Id)) + " couldn't be unpacked");
+		lock (image) run(string.Join("\n", steps), "The image " + (image.RepoTags.FirstOrDefault() ?? ImageJson.Short(image.Id)) + " couldn't be unpacked");
 	}
 }
