@@ -90,7 +90,7 @@ internal sealed partial class DockerEngine
 		if (call.Value("fromImage") is not { Length: > 0 } image)
 			throw new ContainerError("DrataFen's engine pulls images: fromImage names the image (docker import isn't served).", 400);
 		string reference = call.Value("tag") is { Length: > 0 } tag ? image + (tag.StartsWith("sha256:", StringComparison.Ordinal) ? "@" : ":") + tag : image;
-		Streamed(call, () => Images.Pull(reference, Auth(call), message => Say(call, message), () => call.Connection.IsClosedByPeer));
+		Streamed(call, () => Images.Pull(reference, Auth(call), message => Say(call, message), () => call.Connection.IsClosedByPeer, call.Value("platform")));
 	}
 
 	/// <summary>POST /images/{name}/push?tag=: docker push.</summary>

@@ -108,7 +108,7 @@ internal sealed partial class ImageStore
 	/// Fetch an image from its registry: the manifest (for this architecture when the registry has
 	/// several), the config, and each layer not already here, saying how it goes as docker pull does.
 	/// </summary>
-	public DockerImage Pull(string reference, RegistryAuth auth, Action<JsonObject> progress, Func<bool> stop)
+	public DockerImage Pull(string reference, RegistryAuth auth, Action<JsonObject> progress, Func<bool> stop, string? platform = null)
 	{
 		ImageName name = ImageName.Parse(reference);
 		Registry registry = new(name, auth);
@@ -118,11 +118,15 @@ internal sealed partial class ImageStore
 		string manifestDigest = manifest.Digest;
 		if (manifest.Json["manifests"] is JsonArray entries)
 		{
-			string architecture = Architecture;
-			JsonObject? chosen = entries.OfType<JsonObject>().FirstOrDefault(entry => entry["platform"] is JsonObject platform
-				&& ImageJson.String(platform["os"]) == "linux" && ImageJson.String(platform["architecture"]) == architecture);
+			// A platform asked for ("linux/arm64/v8") picks its architecture and variant; else the VM's own.
+			string[] wanted = (ImageJson.NonEmpty(platform) ?? "linux/" + Architecture).Split('/');
+			string architecture = wanted.Length > 1 ? wanted[1] : Architecture;
+			string? variant = wanted.Length > 2 ? wanted[2] : null;
+			JsonObject? chosen = entries.OfType<JsonObject>().FirstOrDefault(entry => entry["platform"] is JsonObject offered
+				&& ImageJson.String(offered["os"]) == "linux" && ImageJson.String(offered["architecture"]) == architecture
+				&& (variant is null || ImageJson.String(offered["variant"]) == variant));
 			if (ImageJson.String(chosen?["digest"]) is not { } digest)
-				throw new ContainerError($"no matching manifest for linux/{architecture} in the manifest list entries", 404);
+				throw new ContainerError($"no matching manifest for linux/{architecture}{(variant is null ? "" : "/" + variant)} in the manifest list entries", 404);
 			manifest = registry.GetManifest(digest);
 		}
 		if (ImageJson.String((manifest.Json["config"] as JsonObject)?["digest"]) is not { } configDigest || !BlobDigest.IsMatch(configDigest)
