@@ -288,11 +288,13 @@ internal sealed partial class DockerEngine
 	{
 		DockerContainer container = Container(call[0]);
 		string path = ImageJson.NonEmpty(call.Value("path")) ?? throw new ContainerError("Bad parameter: path cannot be empty", 400);
-		(string output, int status) = Agent.Shell(InFiles(container, "stat -c '%s %f %Y' -- " + ContainerAgent.Quote(path) + " && "
-			+ container.FilesView + " readlink -- " + ContainerAgent.Quote(path) + "; true"));
+		// 44 says the path isn't there; any other failure is the VM's.
+		(string output, int status) = Agent.Shell(InFiles(container, "stat -c '%s %f %Y' -- " + ContainerAgent.Quote(path) + " 2>/dev/null || exit 44; "
+			+ container.FilesView + " readlink -- " + ContainerAgent.Quote(path) + " 2>/dev/null; exit 0"));
 		string[] lines = output.Split('\n');
+		if (status == 44) throw new ContainerError($"Could not find the file {path} in container {container.Name}", 404);
 		if (status != 0 || lines[0].Split(' ') is not [var size, var mode, var time])
-			throw new ContainerError($"Could not find the file {path} in container {container.Name}", 404);
+			throw new ContainerError("The files of " + container.Name + " couldn't be read: " + output.Trim(), 500);
 		int raw = int.Parse(mode, NumberStyles.HexNumber, CultureInfo.InvariantCulture);
 		// Go's file mode: the permission bits, and its own bits for a folder and a link.
 		long goMode = (raw & 0x1FF) | ((raw & 0xF000) == 0x4000 ? 1L << 31 : 0) | ((raw & 0xF000) == 0xA000 ? 1L << 27 : 0);
@@ -343,12 +345,11 @@ internal sealed partial class DockerEngine
 				catch (TarOwner.Failure failure) { throw new ContainerError(failure.Description, 400); }
 				file = owned;
 			}
-			(string output, int status) = Agent.Shell(InFiles(container, $"tar -x --numeric-owner -f - -C {ContainerAgent.Quote(path)}")
+			(string output, int status) = Agent.Shell(InFiles(container, $"test -d {ContainerAgent.Quote(path)} || exit 44; "
+				+ container.FilesView + $" tar -x --numeric-owner -f - -C {ContainerAgent.Quote(path)}")
 				+ " < " + ContainerAgent.Quote(ContainerFolders.VmPath(file)) + " 2>&1");
-			if (status != 0)
-				throw new ContainerError(output.Contains("No such file", StringComparison.Ordinal) || output.Contains("can't change directory", StringComparison.Ordinal)
-					? $"Could not find the file {path} in container {container.Name}" : "The files couldn't be written to " + container.Name + ": " + output.Trim(), 
-					output.Contains("No such file", StringComparison.Ordinal) || output.Contains("can't change directory", StringComparison.Ordinal) ? 404 : 500);
+			if (status == 44) throw new ContainerError($"Could not find the file {path} in container {container.Name}", 404);
+			if (status != 0) throw new ContainerError("The files couldn't be written to " + container.Name + ": " + output.Trim(), 500);
 			call.Answer(200);
 		}
 		finally
