@@ -372,7 +372,9 @@ internal sealed class ContainerActions
         var binds = new JsonArray();
         foreach (ContainerSpec.Folder folder in spec.Folders)
         {
-            string target = folder.ContainerPath ?? ContainerFolders.VmPath(folder.Path);
+            string target;
+            try { target = folder.ContainerPath ?? ContainerFolders.VmPath(folder.Path); }
+            catch (ContainerError error) { throw new ContainerActionError.BadArgument(error.Message); }
             if (!target.StartsWith('/'))
                 throw new ContainerActionError.BadArgument($"“{target}” isn't a path in the container: it starts with “/”.");
             binds.Add(folder.Path + ":" + target + (folder.ReadOnly ? ":ro" : ""));
