@@ -853,7 +853,7 @@ internal sealed class ContainerActions
 
     /// <summary>Has the engine stop a command after <paramref name="seconds"/>: TERM, then KILL <paramref name="grace"/> seconds later.</summary>
     public void LimitExec(string exec, double seconds, double grace) =>
-        ExecCall(exec, "deadline", [("after", seconds.ToString(CultureInfo.InvariantCulture)), ("grace", grace.ToString(CultureInfo.InvariantCulture))], 10);
+        ExecCall(exec, "limit", [("seconds", seconds.ToString(CultureInfo.InvariantCulture)), ("grace", grace.ToString(CultureInfo.InvariantCulture))], 10);
 
     /// <summary>Sends a command a signal, which an engine older than this DrataFen can't.</summary>
     public void KillExec(string exec, string signal, double timeout) =>

@@ -249,6 +249,8 @@ public static double Uptime =>
     /// </summary>
     public static bool PipeExists(string name)
     {
+        // Off Windows there's no such probe: the connect itself tells whether anything listens.
+        if (!OperatingSystem.IsWindows()) return true;
         // A 1 ms wait is just a probe. Any failure except "not found" or "bad path" means the pipe
         // exists; a busy pipe (every instance taken) still counts as there.
         if (WaitNamedPipe(@"\\.\pipe\" + name, 1))
