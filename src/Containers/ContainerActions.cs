@@ -150,12 +150,7 @@ internal sealed class ContainerActions
             Send("GET", "/containers/" + Segment(nameOrId) + "/json", null, null, 10), nameOrId, ContainerResource.Container));
         // The published ports are read from the container's row in the list.
         DockerContainerSummary? summary = null;
-        if (details.Id is { } id)
-        {
-            var filters = DockerClient.Filters(new Dictionary<string, string[]> { ["id"] = [id] });
-            summary = Decode<List<DockerContainerSummary>>(Checked(Send("GET", "/containers/json", [("all", "1"), ("filters", filters)], null, 10),
-                nameOrId, ContainerResource.Container)).FirstOrDefault(row => row.Id == id);
-        }
+        if (details.Id is { } id) summary = Summaries(true).FirstOrDefault(row => row.Id == id);
         return new ContainerDetails(details, summary!);
     }
 
@@ -242,7 +237,7 @@ internal sealed class ContainerActions
     public PulledImage Pull(string reference, string? platform, DockerStreamHandle? handle, Action<PullProgress>? progress)
     {
         var link = ImageLink.FromReference(reference);
-        var query = new List<(string, string)> { ("fromImage", link is null ? reference : link.Registry is null ? link.Repository : link.Registry + "/" + link.Repository) };
+        var query = new List<(string, string)> { ("fromImage", link?.Reference ?? reference) };
         string tag = link?.Tag ?? "latest";
         query.Add(("tag", tag));
         if (platform is not null) query.Add(("platform", platform));
