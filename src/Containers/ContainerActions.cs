@@ -150,12 +150,7 @@ internal sealed class ContainerActions
             Send("GET", "/containers/" + Segment(nameOrId) + "/json", null, null, 10), nameOrId, ContainerResource.Container));
         // The published ports are read from the container's row in the list.
         DockerContainerSummary? summary = null;
-        if (details.Id is { } id)
-        {
-            var filters = DockerClient.Filters(new Dictionary<string, string[]> { ["id"] = [id] });
-            summary = Decode<List<DockerContainerSummary>>(Checked(Send("GET", "/containers/json", [("all", "1"), ("filters", filters)], null, 10),
-                nameOrId, ContainerResource.Container)).FirstOrDefault(row => row.Id == id);
-        }
+        if (details.Id is { } id) summary = Summaries(true).FirstOrDefault(row => row.Id == id);
         return new ContainerDetails(details, summary!);
     }
 
@@ -242,7 +237,7 @@ internal sealed class ContainerActions
     public PulledImage Pull(string reference, string? platform, DockerStreamHandle? handle, Action<PullProgress>? progress)
     {
         var link = ImageLink.FromReference(reference);
-        var query = new List<(string, string)> { ("fromImage", link is null ? reference : link.Registry is null ? link.Repository : link.Registry + "/" + link.Repository) };
+        var query = new List<(string, string)> { ("fromImage", link?.Reference ?? reference) };
         string tag = link?.Tag ?? "latest";
         query.Add(("tag", tag));
         if (platform is not null) query.Add(("platform", platform));
@@ -372,7 +367,9 @@ internal sealed class ContainerActions
         var binds = new JsonArray();
         foreach (ContainerSpec.Folder folder in spec.Folders)
         {
-            string target = folder.ContainerPath ?? ContainerFolders.VmPath(folder.Path);
+            string target;
+            try { target = folder.ContainerPath ?? ContainerFolders.VmPath(folder.Path); }
+            catch (ContainerError error) { throw new ContainerActionError.BadArgument(error.Message); }
             if (!target.StartsWith('/'))
                 throw new ContainerActionError.BadArgument($"“{target}” isn't a path in the container: it starts with “/”.");
             binds.Add(folder.Path + ":" + target + (folder.ReadOnly ? ":ro" : ""));
@@ -851,7 +848,7 @@ internal sealed class ContainerActions
 
     /// <summary>Has the engine stop a command after <paramref name="seconds"/>: TERM, then KILL <paramref name="grace"/> seconds later.</summary>
     public void LimitExec(string exec, double seconds, double grace) =>
-        ExecCall(exec, "deadline", [("after", seconds.ToString(CultureInfo.InvariantCulture)), ("grace", grace.ToString(CultureInfo.InvariantCulture))], 10);
+        ExecCall(exec, "limit", [("seconds", seconds.ToString(CultureInfo.InvariantCulture)), ("grace", grace.ToString(CultureInfo.InvariantCulture))], 10);
 
     /// <summary>Sends a command a signal, which an engine older than this DrataFen can't.</summary>
     public void KillExec(string exec, string signal, double timeout) =>
