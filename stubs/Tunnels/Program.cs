@@ -80,8 +80,9 @@ string? Option(string name)
     return at >= 0 && at + 1 < args.Length ? args[at + 1] : null;
 }
 
-// Each connection starts with one line, "<token> <host> <port>", answered "ok" or "refused <why>";
-// after "ok" the bytes go both ways between it and the host.
+// Each connection starts with one line, {"token":…,"host":…,"port":…}, answered {"ok":true}, or
+// {"ok":false,"code":…,"error":…} with the code DrataFen words its failures by (refused, notFound,
+// timeout); after {"ok":true} the bytes go both ways between it and the host.
 static async Task Dial(TcpListener listener, string token)
 {
     while (true)
@@ -98,21 +99,25 @@ static async Task Join(TcpClient client, string token)
     using (client)
     {
         var stream = client.GetStream();
-        var line = await ReadLine(stream);
-        var words = line?.Split(' ');
-        if (words is not [var given, var host, var portText] || given != token || !int.TryParse(portText, out var port))
+        async Task Answer(JsonObject answer) => await stream.WriteAsync(Encoding.UTF8.GetBytes(answer.ToJsonString() + "\n"));
+        JsonObject? asked = null;
+        try { asked = JsonNode.Parse(await ReadLine(stream) ?? "") as JsonObject; }
+        catch (System.Text.Json.JsonException) { }
+        if (asked is null || (string?)asked["token"] != token || (string?)asked["host"] is not { } host || (int?)asked["port"] is not { } port)
         {
-            await stream.WriteAsync(Encoding.UTF8.GetBytes("refused not asked with this helper's token\n"));
+            await Answer(new() { ["ok"] = false, ["code"] = "refused", ["error"] = "not asked with this helper's token" });
             return;
         }
         using var target = new TcpClient();
         try { await target.ConnectAsync(host, port).WaitAsync(TimeSpan.FromSeconds(15)); }
         catch (Exception e) when (e is SocketException or TimeoutException)
         {
-            await stream.WriteAsync(Encoding.UTF8.GetBytes($"refused {(e is TimeoutException ? "timeout" : "notFound")}\n"));
+            var code = e is TimeoutException ? "timeout"
+                : ((SocketException)e).SocketErrorCode == SocketError.ConnectionRefused ? "refused" : "notFound";
+            await Answer(new() { ["ok"] = false, ["code"] = code, ["error"] = e.Message });
             return;
         }
-        await stream.WriteAsync("ok\n"u8.ToArray());
+        await Answer(new() { ["ok"] = true });
         var there = target.GetStream();
         await Task.WhenAny(stream.CopyToAsync(there), there.CopyToAsync(stream));
     }
