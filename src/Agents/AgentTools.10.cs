@@ -14,9 +14,9 @@ internal static partial class AgentTools
     static async Task<JsonObject> Window(Machine machine, string action)
     {
         if (!machine.IsRunning) throw new AgentException("That VM isn't running: dratafen_start_vm starts it.");
-        // Closing sends show: false, so the request doesn't open the window it is about to close.
+        // Closing sends open: false, so the request doesn't open the window it is about to close.
         JsonObject reply = await AskWindow(machine, new JsonObject { ["op"] = "window", ["action"] = action },
-            show: action != "close", TimeSpan.FromSeconds(30));
+            open: action != "close", TimeSpan.FromSeconds(30));
         if ((string?)reply["error"] is { } error) throw new AgentException(error);
         return new JsonObject { ["done"] = action };
     }
@@ -24,7 +24,7 @@ internal static partial class AgentTools
     static async Task<JsonObject> ReinstallTools(Machine machine)
     {
         if (!machine.IsRunning) throw new AgentException("That VM isn't running: dratafen_start_vm starts it.");
-        JsonObject reply = await AskWindow(machine, new JsonObject { ["op"] = "reinstall-tools" }, show: true,
+        JsonObject reply = await AskWindow(machine, new JsonObject { ["op"] = "reinstall-tools" }, open: true,
             TimeSpan.FromSeconds(60));
         if ((string?)reply["error"] is { } error) throw new AgentException(error);
         return new JsonObject
@@ -369,7 +369,7 @@ internal static partial class AgentTools
             // The window gets 30 seconds more than the command's own limit, so the command's
             // timeout fires first and its output still comes back. For example, the default of 30
             // gives 60.
-            JsonObject reply = await AskWindow(machine, request, show: true, TimeSpan.FromSeconds(timeout + 30));
+            JsonObject reply = await AskWindow(machine, request, open: true, TimeSpan.FromSeconds(timeout + 30));
             return new JsonObject
             {
                 ["state"] = "completed",

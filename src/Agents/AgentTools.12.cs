@@ -95,6 +95,43 @@ internal static partial class AgentTools
         if (left > 0) text.Add($"… and {left} more elements past the limit ({limit}): ask dratafen_tree for one window (window), for text, or a higher limit (1000 at most).");
         if (query != null && listed == 0) text.Add($"No element says “{query}”: dratafen_screenshot shows the screen, with what the tree can't read (pictures, canvases, apps that tell UI Automation nothing).");
         return text;
+
+        // The elements as lines, each indented under its parent, with its role, name, value, states, box and the reference
+        // dratafen_act aims at; with a query, only the ones that say it. Past the limit they're only counted.
+        List<string> Subtree(JsonArray nodes, bool secure)
+        {
+            var found = new List<string>();
+            Walk(nodes, 1);
+            return found;
+
+            void Walk(JsonArray level, int depth)
+            {
+                foreach (var node in level.OfType<JsonObject>())
+                {
+                    string role = (string?) node["role"] ?? "", name = (string?) node["name"] ?? "", said = (string?) node["text"] ?? "", value = (string?) node["value"] ?? "";
+                    bool says = wanted == null || new[] { name, said, value }.Any(part => part.ToLowerInvariant().Contains(wanted));
+                    if (says && listed >= limit) left++;
+                    else if (says)
+                    {
+                        listed++;
+                        var box = BoxOf(node["rect"]);
+                        // Only an element with a box can be aimed at, so only it gets a reference.
+                        string line = new string(' ', depth * 2) + (box == null ? "" : Reference(id, role, name.Length > 0 ? name : said, box, screen.TreeWidth, secure) + " ") + (role.Length > 0 ? role : "element");
+                        if (name.Length > 0) line += $" “{Clip(name, 80)}”";
+                        if (said.Length > 0 && said != name) line += $" “{Clip(said, 300)}”";
+                        if (value.Length > 0 && value != name) line += $" = “{Clip(value, 120)}”";
+                        var states = (node["states"] as JsonArray)?.Select(state => (string?) state ?? "").Where(state => state.Length > 0).ToList() ?? [];
+                        if (states.Count > 0) line += " " + string.Join(", ", states);
+                        if (box != null) line += " " + Box(box);
+                        found.Add(line);
+                    }
+                    if (node["children"] is JsonArray children) Walk(children, depth + 1);
+                }
+            }
+        }
+
+        // A box in the screenshot's pixels, which dratafen_act's coordinates are in: left,top width×height.
+        string Box(double[] box) => $"[{(int) Math.Round(box[0] * scale)},{(int) Math.Round(box[1] * scale)} {(int) Math.Round(box[2] * scale)}×{(int) Math.Round(box[3] * scale)}]";
     }
 
     private static async Task<string?> UnreachablePrompt(Machine machine) // Anything Windows is asking that input from inside the VM can't answer.

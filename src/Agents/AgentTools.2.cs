@@ -65,6 +65,63 @@ internal static partial class AgentTools
         _ => null,
     };
 
+    /// <summary>
+    /// dratafen_update_containers_settings: what Settings › Containers' switch, number boxes and docker
+    /// buttons do, for only what's given; answers as dratafen_get_containers_settings, with changed.
+    /// </summary>
+    private static async Task<JsonObject> UpdateContainers(JsonObject? arguments)
+    {
+        arguments ??= new JsonObject();
+        var paths = ContainerPaths.Current;
+        var changed = new JsonArray();
+        var memory = (int?)arguments["memoryGB"];
+        var cpus = (int?)arguments["cpus"];
+        if (memory is not null || cpus is not null)
+        {
+            // Clamped to what the engine can be given, as the boxes save them.
+            var memoryRange = ContainerService.MemoryRange;
+            var cpuRange = ContainerService.CpuRange;
+            var settings = ContainerSettings.Load(paths);
+            if (memory is { } gigabytes) { settings = settings with { MemoryMB = Math.Clamp(gigabytes, memoryRange.low, memoryRange.high) * 1024 }; changed.Add("memoryGB"); }
+            if (cpus is { } count) { settings = settings with { Cpus = Math.Clamp(count, cpuRange.low, cpuRange.high) }; changed.Add("cpus"); }
+            settings.Save(paths);
+        }
+        if ((string?)arguments["docker"] is { } docker)
+        {
+            var setup = DockerSetup.For(paths);
+            try
+            {
+                switch (docker)
+                {
+                    // Set Up switches docker to DrataFen's context unless it uses another engine now.
+                    case "setUp": setup.SetUp(setup.Status().OtherEngine is null); break;
+                    case "use": setup.SetUp(true); break;
+                    case "remove": setup.Remove(); break;
+                    default: throw new AgentException($"docker is setUp, use or remove, not “{docker}”.");
+                }
+            }
+            catch (Exception error) when (error is DockerSetup.Problem or DotFile.Problem) { throw new AgentException(error.Message); }
+            changed.Add("docker");
+        }
+        if ((bool?)arguments["enabled"] is { } on)
+        {
+            // Turning off stops the containers that run: the switch asks first, and so does this.
+            if (!on && paths.IsTurnedOn && (bool?)arguments["stopRunning"] != true
+                && EngineStatus(paths)?.ContainersRunning is { } running and > 0)
+                throw new AgentException($"{(running == 1 ? "A container is" : $"{running} containers are")} running, and turning Containers off stops them: "
+                    + "only when the user agreed, dratafen_update_containers_settings with enabled false and stopRunning true does. Their images, containers and volumes stay for next time.");
+            // On again is Try Again when it failed; off when it's off already changes nothing.
+            if (on || paths.IsTurnedOn)
+            {
+                await ContainerSwitch.Set(on);
+                changed.Add("enabled");
+            }
+        }
+        var result = await Task.Run(ContainersEntry);
+        result["changed"] = changed;
+        return result;
+    }
+
     /// <summary>The engine's status right now.</summary>
     private static ContainerEngineStatus? EngineStatus(ContainerPaths paths)
     {
@@ -117,10 +174,10 @@ internal static partial class AgentTools
         {
             ["enabled"] = enabled,
             ["state"] = state,
-            ["memoryGB"] = Math.Clamp(settings.MemoryMB / 1024, memoryRange.Min, memoryRange.Max),
-            ["memoryRangeGB"] = new JsonArray(memoryRange.Min, memoryRange.Max),
-            ["cpus"] = Math.Clamp(settings.Cpus, cpuRange.Min, cpuRange.Max),
-            ["cpuRange"] = new JsonArray(cpuRange.Min, cpuRange.Max),
+            ["memoryGB"] = Math.Clamp(settings.MemoryMB / 1024, memoryRange.low, memoryRange.high),
+            ["memoryRangeGB"] = new JsonArray(memoryRange.low, memoryRange.high),
+            ["cpus"] = Math.Clamp(settings.Cpus, cpuRange.low, cpuRange.high),
+            ["cpuRange"] = new JsonArray(cpuRange.low, cpuRange.high),
             ["dockerHost"] = paths.DockerHost,
             ["folder"] = paths.Root,
             ["log"] = paths.Log,

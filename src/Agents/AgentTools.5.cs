@@ -197,7 +197,7 @@ internal static partial class AgentTools
                     ["name"] = settings.Name,
                     ["path"] = path,
                     ["state"] = status is { Failed: true } ? "failed" : "making",
-                    ["activity"] = status?.Text ?? "Preparing…",
+                    ["activity"] = status?.Step ?? "Preparing…",
                     ["cpuCount"] = settings.Processors,
                     ["memoryGB"] = settings.MemoryMB / 1024,
                     ["gpu"] = settings.Gpu,

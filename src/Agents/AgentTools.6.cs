@@ -24,9 +24,9 @@ internal static partial class AgentTools
         return new()
         {
             ["systems"] = new JsonArray(
-                SystemChoice("windows", "Windows 11 Pro", BaseImage.Windows().FirstOrDefault(), "Microsoft's newest Windows 11, about 5 GB", true),
-                SystemChoice("ubuntu", LinuxMedia.Name(UbuntuEdition.Desktop, "26.04 LTS"), BaseImage.Ubuntu(UbuntuEdition.Desktop), "Ubuntu's newest LTS, about 6 GB", GpuDriver.HasLinuxFiles),
-                SystemChoice("ubuntu-server", LinuxMedia.Name(UbuntuEdition.Server, "26.04 LTS"), BaseImage.Ubuntu(UbuntuEdition.Server), "Ubuntu Server's newest LTS, about 3 GB", GpuDriver.HasLinuxFiles)),
+                Offer("windows", "Windows 11 Pro", BaseImage.Windows().FirstOrDefault(), "Microsoft's newest Windows 11, about 5 GB", true),
+                Offer("ubuntu", LinuxMedia.Name(UbuntuEdition.Desktop, "26.04 LTS"), BaseImage.Ubuntu(UbuntuEdition.Desktop), "Ubuntu's newest LTS, about 6 GB", GpuDriver.HasLinuxFiles),
+                Offer("ubuntu-server", LinuxMedia.Name(UbuntuEdition.Server, "26.04 LTS"), BaseImage.Ubuntu(UbuntuEdition.Server), "Ubuntu Server's newest LTS, about 3 GB", GpuDriver.HasLinuxFiles)),
             ["hardware"] = new JsonObject
             {
                 ["cpuCount"] = new JsonObject
@@ -276,7 +276,7 @@ internal static partial class AgentTools
                     ? ["reboot"]
                     : new JsonNode?[] { "/r", "/t", "0" }),
                 ["timeoutSeconds"] = 30,
-                [nameof(ExecRequest.administrator)] = true,
+                ["administrator"] = true,
             };
             try
             {
@@ -305,6 +305,22 @@ internal static partial class AgentTools
         Log(machine, lines);
         await OpenWindow(machine);
         return new JsonObject { ["state"] = "running", ["note"] = "Started again: dratafen_status says when DrataFen Tools in it connect." };
+    }
+
+    /// <summary>Stops a VM for dratafen_restart_vm: reset turns it off at once, applySettings shuts its system down.</summary>
+    static void ShutDown(Machine machine, string mode)
+    {
+        // As dratafen_stop_vm does, Linux hears it's stopping before either kind of stop.
+        LinuxMachine.Stopping(machine.Folder);
+        if (mode == "reset") TurnOff(machine.Settings.Id);
+        else MachineService.ShutDown(machine.Settings.Id);
+    }
+
+    /// <summary>Starts a VM that dratafen_restart_vm stopped (either mode) again, as dratafen_start_vm does, with the settings its folder has now.</summary>
+    static void Reapply(Machine machine, string mode, List<string> lines)
+    {
+        LinuxMachine.BeforeStart(machine.Folder, lines.Add);
+        MachineService.Start(machine.Folder, lines.Add);
     }
 
     /// <summary>The VM is stopped, or it didn't stop in time.</summary>

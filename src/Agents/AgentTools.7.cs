@@ -83,7 +83,7 @@ internal static partial class AgentTools
 
             // Stop is a blocking call, so it runs off the caller's thread; a false result means it
             // didn't shut down in time.
-            if (!await Task.Run(() => machine.Stop(1, stopping)))
+            if (!await Task.Run(() => MachineClone.ShutDown(machine.Folder, machine.Settings.Id, stopping.Add)))
                 throw new AgentException($"“{name}” didn't shut down within 3 minutes: its system may be asking to save work (dratafen_screenshot).");
         }
 
@@ -118,7 +118,7 @@ internal static partial class AgentTools
             ["note"] = "Its files are copied to the other disk: dratafen_list_vms shows it making there, with how far, until it's there; then the original goes. Keep this MCP server running meanwhile."
         };
 
-        Task Move() => Task.Run(() => MachineMove.Run(plan, _ => { }));
+        Task Move() => Task.Run(() => MachineMove.Move(plan, _ => { }, lines.Add, CancellationToken.None));
     }
 
     /// <summary>Saves the flags only when given; others keep what DrataFen had.</summary>
@@ -323,6 +323,9 @@ internal static partial class AgentTools
 
         return new JsonObject { ["name"] = name, ["description"] = description, ["inputSchema"] = schema };
     }
+
+    /// <summary>A tool that takes no arguments.</summary>
+    private static JsonObject Tool(string name, string description) => Tool(name, description, new JsonObject());
 
     private static JsonObject Text(string description) => new() { ["type"] = "string", ["description"] = description };
     private static JsonObject Number(string description) => new() { ["type"] = "integer", ["description"] = description };

@@ -149,7 +149,7 @@ internal static partial class AgentTools
                 case "dratafen_exec":
                 case "dratafen_exec_admin":
                     // Both exec tools share one path; only the admin flag tells them apart.
-                    content = Json(await Exec(Find(arguments), arguments, admin: name == "dratafen_exec_admin"));
+                    content = Json(await Exec(Find(arguments), arguments, administrator: name == "dratafen_exec_admin"));
                     break;
                 case "dratafen_exec_result":
                     content = Json(await ExecResult(arguments));
@@ -186,7 +186,8 @@ internal static partial class AgentTools
         catch (Exception caught) when (caught is AgentException or IOException or UnauthorizedAccessException
                                           or JsonException or InvalidDataException
                                           or TimeoutException or InvalidOperationException or FormatException
-                                          or System.ComponentModel.Win32Exception)
+                                          or System.ComponentModel.Win32Exception
+                                          or OperationCanceledException or MachineServiceException)
         {
             // Only these exception types turn into an error answer the agent can read; any other
             // exception leaves this method and reaches the caller.

@@ -20,10 +20,21 @@ internal static partial class AgentTools
     /// </summary>
     private static readonly HashSet<string> ContainerToolNames =
     [
+        "dratafen_list_containers",
+        "dratafen_get_container",
+        "dratafen_pull_image",
+        "dratafen_search_images",
+        "dratafen_get_image_tags",
         "dratafen_run_container",
-        "dratafen_status",
+        "dratafen_container_exec",
+        "dratafen_container_result",
+        "dratafen_get_container_logs",
+        "dratafen_start_container",
         "dratafen_stop_container",
+        "dratafen_restart_container",
         "dratafen_remove_container",
+        "dratafen_remove_image",
+        "dratafen_remove_volume",
     ];
     public const string Instructions =
         "Manages DrataFen's virtual machines on this PC (Hyper-V's engine), as DrataFen's windows do: listing, starting, stopping, suspending, cloning, making and deleting them, their settings (processors, memory, the PC's GPU, forwarded ports, shared folders) and snapshots. dratafen_exec, dratafen_exec_admin, dratafen_tree, dratafen_screenshot and dratafen_act work inside a VM through DrataFen Tools, once Windows in it has signed in (dratafen_status says when: tools.connected); its window opens in DrataFen for them. Read a Windows VM's screen with dratafen_tree first (its windows, buttons, fields and any UAC prompt, with references like e12 that dratafen_act aims at), and take a screenshot only when it misses what you need. vm is a VM's id from dratafen_list_vms, its folder, or its name when only one has it. What's done in a VM can't always be undone: take a snapshot first. Delete snapshots, revert, and turn VMs off only when the user asked.\n\ndratafen_list_vms lists the computers of DrataFen's Remote section too (kind computer: Macs with DrataFen Remote, PCs with DrataFen for Windows), which DrataFen reaches over ssh; vm names one as it does a VM. dratafen_start_vm connects one (it keeps running, as it was) and dratafen_stop_vm disconnects it. dratafen_exec, dratafen_exec_admin, dratafen_send_files, dratafen_copy_in and dratafen_copy_out work there where it lets DrataFen run commands (dratafen_status says executionAvailable, or what the user turns on there); nothing else does. Only the user adds a computer, in DrataFen's Remote section. What's done there can't be undone: do risky work in a VM.\n\nDrataFen's Containers runs Linux containers on this PC, in DrataFen's own engine: a small Linux VM on Hyper-V's engine that starts with the first container (in about 2 seconds) and stops 2 minutes after the last. With it on, the container tools run images with nothing else installed, and without a VM's agent control: dratafen_run_container (ports on this PC's localhost; folders in the user folder, C:\\Users\\<name>, by their full paths), dratafen_container_exec, dratafen_get_container_logs, dratafen_stop_container, dratafen_remove_container, dratafen_pull_image and the rest. They run amd64 images (linux/amd64) only: there's no emulation for others. Use containers for Linux services, tools, builds and tests, and a VM for a desktop, a whole system (systemd, kernel modules, Docker in Docker) or Windows. Containers that work together, such as an app and its database, go on one network: give each the same network, which dratafen_run_container makes when it isn't there, and they reach each other by name and their own ports (db:5432, not a port published on this PC). From a container, host.docker.internal is this PC: the ports containers publish, and its services that listen on all its addresses (0.0.0.0). dratafen_list_containers says whether Containers is on, with what to do next when it isn't: the user turns it on in DrataFen's Settings › Containers, or dratafen_update_containers_settings does when the user asked for containers. dratafen_search_images and dratafen_get_image_tags find images on Docker Hub, and another registry's by a link or its full name. The user's own containers, and other agents', are in the same engine: stop and remove only the containers you made (mine true) or the user asked for; in others, run commands and read environmentValues only as the user asked, and remove images and volumes only when the user asked. The docker command, set up for DrataFen's engine, uses the same containers (docker compose, docker build).";
@@ -60,7 +71,7 @@ internal static partial class AgentTools
     /// <summary>
     /// Keyed by VM id, holding a time and a text per VM.
     /// </summary>
-    private static readonly Dictionary<Guid, (DateTime, string)> PromptChecks = [];
+    private static readonly Dictionary<Guid, (DateTime At, string Kind)> PromptChecks = [];
 
     internal static IReadOnlyList<Computer> RemoteComputers() =>
         [.. ComputerStore.Load(FilePaths.Computers).Computers];

@@ -240,7 +240,7 @@ internal static partial class CommandLine
     /// <summary>
     /// A <c>dratafen containers</c> command.
     /// </summary>
-    abstract record ContainersPlan
+    internal abstract record ContainersPlan
     {
         /// <summary>
         /// <c>dratafen containers setup</c>.
@@ -281,7 +281,7 @@ internal static partial class CommandLine
     /// <summary>
     /// <c>dratafen containers exec</c>'s work: a container, the command to run in it, and a pipe.
     /// </summary>
-    sealed partial record ContainersExec (string Container, IReadOnlyList<string> Command, string Pipe);
+    internal sealed partial record ContainersExec (string Container, IReadOnlyList<string> Command, string Pipe);
 
     /// <summary>
     /// Splits <c>&lt;from&gt;:&lt;to&gt;</c> at its colon, past a drive letter when the text isn't a path in a VM.
@@ -300,10 +300,12 @@ internal static partial class CommandLine
             : (text[..index], text[(index + 1)..]);
     }
 
+#if false // Another version's parser: nothing calls it, and its Options, Cursor and Fail aren't in this one.
     /// <summary>
     /// This consumes the value and moves the cursor past it. An option given last fails with its
     /// own name.
     /// </summary>
     static string Value (ref Options options, ref Cursor cursor, ref Fail fail) => cursor.at >= options.arguments.Length
         ? throw new FormatException($"{fail.option} needs a value.") : options.arguments [cursor.at++];
+#endif
 }

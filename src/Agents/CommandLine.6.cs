@@ -149,6 +149,59 @@ internal static partial class CommandLine
 
     private static void StillRemoving(string name, string list) => Note($"The container engine is still removing “{name}”, and goes on: dratafen containers {list} says once it's gone.");
 
+    /// <summary>start, stop, restart, rm, rmi and rm-volume, name by name as docker does: each name once done (rmi its untagged and
+    /// deleted lines), and a name that fails says why and makes the status 1 while the others go on.</summary>
+    private int Each()
+    {
+      int status = 0;
+      bool removed = false;
+      foreach (string name in plan.Names)
+      {
+        try
+        {
+          switch (plan.Command)
+          {
+            case "start":
+              if (actions.Start(name, 300).Item2 == StartOutcome.StillStarting) Note($"“{name}” is still starting, as Linux boots or the image unpacks the first time: dratafen containers ps says once it runs.");
+              break;
+            case "stop":
+              if (actions.Stop(name, plan.Seconds, null).Item2 == StopOutcome.StillStopping) Note($"“{name}” is still stopping, and KILL ends it at last: dratafen containers ps -a says once it exited.");
+              break;
+            case "restart":
+              if (actions.Restart(name, plan.Seconds, (plan.Seconds ?? 10) + 35 + 300).Item2 == RestartOutcome.StillRestarting) Note($"“{name}” is still restarting: dratafen containers ps says once it runs.");
+              break;
+            case "rm" when plan.Everything:
+              ContainerActions.EverythingRemoval everything = actions.RemoveEverything(name, plan.Force, 60);
+              if (everything.Outcome == RemoveOutcome.StillRemoving) { StillRemoving(name, "ps -a"); continue; }
+              removed = true;
+              foreach (string volume in everything.VolumesRemoving) StillRemoving(volume, "volumes");
+              if (everything.ImageRemoving is { } removing) StillRemoving(removing, "images");
+              foreach ((string volume, IEnumerable<string> users) in everything.VolumesKept) Note($"The volume “{volume}” stays for {ContainerTools.Names(users)}.");
+              if (everything.ImageKept is (string image, IEnumerable<string> users2)) Note($"The image {image} stays for {ContainerTools.Names(users2)}.");
+              foreach ((string what, ContainerActionError error) in everything.Failed) { Note($"“{what}” stays: {Words(error)}"); status = 1; }
+              break;
+            case "rm":
+              if (actions.Remove(name, plan.Force, plan.Volumes, 60).Item2 == RemoveOutcome.StillRemoving) { StillRemoving(name, "ps -a"); continue; }
+              removed = true;
+              break;
+            case "rmi":
+              ImageRemoval removal = actions.RemoveImage(name, plan.Force, 60);
+              if (removal.StillRemoving) { StillRemoving(name, "images"); continue; }
+              Say([.. removal.Untagged.Select(tag => "Untagged: " + tag), .. removal.Deleted.Select(image => "Deleted: " + image)]);
+              continue;
+            default: // rm-volume
+              if (actions.RemoveVolume(name, 60) == RemoveOutcome.StillRemoving) { StillRemoving(name, "volumes"); continue; }
+              break;
+          }
+          Say(name);
+        }
+        catch (ContainerActionError error) { Note(Words(error)); status = 1; }
+      }
+      // As the remove tool does: the networks dratafen made that no container is on any more go with the last container on them.
+      if (removed) try { actions.RemoveUnusedNetworks(5); } catch (ContainerActionError) { }
+      return status;
+    }
+
     private int RunContainer(ContainersEnginePlan.RunInfo run)
     {
       // The environment and labels are copied so that adding generated settings changes only this
@@ -169,7 +222,7 @@ internal static partial class CommandLine
       CreatedContainer created;
       // Progress gets the image only for an always-pull, so only that case shows pull progress
       // under this name.
-      try { created = actions.Create(spec, run.Pull, null, Progress(run.Pull == ContainersEnginePlan.PullInfo.Always ? spec.Image : null)); }
+      try { created = actions.Create(spec, run.Pull, null, Progress(run.Pull == PullPolicy.Always ? spec.Image : null)); }
       catch (ContainerActionError error) { return Fail(Words(error), Status(error)); }
       catch (Exception error) when (error is DockerClientError or DockerAPIError or IOException or System.Text.Json.JsonException or OperationCanceledException) { return Fail(error.Message, 125); }
       foreach (string warning in created.Warnings) Error("WARNING: " + warning);
@@ -212,7 +265,7 @@ internal static partial class CommandLine
         ContainerExitWait wait = new(address, "removed", actions);
         // If the wait can't be set up before the start, the run stops here. No attach or start is
         // tried, so nothing is left running without a watcher.
-        if (!wait.WaitForHead()) { wait.Cancel(); ContainerActionError failed = wait.Failure ?? new ContainerActionError.TimedOut(); return Fail(Words(failed), Status(failed)); }
+        if (!wait.WaitForHead(15)) { wait.Cancel(); ContainerActionError failed = wait.Failure ?? new ContainerActionError.TimedOut(); return Fail(Words(failed), Status(failed)); }
         watcher = wait;
       }
       List<(string, string)> wanted = [("stream", "1"), ("stdout", "1"), ("stderr", "1")];
@@ -221,7 +274,7 @@ internal static partial class CommandLine
       if (spec.OpenStdin) wanted.AddRange([("stdin", "1"), ("detachKeys", "none")]);
 
       (DockerUpgradedStream channel, byte[] early, int status) attached;
-      try { attached = DockerClient.Upgrade("/containers/" + ContainerActions.Segment(address) + "/attach", [], actions.Pipe, wanted); }
+      try { attached = DockerClient.Upgrade("/containers/" + ContainerActions.Segment(address) + "/attach", null, actions.Pipe, wanted); }
       catch (Exception error) when (error is DockerAPIError or DockerClientError or IOException)
       {
         watcher?.Cancel();
@@ -247,7 +300,7 @@ internal static partial class CommandLine
       // wait starts only once the container is running, so the "not-running" condition is met by
       // its stop, not by its state before start.
       watcher ??= new ContainerExitWait(address, "not-running", actions);
-      output.End();
+      output.End(null);
       int? exitCode = watcher.Result();
       // Only when the container doesn't remove itself: such a container is already gone by now, so
       // inspecting it could only fail.

@@ -314,15 +314,15 @@ static partial class CommandLine
 		switch (plan)
 		{
 			// Turning on or off and settings are awaited here, not on a thread of their own.
-			case Turn or Settings:
+			case Turn or ContainersPlan.Settings:
 				return await ContainersSettings(plan);
 			// exec, and the engine commands, run on their own thread.
 			case Exec(var exec):
 				// --pipe wins over the engine's own pipe name, so exec can reach another engine.
 				var pipe = exec.Pipe ?? paths.PipeName;
-				return await OnThread(() => RunExec(exec, paths, pipe));
+				return await OnThread(() => new ExecRelay(exec, pipe, Source.Containers.ContainerEngine.IsLibraryEngine(pipe, paths), paths).Run());
 			case Engine(var run):
-				return await OnThread(() => EngineCommand(run, paths));
+				return await OnThread(() => new EngineCommand(run, paths).Run());
 			default:
 				// Setup, status and remove read or change the terminal's docker, not the engine.
 				var session = new DockerSession(Source.Containers.DockerSetup.For(paths, null), paths);
@@ -330,9 +330,9 @@ static partial class CommandLine
 				// none of these three take --pipe.
 				return await OnThread(() => plan switch
 				{
-					SetUp(var use) => ContainersSetUp(session, use),
-					Status => ContainersStatus(session),
-					_ => ContainersRemove(session),
+					SetUp(var use) => session.SetUp(use),
+					Status => session.Status(),
+					_ => session.Remove(),
 				});
 		}
 	}
@@ -483,7 +483,7 @@ static partial class CommandLine
 		// Settings with no options only reads the settings. on and off always become Turn, with
 		// stopRunning set only by off's --stop-running.
 		return command == "settings"
-			? new Settings(memory, processors, asJson)
+			? new ContainersPlan.Settings(memory, processors, asJson)
 			: new Turn(command == "on", stopRunning);
 	}
 

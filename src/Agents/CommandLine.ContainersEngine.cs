@@ -163,13 +163,13 @@ internal static partial class CommandLine
             {
                 // The ExitCode is read back from the engine after the stream ends, because the
                 // stream itself carries no status.
-                details = DockerClient.Request("GET", "/exec/" + id + "/json", ins, null, null, 10).Check(false).Decode<DockerExecDetails>();
+                details = DockerClient.Request("GET", "/exec/" + id + "/json", pipe, null, null, 10).Check(false).Decode<DockerExecDetails>();
             }
             catch (Exception error) when (error is DockerClientError or IOException)
             {
                 // Failing to reach the engine at this point is told as the engine having stopped,
                 // with status 255.
-                return Fail("Containers stopped, and “" + inr.Container + "” with them. dratafen containers on turns them on, as DrataFen's Settings › Containers does.", 255);
+                return Fail("Containers stopped, and “" + exec.Container + "” with them. dratafen containers on turns them on, as DrataFen's Settings › Containers does.", 255);
             }
             catch (Exception error) when (error is DockerAPIError or JsonException)
             {
@@ -184,26 +184,26 @@ internal static partial class CommandLine
             {
                 if (details.Running == true)
                 {
-                    return Fail("The connection to “" + inr.Container + "” ended, but the command still runs in it.", 125);
+                    return Fail("The connection to “" + exec.Container + "” ended, but the command still runs in it.", 125);
                 }
-                return Fail("The command couldn't start in “" + inr.Container + "”.", 125);
+                return Fail("The command couldn't start in “" + exec.Container + "”.", 125);
             }
 
             // An exit status alone can't say whether the command failed to start. The shown output
             // decides it, and IsWhole says whether that output was cut at Limit.
             if (ExecStartFailures.From(code, shown.Data.ToArray(), shown.IsWhole) is { } failure)
             {
-                var container = DockerSetup.ShellWord(inr.Container);
+                var container = DockerSetup.ShellWord(exec.Container);
                 // A null command means no command was given, so the default shell ran.
-                var command = inr.Command.Count > 0 ? "“" + inr.Command[0] + "”" : null;
+                var command = exec.Command.Count > 0 ? "“" + exec.Command[0] + "”" : null;
                 // Status 127 is used for a command that isn't found, and 126 for one found that
                 // can't be run, as shells do.
                 return (failure, command) switch
                 {
                     (ExecStartFailure.NotFound, null) => Fail("This container has no shell (sh). Run a command that exists in it: dratafen containers exec " + container + " -- <command>", 127),
-                    (ExecStartFailure.NotFound, _) => Fail(command + " isn't in “" + inr.Container + "”, or not on its PATH: give its full path, or a command it has.", 127),
-                    (_, null) => Fail($"The shell in “{inr.Container}” (sh) can't run. Run a command that can: dratafen containers exec {container} -- <command>", 126),
-                    _ => Fail(command + " can't run in “" + inr.Container + "”: it isn't a program, or it isn't executable.", 126),
+                    (ExecStartFailure.NotFound, _) => Fail(command + " isn't in “" + exec.Container + "”, or not on its PATH: give its full path, or a command it has.", 127),
+                    (_, null) => Fail($"The shell in “{exec.Container}” (sh) can't run. Run a command that can: dratafen containers exec {container} -- <command>", 126),
+                    _ => Fail(command + " can't run in “" + exec.Container + "”: it isn't a program, or it isn't executable.", 126),
                 };
             }
             // A status outside 0 to 255 can't be a process exit status, so it becomes 1. For
@@ -222,15 +222,15 @@ internal static partial class CommandLine
                     return NoSuchContainer();
                 // A 409 from the engine is told as the container not running.
                 case 409:
-                    return Fail($"“{inr.Container}” isn't running: dratafen containers start {DockerSetup.ShellWord(inr.Container)} starts it.", 125);
+                    return Fail($"“{exec.Container}” isn't running: dratafen containers start {DockerSetup.ShellWord(exec.Container)} starts it.", 125);
                 default:
-                    return Fail($"The container engine couldn't run the command in “{inr.Container}”: {Clause(error.Message)}.", 125);
+                    return Fail($"The container engine couldn't run the command in “{exec.Container}”: {Clause(error.Message)}.", 125);
             }
         }
 
         private int NoSuchContainer()
         {
-            return Fail("There's no container “" + inr.Container + "”: dratafen containers ps -a lists your containers.", 125);
+            return Fail("There's no container “" + exec.Container + "”: dratafen containers ps -a lists your containers.", 125);
         }
 
         /// <summary>Why looking the container up failed, said plainly.</summary>
@@ -241,13 +241,13 @@ internal static partial class CommandLine
             ContainerActionError.EngineNotReady notReady => Unreachable(notReady.State),
             ContainerActionError.TimedOut => Unreachable(new DockerClientError.TimedOut()),
             ContainerActionError.Io io => Unreachable(new DockerClientError.Io(io.Text)),
-            _ => Fail($"The container engine couldn't run the command in “{inr.Container}”: {Clause(error.Message)}.", 125),
+            _ => Fail($"The container engine couldn't run the command in “{exec.Container}”: {Clause(error.Message)}.", 125),
         };
 
         /// <summary>Why the container engine couldn't be reached, said plainly.</summary>
         private int Unreachable(Exception error) => error switch
         {
-            DockerClientError.NotRunning => Unreachable(inu ? ContainerEngine.NotListening(ins, inv, null) : new ContainerEngineState.NothingListening(ins)),
+            DockerClientError.NotRunning => Unreachable(isLibraryEngine ? ContainerEngine.NotListening(pipe, paths, null) : new ContainerEngineState.NothingListening(pipe)),
             DockerClientError.TimedOut => Fail("The container engine didn't answer in time: dratafen containers status says how it is.", 255),
             _ => Fail(Clause(error.Message) + ": dratafen containers status says how the container engine is.", 255),
         };
@@ -255,7 +255,7 @@ internal static partial class CommandLine
         /// <summary>What state the container engine is in, when it isn't answering.</summary>
         private int Unreachable(ContainerEngineState state) => state switch
         {
-            ContainerEngineState.NothingListening => Fail("Nothing answers on " + ins + ": give the container engine's pipe, or leave --pipe out for DrataFen's.", 255),
+            ContainerEngineState.NothingListening => Fail("Nothing answers on " + pipe + ": give the container engine's pipe, or leave --pipe out for DrataFen's.", 255),
             ContainerEngineState.Off => Fail("Containers are off. dratafen containers on turns them on, as DrataFen's Settings › Containers does.", 255),
             ContainerEngineState.Downloading => Fail("Containers are on, and DrataFen is getting the Linux kernel containers run on, the first time: try again in a minute. dratafen containers status says how far it is.", 255),
             ContainerEngineState.Failed(var failure) => Fail("Containers are on, but the container engine didn't start (" + Clause(failure.Message) + "): dratafen containers on tries again, and DrataFen's Settings › Containers says what to do.", 255),
@@ -269,7 +269,7 @@ internal static partial class CommandLine
             // other error passes through.
             try
             {
-                DockerClient.Request("POST", "/exec/" + id + "/resize", ins,
+                DockerClient.Request("POST", "/exec/" + id + "/resize", pipe,
                     [("h", size.Height.ToString(CultureInfo.InvariantCulture)), ("w", size.Width.ToString(CultureInfo.InvariantCulture))],
                     null, 5);
             }
