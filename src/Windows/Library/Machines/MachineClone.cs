@@ -22,7 +22,7 @@ internal static class MachineClone
     {
         var original = HyperVMachineSettings.Load(folder);
         var linux = LinuxMachine.Load(folder);
-        if (linux is { Stage: LinuxMachine.HandOff.Installing })
+        if (linux is { Stage: LinuxStage.Installing })
             throw new IOException(string.Format(Locale.Localized("CloneInstalling"), original.Name, linux.Name));
         if (IsRunning(original.Id) || MachineService.IsSuspended(folder))
             throw new IOException(string.Format(Locale.Localized("CloneShutDownFirst"), original.Name));

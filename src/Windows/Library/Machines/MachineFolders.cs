@@ -61,6 +61,26 @@ internal static class MachineFolders
         File.WriteAllText(LocationsFile, new JsonArray([.. kept.Select(path => (JsonNode?)path)]).ToJsonString());
     }
 
+    /// Why a folder can't hold VMs, or null when it can: it needn't exist yet, since it's made when used.
+    public static string? LocationProblem(string location)
+    {
+        if (!Path.IsPathFullyQualified(location)) return $"{location} isn't a folder's full path.";
+        if (File.Exists(location)) return $"{location} is a file, not a folder.";
+        // Hyper-V keeps a VM's disk open on a local drive: one that isn't there, or a disc, can't hold it.
+        var drive = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(location))!);
+        if (!drive.IsReady) return $"{location} is on a drive that isn't connected.";
+        if (drive.DriveType is DriveType.CDRom or DriveType.Network)
+            return $"{location} is on a {(drive.DriveType == DriveType.CDRom ? "disc" : "network drive")}: a VM's disk needs a drive of this PC.";
+        // Inside the Base OS folder, or a VM's own folder, a location's VMs would be taken for its files.
+        var full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(location)) + Path.DirectorySeparatorChar;
+        if (full.StartsWith(Path.TrimEndingDirectorySeparator(FilePaths.BaseOS) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            return $"{location} is inside DrataFen's Base OS folder.";
+        for (var folder = Path.TrimEndingDirectorySeparator(full); folder is not null; folder = Path.GetDirectoryName(folder))
+            if (File.Exists(Path.Combine(folder, "Machine.json")) || File.Exists(Path.Combine(folder, NewFile)))
+                return $"{location} is inside the VM in {folder}.";
+        return null;
+    }
+
     /// A new VM's folder under a location: its name, made safe for a Windows file name, uniqued against it.
     public static string NewFolder(string location, string name)
     {

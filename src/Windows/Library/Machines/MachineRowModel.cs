@@ -58,7 +58,7 @@ public sealed class MachineRowModel : INotifyPropertyChanged
          if (!IsUnmade)
          {
             return string.Format(Locale.Localized("MachineDetail"),
-               Linux?.Stage == LinuxSetupStage.DisplayReady && State == nameof(VirtualMachineState.Running) && !IsBusy
+               Linux?.Stage == LinuxStage.Installing && State == nameof(VirtualMachineState.Running) && !IsBusy
                   ? string.Format(Locale.Localized("LinuxInstalling"), Linux.Name) : StateTitle,
                Settings.Processors, Settings.MemoryMB / 1024);
          }

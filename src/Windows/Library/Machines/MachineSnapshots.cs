@@ -246,6 +246,13 @@ internal static class MachineSnapshots {
         File.Move(file + ".tmp", file, true);
     }
 
+    /// <summary>Adds what a change did to the VM's Engine.log; a log that can't be written loses them, the change stands.</summary>
+    public static async Task SaveCommands(string folder, List<string> lines) {
+        if (lines.Count == 0) return;
+        try { await File.AppendAllLinesAsync(Path.Combine(folder, "Engine.log"), lines); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+    }
+
     private static void CopyIfThere(string from, string to) { if (File.Exists(from)) File.Copy(from, to, true); }
 
     private static void DeleteIfThere(string path) { if (File.Exists(path)) File.Delete(path); }
