@@ -1,0 +1,451 @@
+using System.Collections.ObjectModel;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Interop;
+using System.Windows.Threading;
+using Microsoft.Win32;
+using DrataFen.Source.Machines;
+using DrataFen.Source.Remote;
+using DrataFen.Source.Service;
+
+namespace DrataFen.Source.Windows.Library.Machines;
+
+// The Machines page of the library: the VMs in every location, each with Start/Shut Down on its row and the rest in
+// its menu, and the VMs being made, with how far they are. Opening a VM's window lives in MachineWindow.
+public partial class MachinesContentView : UserControl
+{
+	// The VMs this process is making, by id, with what stops each; shared by every library window.
+	static readonly Dictionary<Guid, CancellationTokenSource> Making = [];
+
+	readonly ObservableCollection<MachineRowModel> rows = [];
+	readonly DispatcherTimer poll = new() { Interval = TimeSpan.FromSeconds(2) };
+	bool polling;
+
+	public MachinesContentView()
+	{
+		InitializeComponent();
+		List.ItemsSource = rows;
+		Reload();
+		// Hyper-V's states are followed while the page is on screen.
+		poll.Tick += async (_, _) => await Poll();
+		IsVisibleChanged += (_, _) => { if (IsVisible) { poll.Start(); _ = Poll(); } else poll.Stop(); };
+	}
+
+	// A VM can always be asked for: the service is installed when one is first started.
+	public static bool CanCreate => true;
+
+	// Whether this process is making a VM, whose base image mustn't go meanwhile.
+	public static bool IsMaking => Making.Count > 0;
+
+	// The rows again from the locations' folders; the rows of VMs being made here stay as they are.
+	void Reload()
+	{
+		var kept = rows.Where(row => Making.ContainsKey(row.Id)).ToList();
+		rows.Clear();
+		foreach (var location in MachineFolders.Locations())
+		{
+			// A location on a drive that isn't there has no VMs to show now.
+			if (!Directory.Exists(location)) continue;
+			foreach (var folder in Directory.GetDirectories(location).Order(StringComparer.CurrentCultureIgnoreCase))
+			{
+				if (kept.FirstOrDefault(row => string.Equals(row.Folder, folder, StringComparison.OrdinalIgnoreCase)) is { } making)
+				{
+					rows.Add(making);
+					continue;
+				}
+				try
+				{
+					if (File.Exists(Path.Combine(folder, "Machine.json")) && !File.Exists(Path.Combine(folder, MachineFolders.NewFile)))
+						rows.Add(new MachineRowModel(folder, HyperVMachineSettings.Load(folder)));
+					else if (MachineFolders.ReadNew(folder) is { } settings)
+					{
+						// Made by another process (a clone), or left behind by a make that stopped: its status says which.
+						var row = MachineRowModel.Unmade(folder, settings);
+						var status = MachineFolders.ReadStatus(folder);
+						if (MachineFolders.IsBeingMade(folder)) row.Say(status?.Step ?? Locale.Localized("MakingPreparing"));
+						else row.End(status is { Failed: true } ? status.Value.Step : Locale.Localized("MakingStopped"));
+						rows.Add(row);
+					}
+				}
+				catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException or InvalidDataException)
+				{
+					Log.Error(e);
+				}
+			}
+		}
+		_ = Poll();
+	}
+
+	// Each row takes the state Hyper-V has for it; a service that can't be asked leaves them as they are.
+	async Task Poll()
+	{
+		if (polling) return;
+		polling = true;
+		try
+		{
+			var started = await Task.Run(MachineService.List);
+			foreach (var row in rows.Where(row => !row.IsUnmade))
+				row.Update(started.FirstOrDefault(vm => vm.Id == row.Id)?.State);
+		}
+		catch (Exception e) when (e is IOException or MachineServiceException or TimeoutException) { }
+		finally { polling = false; }
+	}
+
+	public void ReloadFromSettings() => Reload();
+
+	MachineRowModel? Find(Guid id) => rows.FirstOrDefault(row => row.Id == id);
+
+	// Opens the VM's window, starting the VM first when it's off.
+	public async void OpenMachine(Guid machine)
+	{
+		if (Find(machine) is not { IsUnmade: false } row) return;
+		if (!row.IsRunning && !await Start(row)) return;
+		ShowWindow(row);
+	}
+
+	// The VM's own window (MachineWindow, MachinesContentView.Window.cs).
+	partial void ShowWindow(MachineRowModel row);
+
+	// Turns agents' access on or off for a VM just made (MachineOptions, MachinesContentView.Window.cs).
+	partial void AllowAgents(string folder, bool on);
+
+	// Clones a VM beside it (MachineClone, MachinesContentView.Window.cs).
+	partial void Clone(MachineRowModel row);
+
+	void RowDoubleClicked(object sender, MouseButtonEventArgs e)
+	{
+		if ((sender as FrameworkElement)?.DataContext is MachineRowModel { IsUnmade: false } row) OpenMachine(row.Id);
+	}
+
+	void ListKeyDown(object sender, KeyEventArgs e)
+	{
+		if (List.SelectedItem is not MachineRowModel row) return;
+		if (e.Key == Key.Enter && !row.IsUnmade) OpenMachine(row.Id);
+		else if (e.Key is Key.Delete or Key.Back) Delete(row);
+		else return;
+		e.Handled = true;
+	}
+
+	async void PressPrimary(object sender, RoutedEventArgs e)
+	{
+		if ((sender as FrameworkElement)?.DataContext is not MachineRowModel row || row.IsUnmade || row.IsBusy) return;
+		if (row.IsRunning) await ShutDown(row);
+		else if (await Start(row)) ShowWindow(row);
+	}
+
+	// Starts a VM, or resumes one that's suspended; the service is installed (or brought up to date) first.
+	async Task<bool> Start(MachineRowModel row)
+	{
+		if (row.IsBusy) return false;
+		var lines = new List<string>();
+		try
+		{
+			if (!MachineService.IsCurrent)
+			{
+				row.Begin(MachineActivity.Installing);
+				if (!await Task.Run(MachineService.Install))
+				{
+					row.End(Locale.Localized("InstallServiceMessage"));
+					return false;
+				}
+			}
+			row.Begin(MachineActivity.Starting);
+			await Task.Run(() =>
+			{
+				void Note(string line) { lock (lines) lines.Add($"{DateTime.Now:HH:mm:ss} {line}"); }
+				LinuxMachine.BeforeStart(row.Folder, Note);
+				MachineService.Start(row.Folder, Note);
+			});
+			row.Reload(HyperVMachineSettings.Load(row.Folder));
+			row.End();
+			return true;
+		}
+		catch (Exception e) when (e is IOException or MachineServiceException or TimeoutException or UnauthorizedAccessException or JsonException or InvalidDataException)
+		{
+			Log.Error(e);
+			row.End(e.Message);
+			return false;
+		}
+		finally
+		{
+			await Write(row.Folder, "Engine.log", lines);
+			await Poll();
+		}
+	}
+
+	// Asks the guest to shut down; the row stays stopping until Hyper-V has it off.
+	async Task ShutDown(MachineRowModel row)
+	{
+		row.Begin(MachineActivity.Stopping);
+		try
+		{
+			await Task.Run(() =>
+			{
+				LinuxMachine.Stopping(row.Folder);
+				MachineService.ShutDown(row.Id);
+			});
+		}
+		catch (Exception e) when (e is IOException or MachineServiceException)
+		{
+			Log.Error(e);
+			row.End(e.Message);
+		}
+	}
+
+	// Saves its memory to a file and turns it off, to resume from there.
+	async Task Suspend(MachineRowModel row)
+	{
+		row.Begin(MachineActivity.Stopping);
+		var lines = new List<string>();
+		try
+		{
+			await Task.Run(() => MachineService.Suspend(row.Id, row.Folder, line => { lock (lines) lines.Add($"{DateTime.Now:HH:mm:ss} {line}"); }));
+		}
+		catch (Exception e) when (e is IOException or MachineServiceException)
+		{
+			Log.Error(e);
+			row.End(e.Message);
+		}
+		await Write(row.Folder, "Engine.log", lines);
+		await Poll();
+	}
+
+	void OpenMenu(object sender, RoutedEventArgs e)
+	{
+		if ((sender as FrameworkElement)?.DataContext is not MachineRowModel row) return;
+		var menu = Menu(row);
+		menu.PlacementTarget = (UIElement)sender;
+		menu.Placement = PlacementMode.Bottom;
+		menu.IsOpen = true;
+	}
+
+	void RowMenuOpening(object sender, ContextMenuEventArgs e)
+	{
+		if ((sender as FrameworkElement)?.DataContext is not MachineRowModel row) return;
+		e.Handled = true;
+		var menu = Menu(row);
+		menu.PlacementTarget = (UIElement)sender;
+		menu.Placement = PlacementMode.MousePoint;
+		menu.IsOpen = true;
+	}
+
+	ContextMenu Menu(MachineRowModel row)
+	{
+		var menu = new ContextMenu();
+		void Add(string title, bool enabled, Action act)
+		{
+			var item = new MenuItem { Header = title, IsEnabled = enabled };
+			item.Click += (_, _) => act();
+			menu.Items.Add(item);
+		}
+		if (row.IsUnmade)
+		{
+			// A VM being made here can be stopped; one that failed, or that another process left, can only go.
+			Add(Locale.Localized("MakingCancel"), Making.ContainsKey(row.Id), () => CancelMaking(row.Id));
+			Add(Locale.Localized("DeleteEllipsis"), !Making.ContainsKey(row.Id) && !MachineFolders.IsBeingMade(row.Folder), () => Delete(row));
+			return menu;
+		}
+		var idle = !row.IsBusy && !row.IsRunning;
+		Add(Locale.Localized("MachineOpen"), !row.IsBusy, () => OpenMachine(row.Id));
+		Add(row.PrimaryToolTip, !row.IsBusy, () => PressPrimary(new FrameworkElement { DataContext = row }, new RoutedEventArgs()));
+		Add(Locale.Localized("MachineSuspend"), row.CanSuspend, () => _ = Suspend(row));
+		menu.Items.Add(new Separator());
+		Add(Locale.Localized("MachineSnapshots"), !row.IsBusy, () => SnapshotsWindow.Open(Window.GetWindow(this), row,
+			() => row.Reload(HyperVMachineSettings.Load(row.Folder)), () => _ = Start(row)));
+		Add(Locale.Localized("MachineClone"), idle && !row.IsSuspended, () => Clone(row));
+		Add(Locale.Localized("MachineMoveTo"), idle && !row.IsSuspended, () => _ = Move(row));
+		menu.Items.Add(new Separator());
+		Add(Locale.Localized("DeleteEllipsis"), idle, () => Delete(row));
+		return menu;
+	}
+
+	// Moves the VM's folder to a location the user picks (added to the locations).
+	async Task Move(MachineRowModel row)
+	{
+		var dialog = new OpenFolderDialog { Multiselect = false };
+		if (dialog.ShowDialog(Window.GetWindow(this)) != true) return;
+		var lines = new List<string>();
+		try
+		{
+			var plan = MachineMove.Prepare(row.Folder, dialog.FolderName);
+			row.Begin(MachineActivity.Moving);
+			// The row says it's moving; how far isn't shown on a VM's row.
+			var moved = await Task.Run(() => MachineMove.Move(plan, _ => { }, line => { lock (lines) lines.Add($"{DateTime.Now:HH:mm:ss} {line}"); }, CancellationToken.None));
+			row.End();
+			await Write(moved, "Engine.log", lines);
+			Reload();
+		}
+		catch (Exception e) when (e is IOException or UnauthorizedAccessException or MachineServiceException)
+		{
+			Log.Error(e);
+			if (row.IsBusy) row.End(e.Message);
+			else MessageBox.Show(Window.GetWindow(this), e.Message, Locale.Localized("MachineMoveTo"), MessageBoxButton.OK, MessageBoxImage.Warning);
+		}
+	}
+
+	// Moves the VM's folder, its disk with it, to the Recycle Bin, and forgets its account.
+	void Delete(MachineRowModel row)
+	{
+		if (row.IsBusy && !row.IsFailed || row.IsRunning || Making.ContainsKey(row.Id)) return;
+		if (MessageBox.Show(Window.GetWindow(this), string.Format(Locale.Localized("MachineDeleteMessage"), row.DisplayName),
+			Locale.Localized("Delete"), MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK)
+			return;
+		try
+		{
+			if (!MachineFolders.Recycle(row.Folder, new WindowInteropHelper(Window.GetWindow(this)).Handle)) return;
+			MachineAccount.Delete(row.Id);
+			SignInStart.Update();
+			rows.Remove(row);
+		}
+		catch (System.ComponentModel.Win32Exception e)
+		{
+			MessageBox.Show(Window.GetWindow(this), e.Message, Locale.Localized("Delete"), MessageBoxButton.OK, MessageBoxImage.Warning);
+		}
+	}
+
+	// The New menu: Windows 11 and Ubuntu from the images kept in Base OS (or an ISO chosen when there's none), or any ISO.
+	public void New()
+	{
+		var menu = new ContextMenu { Placement = PlacementMode.MousePoint };
+		void Add(string title, Action act)
+		{
+			var item = new MenuItem { Header = title };
+			item.Click += (_, _) => act();
+			menu.Items.Add(item);
+		}
+		Add(Locale.Localized("NewWindows"), () => NewFrom(BaseImage.Windows().FirstOrDefault(image => ImageFile.IsIso(image.File))?.File, false));
+		Add(LinuxMedia.Name(UbuntuEdition.Desktop, ""), () => NewFrom(BaseImage.Ubuntu(UbuntuEdition.Desktop)?.File, true));
+		Add(LinuxMedia.Name(UbuntuEdition.Server, ""), () => NewFrom(BaseImage.Ubuntu(UbuntuEdition.Server)?.File, true));
+		menu.Items.Add(new Separator());
+		Add(Locale.Localized("NewFromFile"), () => NewFrom(null, null));
+		menu.IsOpen = true;
+	}
+
+	// A VM from an image, or from an ISO the user chooses; which system it is comes from the ISO itself.
+	void NewFrom(string? file, bool? linux)
+	{
+		if (file is null)
+		{
+			var dialog = new OpenFileDialog { Filter = "ISO|*.iso" };
+			if (dialog.ShowDialog(Window.GetWindow(this)) != true) return;
+			file = dialog.FileName;
+		}
+		var ubuntu = LinuxMedia.Identify(file);
+		if (ubuntu is null && linux == true)
+		{
+			MessageBox.Show(Window.GetWindow(this), string.Format(Locale.Localized("NewMachineIsoProblem"), Path.GetFileName(file)),
+				Locale.Localized("NewVirtualMachine"), MessageBoxButton.OK, MessageBoxImage.Warning);
+			return;
+		}
+		var suggestion = Locale.Localized(ubuntu is null ? "NewMachineSuggestedName" : "NewMachineSuggestedLinuxName");
+		var name = suggestion;
+		for (var tried = 2; rows.Any(row => string.Equals(row.DisplayName, name, StringComparison.CurrentCultureIgnoreCase)); tried++)
+			name = $"{suggestion} {tried}";
+		var request = MachineRequest.Default(name, ubuntu is not null, file, ubuntu?.Edition ?? UbuntuEdition.Desktop, FilePaths.Machines);
+		_ = Make(request with { UbuntuVersion = ubuntu?.Version });
+	}
+
+	// The agents' "new" message: a VM made as create_vm asked, which it then follows in the list.
+	public void MakeAsked(string request)
+	{
+		try { _ = Make(MachineRequest.Read(request)); }
+		catch (Exception e) when (e is FormatException or JsonException or InvalidOperationException) { Log.Error(e); }
+	}
+
+	public void CancelMaking(Guid machine)
+	{
+		if (Making.TryGetValue(machine, out var cancel)) cancel.Cancel();
+	}
+
+	// Makes the VM in a folder of its own, marked as being made until it's whole, then starts it so that it installs.
+	async Task Make(MachineRequest request)
+	{
+		string folder;
+		FileStream claim;
+		var settings = request.Settings();
+		try
+		{
+			if (MachineFolders.LocationProblem(request.Location) is { } problem) throw new IOException(problem);
+			Directory.CreateDirectory(request.Location);
+			if (!MachineFolders.Locations().Contains(request.Location, StringComparer.OrdinalIgnoreCase))
+				MachineFolders.AddLocation(request.Location);
+			folder = MachineFolders.NewFolder(request.Location, request.Name);
+			Directory.CreateDirectory(folder);
+			claim = MachineFolders.Claim(folder);
+			MachineFolders.WriteNew(folder, settings);
+		}
+		catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+		{
+			Log.Error(e);
+			MessageBox.Show(Window.GetWindow(this), e.Message, Locale.Localized("NewVirtualMachine"), MessageBoxButton.OK, MessageBoxImage.Warning);
+			return;
+		}
+
+		var row = MachineRowModel.Unmade(folder, settings);
+		rows.Add(row);
+		using var cancel = new CancellationTokenSource();
+		Making[settings.Id] = cancel;
+		var lines = new List<string>();
+		void Say(string status)
+		{
+			MachineFolders.WriteStatus(folder, status);
+			Dispatcher.BeginInvoke(() => row.Say(status));
+		}
+		void Note(string line) { lock (lines) lines.Add($"{DateTime.Now:HH:mm:ss} {line}"); }
+		try
+		{
+			Say(Locale.Localized("MakingPreparing"));
+			var made = await Task.Run(() =>
+			{
+				var bytes = (ulong)request.DiskGB << 30;
+				if (!request.Linux)
+					return WindowsMachine.Make(folder, settings, request.File ?? throw new IOException(Locale.Localized("NewMachineNoImage")),
+						bytes, request.User, request.Password, Note);
+				var iso = request.File ?? BaseImage.Ubuntu(request.Edition)?.File ?? throw new IOException(Locale.Localized("NewMachineNoImage"));
+				var ubuntu = LinuxMedia.Identify(iso) ?? throw new IOException(string.Format(Locale.Localized("NewMachineIsoProblem"), Path.GetFileName(iso)));
+				return LinuxMachine.Make(folder, settings, iso, ubuntu, bytes, request.User, request.Password, MachineRequest.KeyboardLayout(),
+					Say, Note, cancel.Token);
+			}, cancel.Token);
+			AllowAgents(folder, request.AgentControl);
+			// Machine.json is there: taking New.json and the marks away makes it a VM like any other.
+			File.Delete(Path.Combine(folder, MachineFolders.NewFile));
+			MachineFolders.WriteStatus(folder, null);
+			claim.Dispose();
+			Making.Remove(settings.Id);
+			row.Made();
+			row.Reload(made);
+			await Write(folder, "Make.log", lines);
+			if (await Start(row)) ShowWindow(row);
+		}
+		catch (OperationCanceledException)
+		{
+			// A VM that was never made leaves nothing behind.
+			claim.Dispose();
+			Making.Remove(settings.Id);
+			rows.Remove(row);
+			try { Directory.Delete(folder, true); }
+			catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Log.Error(e); }
+		}
+		catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException or JsonException or System.ComponentModel.Win32Exception)
+		{
+			Log.Error(e);
+			Note(e.Message);
+			MachineFolders.WriteStatus(folder, e.Message, failed: true);
+			claim.Dispose();
+			Making.Remove(settings.Id);
+			row.End(e.Message);
+			await Write(folder, "Make.log", lines);
+		}
+	}
+
+	// Adds lines to one of the VM's logs; a log that can't be written loses them.
+	static async Task Write(string folder, string log, List<string> lines)
+	{
+		if (lines.Count == 0) return;
+		try { await File.AppendAllLinesAsync(Path.Combine(folder, log), lines); }
+		catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+	}
+}
