@@ -316,11 +316,7 @@ internal sealed class ContainerActions
             var found = Send("GET", "/networks/" + Segment(network), null, null, 10);
             if (found.Status == 404)
             {
-                Checked(Send("POST", "/networks/create", null, new JsonObject
-                {
-                    ["Name"] = network,
-                    ["Labels"] = new JsonObject { [MadeByLabel] = MadeBy.RawValue(), [SessionLabel] = Session },
-                }, 30), network, ContainerResource.Container);
+                MakeNetwork(network);
                 madeNetwork = network;
             }
         }
@@ -464,9 +460,29 @@ internal sealed class ContainerActions
     public (ContainerDetails, StartOutcome) Start(string container, double timeout)
     {
         Found found = Container(container);
-        StartOutcome outcome = StartByID(found.Id ?? container, found.DisplayName, timeout);
-        return (Inspect(found.Id ?? container), outcome);
+        string id = found.Id ?? container;
+        StartOutcome outcome;
+        try
+        {
+            outcome = StartByID(id, found.DisplayName, timeout);
+        }
+        catch (ContainerActionError.StartFailed failed) when (!failed.Removed && MissingNetwork(404, failed.EngineMessage ?? "") is { } network
+            && Inspect(id).MadeBy is not null)
+        {
+            // A network that DrataFen made for its container, and that a prune took, is made again.
+            MakeNetwork(network);
+            outcome = StartByID(id, found.DisplayName, timeout);
+        }
+        return (Inspect(id), outcome);
     }
+
+    /// <summary>Makes a network, labelled as this one's.</summary>
+    private void MakeNetwork(string network) =>
+        Checked(Send("POST", "/networks/create", null, new JsonObject
+        {
+            ["Name"] = network,
+            ["Labels"] = new JsonObject { [MadeByLabel] = MadeBy.RawValue(), [SessionLabel] = Session },
+        }, 30), network, ContainerResource.Container);
 
     public (ContainerDetails, StopOutcome) Stop(string container, int? seconds, double? wait)
     {
