@@ -44,6 +44,7 @@ internal struct Variant
     public const ushort Unknown = 13;       // VT_UNKNOWN
     public const ushort Bool = 11;          // VT_BOOL
     public const ushort ByReference = 0x4000; // VT_BYREF, OR'd with a base type
+    public const ushort RefInt = Int | ByReference; // VT_I4 | VT_BYREF
     /// <summary>
     /// Sequential layout gives the native VARIANT's shape: a 2-byte type, three reserved words,
     /// then two pointer-sized slots.
@@ -52,4 +53,38 @@ internal struct Variant
     public ushort Reserved1, Reserved2, Reserved3;
     public IntPtr Value;
     public IntPtr Record;
+}
+
+/// <summary>Calls into a COM object's vtable by slot, with the argument shapes RemoteDesktop passes; each returns the HRESULT.</summary>
+internal static unsafe partial class ComCall
+{
+    /// <summary>IUnknown's QueryInterface, slot 0: the interface, or a failed HRESULT and 0.</summary>
+    public static int TryQuery(nint self, Guid iid, out nint @interface)
+    {
+        nint found = 0;
+        int result = ((delegate* unmanaged[Stdcall]<nint, Guid*, nint*, int>)Method(self, 0))(self, &iid, &found);
+        @interface = result < 0 ? 0 : found;
+        return result;
+    }
+
+    public static int Invoke(nint self, int slot)
+        => ((delegate* unmanaged[Stdcall]<nint, int>)Method(self, slot))(self);
+
+    public static int Invoke(nint self, int slot, short value)
+        => ((delegate* unmanaged[Stdcall]<nint, short, int>)Method(self, slot))(self, value);
+
+    public static int Invoke(nint self, int slot, int value)
+        => ((delegate* unmanaged[Stdcall]<nint, int, int>)Method(self, slot))(self, value);
+
+    public static int Invoke(nint self, int slot, nint value)
+        => ((delegate* unmanaged[Stdcall]<nint, nint, int>)Method(self, slot))(self, value);
+
+    public static int Invoke(nint self, int slot, nint first, nint second)
+        => ((delegate* unmanaged[Stdcall]<nint, nint, nint, int>)Method(self, slot))(self, first, second);
+
+    public static int Invoke(nint self, int slot, int first, int second, nint third)
+        => ((delegate* unmanaged[Stdcall]<nint, int, int, nint, int>)Method(self, slot))(self, first, second, third);
+
+    public static int Invoke(nint self, int slot, uint a, uint b, uint c, uint d, uint e, uint f, uint g)
+        => ((delegate* unmanaged[Stdcall]<nint, uint, uint, uint, uint, uint, uint, uint, int>)Method(self, slot))(self, a, b, c, d, e, f, g);
 }

@@ -221,7 +221,7 @@ internal sealed class RemoteDesktop : IDisposable
         try
         {
             // The pipe stream is passed to the control as a VT_UNKNOWN endpoint.
-            var pipe = new Variant { Type = IrmVariant.Unknown, Value = stream };
+            var pipe = new Variant { Type = Variant.Unknown, Value = stream };
             ComCall.Check(ComCall.Invoke(settings, PutConnectWithEndpoint, (nint)(&pipe)));
             ComCall.Check(ComCall.Invoke(client, ConnectSlot));
         }
@@ -296,10 +296,10 @@ internal sealed class RemoteDesktop : IDisposable
     }
 
     private void SetProperty(string name, bool value)
-        => SetProperty(name, new Variant { Type = IrmVariant.Bool, Value = value ? 0xFFFF : 0 });
+        => SetProperty(name, new Variant { Type = Variant.Bool, Value = value ? 0xFFFF : 0 });
 
     private void SetProperty(string name, uint value)
-        => SetProperty(name, new Variant { Type = IrmVariant.UnsignedInt, Value = (nint)value });
+        => SetProperty(name, new Variant { Type = Variant.UnsignedInt, Value = (nint)value });
 
     // A control without the interface or the property just keeps its default.
     private unsafe void SetProperty(string name, Variant variant)
@@ -553,8 +553,8 @@ public sealed class RemoteDesktopEvents : IRemoteDesktopEvents, IPipeConnectorEv
         var variant = ptr + count - 1L - index;
         return variant->Type switch
         {
-            IrmVariant.Int => (int)variant->Value,
-            IrmVariant.RefInt => *(int*)variant->Value,
+            Variant.Int => (int)variant->Value,
+            Variant.RefInt => *(int*)variant->Value,
             _ => 0
         };
     }

@@ -77,6 +77,39 @@ internal sealed class SharedFolderServer
         }
     }
 
+    /// <summary>
+    /// Answers one connection's FUSE requests until it closes: each request is framed by its own
+    /// length, the first word of its header, and each reply goes back whole. The hello was read
+    /// and checked by the listener; requests of several connections are handled one at a time.
+    /// </summary>
+    public void Serve(System.Net.Sockets.Socket socket, byte[] hello)
+    {
+        log($"{Client} connected.");
+        try
+        {
+            var length = new byte[4];
+            while (true)
+            {
+                GuestDevices.Read(socket, length);
+                var size = BinaryPrimitives.ReadUInt32LittleEndian(length);
+                // A header is 40 bytes; a request past the limit would only fill memory.
+                if (size is < 40 or > RequestLimit) throw new InvalidDataException($"A request of {size} bytes.");
+                var request = new byte[size];
+                length.CopyTo(request, 0);
+                GuestDevices.Read(socket, request.AsSpan(4));
+                byte[] reply;
+                lock (gate) reply = Handle(request);
+                // Forget and Interrupt take no reply.
+                if (reply.Length > 0) socket.Send(reply);
+            }
+        }
+        catch (Exception exception) when (exception is System.Net.Sockets.SocketException or IOException or ObjectDisposedException or InvalidDataException)
+        {
+            log($"{Client} disconnected: {exception.Message}");
+        }
+        finally { socket.Dispose(); }
+    }
+
     private static uint U32(byte[] bytes, int offset) => offset + 4 <= bytes.Length ? BinaryPrimitives.ReadUInt32LittleEndian(bytes.AsSpan(offset)) : 0;
     private static ulong U64(byte[] bytes, int offset) => offset + 8 <= bytes.Length ? BinaryPrimitives.ReadUInt64LittleEndian(bytes.AsSpan(offset)) : 0;
     private static void Put32(byte[] bytes, int offset, uint value) => BinaryPrimitives.WriteUInt32LittleEndian(bytes.AsSpan(offset), value);
