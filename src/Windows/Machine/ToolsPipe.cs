@@ -5,6 +5,7 @@ using System;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text;
@@ -175,58 +176,104 @@ internal sealed class ToolsPipe : IDisposable
     }
 
     /// <summary>
-    /// One request's answer in this window
+    /// One request's answer in this window: an op the VM's DrataFen Tools answer, one the window
+    /// itself does, or a command to run when there is no op
     /// </summary>
-    private async Task<JsonObject> Answer(JsonNode request)
+    internal async Task<JsonObject> Answer(JsonNode request)
     {
         if (request is not JsonObject body)
             return new JsonObject {["ok"] = false, ["error"] = "A request is a JSON object"};
-            var action = body["action"]?.GetValue<string>();
-            switch (action)
+            var op = body["op"]?.GetValue<string>();
+            try
             {
-                case "feature list": {
-                    if (body["id"]?.GetValue<string>() is not string id)
-                        return new JsonObject {["ok"] = false, ["error"] = "A feature-list request names a features file id"};
-                        var items = Machine.MachineLibrary.CachedFeatureList(id);
-                        return items is null
-                            ? new JsonObject {["ok"] = false, ["error"] = $"This machine's cached {id} features file couldn't be read, for a clone not yet downloaded"}
-                            : new JsonObject {["ok"] = true, ["file"] = id, ["features"] = new JsonArray(items.Select(feature => (JsonNode)feature).ToArray())};
-                }
+            switch (op)
+            {
+                case "status":
+                    return new JsonObject {["ok"] = true, ["connected"] = tools.IsConnected, ["version"] = tools.Version, ["system"] = tools.SystemName,
+                        ["features"] = new JsonArray(tools.Features.Order().Select(feature => (JsonNode)feature).ToArray())};
                 case "screenshot": {
-                    var captured = await DrataFen.Source.Machines.GuestTools.Capture(tools.Directory);
-                    if (captured is null)
-                        return new JsonObject {["ok"] = false, ["error"] = DrataFen.Source.Machines.GuestTools.Failure};
-                        return new JsonObject {["ok"] = true, ["x"] = captured.X, ["y"] = captured.Y, ["path"] = captured.Path};
+                    var captured = await tools.Screenshot(body["maxWidth"] is JsonValue wide && wide.TryGetValue<int>(out var most) ? most : 1280);
+                        return new JsonObject {["ok"] = true, ["jpeg"] = Convert.ToBase64String(captured.Jpeg), ["width"] = captured.Width, ["height"] = captured.Height,
+                            ["screenWidth"] = captured.ScreenWidth, ["screenHeight"] = captured.ScreenHeight};
                 }
-                case "type": {
-                    if (body["text"]?.GetValue<string>() is not string text)
-                        return new JsonObject {["ok"] = false, ["error"] = "A type request needs text"};
-                        // A missing or non-bool flag counts as false, so only an explicit true
-                        // submits.
-                        var submit = body["submit"] is JsonValue flag && flag.TryGetValue<bool>(out var yes) && yes;
-                        var password = body["password"] is JsonValue secret && secret.TryGetValue<bool>(out var masked) && masked;
-                        // For a password the given text isn't passed on; the window types its own
-                        // password.
-                        return password ? await MachineWindow.TypePasswordIn(machine, submit) : await MachineWindow.TypeTextIn(machine, text, submit, body["return"]?.GetValue<string>());
+                case "tree":
+                    return new JsonObject {["ok"] = true, ["tree"] = await tools.Tree(body["options"] as JsonObject ?? [])};
+                case "input": {
+                    if (Lines(body) is not { Count: > 0 } lines)
+                        return new JsonObject {["ok"] = false, ["error"] = "An input request needs at least one line"};
+                        await tools.Input(lines);
+                        return new JsonObject {["ok"] = true};
+                }
+                case "send-files": {
+                    if (Lines(body, "paths") is not { Count: > 0 } paths)
+                        return new JsonObject {["ok"] = false, ["error"] = "A send-files request needs at least one path"};
+                        // Dropped on the VM, as dragging them onto its window does: the files land
+                        // on the signed-in user's desktop.
+                        await tools.PutFiles(paths, true, (_, _) => { }, stopping.Token);
+                        return new JsonObject {["ok"] = true};
+                }
+                case "keys" or "mask" or "window" or "reinstall-tools" or "check-password" or "sign-in" or "type-password":
+                    return await InWindow(op, body);
+                case null: {
+                    // No op: a command to run in the VM, as DrataFen Tools run it.
+                    if (body["command"]?.GetValue<string>() is not string command)
+                        return new JsonObject {["ok"] = false, ["error"] = "A request names an op, or a command to run"};
+                        var result = await tools.Run(command, Lines(body, "args") ?? [], body["timeoutSeconds"] is JsonValue limit && limit.TryGetValue<int>(out var seconds) ? seconds : 30,
+                            body["administrator"] is JsonValue flag && flag.TryGetValue<bool>(out var yes) && yes, body["cwd"]?.GetValue<string>());
+                        return new JsonObject {["exitCode"] = result.ExitCode, ["output"] = result.Output, ["errors"] = result.Errors, ["timedOut"] = result.TimedOut,
+                            ["truncated"] = result.Truncated, ["user"] = result.User, ["elevated"] = result.Elevated, ["error"] = result.Error};
+                }
+                default: return new JsonObject {["ok"] = false, ["error"] = $"Unknown op \"{op}\""};
+            }
+            }
+            // DrataFen Tools missing, too old or gone answer as an error the agent words: "aren't
+            // connected" lets it wait for them.
+            catch (Exception failed) when (failed is IOException or TimeoutException)
+            {
+                return new JsonObject {["ok"] = false, ["error"] = failed.Message};
+            }
+    }
+
+    /// <summary>
+    /// A request's list of strings; non-string entries become an empty string, keeping the list
+    /// the same length as the request's array
+    /// </summary>
+    private static List<string>? Lines(JsonObject body, string name = "lines") =>
+        (body[name] as JsonArray)?.Select(item => item is JsonValue text && text.TryGetValue<string>(out var line) ? line : "").ToList();
+
+    /// <summary>
+    /// The requests the window answers itself, through its display: apart from the rest so that
+    /// answering the others never loads the window
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private async Task<JsonObject> InWindow(string op, JsonObject body)
+    {
+            switch (op)
+            {
+                case "type-password": {
+                        // A missing or non-bool flag counts as true, as the agents' tool says:
+                        // Return follows unless submit is false.
+                        var submit = body["submit"] is not JsonValue flag || !flag.TryGetValue<bool>(out var yes) || yes;
+                        // The given text isn't passed on; the window types its own password.
+                        return await MachineWindow.TypePasswordIn(machine, submit);
                 }
                 case "keys": {
-                    var keys = body["keys"]?.AsArray();
+                    var keys = Lines(body);
                     if (keys is null || keys.Count is 0)
                         return new JsonObject {["ok"] = false, ["error"] = "A keys request needs at least one key"};
-                        // Non-string entries become an empty string, keeping the list the same
-                        // length as the request's array.
-                        return await MachineWindow.KeysIn(machine, keys.Select(item => (string)item ?? "").ToList());
+                        return await MachineWindow.KeysIn(machine, keys);
                 }
                 case "check-password": return await MachineWindow.CheckPasswordIn(machine);
                 case "sign-in": return await MachineWindow.SignInIn(machine);
-                // A missing or non-integer autoHide becomes 0.
-                case "mask": return new JsonObject {["ok"] = true, ["action"] = MachineWindow.MaskIn(machine, body["on"] is JsonValue toggle && toggle.TryGetValue<bool>(out var went) && went, body["message"]?.GetValue<string>(), body["autoHide"] is JsonValue grace && grace.TryGetValue<int>(out var idle) ? idle : 0)};
-                case "mask-touched": return new JsonObject {["ok"] = true, ["action"] = MachineWindow.MaskTouched(machine)};
+                // A missing or non-integer idleSeconds becomes 0.
+                case "mask": return new JsonObject {["ok"] = true, ["state"] = MachineWindow.MaskIn(machine, body["on"] is JsonValue toggle && toggle.TryGetValue<bool>(out var went) && went, body["message"]?.GetValue<string>(), body["idleSeconds"] is JsonValue grace && grace.TryGetValue<int>(out var idle) ? idle : 0)};
                 case "window": { var verb = body["action"]?.GetValue<string>();
-                        return new JsonObject {["ok"] = true, ["action"] = string.IsNullOrEmpty(verb) ? $"Unknown window action \"{verb}\"" : MachineWindow.WindowAction(machine, verb)};
+                        var refused = string.IsNullOrEmpty(verb) ? $"Unknown window action \"{verb}\"" : MachineWindow.WindowAction(machine, verb);
+                        return refused is null ? new JsonObject {["ok"] = true, ["action"] = verb} : new JsonObject {["ok"] = false, ["error"] = refused};
                 }
-                case "reinstall tools": return new JsonObject {["ok"] = true, ["action"] = MachineWindow.ReinstallToolsIn(machine)};
-                default: return new JsonObject {["ok"] = false, ["error"] = $"Unknown action \"{action}\""};
+                default: { var refused = MachineWindow.ReinstallToolsIn(machine);
+                        return refused is null ? new JsonObject {["ok"] = true} : new JsonObject {["ok"] = false, ["error"] = refused};
+                }
             }
     }
     
