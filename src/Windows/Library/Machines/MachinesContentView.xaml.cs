@@ -10,6 +10,7 @@ using Microsoft.Win32;
 using DrataFen.Source.Machines;
 using DrataFen.Source.Remote;
 using DrataFen.Source.Service;
+using DrataFen.Source.Windows.Machine;
 
 namespace DrataFen.Source.Windows.Library.Machines;
 
@@ -106,14 +107,53 @@ public partial class MachinesContentView : UserControl
 		ShowWindow(row);
 	}
 
-	// The VM's own window (MachineWindow, MachinesContentView.Window.cs).
-	partial void ShowWindow(MachineRowModel row);
+	// The VM's own window.
+	static void ShowWindow(MachineRowModel row) => MachineWindow.Show(row.Folder);
 
-	// Turns agents' access on or off for a VM just made (MachineOptions, MachinesContentView.Window.cs).
-	partial void AllowAgents(string folder, bool on);
-
-	// Clones a VM beside it (MachineClone, MachinesContentView.Window.cs).
-	partial void Clone(MachineRowModel row);
+	// Copies the VM beside itself under a new name, listed as being made until its disk is copied.
+	async void Clone(MachineRowModel row)
+	{
+		MachineClone.Plan plan;
+		try { plan = MachineClone.Prepare(row.Folder, "", rows.Select(other => other.DisplayName)); }
+		catch (Exception e) when (e is IOException or UnauthorizedAccessException or MachineServiceException)
+		{
+			MessageBox.Show(Window.GetWindow(this), e.Message, Locale.Localized("MachineClone"), MessageBoxButton.OK, MessageBoxImage.Warning);
+			return;
+		}
+		var clone = MachineRowModel.Unmade(plan.Folder, plan.Settings);
+		rows.Add(clone);
+		using var cancel = new CancellationTokenSource();
+		Making[plan.Settings.Id] = cancel;
+		var lines = new List<string>();
+		var percent = -1;
+		try
+		{
+			await Task.Run(() => MachineClone.Make(plan, done =>
+			{
+				// Said once per percent, not per block copied.
+				if ((int)(done * 100) is var now && now != percent)
+				{
+					percent = now;
+					Dispatcher.BeginInvoke(() => clone.Say(string.Format(Locale.Localized("MachineCloningPercent"), now)));
+				}
+			}, line => { lock (lines) lines.Add($"{DateTime.Now:HH:mm:ss} {line}"); }, cancel.Token));
+			Making.Remove(plan.Settings.Id);
+			clone.Made();
+			clone.Reload(HyperVMachineSettings.Load(plan.Folder));
+			await Write(plan.Folder, "Make.log", lines);
+		}
+		catch (Exception e) when (e is OperationCanceledException or IOException or UnauthorizedAccessException or MachineServiceException)
+		{
+			// A clone that didn't come to be takes its folder with it.
+			Making.Remove(plan.Settings.Id);
+			rows.Remove(clone);
+			if (e is not OperationCanceledException)
+			{
+				Log.Error(e);
+				MessageBox.Show(Window.GetWindow(this), e.Message, Locale.Localized("MachineClone"), MessageBoxButton.OK, MessageBoxImage.Warning);
+			}
+		}
+	}
 
 	void RowDoubleClicked(object sender, MouseButtonEventArgs e)
 	{
@@ -409,7 +449,7 @@ public partial class MachinesContentView : UserControl
 				return LinuxMachine.Make(folder, settings, iso, ubuntu, bytes, request.User, request.Password, MachineRequest.KeyboardLayout(),
 					Say, Note, cancel.Token);
 			}, cancel.Token);
-			AllowAgents(folder, request.AgentControl);
+			MachineOptions.SetAllowsAgents(folder, request.AgentControl);
 			// Machine.json is there: taking New.json and the marks away makes it a VM like any other.
 			File.Delete(Path.Combine(folder, MachineFolders.NewFile));
 			MachineFolders.WriteStatus(folder, null);
