@@ -41,10 +41,10 @@ public partial class MachinesContentView : UserControl
 	// Whether this process is making a VM, whose base image mustn't go meanwhile.
 	public static bool IsMaking => Making.Count > 0;
 
-	// The rows again from the locations' folders; the rows of VMs being made here stay as they are.
+	// The rows again from the locations' folders; the rows of VMs being made here, or busy, stay as they are.
 	void Reload()
 	{
-		var kept = rows.Where(row => Making.ContainsKey(row.Id)).ToList();
+		var kept = rows.Where(row => Making.ContainsKey(row.Id) || row.IsBusy).ToList();
 		rows.Clear();
 		foreach (var location in MachineFolders.Locations())
 		{
@@ -59,9 +59,7 @@ public partial class MachinesContentView : UserControl
 				}
 				try
 				{
-					if (File.Exists(Path.Combine(folder, "Machine.json")) && !File.Exists(Path.Combine(folder, MachineFolders.NewFile)))
-						rows.Add(new MachineRowModel(folder, HyperVMachineSettings.Load(folder)));
-					else if (MachineFolders.ReadNew(folder) is { } settings)
+					if (MachineFolders.ReadNew(folder) is { } settings)
 					{
 						// Made by another process (a clone), or left behind by a make that stopped: its status says which.
 						var row = MachineRowModel.Unmade(folder, settings);
@@ -70,6 +68,8 @@ public partial class MachinesContentView : UserControl
 						else row.End(status is { Failed: true } ? status.Value.Step : Locale.Localized("MakingStopped"));
 						rows.Add(row);
 					}
+					else if (File.Exists(Path.Combine(folder, "Machine.json")))
+						rows.Add(new MachineRowModel(folder, HyperVMachineSettings.Load(folder)));
 				}
 				catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException or InvalidDataException)
 				{
@@ -88,8 +88,13 @@ public partial class MachinesContentView : UserControl
 		try
 		{
 			var started = await Task.Run(MachineService.List);
-			foreach (var row in rows.Where(row => !row.IsUnmade))
+			foreach (var row in rows.Where(row => !row.IsUnmade).ToList())
+			{
+				var was = row.IsRunning;
 				row.Update(started.FirstOrDefault(vm => vm.Id == row.Id)?.State);
+				// Ubuntu's installer turns the VM off when it's done: started again, it goes on to make the account.
+				if (was && !row.IsRunning && !row.IsBusy && LinuxMachine.InstallFinished(row.Folder)) _ = Start(row);
+			}
 		}
 		catch (Exception e) when (e is IOException or MachineServiceException or TimeoutException) { }
 		finally { polling = false; }
@@ -169,9 +174,15 @@ public partial class MachinesContentView : UserControl
 		e.Handled = true;
 	}
 
-	async void PressPrimary(object sender, RoutedEventArgs e)
+	void PressPrimary(object sender, RoutedEventArgs e)
 	{
-		if ((sender as FrameworkElement)?.DataContext is not MachineRowModel row || row.IsUnmade || row.IsBusy) return;
+		if ((sender as FrameworkElement)?.DataContext is MachineRowModel row) Primary(row);
+	}
+
+	// Shuts a running VM down; starts (or resumes) one that's off, and opens its window.
+	async void Primary(MachineRowModel row)
+	{
+		if (row.IsUnmade || row.IsBusy) return;
 		if (row.IsRunning) await ShutDown(row);
 		else if (await Start(row)) ShowWindow(row);
 	}
@@ -186,9 +197,10 @@ public partial class MachinesContentView : UserControl
 			if (!MachineService.IsCurrent)
 			{
 				row.Begin(MachineActivity.Installing);
+				// Declined or failed, the VM stays off; Windows has said why.
 				if (!await Task.Run(MachineService.Install))
 				{
-					row.End(Locale.Localized("InstallServiceMessage"));
+					row.End();
 					return false;
 				}
 			}
@@ -205,8 +217,7 @@ public partial class MachinesContentView : UserControl
 		}
 		catch (Exception e) when (e is IOException or MachineServiceException or TimeoutException or UnauthorizedAccessException or JsonException or InvalidDataException)
 		{
-			Log.Error(e);
-			row.End(e.Message);
+			Failed(row, e);
 			return false;
 		}
 		finally
@@ -230,9 +241,16 @@ public partial class MachinesContentView : UserControl
 		}
 		catch (Exception e) when (e is IOException or MachineServiceException)
 		{
-			Log.Error(e);
-			row.End(e.Message);
+			Failed(row, e);
 		}
+	}
+
+	// A VM that didn't do as asked: it's free again, and the user is told why.
+	void Failed(MachineRowModel row, Exception e)
+	{
+		Log.Error(e);
+		row.End(e.Message);
+		MessageBox.Show(Window.GetWindow(this), e.Message, row.DisplayName, MessageBoxButton.OK, MessageBoxImage.Warning);
 	}
 
 	// Saves its memory to a file and turns it off, to resume from there.
@@ -246,8 +264,7 @@ public partial class MachinesContentView : UserControl
 		}
 		catch (Exception e) when (e is IOException or MachineServiceException)
 		{
-			Log.Error(e);
-			row.End(e.Message);
+			Failed(row, e);
 		}
 		await Write(row.Folder, "Engine.log", lines);
 		await Poll();
@@ -290,7 +307,7 @@ public partial class MachinesContentView : UserControl
 		}
 		var idle = !row.IsBusy && !row.IsRunning;
 		Add(Locale.Localized("MachineOpen"), !row.IsBusy, () => OpenMachine(row.Id));
-		Add(row.PrimaryToolTip, !row.IsBusy, () => PressPrimary(new FrameworkElement { DataContext = row }, new RoutedEventArgs()));
+		Add(row.PrimaryToolTip, !row.IsBusy, () => Primary(row));
 		Add(Locale.Localized("MachineSuspend"), row.CanSuspend, () => _ = Suspend(row));
 		menu.Items.Add(new Separator());
 		Add(Locale.Localized("MachineSnapshots"), !row.IsBusy, () => SnapshotsWindow.Open(Window.GetWindow(this), row,
@@ -320,8 +337,7 @@ public partial class MachinesContentView : UserControl
 		}
 		catch (Exception e) when (e is IOException or UnauthorizedAccessException or MachineServiceException)
 		{
-			Log.Error(e);
-			if (row.IsBusy) row.End(e.Message);
+			if (row.IsBusy) Failed(row, e);
 			else MessageBox.Show(Window.GetWindow(this), e.Message, Locale.Localized("MachineMoveTo"), MessageBoxButton.OK, MessageBoxImage.Warning);
 		}
 	}
@@ -357,8 +373,8 @@ public partial class MachinesContentView : UserControl
 			menu.Items.Add(item);
 		}
 		Add(Locale.Localized("NewWindows"), () => NewFrom(BaseImage.Windows().FirstOrDefault(image => ImageFile.IsIso(image.File))?.File, false));
-		Add(LinuxMedia.Name(UbuntuEdition.Desktop, ""), () => NewFrom(BaseImage.Ubuntu(UbuntuEdition.Desktop)?.File, true));
-		Add(LinuxMedia.Name(UbuntuEdition.Server, ""), () => NewFrom(BaseImage.Ubuntu(UbuntuEdition.Server)?.File, true));
+		Add(LinuxMedia.Name(UbuntuEdition.Desktop, "").TrimEnd(), () => NewFrom(BaseImage.Ubuntu(UbuntuEdition.Desktop)?.File, true));
+		Add(LinuxMedia.Name(UbuntuEdition.Server, "").TrimEnd(), () => NewFrom(BaseImage.Ubuntu(UbuntuEdition.Server)?.File, true));
 		menu.Items.Add(new Separator());
 		Add(Locale.Localized("NewFromFile"), () => NewFrom(null, null));
 		menu.IsOpen = true;
@@ -442,7 +458,8 @@ public partial class MachinesContentView : UserControl
 			{
 				var bytes = (ulong)request.DiskGB << 30;
 				if (!request.Linux)
-					return WindowsMachine.Make(folder, settings, request.File ?? throw new IOException(Locale.Localized("NewMachineNoImage")),
+					return WindowsMachine.Make(folder, settings,
+						request.File ?? BaseImage.Windows().FirstOrDefault(image => ImageFile.IsIso(image.File))?.File ?? throw new IOException(Locale.Localized("NewMachineNoImage")),
 						bytes, request.User, request.Password, Note);
 				var iso = request.File ?? BaseImage.Ubuntu(request.Edition)?.File ?? throw new IOException(Locale.Localized("NewMachineNoImage"));
 				var ubuntu = LinuxMedia.Identify(iso) ?? throw new IOException(string.Format(Locale.Localized("NewMachineIsoProblem"), Path.GetFileName(iso)));
@@ -462,12 +479,16 @@ public partial class MachinesContentView : UserControl
 		}
 		catch (OperationCanceledException)
 		{
-			// A VM that was never made leaves nothing behind.
+			// A VM that was never made leaves nothing behind, its account neither.
 			claim.Dispose();
 			Making.Remove(settings.Id);
 			rows.Remove(row);
-			try { Directory.Delete(folder, true); }
-			catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Log.Error(e); }
+			try
+			{
+				MachineAccount.Delete(settings.Id);
+				Directory.Delete(folder, true);
+			}
+			catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception) { Log.Error(e); }
 		}
 		catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException or JsonException or System.ComponentModel.Win32Exception)
 		{
