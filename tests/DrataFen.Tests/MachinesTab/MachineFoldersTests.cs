@@ -1,3 +1,4 @@
+using DrataFen.Source.Service;
 using DrataFen.Source.Windows.Library.Machines;
 using Xunit;
 
@@ -34,5 +35,8 @@ public sealed class MachineFoldersTests : IDisposable
 		var making = Directory.CreateDirectory(Path.Combine(folder, "Making")).FullName;
 		File.WriteAllText(Path.Combine(making, MachineFolders.NewFile), "{}");
 		Assert.NotNull(MachineFolders.LocationProblem(Path.Combine(making, "inside")));
+
+		// Base OS's folders are images, not VMs.
+		Assert.NotNull(MachineFolders.LocationProblem(Path.Combine(FilePaths.BaseOS, "VMs")));
 	}
 }
