@@ -33,7 +33,8 @@ internal sealed partial class MachineWindow : ChromeWindow
 	private readonly FileSharing files;
 	private readonly RemoteDesktop? desktop;
 	private readonly GuestDisplay? display;
-	private readonly Socket? displayListener;
+	private readonly SharedFolderServer folders;
+	private readonly Socket? devicesListener;
 	private readonly Grid screen = new();
 	private readonly Border mask;
 	private readonly TextBlock maskMessage;
@@ -108,7 +109,6 @@ internal sealed partial class MachineWindow : ChromeWindow
 			display = new GuestDisplay(Log);
 			screen.Children.Add(pictureView);
 			display.FrameCame += () => Dispatcher.InvokeAsync(Paint);
-			displayListener = ListenForDisplay(display);
 		}
 		else
 		{
@@ -118,6 +118,8 @@ internal sealed partial class MachineWindow : ChromeWindow
 			desktop.Disconnected += why => { if (why is not null) Log("The VM's screen disconnected: " + why); };
 			Loaded += (_, _) => Connect();
 		}
+		folders = new SharedFolderServer(folder, Log);
+		devicesListener = ListenForDevices();
 	}
 
 	/// <summary>Connects the screen: signed in with the account DrataFen keeps, unless the VM signs in at its console.</summary>
@@ -130,19 +132,22 @@ internal sealed partial class MachineWindow : ChromeWindow
 		desktop!.Connect(atConsole ? HyperVMachine.ConsolePipeFor(settings.Id) : HyperVMachine.EnhancedPipeFor(settings.Id), session);
 	}
 
-	/// <summary>Takes DrataFen Display's connections until the window closes.</summary>
-	private Socket? ListenForDisplay(GuestDisplay display)
+	/// <summary>
+	/// Takes the guest's devices' connections until the window closes: DrataFen Display's and the
+	/// shared folders', each known by the hello it opens with.
+	/// </summary>
+	private Socket? ListenForDevices()
 	{
 		var socket = new Socket((AddressFamily)34, SocketType.Stream, (ProtocolType)1);
 		try
 		{
 			socket.Bind(new GuestTools.HyperVEndPoint(settings.Id, HyperVMachine.DisplayService));
-			socket.Listen(1);
+			socket.Listen(4);
 		}
 		catch (SocketException failed)
 		{
 			socket.Dispose();
-			Log("DrataFen Display's connection couldn't be listened for: " + failed.Message);
+			Log("The VM's display and shared folders couldn't be listened for: " + failed.Message);
 			return null;
 		}
 		new Thread(() =>
@@ -152,13 +157,22 @@ internal sealed partial class MachineWindow : ChromeWindow
 				Socket accepted;
 				try { accepted = socket.Accept(); }
 				catch (Exception e) when (e is SocketException or ObjectDisposedException) { return; }
-				var hello = new byte[8];
-				try { GuestDevices.Read(accepted, hello); }
-				catch (Exception e) when (e is SocketException or IOException) { accepted.Dispose(); continue; }
-				new Thread(() => display.Serve(accepted, hello)) { IsBackground = true, Name = "DrataFen Display" }.Start();
+				new Thread(() => Serve(accepted)) { IsBackground = true, Name = "The VM's devices" }.Start();
 			}
-		}) { IsBackground = true, Name = "DrataFen Display's connections" }.Start();
+		}) { IsBackground = true, Name = "The VM's devices' connections" }.Start();
 		return socket;
+	}
+
+	/// <summary>Serves one of the guest's devices, as its hello says, until it ends.</summary>
+	private void Serve(Socket accepted)
+	{
+		var hello = new byte[16];
+		try { GuestDevices.Read(accepted, hello); }
+		catch (Exception e) when (e is SocketException or IOException) { accepted.Dispose(); return; }
+		var magic = BitConverter.ToUInt32(hello, 0);
+		if (magic == GuestDisplay.Hello && display is not null) display.Serve(accepted, hello);
+		else if (magic == SharedFolderServer.Hello && BitConverter.ToUInt32(hello, 4) == 0) folders.Serve(accepted, hello);
+		else accepted.Dispose();
 	}
 
 	/// <summary>Draws what DrataFen Display changed.</summary>
@@ -184,7 +198,7 @@ internal sealed partial class MachineWindow : ChromeWindow
 		tools.Dispose();
 		desktop?.Dispose();
 		display?.Dispose();
-		displayListener?.Dispose();
+		devicesListener?.Dispose();
 		maskIdle.Stop();
 		base.OnClosed(e);
 	}
