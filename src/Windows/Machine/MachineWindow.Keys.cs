@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 using System.Windows;
+using System.Windows.Interop;
 
 namespace DrataFen.Source.Windows.Machine;
 
@@ -13,9 +14,27 @@ internal sealed partial class MachineWindow
 	/// </summary>
 	private async Task<JsonObject> Keys(IReadOnlyList<string> lines)
 	{
+		// Ubuntu's screen takes no keys of the PC's: DrataFen Tools in it press them.
+		if (linux)
+		{
+			await tools.Input(lines);
+			return new JsonObject { ["ok"] = true };
+		}
 		if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
 		Activate();
-		screen.Children[0].Focus();
+		// A mask holds the user's keys back, not the agent's.
+		var masked = !screen.IsEnabled;
+		screen.IsEnabled = true;
+		try
+		{
+			if (screen.Children[0] is HwndHost host) SetFocus(host.Handle);
+			return await Press(lines);
+		}
+		finally { screen.IsEnabled = !masked; }
+	}
+
+	private async Task<JsonObject> Press(IReadOnlyList<string> lines)
+	{
 		foreach (var line in lines)
 		{
 			var space = line.IndexOf(' ');
@@ -80,6 +99,9 @@ internal sealed partial class MachineWindow
 		if (SendInput((uint)inputs.Length, inputs, Marshal.SizeOf<Input>()) != inputs.Length)
 			throw new InvalidOperationException("Windows didn't take the keys: " + Marshal.GetLastPInvokeErrorMessage());
 	}
+
+	[DllImport("user32.dll")]
+	private static extern nint SetFocus(nint window);
 
 	[DllImport("user32.dll", SetLastError = true)]
 	private static extern uint SendInput(uint count, Input[] inputs, int size);

@@ -23,7 +23,7 @@ namespace DrataFen.Source.Windows.Machine;
 internal sealed partial class MachineWindow : ChromeWindow
 {
 	/// <summary>The open windows, by machine; only touched on the UI thread.</summary>
-	private static readonly Dictionary<Guid, MachineWindow> Open = [];
+	private static readonly Dictionary<Guid, MachineWindow> Opened = [];
 
 	private readonly string folder;
 	private readonly HyperVMachineSettings settings;
@@ -39,18 +39,17 @@ internal sealed partial class MachineWindow : ChromeWindow
 	private readonly Border mask;
 	private readonly TextBlock maskMessage;
 	private readonly DispatcherTimer maskIdle;
-	private MaskState maskState = MaskState.Off;
 	private WriteableBitmap? picture;
 	private readonly Image pictureView = new() { Stretch = Stretch.Uniform };
 
 	/// <summary>Opens the machine's window, or brings it forward when it's open.</summary>
-	public static void Show(string folder)
+	public static void Open(string folder)
 	{
 		var settings = HyperVMachineSettings.Load(folder);
-		if (!Open.TryGetValue(settings.Id, out var window))
+		if (!Opened.TryGetValue(settings.Id, out var window))
 		{
 			window = new MachineWindow(folder, settings);
-			Open[settings.Id] = window;
+			Opened[settings.Id] = window;
 			window.Show();
 		}
 		if (window.WindowState == WindowState.Minimized) window.WindowState = WindowState.Normal;
@@ -60,7 +59,7 @@ internal sealed partial class MachineWindow : ChromeWindow
 	/// <summary>Closes the machine's window, if it's open.</summary>
 	public static void CloseFor(Guid machine)
 	{
-		if (Open.TryGetValue(machine, out var window)) window.Close();
+		if (Opened.TryGetValue(machine, out var window)) window.Close();
 	}
 
 	private MachineWindow(string folder, HyperVMachineSettings settings)
@@ -77,13 +76,16 @@ internal sealed partial class MachineWindow : ChromeWindow
 		release.Click += (_, _) => SetMask(MaskState.Stopped, null, 0);
 		mask = new Border
 		{
-			Background = new SolidColorBrush(Color.FromArgb(0xA0, 0, 0, 0)),
+			Background = new SolidColorBrush(Color.FromRgb(0x30, 0x30, 0x30)),
 			Visibility = Visibility.Collapsed,
-			Child = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(48), Children = { maskMessage, release } },
+			Child = new StackPanel { Margin = new Thickness(16), Children = { maskMessage, release } },
 		};
 		maskIdle = new DispatcherTimer();
 		maskIdle.Tick += (_, _) => SetMask(MaskState.Off, null, 0);
-		Content = new Grid { Margin = new Thickness(0, Theme.LayoutMetrics.TitleBarHeight, 0, 0), Children = { screen, mask } };
+		// The mask is a band above the screen, which a disabled screen leaves to the agent: the
+		// Remote Desktop control is a window of its own, which nothing of WPF can cover.
+		DockPanel.SetDock(mask, Dock.Top);
+		Content = new DockPanel { Margin = new Thickness(0, Theme.LayoutMetrics.TitleBarHeight, 0, 0), Children = { mask, screen } };
 
 		tools = new GuestTools(settings.Id, Log, linux);
 		files = new FileSharing(settings.Id, Log);
@@ -128,7 +130,8 @@ internal sealed partial class MachineWindow : ChromeWindow
 		var atConsole = MachineSignIn.AtConsole(folder);
 		RemoteDesktop.Session? session = null;
 		if (!atConsole && MachineAccount.Load(settings.Id) is { } account)
-			session = new(settings.Width, settings.Height, 100, account.User, account.Password, "0x00000409");
+			session = new(settings.Width, settings.Height, 100, account.User, account.Password,
+				$"0x{System.Globalization.CultureInfo.CurrentCulture.KeyboardLayoutId:X8}");
 		desktop!.Connect(atConsole ? HyperVMachine.ConsolePipeFor(settings.Id) : HyperVMachine.EnhancedPipeFor(settings.Id), session);
 	}
 
@@ -192,7 +195,7 @@ internal sealed partial class MachineWindow : ChromeWindow
 
 	protected override void OnClosed(EventArgs e)
 	{
-		Open.Remove(settings.Id);
+		Opened.Remove(settings.Id);
 		pipe.Dispose();
 		files.End();
 		tools.Dispose();
@@ -232,7 +235,7 @@ internal sealed partial class MachineWindow : ChromeWindow
 
 	/// <summary>The open window of a machine, on its UI thread; none answers as the result an agent reads.</summary>
 	private static Task<T> On<T>(Guid machine, Func<MachineWindow, Task<T>> act, Func<T> closed) =>
-		Application.Current.Dispatcher.InvokeAsync(() => Open.TryGetValue(machine, out var window) ? act(window) : Task.FromResult(closed())).Task.Unwrap();
+		Application.Current.Dispatcher.InvokeAsync(() => Opened.TryGetValue(machine, out var window) ? act(window) : Task.FromResult(closed())).Task.Unwrap();
 
 	private static JsonObject Result(string result, string? message = null) => new() { ["result"] = result, ["message"] = message };
 
@@ -268,8 +271,8 @@ internal sealed partial class MachineWindow : ChromeWindow
 	private string SetMask(MaskState state, string? message, int idleSeconds)
 	{
 		// A user who took input back keeps it until an agent masks again.
-		maskState = state;
 		mask.Visibility = state == MaskState.On ? Visibility.Visible : Visibility.Collapsed;
+		screen.IsEnabled = state != MaskState.On;
 		maskMessage.Text = message ?? Locale.Localized("MaskMessage");
 		maskIdle.Stop();
 		if (state == MaskState.On && idleSeconds > 0)
@@ -355,7 +358,7 @@ internal sealed partial class MachineWindow : ChromeWindow
 		tools.Connected += done;
 		try
 		{
-			await Keys(["key escape", "wait 1000", "text " + account.Password, "key enter"]);
+			await Keys(["key space", "wait 1000", "text " + account.Password, "key enter"]);
 			// Windows takes a while to sign in and start DrataFen Tools.
 			if (tools.IsConnected && await Prompt() is not ("lock" or "sign-in") || await Task.WhenAny(connected.Task, Task.Delay(TimeSpan.FromSeconds(60))) == connected.Task)
 				return Result("signedIn");
