@@ -39,6 +39,7 @@ internal sealed partial class MachineWindow : ChromeWindow
 	private readonly Border mask;
 	private readonly TextBlock maskMessage;
 	private readonly DispatcherTimer maskIdle;
+	private readonly DispatcherTimer passwordCheck;
 	private WriteableBitmap? picture;
 	private readonly Image pictureView = new() { Stretch = Stretch.Uniform };
 
@@ -90,6 +91,11 @@ internal sealed partial class MachineWindow : ChromeWindow
 		tools = new GuestTools(settings.Id, Log, linux);
 		files = new FileSharing(settings.Id, Log);
 		tools.Connected += () => Dispatcher.InvokeAsync(() => files.Connect(tools));
+		// The kept password is checked as DrataFen Tools connect, and hourly while they are.
+		tools.Connected += () => Dispatcher.InvokeAsync(CheckPassword);
+		passwordCheck = new DispatcherTimer { Interval = TimeSpan.FromHours(1) };
+		passwordCheck.Tick += async (_, _) => { if (tools.IsConnected) await CheckPassword(); };
+		passwordCheck.Start();
 		tools.Disconnected += () => Dispatcher.InvokeAsync(() => files.Connect(null));
 		tools.CopiedFiles += offer => Dispatcher.InvokeAsync(() => files.CopiedInVm(tools, offer));
 		tools.CopiedText += text => Dispatcher.InvokeAsync(() => { try { Clipboard.SetText(text); } catch (COMException) { } });
@@ -203,6 +209,7 @@ internal sealed partial class MachineWindow : ChromeWindow
 		display?.Dispose();
 		devicesListener?.Dispose();
 		maskIdle.Stop();
+		passwordCheck.Stop();
 		base.OnClosed(e);
 	}
 
