@@ -126,6 +126,14 @@ internal sealed partial class MachineWindow : ChromeWindow
 			desktop.Disconnected += why => { if (why is not null) Log("The VM's screen disconnected: " + why); };
 			Loaded += (_, _) => Connect();
 		}
+		// The VM's screen follows the window's size, in the PC's pixels.
+		screen.SizeChanged += (_, sized) =>
+		{
+			var dpi = VisualTreeHelper.GetDpi(this);
+			int width = (int)(sized.NewSize.Width * dpi.DpiScaleX), height = (int)(sized.NewSize.Height * dpi.DpiScaleY);
+			if (display is not null) display.RequestSize(width, height);
+			else desktop!.Resize(width, height, (int)(dpi.DpiScaleX * 100));
+		};
 		folders = new SharedFolderServer(folder, Log);
 		devicesListener = ListenForDevices();
 	}
