@@ -23,7 +23,7 @@ namespace DrataFen.Source.Windows.Machine;
 internal sealed partial class MachineWindow : ChromeWindow
 {
 	/// <summary>The open windows, by machine; only touched on the UI thread.</summary>
-	private static readonly Dictionary<Guid, MachineWindow> Open = [];
+	private static readonly Dictionary<Guid, MachineWindow> Opened = [];
 
 	private readonly string folder;
 	private readonly HyperVMachineSettings settings;
@@ -33,23 +33,24 @@ internal sealed partial class MachineWindow : ChromeWindow
 	private readonly FileSharing files;
 	private readonly RemoteDesktop? desktop;
 	private readonly GuestDisplay? display;
-	private readonly Socket? displayListener;
+	private readonly SharedFolderServer folders;
+	private readonly Socket? devicesListener;
 	private readonly Grid screen = new();
 	private readonly Border mask;
 	private readonly TextBlock maskMessage;
 	private readonly DispatcherTimer maskIdle;
-	private MaskState maskState = MaskState.Off;
+	private readonly DispatcherTimer passwordCheck;
 	private WriteableBitmap? picture;
 	private readonly Image pictureView = new() { Stretch = Stretch.Uniform };
 
 	/// <summary>Opens the machine's window, or brings it forward when it's open.</summary>
-	public static void Show(string folder)
+	public static void Open(string folder)
 	{
 		var settings = HyperVMachineSettings.Load(folder);
-		if (!Open.TryGetValue(settings.Id, out var window))
+		if (!Opened.TryGetValue(settings.Id, out var window))
 		{
 			window = new MachineWindow(folder, settings);
-			Open[settings.Id] = window;
+			Opened[settings.Id] = window;
 			window.Show();
 		}
 		if (window.WindowState == WindowState.Minimized) window.WindowState = WindowState.Normal;
@@ -59,7 +60,7 @@ internal sealed partial class MachineWindow : ChromeWindow
 	/// <summary>Closes the machine's window, if it's open.</summary>
 	public static void CloseFor(Guid machine)
 	{
-		if (Open.TryGetValue(machine, out var window)) window.Close();
+		if (Opened.TryGetValue(machine, out var window)) window.Close();
 	}
 
 	private MachineWindow(string folder, HyperVMachineSettings settings)
@@ -76,17 +77,25 @@ internal sealed partial class MachineWindow : ChromeWindow
 		release.Click += (_, _) => SetMask(MaskState.Stopped, null, 0);
 		mask = new Border
 		{
-			Background = new SolidColorBrush(Color.FromArgb(0xA0, 0, 0, 0)),
+			Background = new SolidColorBrush(Color.FromRgb(0x30, 0x30, 0x30)),
 			Visibility = Visibility.Collapsed,
-			Child = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(48), Children = { maskMessage, release } },
+			Child = new StackPanel { Margin = new Thickness(16), Children = { maskMessage, release } },
 		};
 		maskIdle = new DispatcherTimer();
 		maskIdle.Tick += (_, _) => SetMask(MaskState.Off, null, 0);
-		Content = new Grid { Margin = new Thickness(0, Theme.LayoutMetrics.TitleBarHeight, 0, 0), Children = { screen, mask } };
+		// The mask is a band above the screen, which a disabled screen leaves to the agent: the
+		// Remote Desktop control is a window of its own, which nothing of WPF can cover.
+		DockPanel.SetDock(mask, Dock.Top);
+		Content = new DockPanel { Margin = new Thickness(0, Theme.LayoutMetrics.TitleBarHeight, 0, 0), Children = { mask, screen } };
 
 		tools = new GuestTools(settings.Id, Log, linux);
 		files = new FileSharing(settings.Id, Log);
 		tools.Connected += () => Dispatcher.InvokeAsync(() => files.Connect(tools));
+		// The kept password is checked as DrataFen Tools connect, and hourly while they are.
+		tools.Connected += () => Dispatcher.InvokeAsync(CheckPassword);
+		passwordCheck = new DispatcherTimer { Interval = TimeSpan.FromHours(1) };
+		passwordCheck.Tick += async (_, _) => { if (tools.IsConnected) await CheckPassword(); };
+		passwordCheck.Start();
 		tools.Disconnected += () => Dispatcher.InvokeAsync(() => files.Connect(null));
 		tools.CopiedFiles += offer => Dispatcher.InvokeAsync(() => files.CopiedInVm(tools, offer));
 		tools.CopiedText += text => Dispatcher.InvokeAsync(() => { try { Clipboard.SetText(text); } catch (COMException) { } });
@@ -108,7 +117,6 @@ internal sealed partial class MachineWindow : ChromeWindow
 			display = new GuestDisplay(Log);
 			screen.Children.Add(pictureView);
 			display.FrameCame += () => Dispatcher.InvokeAsync(Paint);
-			displayListener = ListenForDisplay(display);
 		}
 		else
 		{
@@ -118,6 +126,16 @@ internal sealed partial class MachineWindow : ChromeWindow
 			desktop.Disconnected += why => { if (why is not null) Log("The VM's screen disconnected: " + why); };
 			Loaded += (_, _) => Connect();
 		}
+		// The VM's screen follows the window's size, in the PC's pixels.
+		screen.SizeChanged += (_, sized) =>
+		{
+			var dpi = VisualTreeHelper.GetDpi(this);
+			int width = (int)(sized.NewSize.Width * dpi.DpiScaleX), height = (int)(sized.NewSize.Height * dpi.DpiScaleY);
+			if (display is not null) display.RequestSize(width, height);
+			else desktop!.Resize(width, height, (int)(dpi.DpiScaleX * 100));
+		};
+		folders = new SharedFolderServer(folder, Log);
+		devicesListener = ListenForDevices();
 	}
 
 	/// <summary>Connects the screen: signed in with the account DrataFen keeps, unless the VM signs in at its console.</summary>
@@ -126,23 +144,27 @@ internal sealed partial class MachineWindow : ChromeWindow
 		var atConsole = MachineSignIn.AtConsole(folder);
 		RemoteDesktop.Session? session = null;
 		if (!atConsole && MachineAccount.Load(settings.Id) is { } account)
-			session = new(settings.Width, settings.Height, 100, account.User, account.Password, "0x00000409");
+			session = new(settings.Width, settings.Height, 100, account.User, account.Password,
+				$"0x{System.Globalization.CultureInfo.CurrentCulture.KeyboardLayoutId:X8}");
 		desktop!.Connect(atConsole ? HyperVMachine.ConsolePipeFor(settings.Id) : HyperVMachine.EnhancedPipeFor(settings.Id), session);
 	}
 
-	/// <summary>Takes DrataFen Display's connections until the window closes.</summary>
-	private Socket? ListenForDisplay(GuestDisplay display)
+	/// <summary>
+	/// Takes the guest's devices' connections until the window closes: DrataFen Display's and the
+	/// shared folders', each known by the hello it opens with.
+	/// </summary>
+	private Socket? ListenForDevices()
 	{
 		var socket = new Socket((AddressFamily)34, SocketType.Stream, (ProtocolType)1);
 		try
 		{
 			socket.Bind(new GuestTools.HyperVEndPoint(settings.Id, HyperVMachine.DisplayService));
-			socket.Listen(1);
+			socket.Listen(4);
 		}
 		catch (SocketException failed)
 		{
 			socket.Dispose();
-			Log("DrataFen Display's connection couldn't be listened for: " + failed.Message);
+			Log("The VM's display and shared folders couldn't be listened for: " + failed.Message);
 			return null;
 		}
 		new Thread(() =>
@@ -152,13 +174,22 @@ internal sealed partial class MachineWindow : ChromeWindow
 				Socket accepted;
 				try { accepted = socket.Accept(); }
 				catch (Exception e) when (e is SocketException or ObjectDisposedException) { return; }
-				var hello = new byte[8];
-				try { GuestDevices.Read(accepted, hello); }
-				catch (Exception e) when (e is SocketException or IOException) { accepted.Dispose(); continue; }
-				new Thread(() => display.Serve(accepted, hello)) { IsBackground = true, Name = "DrataFen Display" }.Start();
+				new Thread(() => Serve(accepted)) { IsBackground = true, Name = "The VM's devices" }.Start();
 			}
-		}) { IsBackground = true, Name = "DrataFen Display's connections" }.Start();
+		}) { IsBackground = true, Name = "The VM's devices' connections" }.Start();
 		return socket;
+	}
+
+	/// <summary>Serves one of the guest's devices, as its hello says, until it ends.</summary>
+	private void Serve(Socket accepted)
+	{
+		var hello = new byte[16];
+		try { GuestDevices.Read(accepted, hello); }
+		catch (Exception e) when (e is SocketException or IOException) { accepted.Dispose(); return; }
+		var magic = BitConverter.ToUInt32(hello, 0);
+		if (magic == GuestDisplay.Hello && display is not null) display.Serve(accepted, hello);
+		else if (magic == SharedFolderServer.Hello && BitConverter.ToUInt32(hello, 4) == 0) folders.Serve(accepted, hello);
+		else accepted.Dispose();
 	}
 
 	/// <summary>Draws what DrataFen Display changed.</summary>
@@ -178,14 +209,15 @@ internal sealed partial class MachineWindow : ChromeWindow
 
 	protected override void OnClosed(EventArgs e)
 	{
-		Open.Remove(settings.Id);
+		Opened.Remove(settings.Id);
 		pipe.Dispose();
 		files.End();
 		tools.Dispose();
 		desktop?.Dispose();
 		display?.Dispose();
-		displayListener?.Dispose();
+		devicesListener?.Dispose();
 		maskIdle.Stop();
+		passwordCheck.Stop();
 		base.OnClosed(e);
 	}
 
@@ -218,7 +250,7 @@ internal sealed partial class MachineWindow : ChromeWindow
 
 	/// <summary>The open window of a machine, on its UI thread; none answers as the result an agent reads.</summary>
 	private static Task<T> On<T>(Guid machine, Func<MachineWindow, Task<T>> act, Func<T> closed) =>
-		Application.Current.Dispatcher.InvokeAsync(() => Open.TryGetValue(machine, out var window) ? act(window) : Task.FromResult(closed())).Task.Unwrap();
+		Application.Current.Dispatcher.InvokeAsync(() => Opened.TryGetValue(machine, out var window) ? act(window) : Task.FromResult(closed())).Task.Unwrap();
 
 	private static JsonObject Result(string result, string? message = null) => new() { ["result"] = result, ["message"] = message };
 
@@ -254,8 +286,8 @@ internal sealed partial class MachineWindow : ChromeWindow
 	private string SetMask(MaskState state, string? message, int idleSeconds)
 	{
 		// A user who took input back keeps it until an agent masks again.
-		maskState = state;
 		mask.Visibility = state == MaskState.On ? Visibility.Visible : Visibility.Collapsed;
+		screen.IsEnabled = state != MaskState.On;
 		maskMessage.Text = message ?? Locale.Localized("MaskMessage");
 		maskIdle.Stop();
 		if (state == MaskState.On && idleSeconds > 0)
@@ -341,7 +373,7 @@ internal sealed partial class MachineWindow : ChromeWindow
 		tools.Connected += done;
 		try
 		{
-			await Keys(["key escape", "wait 1000", "text " + account.Password, "key enter"]);
+			await Keys(["key space", "wait 1000", "text " + account.Password, "key enter"]);
 			// Windows takes a while to sign in and start DrataFen Tools.
 			if (tools.IsConnected && await Prompt() is not ("lock" or "sign-in") || await Task.WhenAny(connected.Task, Task.Delay(TimeSpan.FromSeconds(60))) == connected.Task)
 				return Result("signedIn");
