@@ -1,0 +1,168 @@
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Text.Json.Nodes;
+using DrataFen.Source.Containers;
+using Xunit;
+
+namespace DrataFen.Tests.Engine;
+
+/// <summary>
+/// Requests as a client writes them, parsed and answered by the engine's own connection loop.
+/// The VM is never started: these routes answer from the engine's state.
+/// </summary>
+public sealed class RouterTests : IDisposable
+{
+	private readonly DirectoryInfo root = Directory.CreateTempSubdirectory();
+	private readonly DockerEngine engine;
+
+	public RouterTests()
+	{
+		var paths = new ContainerPaths(root.FullName);
+		Directory.CreateDirectory(paths.Logs);
+		engine = new DockerEngine(paths, (ContainerVM)RuntimeHelpers.GetUninitializedObject(typeof(ContainerVM)));
+	}
+
+	public void Dispose() => root.Delete(true);
+
+	/// <summary>The engine's answers to what was sent, in order: status and body.</summary>
+	private List<(int Status, string Body)> Send(params string[] requests)
+	{
+		var stream = new HttpParserTests.Duplex(string.Concat(requests));
+		engine.Serve(stream, "a test");
+		var answers = new List<(int, string)>();
+		var text = stream.Text;
+		while (text.Length > 0)
+		{
+			var head = text[..text.IndexOf("\r\n\r\n", StringComparison.Ordinal)];
+			text = text[(head.Length + 4)..];
+			var status = int.Parse(head.Split(' ')[1]);
+			var length = head.Split("\r\n").FirstOrDefault(line => line.StartsWith("Content-Length: "))?["Content-Length: ".Length..];
+			var body = "";
+			if (length != null) { body = text[..int.Parse(length)]; text = text[body.Length..]; }
+			else if (head.Contains("Transfer-Encoding: chunked"))
+			{
+				var end = text.IndexOf("0\r\n\r\n", StringComparison.Ordinal);
+				body = text[..end];
+				text = text[(end + 5)..];
+			}
+			answers.Add((status, body));
+		}
+		return answers;
+	}
+
+	private static string Get(string path) => $"GET {path} HTTP/1.1\r\nHost: docker\r\n\r\n";
+	private static string Post(string path, string json = "") => $"POST {path} HTTP/1.1\r\nHost: docker\r\nContent-Type: application/json\r\nContent-Length: {Encoding.UTF8.GetByteCount(json)}\r\n\r\n{json}";
+	private static string Delete(string path) => $"DELETE {path} HTTP/1.1\r\nHost: docker\r\n\r\n";
+	private static string Message(string body) => JsonNode.Parse(body)!["message"]!.GetValue<string>();
+
+	private DockerContainer Add(string name)
+	{
+		var container = DockerContainer.FromRecord(new JsonObject
+		{
+			["Id"] = DockerID.Make(), ["Name"] = name, ["Image"] = "alpine", ["ImageID"] = "sha256:" + DockerID.Make(), ["State"] = "exited",
+		}, engine)!;
+		lock (engine.Lock) engine.Containers[container.Id] = container;
+		return container;
+	}
+
+	[Fact]
+	public void AnswersTheSystemRoutesAndUnknownPaths()
+	{
+		var answers = Send(Get("/_ping"), Get("/v1.47/version"), Get("/v1.47/nothing/here"));
+
+		Assert.Equal((200, "OK"), answers[0]);
+		Assert.Equal(HttpConnection.ApiVersion, JsonNode.Parse(answers[1].Body)!["ApiVersion"]!.GetValue<string>());
+		Assert.Equal(404, answers[2].Status);
+		Assert.Contains("GET /nothing/here", File.ReadAllText(engine.Paths.Unsupported));
+	}
+
+	[Fact]
+	public void ContainerRoutesFindByNameAndPrefixAndRefuseWhatTheyCant()
+	{
+		var web = Add("web");
+		Add("db");
+
+		var answers = Send(
+			Get("/v1.47/containers/json?all=1&filters=" + Uri.EscapeDataString("{\"name\":[\"web\"]}")),
+			Get($"/containers/{web.Id[..10]}/json"),
+			Post("/containers/web/rename?name=db"),
+			Get("/containers/nope/json"),
+			Post("/containers/web/rename?name=-bad"));
+
+		Assert.Equal(200, answers[0].Status);
+		Assert.Equal([web.Id], JsonNode.Parse(answers[0].Body)!.AsArray().Select(item => item!["Id"]!.GetValue<string>()));
+		Assert.Equal("/web", JsonNode.Parse(answers[1].Body)!["Name"]!.GetValue<string>());
+		Assert.Equal(409, answers[2].Status);
+		Assert.Contains("\"/db\" is already in use", Message(answers[2].Body));
+		Assert.Equal((404, "No such container: nope"), (answers[3].Status, Message(answers[3].Body)));
+		Assert.Equal(400, answers[4].Status);
+		Assert.Equal("web", web.Name);
+	}
+
+	[Fact]
+	public void NetworkRoutesListThePredefinedAndRefuseUnknownOrTakenNames()
+	{
+		var answers = Send(
+			Get("/networks?filters=" + Uri.EscapeDataString("{\"type\":[\"builtin\"]}")),
+			Get("/networks/nope"),
+			Post("/networks/create", "{\"Name\":\"bridge\"}"),
+			Delete("/networks/host"),
+			Post("/networks/nope/connect", "{\"Container\":\"web\"}"));
+
+		Assert.Equal(["bridge", "host", "none"], JsonNode.Parse(answers[0].Body)!.AsArray().Select(item => item!["Name"]!.GetValue<string>()));
+		Assert.Equal((404, "network nope not found"), (answers[1].Status, Message(answers[1].Body)));
+		Assert.Equal((409, "network with name bridge already exists"), (answers[2].Status, Message(answers[2].Body)));
+		Assert.Equal(403, answers[3].Status);
+		Assert.Equal(404, answers[4].Status);
+	}
+
+	[Fact]
+	public void VolumeRoutesCreateListAndRefuse()
+	{
+		var answers = Send(
+			Post("/volumes/create", "{\"Name\":\"data\",\"Labels\":{\"a\":\"b\"}}"),
+			Get("/volumes?filters=" + Uri.EscapeDataString("{\"label\":[\"a=b\"]}")),
+			Get("/volumes/nope"),
+			Post("/volumes/create", "{\"Name\":\"-x\"}"));
+
+		Assert.Equal(201, answers[0].Status);
+		Assert.Equal("data", JsonNode.Parse(answers[1].Body)!["Volumes"]![0]!["Name"]!.GetValue<string>());
+		Assert.Equal((404, "get nope: no such volume"), (answers[2].Status, Message(answers[2].Body)));
+		Assert.Equal(400, answers[3].Status);
+		// Kept in state.json, which a new engine reads.
+		Assert.Contains("\"data\"", File.ReadAllText(engine.Paths.State));
+	}
+
+	[Fact]
+	public void ExecRoutesRefuseUnknownSessionsAndStoppedContainers()
+	{
+		Add("web");
+
+		var answers = Send(
+			Get("/exec/nope/json"),
+			Post("/containers/web/exec", "{\"Cmd\":[\"ls\"]}"),
+			Post("/containers/web/exec", "{}"));
+
+		Assert.Equal((404, "No such exec instance: nope"), (answers[0].Status, Message(answers[0].Body)));
+		Assert.Equal(409, answers[1].Status);
+		Assert.Contains("is not running", Message(answers[1].Body));
+		Assert.Equal((400, "No exec command specified"), (answers[2].Status, Message(answers[2].Body)));
+	}
+
+	[Fact]
+	public void EventsStreamWhatTheEngineDidAndMatchTheFilters()
+	{
+		var since = DateTime.UtcNow.AddSeconds(-1);
+		Send(Post("/volumes/create", "{\"Name\":\"data\"}"));
+		engine.Emit("container", "start", "abc", new Dictionary<string, string> { ["name"] = "web" });
+		var until = DateTime.UtcNow.AddSeconds(1);
+		var range = $"since={(since - DateTime.UnixEpoch).TotalSeconds:0.000}&until={(until - DateTime.UnixEpoch).TotalSeconds:0.000}";
+
+		var answer = Send(Get("/events?" + range + "&filters=" + Uri.EscapeDataString("{\"type\":[\"volume\"]}"))).Single();
+
+		Assert.Equal(200, answer.Status);
+		Assert.Contains("\"Action\":\"create\"", answer.Body);
+		Assert.Contains("\"ID\":\"data\"", answer.Body);
+		Assert.DoesNotContain("\"container\"", answer.Body);
+	}
+}
