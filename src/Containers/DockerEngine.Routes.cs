@@ -296,6 +296,7 @@ internal sealed partial class DockerEngine
             ["ContainersRunning"] = running,
             ["ContainersPaused"] = paused,
             ["ContainersStopped"] = total - running - paused,
+            ["Images"] = Images.All.Count,
             ["Driver"] = "overlayfs",
             ["OperatingSystem"] = "DrataFen",
             ["OSType"] = "linux",

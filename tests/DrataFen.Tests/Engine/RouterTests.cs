@@ -99,6 +99,41 @@ public sealed class RouterTests : IDisposable
 		Assert.Equal("web", web.Name);
 	}
 
+	// An image in the store, as a pull leaves it: its config blob and its entry in images.json.
+	private void Image(string tag)
+	{
+		var config = Encoding.UTF8.GetBytes("{\"config\":{\"Cmd\":[\"sh\"],\"Env\":[\"A=1\"]}}");
+		var id = ImageStore.ContentDigest(config);
+		Directory.CreateDirectory(engine.Paths.Blobs);
+		File.WriteAllBytes(engine.Paths.Blob(id), config);
+		File.WriteAllText(engine.Paths.Images, new JsonArray(new JsonObject { ["Id"] = id, ["RepoTags"] = new JsonArray(tag) }).ToJsonString());
+	}
+
+	[Fact]
+	public void CreateMakesAContainerAndRefusesATakenNameAMissingImageOrNetwork()
+	{
+		Image("alpine:latest");
+
+		var answers = Send(
+			Post("/v1.47/containers/create?name=web", "{\"Image\":\"alpine\",\"Labels\":{\"a\":\"b\"}}"),
+			Post("/v1.47/containers/create?name=web", "{\"Image\":\"alpine\"}"),
+			Post("/v1.47/containers/create", "{\"Image\":\"nginx\"}"),
+			Post("/v1.47/containers/create", "{\"Image\":\"alpine\",\"NetworkingConfig\":{\"EndpointsConfig\":{\"backend\":{}}}}"),
+			Get("/v1.47/containers/web/json"));
+
+		Assert.Equal(201, answers[0].Status);
+		var id = JsonNode.Parse(answers[0].Body)!["Id"]!.GetValue<string>();
+		Assert.Equal(409, answers[1].Status);
+		Assert.Contains($"is already in use by container \"{id}\"", Message(answers[1].Body));
+		Assert.Equal((404, "No such image: nginx"), (answers[2].Status, Message(answers[2].Body)));
+		Assert.Equal((404, "network backend not found"), (answers[3].Status, Message(answers[3].Body)));
+		var inspected = JsonNode.Parse(answers[4].Body)!;
+		Assert.Equal(id, inspected["Id"]!.GetValue<string>());
+		Assert.Equal("created", inspected["State"]!["Status"]!.GetValue<string>());
+		Assert.Equal(["sh"], inspected["Config"]!["Cmd"]!.AsArray().Select(item => item!.GetValue<string>()));
+		Assert.Single(engine.Containers);
+	}
+
 	[Fact]
 	public void NetworkRoutesListThePredefinedAndRefuseUnknownOrTakenNames()
 	{
