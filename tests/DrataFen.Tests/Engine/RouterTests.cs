@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -182,6 +184,28 @@ public sealed class RouterTests : IDisposable
 		Assert.Equal(409, answers[1].Status);
 		Assert.Contains("is not running", Message(answers[1].Body));
 		Assert.Equal((400, "No exec command specified"), (answers[2].Status, Message(answers[2].Body)));
+	}
+
+	// A client that leaves an open events stream frees the connection: the stream doesn't wait for
+	// an event to find out.
+	[Fact]
+	public async Task AnEventsStreamEndsWhenItsClientLeaves()
+	{
+		using var listener = new TcpListener(IPAddress.Loopback, 0);
+		listener.Start();
+		using var client = new TcpClient();
+		await client.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+		var accepted = await listener.AcceptSocketAsync();
+		var serving = Task.Run(() => engine.Serve(new NetworkStream(accepted, ownsSocket: true), "a test"));
+		var stream = client.GetStream();
+		await stream.WriteAsync(Encoding.ASCII.GetBytes(Get("/events")));
+		var head = new byte[12];
+		await stream.ReadExactlyAsync(head);
+		Assert.Equal("HTTP/1.1 200", Encoding.ASCII.GetString(head));
+
+		client.Client.Shutdown(SocketShutdown.Send);
+
+		await serving.WaitAsync(TimeSpan.FromSeconds(20));
 	}
 
 	[Fact]
