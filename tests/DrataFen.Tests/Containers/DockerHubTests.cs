@@ -61,4 +61,15 @@ public class DockerHubTests : IDisposable
 	{
 		Assert.Empty(actions.ImageTags("acme/nothing", "").Tags);
 	}
+
+	// While Containers is off, the MCP tools still search Docker Hub, and a tool that acts says it's off.
+	[Fact]
+	public void ToolsSearchWhileContainersIsOff()
+	{
+		var tools = new ContainerTools(paths: new ContainerPaths(Path.GetTempPath()), isTurnedOn: () => false);
+		ContainerTools.Answer answer = tools.Call("dratafen_search_images", new JsonObject { ["query"] = "redis" });
+		Assert.Equal(2, answer.Value["images"]!.AsArray().Count);
+		var failure = Assert.Throws<ContainerToolFailure>(() => tools.Call("dratafen_start_container", new JsonObject { ["container"] = "web" }));
+		Assert.StartsWith("Containers is off", failure.Message);
+	}
 }
