@@ -113,7 +113,7 @@ public partial class MachinesContentView : UserControl
 	}
 
 	// The VM's own window.
-	static void ShowWindow(MachineRowModel row) => MachineWindow.Show(row.Folder);
+	static void ShowWindow(MachineRowModel row) => MachineWindow.Open(row.Folder);
 
 	// Copies the VM beside itself under a new name, listed as being made until its disk is copied.
 	async void Clone(MachineRowModel row)
