@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO.Pipes;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using DrataFen.Source.Agents;
@@ -116,6 +117,19 @@ namespace DrataFen.Tests.Agents
 			var errors = process.StandardError.ReadToEndAsync();
 			await process.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(60));
 			return (process.ExitCode, await output, await errors);
+		}
+
+		// Serves a pipe of the agent's (its pipes are under its Home: the test serves DrataFen's other end) one connection after another until stop.
+		public static async Task Serve(string path, Func<Stream, Task> each, CancellationToken stop)
+		{
+			while (!stop.IsCancellationRequested)
+			{
+				var pipe = new NamedPipeServerStream(path, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+					PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+				try { await pipe.WaitForConnectionAsync(stop); }
+				catch (OperationCanceledException) { pipe.Dispose(); return; }
+				_ = Task.Run(async () => { using (pipe) await each(pipe); });
+			}
 		}
 
 		public void Dispose()

@@ -26,19 +26,6 @@ public class GuestControlTests
 		public void StopContainers(Guid id, string user) => throw new NotSupportedException();
 	}
 
-	// Serves a pipe of the agent's (its pipes are under its Home) one connection after another until stop.
-	static async Task Serve(string path, Func<Stream, Task> each, CancellationToken stop)
-	{
-		while (!stop.IsCancellationRequested)
-		{
-			var pipe = new NamedPipeServerStream(path, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
-				PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-			try { await pipe.WaitForConnectionAsync(stop); }
-			catch (OperationCanceledException) { pipe.Dispose(); return; }
-			_ = Task.Run(async () => { using (pipe) await each(pipe); });
-		}
-	}
-
 	// A 2560×1440 screen, read as a tree: Notepad's window with an edit box, a button inside it.
 	const string Tree = """
 		{"screen":[2560,1440],"ms":12,"windows":[{"id":"1a2b","app":"Notepad","title":"notes.txt - Notepad","rect":[0,0,1280,720],"focused":true,
@@ -59,9 +46,9 @@ public class GuestControlTests
 		});
 		using var stop = new CancellationTokenSource();
 		var input = new List<string>();
-		var service = Serve(Path.Combine(agent.Home, "CoreFxPipe_" + MachineService.PipeName),
+		var service = AgentProcess.Serve(Path.Combine(agent.Home, "CoreFxPipe_" + MachineService.PipeName),
 			pipe => Task.Run(() => MachineService.Serve(pipe, "S-1-5-21-1-2-3-1001", check => check(), new Running())), stop.Token);
-		var window = Serve(Path.Combine(agent.Home, "CoreFxPipe_" + GuestTools.PipeFor(Id)), async pipe =>
+		var window = AgentProcess.Serve(Path.Combine(agent.Home, "CoreFxPipe_" + GuestTools.PipeFor(Id)), async pipe =>
 		{
 			var request = JsonNode.Parse(await new StreamReader(pipe, Encoding.UTF8).ReadLineAsync() ?? "{}")!;
 			var answer = (string?)request["op"] switch
