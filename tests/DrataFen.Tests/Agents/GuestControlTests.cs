@@ -26,6 +26,25 @@ public class GuestControlTests
 		public void StopContainers(Guid id, string user) => throw new NotSupportedException();
 	}
 
+	// DrataFen with a Windows VM that DrataFen Service says runs, whose window answers each request with what window gives.
+	static AgentProcess RunningVm(Func<JsonNode, string> window, CancellationToken stop)
+	{
+		var agent = new AgentProcess(["--mcp"], prepare: data =>
+		{
+			var folder = Path.Combine(data, "Virtual Machines", "Windows");
+			Directory.CreateDirectory(folder);
+			File.WriteAllText(Path.Combine(folder, "Machine.json"), $$"""{"Name":"Windows","Disk":"Disk.vhdx","Id":"{{Id}}"}""");
+		});
+		_ = AgentProcess.Serve(Path.Combine(agent.Home, "CoreFxPipe_" + MachineService.PipeName),
+			pipe => Task.Run(() => MachineService.Serve(pipe, "S-1-5-21-1-2-3-1001", check => check(), new Running())), stop);
+		_ = AgentProcess.Serve(Path.Combine(agent.Home, "CoreFxPipe_" + GuestTools.PipeFor(Id)), async pipe =>
+		{
+			var request = JsonNode.Parse(await new StreamReader(pipe, Encoding.UTF8).ReadLineAsync() ?? "{}")!;
+			await new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true }.WriteLineAsync(window(request));
+		}, stop);
+		return agent;
+	}
+
 	// A 2560×1440 screen, read as a tree: Notepad's window with an edit box, a button inside it.
 	const string Tree = """
 		{"screen":[2560,1440],"ms":12,"windows":[{"id":"1a2b","app":"Notepad","title":"notes.txt - Notepad","rect":[0,0,1280,720],"focused":true,
@@ -38,29 +57,18 @@ public class GuestControlTests
 	[Fact]
 	public async Task TreeReferencesAreWhereActClicks()
 	{
-		using var agent = new AgentProcess(["--mcp"], prepare: data =>
-		{
-			var folder = Path.Combine(data, "Virtual Machines", "Windows");
-			Directory.CreateDirectory(folder);
-			File.WriteAllText(Path.Combine(folder, "Machine.json"), $$"""{"Name":"Windows","Disk":"Disk.vhdx","Id":"{{Id}}"}""");
-		});
 		using var stop = new CancellationTokenSource();
 		var input = new List<string>();
-		var service = AgentProcess.Serve(Path.Combine(agent.Home, "CoreFxPipe_" + MachineService.PipeName),
-			pipe => Task.Run(() => MachineService.Serve(pipe, "S-1-5-21-1-2-3-1001", check => check(), new Running())), stop.Token);
-		var window = AgentProcess.Serve(Path.Combine(agent.Home, "CoreFxPipe_" + GuestTools.PipeFor(Id)), async pipe =>
+		using var agent = RunningVm(request =>
 		{
-			var request = JsonNode.Parse(await new StreamReader(pipe, Encoding.UTF8).ReadLineAsync() ?? "{}")!;
-			var answer = (string?)request["op"] switch
+			if ((string?)request["op"] == "input") lock (input) input.AddRange(request["lines"]!.AsArray().Select(line => (string)line!));
+			return (string?)request["op"] switch
 			{
 				"status" => """{"connected":true,"version":"0.80","features":["screen-tree"]}""",
 				"tree" => $$"""{"tree":{{Tree.ReplaceLineEndings("")}}}""",
 				"input" => "{}",
 				_ => """{"error":"not here"}""",
 			};
-			if ((string?)request["op"] == "input") lock (input) input.AddRange(request["lines"]!.AsArray().Select(line => (string)line!));
-			var writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true };
-			await writer.WriteLineAsync(answer);
 		}, stop.Token);
 
 		var (tree, treeError) = await agent.Call("dratafen_tree", new JsonObject { ["vm"] = "Windows", ["shell"] = false });
@@ -78,6 +86,36 @@ public class GuestControlTests
 		});
 		Assert.False(actError, acted);
 		lock (input) Assert.Equal(["click 1240 20 left 1"], input);
+		stop.Cancel();
+	}
+
+	// dratafen_copy_in shares the file's folder with the VM, read only, while the guest's own command (through the window)
+	// copies it, and answers where it landed; the share goes once the copy is done.
+	[Fact]
+	public async Task CopyInSharesTheFolderWhileTheGuestCopies()
+	{
+		using var stop = new CancellationTokenSource();
+		string machine = "";
+		JsonNode? shared = null, command = null;
+		using var agent = RunningVm(request =>
+		{
+			command = request.DeepClone();
+			shared = JsonNode.Parse(File.ReadAllText(machine))!["SharedFolders"]?.DeepClone();
+			return """{"exitCode":0,"output":"C:\\Users\\me\\Desktop\\notes.txt\r\n","errors":""}""";
+		}, stop.Token);
+		machine = Path.Combine(agent.AppData, "Virtual Machines", "Windows", "Machine.json");
+		var from = Path.Combine(agent.Home, "notes.txt");
+		File.WriteAllText(from, "hello");
+
+		var (text, isError) = await agent.Call("dratafen_copy_in", new JsonObject { ["vm"] = "Windows", ["from"] = from, ["path"] = "Desktop" });
+		Assert.False(isError, text);
+		Assert.Equal("C:\\Users\\me\\Desktop\\notes.txt", (string?)JsonNode.Parse(text)!["to"]);
+		Assert.Equal("powershell.exe", (string?)command!["command"]);
+		var share = Assert.Single(shared!.AsArray())!;
+		Assert.Equal(Path.GetDirectoryName(from), (string?)share["Path"]);
+		Assert.True((bool?)share["ReadOnly"]);
+		Assert.Contains((string)share["Name"]!, (string?)command["args"]![3]);
+		Assert.Empty(JsonNode.Parse(File.ReadAllText(machine))!["SharedFolders"]!.AsArray());
 		stop.Cancel();
 	}
 }
