@@ -47,7 +47,7 @@ internal sealed class ContainerVM
     /// </summary>
     private const ProtocolType Raw = ProtocolType.Icmp;
 
-    private static readonly Guid Id = DrataFen.Source.Machines.MachineService.ContainersId(WindowsIdentity.GetCurrent().User);
+    private static readonly Guid Id = DrataFen.Source.Machines.MachineService.ContainersId(OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent().User : null);
 
     public enum VmState
     {
