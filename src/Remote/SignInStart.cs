@@ -1,9 +1,8 @@
 using System.IO;
-using System.Text.Json;
-using System.Text.Json.Nodes;
 using System.Threading;
 using DrataFen.Source.Machines;
 using DrataFen.Source.Windows.Library.Machines;
+using DrataFen.Source.Windows.Machine;
 using Microsoft.Win32;
 
 namespace DrataFen.Source.Remote;
@@ -36,14 +35,7 @@ internal static class SignInStart
     public static IReadOnlyList<string> MachinesAtSignIn() =>
         [.. MachineFolders.Locations().Where(Directory.Exists)
             .SelectMany(Directory.GetDirectories)
-            .Where(StartsAtSignIn)];
-
-    /// <summary>Machine.json's StartAtSignIn, as MachineOptions.StartsAtSignIn reads it: only a JSON true counts.</summary>
-    private static bool StartsAtSignIn(string folder)
-    {
-        try { return JsonNode.Parse(File.ReadAllText(Path.Combine(folder, "Machine.json"))) is JsonObject machine && (bool?)machine["StartAtSignIn"] == true; }
-        catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException) { return false; }
-    }
+            .Where(MachineOptions.StartsAtSignIn)];
 
     /// <summary>Starts the VMs marked to start at sign-in, one after another, off the UI's thread.</summary>
     public static void StartMachines()
