@@ -25,7 +25,7 @@ internal static partial class AgentTools
             locations.Add(new JsonObject
             {
                 ["path"] = location,
-                ["vmpalsOwn"] = string.Equals(location, FilePaths.Machines, StringComparison.OrdinalIgnoreCase),
+                ["dratafenOwn"] = string.Equals(location, FilePaths.Machines, StringComparison.OrdinalIgnoreCase),
                 ["available"] = Directory.Exists(location),
                 ["freeGB"] = freeBytes / (1024 * 1024 * 1024)
             });
