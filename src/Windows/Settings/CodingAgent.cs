@@ -77,7 +77,7 @@ namespace DrataFen.Source.Windows.Settings
                     // This only checks that the table mentions the command as a quoted TOML
                     // string, with the same escaping SetUp writes. Any other value under the
                     // header counts as pointing elsewhere.
-                    return table.Contains(TomlString(Command)) ? AgentSetup.Set : AgentSetup.Other;
+                    return table.Contains(TomlString(Command)) ? AgentSetup.Current : AgentSetup.Outdated;
                 }
 
                 // A missing key, a missing entry, or an entry that is not an object all count as
@@ -92,7 +92,7 @@ namespace DrataFen.Source.Windows.Settings
                 var command = entry["command"] is JsonArray array ? array.FirstOrDefault()?.GetValue<string>() : entry["command"]?.GetValue<string>();
                 // Paths on Windows compare without regard to case, so a command differing only in
                 // case still counts as set.
-                return string.Equals(command, Command, System.StringComparison.OrdinalIgnoreCase) ? AgentSetup.Set : AgentSetup.Other;
+                return string.Equals(command, Command, System.StringComparison.OrdinalIgnoreCase) ? AgentSetup.Current : AgentSetup.Outdated;
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException)
             {

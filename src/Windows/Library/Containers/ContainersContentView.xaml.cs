@@ -356,53 +356,9 @@ public partial class ContainersContentView : UserControl
         var listed = new HashSet<string>();
         var titled = new HashSet<string>();
 
-        // Running ones first and separated, then what's stopped (#11.6).
-        foreach (var (key, title, containers) in new[]
-        {
-            ("running", Locale.Localized("ContainersHeadingRunning"), store.Containers.Where(container => container.IsRunning).ToList()),
-            ("stopped", Locale.Localized("ContainersHeadingStopped"), store.Containers.Where(container => !container.IsRunning).ToList()),
-        })
-        {
-            // Empty groups get no heading, so "Stopped" doesn't appear with nothing under it.
-            if (containers.Count == 0) continue;
-
-            items.Add(Heading(key, title, null, false, 0, titled));
-
-            // Project members are gathered up front. The whole project is then placed where its
-            // first member appears, keeping store order otherwise.
-            var inProject = containers.Where(container => container.ComposeProject is not null)
-                .GroupBy(container => container.ComposeProject).ToDictionary(group => group.Key, group => group.ToList());
-            var openedProject = new HashSet<string>();
-            foreach (var container in containers)
-            {
-                if (container.ComposeProject is { } project)
-                {
-                    // Later members of a project already emitted are skipped, because the group
-                    // was added in full at its first member.
-                    if (!openedProject.Add(project)) continue;
-                    // The key includes running/stopped, so one project can be collapsed separately
-                    // in each section.
-                    var subkey = $"{key} project {project}";
-                    var isCollapsed = collapsed.Contains(subkey);
-                    items.Add(Heading(subkey, project, project, isCollapsed, inProject[project].Count, titled));
-                    foreach (var member in inProject[project])
-                    {
-                        // Collapsed members still go into order, so a hidden selection isn't
-                        // treated as gone in Update.
-                        ids.Add(member.Id);
-                        // Row is called even for hidden members, so their models stay cached and
-                        // marked as listed.
-                        var memberRow = Row(member, busy, subkey, listed);
-                        if (!isCollapsed) items.Add(memberRow);
-                    }
-                }
-                else
-                {
-                    ids.Add(container.Id);
-                    items.Add(Row(container, busy, null, listed));
-                }
-            }
-        }
+        ContainerHeadingModel.Group(store.Containers, collapsed, items, ids,
+            (key, title, project, isCollapsed, count) => Heading(key, title, project, isCollapsed, count, titled),
+            (container, group) => Row(container, busy, group, listed));
 
         // Cached models for containers or headings no longer listed are dropped. A returning
         // container gets a fresh model.

@@ -445,8 +445,7 @@ public partial class AddComputerWindow : ChromeWindow
         {
             var hello = await Task.Run(() =>
             {
-                using var link = new ComputerLink(computer, ComputerSession.Credential(computer, password));
-                link.Log = RemoteLog.Write;
+                using var link = new ComputerLink(computer, ComputerSession.Credential(computer, password)) { Log = RemoteLog.Write };
                 // Cancelling closes the link, which is what unblocks a Connect in progress. Being
                 // declared after the link, the registration is disposed before it.
                 using var stop = cancel.Token.Register(link.Close);
