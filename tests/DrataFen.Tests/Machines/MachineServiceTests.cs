@@ -7,7 +7,10 @@ namespace DrataFen.Tests.Machines;
 
 // The app's calls to DrataFen Service, through its own client and the service's own dispatcher,
 // over the service's pipe, which the test holds. Hyper-V itself is left out: a host that notes
-// what it was asked stands in for it.
+// what it was asked stands in for it. Other tests reach the same pipe through the program's own
+// calls, so these run alone.
+[CollectionDefinition(nameof(MachineServiceTests), DisableParallelization = true)]
+[Collection(nameof(MachineServiceTests))]
 public class MachineServiceTests
 {
 	const string User = "S-1-5-21-1-2-3-1001";
