@@ -40,9 +40,10 @@ internal static class ComputerCopies
     /// <summary>
     /// Copies a file or a folder of this PC, or with <paramref name="contents"/> what's in a folder, to
     /// <paramref name="path"/> on the computer, and returns where it landed there. Throws when the computer
-    /// refuses, the connection ends, or the copy is cancelled.
+    /// refuses, the connection ends, or the copy is cancelled. Without a path it is a drop, which the
+    /// computer puts on its desktop.
     /// </summary>
-    public static string In(ComputerLink link, string source, string path, bool contents,
+    public static string In(ComputerLink link, string source, string? path, bool contents,
                             Action<long, long> progress, CancellationToken cancel)
     {
         List<Item> items = Items(source, contents);
@@ -110,10 +111,10 @@ internal static class ComputerCopies
         }) { IsBackground = true, Name = "DrataFen agent copy in" }.Start();
         try
         {
-            channel.Send($"copy-in {id} {Encoded(path)} {(contents ? 'c' : '-')}");
+            if (path is not null) channel.Send($"copy-in {id} {Encoded(path)} {(contents ? 'c' : '-')}");
             // Nothing is sent until the computer answers "ok", so a refusal stops the copy before
             // any data moves.
-            Wait(() => begun);
+            Wait(() => begun || path is null);
             long moved = 0;
             progress(0, total);
             byte[] buffer = new byte[Chunk];
@@ -156,7 +157,7 @@ internal static class ComputerCopies
             progress(total, total);
             // The computer's own landed path is preferred; a "done" without it, or with bad
             // base64, falls back to the asked-for path.
-            return landed ?? path;
+            return landed ?? path ?? "";
         }
         finally
         {

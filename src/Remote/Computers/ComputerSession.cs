@@ -441,6 +441,12 @@ internal sealed partial class ComputerSession : IDisposable
 
     public void TryAgain() => Start(watch);
 
+    /// Send files dropped on the window, one drop each, onto the computer's desktop.
+    public Task Drop(IReadOnlyList<string> paths) => link is not { } opened ? Task.CompletedTask : Task.Run(() =>
+    {
+        foreach (var path in paths) ComputerCopies.In(opened, path, null, false, (_, _) => { }, CancellationToken.None);
+    });
+
     private void Set(Phases phase, string? message)
     {
         Phase = phase;

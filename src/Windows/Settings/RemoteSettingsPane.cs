@@ -382,7 +382,7 @@ public partial class RemoteSettingsPane : UserControl {
             TailscaleRows.Children.Add(tunnels.WaitsForSignInPage ?
                 Styled(new TextBlock { Text = Locale.Localized("TailscaleOpeningSignInPage"), Margin = new Thickness(0, 8, 0, 0) }, "SettingsDetail") :
                 ActionRow(Locale.Localized("TailscaleSignIn"), Locale.Localized("TailscaleSignInDetail"),
-                          Locale.Localized("SignInEllipsis"), tunnels.SignIn));
+                          Locale.Localized("SignInEllipsis"), () => tunnels.SignIn()));
             break;
         case TunnelPhase.NeedsApproval:
             TailscaleRows.Children.Add(ActionRow(Locale.Localized("TailscaleApprovalDetail"), null,
@@ -398,8 +398,8 @@ public partial class RemoteSettingsPane : UserControl {
                 TailscaleRows.Children.Add(ValueRow("ConnectAccount", account, button: "SignOutEllipsis", action: () => AlertWindow.Show(Window.GetWindow(this),
                     Locale.Localized("TailscaleSignOutTitle"),
                     Locale.Localized("TailscaleSignOutDetail"),
-                    new AlertButton(Locale.Localized("SignOut"), tunnels.SignOut),
-                    new AlertButton(Locale.Localized("Cancel"), isCancel: true))));
+                    new AlertButton(Locale.Localized("SignOut"), () => tunnels.SignOut()),
+                    new AlertButton(Locale.Localized("Cancel"), IsCancel: true))));
             }
             var members = Styled(new CheckBox { Content = Locale.Localized("AnyoneInTailnet"), IsChecked = settings.TailnetMembers, Margin = new Thickness(0, 10, 0, 0) }, "CheckStyle");
             members.Click += async (_, _) => {
@@ -648,7 +648,7 @@ public partial class RemoteSettingsPane : UserControl {
                     remote.DeleteKey();
                     ShowKey();
                 }),
-                new AlertButton(Locale.Localized("Cancel"), isCancel: true));
+                new AlertButton(Locale.Localized("Cancel"), IsCancel: true));
             actions.Children.Add(copy);
             actions.Children.Add(delete);
         }
