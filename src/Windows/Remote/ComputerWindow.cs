@@ -140,10 +140,12 @@ public sealed class ComputerWindow : ChromeWindow
                 Button("Cancel", Close);
                 break;
             default:
+                // The keys go to the computer once the card is gone.
+                if (card.Visibility == Visibility.Visible) Keyboard.Focus(this);
                 card.Visibility = Visibility.Collapsed;
                 // A computer that can be seen but not driven says why, and keeps saying it.
                 if (session.InputProblem is { } problem) Notice(problem, false);
-                Keyboard.Focus(this);
+                else if (!noticeTimer.IsEnabled) notice.Visibility = Visibility.Collapsed;
                 break;
         }
         spinner.Visibility = busy ? Visibility.Visible : Visibility.Collapsed;
