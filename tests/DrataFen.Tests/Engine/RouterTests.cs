@@ -195,12 +195,12 @@ public sealed class RouterTests : IDisposable
 		listener.Start();
 		using var client = new TcpClient();
 		await client.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
-		var accepted = await listener.AcceptSocketAsync();
+		var accepted = await listener.AcceptSocketAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10));
 		var serving = Task.Run(() => engine.Serve(new NetworkStream(accepted, ownsSocket: true), "a test"));
 		var stream = client.GetStream();
 		await stream.WriteAsync(Encoding.ASCII.GetBytes(Get("/events")));
 		var head = new byte[12];
-		await stream.ReadExactlyAsync(head);
+		await stream.ReadExactlyAsync(head).AsTask().WaitAsync(TimeSpan.FromSeconds(10));
 		Assert.Equal("HTTP/1.1 200", Encoding.ASCII.GetString(head));
 
 		client.Client.Shutdown(SocketShutdown.Send);
