@@ -15,25 +15,8 @@ internal sealed class DockerHubStub : IDisposable
 	public DockerHubStub(JsonArray images)
 	{
 		File.WriteAllText(file, images.ToJsonString());
-		string source = Path.Combine(RepositoryRoot(), "stubs", "DockerHub", "hub.cs");
-		ProcessStartInfo start = new("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
-		foreach (string argument in new[] { "run", source, "--", file }) start.ArgumentList.Add(argument);
-		process = Process.Start(start)!;
-		// The first run builds the stand-in, which takes a while; later runs start at once.
-		Task<string?> line = process.StandardOutput.ReadLineAsync();
-		if (!line.Wait(TimeSpan.FromMinutes(3)) || line.Result?.Split(' ') is not ["listening", var port])
-		{
-			Dispose();
-			throw new InvalidOperationException("The Docker Hub stand-in didn't start.");
-		}
+		process = Stubs.Start("stubs/DockerHub/hub.cs", [file], "Docker Hub", out string port);
 		Environment.SetEnvironmentVariable("DRATAFEN_DOCKER_HUB", "http://127.0.0.1:" + port);
-	}
-
-	private static string RepositoryRoot()
-	{
-		for (DirectoryInfo? folder = new(AppContext.BaseDirectory); folder is not null; folder = folder.Parent)
-			if (File.Exists(Path.Combine(folder.FullName, "stubs", "DockerHub", "hub.cs"))) return folder.FullName;
-		throw new InvalidOperationException("No stubs/DockerHub above " + AppContext.BaseDirectory);
 	}
 
 	public void Dispose()

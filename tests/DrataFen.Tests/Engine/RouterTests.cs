@@ -195,7 +195,7 @@ public sealed class RouterTests : IDisposable
 		listener.Start();
 		using var client = new TcpClient();
 		await client.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
-		var accepted = await listener.AcceptSocketAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10));
+		var accepted = await listener.AcceptSocketAsync().WaitAsync(TimeSpan.FromSeconds(10));
 		var serving = Task.Run(() => engine.Serve(new NetworkStream(accepted, ownsSocket: true), "a test"));
 		var stream = client.GetStream();
 		await stream.WriteAsync(Encoding.ASCII.GetBytes(Get("/events")));

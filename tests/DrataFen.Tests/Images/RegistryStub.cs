@@ -21,26 +21,8 @@ internal sealed class RegistryStub : IDisposable
 
 	public RegistryStub(string? account = null)
 	{
-		string source = Path.Combine(RepositoryRoot(), "stubs", "Registry", "registry.cs");
-		ProcessStartInfo start = new("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
-		foreach (string argument in new[] { "run", source, "--", Folder }.Concat(account is null ? [] : ["--user", account]))
-			start.ArgumentList.Add(argument);
-		process = Process.Start(start)!;
-		// The first run builds the stand-in, which takes a while; later runs start at once.
-		Task<string?> line = process.StandardOutput.ReadLineAsync();
-		if (!line.Wait(TimeSpan.FromMinutes(3)) || line.Result?.Split(' ') is not ["listening", var port])
-		{
-			Dispose();
-			throw new InvalidOperationException("The registry stand-in didn't start.");
-		}
+		process = Stubs.Start("stubs/Registry/registry.cs", account is null ? [Folder] : [Folder, "--user", account], "registry", out string port);
 		Port = int.Parse(port);
-	}
-
-	private static string RepositoryRoot()
-	{
-		for (DirectoryInfo? folder = new(AppContext.BaseDirectory); folder is not null; folder = folder.Parent)
-			if (File.Exists(Path.Combine(folder.FullName, "stubs", "Registry", "registry.cs"))) return folder.FullName;
-		throw new InvalidOperationException("No stubs/Registry above " + AppContext.BaseDirectory);
 	}
 
 	/// <summary>An image of one layer holding one file; gives the image id (its config's digest).</summary>
