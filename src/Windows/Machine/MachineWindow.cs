@@ -39,6 +39,7 @@ internal sealed partial class MachineWindow : ChromeWindow
 	private readonly Border mask;
 	private readonly TextBlock maskMessage;
 	private readonly DispatcherTimer maskIdle;
+	private MaskState maskState;
 	private readonly DispatcherTimer passwordCheck;
 	private WriteableBitmap? picture;
 	private readonly Image pictureView = new() { Stretch = Stretch.Uniform };
@@ -271,9 +272,17 @@ internal sealed partial class MachineWindow : ChromeWindow
 	/// <summary>Types the password DrataFen keeps into the credential prompt that has the keyboard, then Return when asked.</summary>
 	public static Task<JsonObject> TypePasswordIn(Guid machine, bool submit) => On(machine, window => window.TypePassword(submit), WindowClosed);
 
+	/// <summary>Types text through the window, as the VM's keyboard would, then a key to submit it when asked: Return unless another is named.</summary>
+	public static Task<JsonObject> TypeTextIn(Guid machine, string text, bool submit, string? returnKey) =>
+		KeysIn(machine, submit ? ["text " + text, "key " + (returnKey ?? "enter")] : ["text " + text]);
+
 	/// <summary>Masks the screen against the user's input while an agent works, or takes the mask off: the state it's in.</summary>
 	public static string MaskIn(Guid machine, bool on, string? message, int idleSeconds) =>
 		On(machine, window => Task.FromResult(window.SetMask(on ? MaskState.On : MaskState.Off, message, idleSeconds)), () => "off").Result;
+
+	/// <summary>The agent is still at work: a mask that goes by itself when the agent is quiet waits its time again. The state it's in.</summary>
+	public static string MaskTouched(Guid machine) =>
+		On(machine, window => Task.FromResult(window.TouchMask()), () => "off").Result;
 
 	/// <summary>Shows, minimizes, closes or fills the screen with the window; null when done, else why not.</summary>
 	public static string? WindowAction(Guid machine, string action) =>
@@ -296,7 +305,18 @@ internal sealed partial class MachineWindow : ChromeWindow
 			maskIdle.Interval = TimeSpan.FromSeconds(idleSeconds);
 			maskIdle.Start();
 		}
+		maskState = state;
 		return state.ToString().ToLowerInvariant();
+	}
+
+	private string TouchMask()
+	{
+		if (maskIdle.IsEnabled)
+		{
+			maskIdle.Stop();
+			maskIdle.Start();
+		}
+		return maskState.ToString().ToLowerInvariant();
 	}
 
 	private string? Act(string action)

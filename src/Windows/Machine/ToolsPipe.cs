@@ -212,7 +212,15 @@ internal sealed class ToolsPipe : IDisposable
                         await tools.PutFiles(paths, true, (_, _) => { }, stopping.Token);
                         return new JsonObject {["ok"] = true};
                 }
-                case "keys" or "mask" or "window" or "reinstall-tools" or "check-password" or "sign-in" or "type-password":
+                case "feature list": {
+                    if (body["id"]?.GetValue<string>() is not string id)
+                        return new JsonObject {["ok"] = false, ["error"] = "A feature-list request names a features file id"};
+                        var items = Machine.MachineLibrary.CachedFeatureList(id);
+                        return items is null
+                            ? new JsonObject {["ok"] = false, ["error"] = $"This machine's cached {id} features file couldn't be read, for a clone not yet downloaded"}
+                            : new JsonObject {["ok"] = true, ["file"] = id, ["features"] = new JsonArray(items.Select(feature => (JsonNode)feature).ToArray())};
+                }
+                case "keys" or "mask" or "window" or "reinstall-tools" or "check-password" or "sign-in" or "type-password" or "type" or "mask-touched" or "reinstall tools":
                     return await InWindow(op, body);
                 case null: {
                     // No op: a command to run in the VM, as DrataFen Tools run it.
@@ -257,6 +265,17 @@ internal sealed class ToolsPipe : IDisposable
                         // The given text isn't passed on; the window types its own password.
                         return await MachineWindow.TypePasswordIn(machine, submit);
                 }
+                case "type": {
+                    if (body["text"]?.GetValue<string>() is not string text)
+                        return new JsonObject {["ok"] = false, ["error"] = "A type request needs text"};
+                        // A missing or non-bool flag counts as false, so only an explicit true
+                        // submits.
+                        var submit = body["submit"] is JsonValue flag && flag.TryGetValue<bool>(out var yes) && yes;
+                        var password = body["password"] is JsonValue secret && secret.TryGetValue<bool>(out var masked) && masked;
+                        // For a password the given text isn't passed on; the window types its own
+                        // password.
+                        return password ? await MachineWindow.TypePasswordIn(machine, submit) : await MachineWindow.TypeTextIn(machine, text, submit, body["return"]?.GetValue<string>());
+                }
                 case "keys": {
                     var keys = Lines(body);
                     if (keys is null || keys.Count is 0)
@@ -267,10 +286,12 @@ internal sealed class ToolsPipe : IDisposable
                 case "sign-in": return await MachineWindow.SignInIn(machine);
                 // A missing or non-integer idleSeconds becomes 0.
                 case "mask": return new JsonObject {["ok"] = true, ["state"] = MachineWindow.MaskIn(machine, body["on"] is JsonValue toggle && toggle.TryGetValue<bool>(out var went) && went, body["message"]?.GetValue<string>(), body["idleSeconds"] is JsonValue grace && grace.TryGetValue<int>(out var idle) ? idle : 0)};
+                case "mask-touched": return new JsonObject {["ok"] = true, ["action"] = MachineWindow.MaskTouched(machine)};
                 case "window": { var verb = body["action"]?.GetValue<string>();
                         var refused = string.IsNullOrEmpty(verb) ? $"Unknown window action \"{verb}\"" : MachineWindow.WindowAction(machine, verb);
                         return refused is null ? new JsonObject {["ok"] = true, ["action"] = verb} : new JsonObject {["ok"] = false, ["error"] = refused};
                 }
+                case "reinstall tools": return new JsonObject {["ok"] = true, ["action"] = MachineWindow.ReinstallToolsIn(machine)};
                 default: { var refused = MachineWindow.ReinstallToolsIn(machine);
                         return refused is null ? new JsonObject {["ok"] = true} : new JsonObject {["ok"] = false, ["error"] = refused};
                 }

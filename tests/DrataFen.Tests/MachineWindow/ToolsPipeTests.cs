@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Text;
 using System.Text.Json.Nodes;
 using DrataFen.Source.Machines;
+using DrataFen.Source.Service;
 using DrataFen.Source.Windows.Machine;
 using Xunit;
 
@@ -46,10 +47,11 @@ public class ToolsPipeTests
 		}
 	}
 
-	// A command without an op runs through the connected agent, and its result comes back under
-	// the names AskWindow's callers read.
+	// What the pipe adds to a command run through the connected agent: the request's arguments,
+	// time limit and folder reach the agent, and the result comes back under the names
+	// AskWindow's callers read.
 	[Fact]
-	public async Task ACommandRunsThroughTheConnectedAgent()
+	public async Task ACommandKeepsAskWindowsNames()
 	{
 		using var tools = new GuestTools(Guid.NewGuid(), _ => { });
 		using var listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -65,21 +67,38 @@ public class ToolsPipeTests
 		var writer = new StreamWriter(stream, new UTF8Encoding(false)) { NewLine = "\n", AutoFlush = true };
 		var connected = new ManualResetEventSlim();
 		tools.Connected += connected.Set;
-		writer.WriteLine("hello 0.80\nfeatures exec screen-tree\nready");
+		writer.WriteLine("hello 0.80\nfeatures exec\nready");
 		Assert.True(connected.Wait(TimeSpan.FromSeconds(10)));
 
-		var asked = Ask(tools, """{"command":"cmd.exe","args":["/c","ver"],"timeoutSeconds":5,"administrator":false}""");
+		var asked = Ask(tools, """{"command":"cmd.exe","args":["/c",7],"timeoutSeconds":5,"cwd":"C:\\work"}""");
 		var line = reader.ReadLine()!.Split(' ');
-		Assert.Equal("exec", line[0]);
-		var result = Convert.ToBase64String(Encoding.UTF8.GetBytes("""{"exitCode":2,"stdout":"out","stderr":"err","user":"vm\\me"}"""));
+		var sent = JsonNode.Parse(Convert.FromBase64String(line[2]))!;
+		Assert.Equal(("/c", "", 5, "C:\\work"), ((string?)sent["args"]![0], (string?)sent["args"]![1], (int?)sent["timeoutSeconds"], (string?)sent["cwd"]));
+		var result = Convert.ToBase64String(Encoding.UTF8.GetBytes("""{"exitCode":2,"stdout":"out","stderr":"err","user":"vm\\me","timedOut":true}"""));
 		writer.WriteLine($"exec-result {line[1]} {result}");
 		var answer = await asked.WaitAsync(TimeSpan.FromSeconds(10));
-		Assert.Equal((2, "out", "err", "vm\\me"), ((int?)answer["exitCode"], (string?)answer["output"], (string?)answer["errors"], (string?)answer["user"]));
+		Assert.Equal((2, "out", "err", "vm\\me", true), ((int?)answer["exitCode"], (string?)answer["output"], (string?)answer["errors"], (string?)answer["user"], (bool?)answer["timedOut"]));
+	}
 
-		var status = await Ask(tools, """{"op":"status"}""");
-		Assert.True((bool?)status["connected"]);
-		Assert.Equal("0.80", (string?)status["version"]);
-		Assert.Contains("screen-tree", status["features"]!.AsArray().Select(feature => (string?)feature));
+	// A feature list is read from the cached features file the request names, one feature a
+	// line; a file that isn't there is refused, and so is an id that would reach outside the cache.
+	[Fact]
+	public async Task AFeatureListIsReadFromItsCachedFile()
+	{
+		using var tools = new GuestTools(Guid.NewGuid(), _ => { });
+		var id = Guid.NewGuid().ToString("N");
+		var file = Path.Combine(FilePaths.AppData, "Features", id + ".txt");
+		Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+		File.WriteAllText(file, "copy\r\n\n screen \n");
+		try
+		{
+			var answer = await Ask(tools, $$"""{"op":"feature list","id":"{{id}}"}""");
+			Assert.Equal(id, (string?)answer["file"]);
+			Assert.Equal(["copy", "screen"], answer["features"]!.AsArray().Select(feature => (string?)feature));
+			Assert.False((bool?)(await Ask(tools, $$"""{"op":"feature list","id":"../Features/{{id}}"}"""))["ok"]);
+		}
+		finally { File.Delete(file); }
+		Assert.Contains("couldn't be read", (string?)(await Ask(tools, $$"""{"op":"feature list","id":"{{id}}"}"""))["error"]);
 	}
 
 	// A request line past the limit is refused, and the line after it still reads whole.
