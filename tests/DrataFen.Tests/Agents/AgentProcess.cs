@@ -14,8 +14,9 @@ internal static class StartupHook
 	public static void Initialize()
 	{
 		if (Environment.GetEnvironmentVariable("DRATAFEN_TEST_ARGUMENTS") is not { } arguments) return;
-		// Its pipes go in its own Home, where the test serves them (the tests' module initializer moved them).
+		// Its pipes and data go in its own Home, where the test serves and puts them (the tests' module initializer moved them).
 		Environment.SetEnvironmentVariable("TMPDIR", Environment.GetEnvironmentVariable("DRATAFEN_TEST_HOME"));
+		Environment.SetEnvironmentVariable("XDG_DATA_HOME", Environment.GetEnvironmentVariable("DRATAFEN_TEST_HOME"));
 		// A licence whose policy turns coding agents off, as a validation's answer sets it.
 		if (Environment.GetEnvironmentVariable("DRATAFEN_TEST_AGENTS_OFF") is not null)
 			LicensePolicy.SetCurrent(new LicensePolicy(new HashSet<LicenseFeature> { LicenseFeature.Agents }));

@@ -1,5 +1,4 @@
 using System.IO.Pipes;
-using System.Runtime.CompilerServices;
 using DrataFen.Source.Machines;
 using Xunit;
 
@@ -43,13 +42,6 @@ public class MachineServiceTests
 		}
 		public void StopContainers(Guid id, string user) => Note($"stopcontainers {id} {user}");
 	}
-
-	// The service's pipe has one name on the whole machine, which .NET on Linux makes a socket in
-	// the temp folder: runs of these tests side by side (other worktrees') would serve and take
-	// each other's calls. Each run gets a temp folder of its own, before any pipe is made.
-	[ModuleInitializer]
-	internal static void OwnTempFolder() =>
-		Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateTempSubdirectory("dratafen-tests-").FullName);
 
 	// Serves one connection on the service's pipe, as the service would for User.
 	static Task Serving(Host host) => Task.Run(async () =>
