@@ -81,7 +81,7 @@ internal static partial class AgentTools
 
             var stopping = new List<string>();
 
-            // Stop is a blocking call, so it runs off the caller's thread; a false result means it
+            // ShutDown is a blocking call, so it runs off the caller's thread; a false result means it
             // didn't shut down in time.
             if (!await Task.Run(() => MachineClone.ShutDown(machine.Folder, machine.Settings.Id, stopping.Add)))
                 throw new AgentException($"“{name}” didn't shut down within 3 minutes: its system may be asking to save work (dratafen_screenshot).");
