@@ -101,7 +101,7 @@ internal static class AdminService
             if ((string?)answer["refused"] is { } refused) throw new AdminServiceException(refused);
             return answer;
         }
-        catch (System.TimeoutException) { throw new AdminServiceException(Locale.Localized("AdminServiceMissing")); }
+        catch (System.TimeoutException) { throw new AdminServiceException(string.Format(Locale.Localized("AdminServiceMissing"), ConnectionInfo.ComputerName)); }
         catch (IOException e) { throw new AdminServiceException(e.Message); }
     }
 
