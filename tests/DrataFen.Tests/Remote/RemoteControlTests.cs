@@ -1,6 +1,3 @@
-// RemoteControl and its channels come into the build together with LicenseStore (which waits for
-// LicenseKeyActivation, AppSettingsWindow and App): then delete this #if and its #endif.
-#if REMOTE_CONTROL_IN_BUILD
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -129,4 +126,3 @@ public class RemoteControlTests : IDisposable
 		Assert.True(serving.Join(Timeout));
 	}
 }
-#endif
