@@ -194,6 +194,73 @@ internal static partial class MachineService
 
         public void Pause(Guid id, string user) => Find(id, user).Machine.System.Pause();
 
+        public void Apply(string image, int index, string disk, string answers, Action<string> log)
+        {
+            // Two letters no volume has, for the disk's EFI and Windows volumes while it is attached.
+            HashSet<char> used = [.. DriveInfo.GetDrives().Select(drive => char.ToUpperInvariant(drive.Name[0]))];
+            char[] free = [.. "ZYXWVUTSRQPONMLKJIHG".Where(letter => !used.Contains(letter))];
+            if (free.Length < 2) throw new MachineServiceException("No drive letters are free to put Windows onto the disk.");
+            char system = free[0], windows = free[1];
+            try
+            {
+                // UEFI's layout: the EFI system partition, Microsoft's reserved one, and Windows on the rest.
+                log("Partitioning the disk.");
+                DiskPart($"""
+                    select vdisk file="{disk}"
+                    attach vdisk
+                    convert gpt
+                    create partition efi size=100
+                    format quick fs=fat32 label="System"
+                    assign letter={system}
+                    create partition msr size=16
+                    create partition primary
+                    format quick fs=ntfs label="Windows"
+                    assign letter={windows}
+                    """);
+                log($"Applying image {index} of {Path.GetFileName(image)}.");
+                WindowsImage.Apply(image, index, $@"{windows}:\");
+                Tool("bcdboot.exe", $@"{windows}:\Windows", "/s", $"{system}:", "/f", "UEFI");
+                // Windows reads its answers from here at its first start: specialize, then the out-of-box experience.
+                File.WriteAllText(Path.Combine(Directory.CreateDirectory($@"{windows}:\Windows\Panther").FullName, "unattend.xml"), answers);
+            }
+            catch
+            {
+                try { Detach(disk); }
+                catch (IOException) { }
+                throw;
+            }
+            Detach(disk);
+            log("Windows is on the disk.");
+        }
+
+        private static void Detach(string disk) => DiskPart($"""
+            select vdisk file="{disk}"
+            detach vdisk
+            """);
+
+        /// <summary>Runs a diskpart script, which stops at the first command that fails.</summary>
+        private static void DiskPart(string script)
+        {
+            string file = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllText(file, script);
+                Tool("diskpart.exe", "/s", file);
+            }
+            finally { File.Delete(file); }
+        }
+
+        /// <summary>Runs one of Windows' own tools, unseen; what it said is the error when it fails.</summary>
+        private static void Tool(string program, params string[] arguments)
+        {
+            var start = new ProcessStartInfo(program) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true };
+            foreach (string argument in arguments) start.ArgumentList.Add(argument);
+            using Process process = Process.Start(start)!;
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            if (process.ExitCode != 0) throw new IOException($"{program} failed ({process.ExitCode}): {output.Trim()}");
+        }
+
         public (Guid RuntimeId, string Mac) StartContainers(Guid id, string kernel, string root, string data, int cpus,
             int memoryMB, string cmdline, string? mac, string user, Action<string> log)
         {

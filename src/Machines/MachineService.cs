@@ -66,6 +66,13 @@ internal static partial class MachineService
     /// <summary>Forgets its saved state, so it boots next time.</summary>
     public static void DiscardSavedState(string folder) => File.Delete(Path.Combine(folder, HyperVMachine.SavedStateFile));
 
+    /// <summary>
+    /// Puts image <paramref name="index"/> of a .wim or .esd onto a new VM's empty disk, ready to boot, with
+    /// <paramref name="answers"/> (an answer file) for its first start.
+    /// </summary>
+    public static void Apply(string image, int index, string disk, string answers, Action<string> log) =>
+        Ask(new JsonObject { ["call"] = "apply", ["image"] = image, ["index"] = index, ["disk"] = disk, ["answers"] = answers }, log);
+
     /// <summary>Starts the user's containers' VM; gives the ID it runs under and its MAC.</summary>
     public static (Guid RuntimeId, string Mac) StartContainers(string kernel, string root, string data, int cpus,
         int memoryMB, string cmdline, string? mac, Action<string> log)
@@ -203,6 +210,7 @@ internal static partial class MachineService
         void Suspend(Guid id, string folder, string user, Action<string> log);
         void Resume(Guid id, string user);
         void Pause(Guid id, string user);
+        void Apply(string image, int index, string disk, string answers, Action<string> log);
         (Guid RuntimeId, string Mac) StartContainers(Guid id, string kernel, string root, string data, int cpus, int memoryMB,
             string cmdline, string? mac, string user, Action<string> log);
         void StopContainers(Guid id, string user);
@@ -263,6 +271,15 @@ internal static partial class MachineService
             case "suspend": host.Suspend(Id(), Text("folder"), user, log); break;
             case "resume": host.Resume(Id(), user); break;
             case "pause": host.Pause(Id(), user); break;
+            case "apply":
+                string image = Text("image"), disk = Text("disk");
+                asCaller(() =>
+                {
+                    Openable(image, FileAccess.Read);
+                    Openable(disk, FileAccess.ReadWrite);
+                });
+                host.Apply(image, (int?)request["index"] ?? 0, disk, Text("answers"), log);
+                break;
             case "startContainers":
                 string kernel = Text("kernel"), root = Text("root"), data = Text("data");
                 asCaller(() =>

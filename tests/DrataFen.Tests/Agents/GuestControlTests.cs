@@ -21,6 +21,7 @@ public class GuestControlTests
 		public void Suspend(Guid id, string folder, string user, Action<string> log) => throw new NotSupportedException();
 		public void Resume(Guid id, string user) => throw new NotSupportedException();
 		public void Pause(Guid id, string user) => throw new NotSupportedException();
+		public void Apply(string image, int index, string disk, string answers, Action<string> log) => throw new NotSupportedException();
 		public (Guid RuntimeId, string Mac) StartContainers(Guid id, string kernel, string root, string data, int cpus,
 			int memoryMB, string cmdline, string? mac, string user, Action<string> log) => throw new NotSupportedException();
 		public void StopContainers(Guid id, string user) => throw new NotSupportedException();

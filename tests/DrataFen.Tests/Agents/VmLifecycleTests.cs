@@ -25,6 +25,7 @@ public class VmLifecycleTests
 		public void Suspend(Guid id, string folder, string user, Action<string> log) => Note("suspend " + id);
 		public void Resume(Guid id, string user) => Note("resume " + id);
 		public void Pause(Guid id, string user) => Note("pause " + id);
+		public void Apply(string image, int index, string disk, string answers, Action<string> log) => throw new NotSupportedException();
 		public (Guid RuntimeId, string Mac) StartContainers(Guid id, string kernel, string root, string data, int cpus,
 			int memoryMB, string cmdline, string? mac, string user, Action<string> log) => throw new NotSupportedException();
 		public void StopContainers(Guid id, string user) => throw new NotSupportedException();

@@ -34,6 +34,8 @@ public class MachineServiceTests
 		public void Suspend(Guid id, string folder, string user, Action<string> log) => Note($"suspend {id} {folder} {user}", log);
 		public void Resume(Guid id, string user) => Note($"resume {id} {user}");
 		public void Pause(Guid id, string user) => Note($"pause {id} {user}");
+		public void Apply(string image, int index, string disk, string answers, Action<string> log) =>
+			Note($"apply {Path.GetFileName(image)} {index} {Path.GetFileName(disk)} {answers}", log);
 		public (Guid RuntimeId, string Mac) StartContainers(Guid id, string kernel, string root, string data, int cpus,
 			int memoryMB, string cmdline, string? mac, string user, Action<string> log)
 		{
@@ -77,6 +79,7 @@ public class MachineServiceTests
 		{ "pause", $"pause {Vm} {User}" },
 		{ "suspend", $"suspend {Vm} FOLDER {User}" },
 		{ "start", $"start FOLDER {User}" },
+		{ "apply", "apply Disk.vhdx 6 Disk.vhdx <unattend/>" },
 	};
 
 	// Each call reaches the host with its VM and the caller; the calls that report progress pass
@@ -99,11 +102,12 @@ public class MachineServiceTests
 				case "pause": MachineService.Pause(Vm); break;
 				case "suspend": MachineService.Suspend(Vm, folder, lines.Add); break;
 				case "start": MachineService.Start(folder, lines.Add); break;
+				case "apply": MachineService.Apply(Path.Combine(folder, "Disk.vhdx"), 6, Path.Combine(folder, "Disk.vhdx"), "<unattend/>", lines.Add); break;
 			}
 		});
 		await serving;
 		Assert.Equal([asked.Replace("FOLDER", folder)], host.Asked);
-		if (call is "start" or "suspend") Assert.Equal(["did " + call], lines);
+		if (call is "start" or "suspend" or "apply") Assert.Equal(["did " + call], lines);
 	}
 
 	// The containers' VM runs under the caller's own ID, the same every time, and its runtime ID

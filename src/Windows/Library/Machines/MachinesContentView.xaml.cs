@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Net.Http;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
@@ -362,7 +363,8 @@ public partial class MachinesContentView : UserControl
 		}
 	}
 
-	// The New menu: Windows 11 and Ubuntu from the images kept in Base OS (or an ISO chosen when there's none), or any ISO.
+	// The New menu: Windows 11 and Ubuntu from the images kept in Base OS (Windows from Microsoft, Ubuntu from an ISO chosen,
+	// when there's none), or any ISO.
 	public void New()
 	{
 		var menu = new ContextMenu { Placement = PlacementMode.MousePoint };
@@ -372,7 +374,7 @@ public partial class MachinesContentView : UserControl
 			item.Click += (_, _) => act();
 			menu.Items.Add(item);
 		}
-		Add(Locale.Localized("NewWindows"), () => NewFrom(BaseImage.Windows().FirstOrDefault(image => ImageFile.IsIso(image.File))?.File, false));
+		Add(Locale.Localized("NewWindows"), () => NewFrom(BaseImage.Windows().FirstOrDefault()?.File, false));
 		Add(LinuxMedia.Name(UbuntuEdition.Desktop, "").TrimEnd(), () => NewFrom(BaseImage.Ubuntu(UbuntuEdition.Desktop)?.File, true));
 		Add(LinuxMedia.Name(UbuntuEdition.Server, "").TrimEnd(), () => NewFrom(BaseImage.Ubuntu(UbuntuEdition.Server)?.File, true));
 		menu.Items.Add(new Separator());
@@ -383,13 +385,13 @@ public partial class MachinesContentView : UserControl
 	// A VM from an image, or from an ISO the user chooses; which system it is comes from the ISO itself.
 	void NewFrom(string? file, bool? linux)
 	{
-		if (file is null)
+		if (file is null && linux is not false)
 		{
 			var dialog = new OpenFileDialog { Filter = "ISO|*.iso" };
 			if (dialog.ShowDialog(Window.GetWindow(this)) != true) return;
 			file = dialog.FileName;
 		}
-		var ubuntu = LinuxMedia.Identify(file);
+		var ubuntu = file is null ? null : LinuxMedia.Identify(file);
 		if (ubuntu is null && linux == true)
 		{
 			MessageBox.Show(Window.GetWindow(this), string.Format(Locale.Localized("NewMachineIsoProblem"), Path.GetFileName(file)),
@@ -454,13 +456,19 @@ public partial class MachinesContentView : UserControl
 		try
 		{
 			Say(Locale.Localized("MakingPreparing"));
+			// Windows with no file comes from the image kept in Base OS, or from Microsoft, kept there for the next VM.
+			var windows = request.Linux ? null : request.File ?? BaseImage.Windows().FirstOrDefault()?.File ?? (await Download(Say, cancel.Token)).File;
+			// A .wim or .esd goes onto the disk through the service, which must be there first.
+			if (windows is not null && !ImageFile.IsIso(windows) && !MachineService.IsCurrent)
+			{
+				Say(Locale.Localized("InstallingService"));
+				if (!await Task.Run(MachineService.Install)) throw new IOException(Locale.Localized("InstallServiceFailed"));
+			}
 			var made = await Task.Run(() =>
 			{
 				var bytes = (ulong)request.DiskGB << 30;
-				if (!request.Linux)
-					return WindowsMachine.Make(folder, settings,
-						request.File ?? BaseImage.Windows().FirstOrDefault(image => ImageFile.IsIso(image.File))?.File ?? throw new IOException(Locale.Localized("NewMachineNoImage")),
-						bytes, request.User, request.Password, Note);
+				if (windows is not null)
+					return WindowsMachine.Make(folder, settings, windows, request.WindowsEdition, bytes, request.User, request.Password, Note);
 				var iso = request.File ?? BaseImage.Ubuntu(request.Edition)?.File ?? throw new IOException(Locale.Localized("NewMachineNoImage"));
 				var ubuntu = LinuxMedia.Identify(iso) ?? throw new IOException(string.Format(Locale.Localized("NewMachineIsoProblem"), Path.GetFileName(iso)));
 				return LinuxMachine.Make(folder, settings, iso, ubuntu, bytes, request.User, request.Password, MachineRequest.KeyboardLayout(),
@@ -490,7 +498,8 @@ public partial class MachinesContentView : UserControl
 			}
 			catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception) { Log.Error(e); }
 		}
-		catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException or JsonException or System.ComponentModel.Win32Exception)
+		catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException or JsonException or System.ComponentModel.Win32Exception
+			or MachineServiceException or HttpRequestException or InvalidOperationException)
 		{
 			Log.Error(e);
 			Note(e.Message);
@@ -500,6 +509,26 @@ public partial class MachinesContentView : UserControl
 			row.End(e.Message);
 			await Write(folder, "Make.log", lines);
 		}
+	}
+
+	// The latest Windows 11 from Microsoft's catalog, kept in Base OS; the same one kept already is used as it is.
+	static async Task<BaseImage> Download(Action<string> say, CancellationToken cancel)
+	{
+		using var http = new HttpClient();
+		var download = await WindowsMedia.Latest(http, cancel);
+		if (BaseImage.Of(download) is { } kept) return kept;
+		var path = BaseImage.Downloading(download);
+		var percent = -1;
+		await WindowsMedia.Get(http, download, path, (have, total, _) =>
+		{
+			// Said once per percent, not per block downloaded.
+			if ((int)(have * 100 / total) is var now && now != percent)
+			{
+				percent = now;
+				say(string.Format(Locale.Localized("MakingDownloadingWindows"), now));
+			}
+		}, say, cancel);
+		return BaseImage.Keep(path, download);
 	}
 
 	// Adds lines to one of the VM's logs; a log that can't be written loses them.
