@@ -13,7 +13,7 @@ internal static class WindowsMachine
 	public const string AnswersFile = "Answers.iso";
 
 	/// <summary>Makes the disk and the answers volume, and attaches the ISO and the answers, or puts the
-	/// <paramref name="edition"/> (its EDITIONID or index; the first when null) of a .wim or .esd onto the disk; on failure
+	/// <paramref name="edition"/> (its EDITIONID or index; Professional, else the first, when null) of a .wim or .esd onto the disk; on failure
 	/// deletes what it made.</summary>
 	public static HyperVMachineSettings Make(string folder, HyperVMachineSettings settings, string iso, string? edition, ulong diskBytes,
 		string user, string password, Action<string> log)
@@ -33,7 +33,9 @@ internal static class WindowsMachine
 			if (!ImageFile.IsIso(iso))
 			{
 				var editions = ImageFile.Editions(iso);
-				var chosen = (edition is null ? editions.FirstOrDefault() : editions.FirstOrDefault(image =>
+				var chosen = (edition is null
+					? editions.FirstOrDefault(image => string.Equals(image.EditionId, "Professional", StringComparison.OrdinalIgnoreCase)) ?? editions.FirstOrDefault()
+					: editions.FirstOrDefault(image =>
 					string.Equals(image.EditionId, edition, StringComparison.OrdinalIgnoreCase)
 					|| image.Index.ToString(CultureInfo.InvariantCulture) == edition))
 					?? throw new IOException(edition is null
