@@ -19,6 +19,30 @@ internal static class LinuxMedia
 	public static string Name(UbuntuEdition edition, string version)
 		=> edition == UbuntuEdition.Server ? $"Ubuntu Server {version}" : $"Ubuntu {version}";
 
+	/// <summary>The Ubuntu DrataFen downloads when Base OS keeps none of an edition.</summary>
+	public const string LatestVersion = "26.04 LTS";
+
+	/// <summary>Canonical's release folder of a version: <c>26.04 LTS</c> is in <c>releases.ubuntu.com/26.04/</c>, beside its SHA256SUMS.</summary>
+	public static Uri ReleaseFolder(string version) => new($"https://releases.ubuntu.com/{version.Replace(" LTS", "")}/");
+
+	/// <summary>The 64-bit ISO of an edition that the release folder's SHA256SUMS lists (its point release, once there is one:
+	/// <c>ubuntu-26.04.1-live-server-amd64.iso</c>), with its digest; its size is the server's to say.</summary>
+	public static WindowsMedia.Download Download(UbuntuEdition edition, string version, string sums)
+	{
+		var number = version.Replace(" LTS", "");
+		var name = new Regex($@"^ubuntu-{Regex.Escape(number)}(\.\d+)?-{(edition == UbuntuEdition.Server ? "live-server" : "desktop")}-amd64\.iso$");
+		// Each line is the digest, a space, then a space or * (binary) and the file name.
+		foreach (var line in sums.Split('\n'))
+		{
+			var parts = line.Trim().Split(' ', 2);
+			if (parts.Length < 2 || parts[0].Length != 64) continue;
+			var file = parts[1].TrimStart(' ', '*');
+			if (name.IsMatch(file))
+				return new WindowsMedia.Download(file, new Uri(ReleaseFolder(version), file), "", 0, "", parts[0].ToLowerInvariant());
+		}
+		throw new IOException($"Canonical's SHA256SUMS lists no {Name(edition, version)} ISO.");
+	}
+
 	/// <summary>What a 64-bit Ubuntu ISO says it is in its volume label (<c>Ubuntu-Server 24.04.1 LTS amd64</c>); null for any
 	/// other file.</summary>
 	public static UbuntuIso? Identify(string isoPath)

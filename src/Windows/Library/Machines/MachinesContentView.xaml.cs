@@ -363,7 +363,7 @@ public partial class MachinesContentView : UserControl
 		}
 	}
 
-	// The New menu: Windows 11 and Ubuntu from the images kept in Base OS (Windows from Microsoft, Ubuntu from an ISO chosen,
+	// The New menu: Windows 11 and Ubuntu from the images kept in Base OS (Windows from Microsoft, Ubuntu from Canonical,
 	// when there's none), or any ISO.
 	public void New()
 	{
@@ -375,34 +375,35 @@ public partial class MachinesContentView : UserControl
 			menu.Items.Add(item);
 		}
 		Add(Locale.Localized("NewWindows"), () => NewFrom(BaseImage.Windows().FirstOrDefault()?.File, false));
-		Add(LinuxMedia.Name(UbuntuEdition.Desktop, "").TrimEnd(), () => NewFrom(BaseImage.Ubuntu(UbuntuEdition.Desktop)?.File, true));
-		Add(LinuxMedia.Name(UbuntuEdition.Server, "").TrimEnd(), () => NewFrom(BaseImage.Ubuntu(UbuntuEdition.Server)?.File, true));
+		Add(LinuxMedia.Name(UbuntuEdition.Desktop, "").TrimEnd(), () => NewFrom(BaseImage.Ubuntu(UbuntuEdition.Desktop)?.File, true, UbuntuEdition.Desktop));
+		Add(LinuxMedia.Name(UbuntuEdition.Server, "").TrimEnd(), () => NewFrom(BaseImage.Ubuntu(UbuntuEdition.Server)?.File, true, UbuntuEdition.Server));
 		menu.Items.Add(new Separator());
 		Add(Locale.Localized("NewFromFile"), () => NewFrom(null, null));
 		menu.IsOpen = true;
 	}
 
 	// A VM from an image, or from an ISO the user chooses; which system it is comes from the ISO itself.
-	void NewFrom(string? file, bool? linux)
+	void NewFrom(string? file, bool? linux, UbuntuEdition edition = UbuntuEdition.Desktop)
 	{
-		if (file is null && linux is not false)
+		if (file is null && linux is null)
 		{
 			var dialog = new OpenFileDialog { Filter = "ISO|*.iso" };
 			if (dialog.ShowDialog(Window.GetWindow(this)) != true) return;
 			file = dialog.FileName;
 		}
 		var ubuntu = file is null ? null : LinuxMedia.Identify(file);
-		if (ubuntu is null && linux == true)
+		if (ubuntu is null && linux == true && file is not null)
 		{
 			MessageBox.Show(Window.GetWindow(this), string.Format(Locale.Localized("NewMachineIsoProblem"), Path.GetFileName(file)),
 				Locale.Localized("NewVirtualMachine"), MessageBoxButton.OK, MessageBoxImage.Warning);
 			return;
 		}
-		var suggestion = Locale.Localized(ubuntu is null ? "NewMachineSuggestedName" : "NewMachineSuggestedLinuxName");
+		var isLinux = ubuntu is not null || linux == true;
+		var suggestion = Locale.Localized(isLinux ? "NewMachineSuggestedLinuxName" : "NewMachineSuggestedName");
 		var name = suggestion;
 		for (var tried = 2; rows.Any(row => string.Equals(row.DisplayName, name, StringComparison.CurrentCultureIgnoreCase)); tried++)
 			name = $"{suggestion} {tried}";
-		var request = MachineRequest.Default(name, ubuntu is not null, file, ubuntu?.Edition ?? UbuntuEdition.Desktop, FilePaths.Machines);
+		var request = MachineRequest.Default(name, isLinux, file, ubuntu?.Edition ?? edition, FilePaths.Machines);
 		_ = Make(request with { UbuntuVersion = ubuntu?.Version });
 	}
 
@@ -458,6 +459,8 @@ public partial class MachinesContentView : UserControl
 			Say(Locale.Localized("MakingPreparing"));
 			// Windows with no file comes from the image kept in Base OS, or from Microsoft, kept there for the next VM.
 			var windows = request.Linux ? null : request.File ?? BaseImage.Windows().FirstOrDefault()?.File ?? (await Download(Say, cancel.Token)).File;
+			// So does Ubuntu, from the image of its edition, or from Canonical.
+			var linux = !request.Linux ? null : request.File ?? BaseImage.Ubuntu(request.Edition)?.File ?? (await DownloadUbuntu(request.Edition, Say, cancel.Token)).File;
 			// A .wim or .esd goes onto the disk through the service, which must be there first.
 			if (windows is not null && !ImageFile.IsIso(windows) && !MachineService.IsCurrent)
 			{
@@ -469,7 +472,7 @@ public partial class MachinesContentView : UserControl
 				var bytes = (ulong)request.DiskGB << 30;
 				if (windows is not null)
 					return WindowsMachine.Make(folder, settings, windows, request.WindowsEdition, bytes, request.User, request.Password, Note);
-				var iso = request.File ?? BaseImage.Ubuntu(request.Edition)?.File ?? throw new IOException(Locale.Localized("NewMachineNoImage"));
+				var iso = linux ?? throw new IOException(Locale.Localized("NewMachineNoImage"));
 				var ubuntu = LinuxMedia.Identify(iso) ?? throw new IOException(string.Format(Locale.Localized("NewMachineIsoProblem"), Path.GetFileName(iso)));
 				return LinuxMachine.Make(folder, settings, iso, ubuntu, bytes, request.User, request.Password, MachineRequest.KeyboardLayout(),
 					Say, Note, cancel.Token);
@@ -529,6 +532,29 @@ public partial class MachinesContentView : UserControl
 			}
 		}, say, cancel);
 		return BaseImage.Keep(path, download);
+	}
+
+	// Ubuntu's newest LTS of an edition from Canonical's release folder, checked against its SHA256SUMS and kept in Base OS.
+	static async Task<BaseImage> DownloadUbuntu(UbuntuEdition edition, Action<string> say, CancellationToken cancel)
+	{
+		using var http = new HttpClient();
+		var sums = await http.GetStringAsync(new Uri(LinuxMedia.ReleaseFolder(LinuxMedia.LatestVersion), "SHA256SUMS"), cancel);
+		var download = LinuxMedia.Download(edition, LinuxMedia.LatestVersion, sums);
+		if (BaseImage.OfUbuntu(download) is { } kept) return kept;
+		using (var head = await http.SendAsync(new HttpRequestMessage(HttpMethod.Head, download.Url), cancel))
+			download = download with { Size = head.EnsureSuccessStatusCode().Content.Headers.ContentLength ?? throw new IOException($"{download.Url} has no size.") };
+		var path = BaseImage.Downloading(download);
+		var name = LinuxMedia.Name(edition, LinuxMedia.LatestVersion);
+		var percent = -1;
+		await WindowsMedia.Get(http, download, path, (have, total, _) =>
+		{
+			if ((int)(have * 100 / total) is var now && now != percent)
+			{
+				percent = now;
+				say(string.Format(Locale.Localized("MakingDownloadingUbuntu"), name, now));
+			}
+		}, say, cancel);
+		return BaseImage.KeepUbuntu(path, download, edition, LinuxMedia.Identify(path)?.Version ?? LinuxMedia.LatestVersion);
 	}
 
 	// Adds lines to one of the VM's logs; a log that can't be written loses them.
