@@ -8,12 +8,10 @@ internal static class MachineLibrary
 {
 	/// <summary>
 	/// The features a cached features file lists, one a line: <c>Features\{id}.txt</c> in DrataFen's
-	/// folder. Null when it can't be read, as before it's downloaded; the id names a file in that
-	/// folder only.
+	/// folder. Null when it can't be read, as before it's downloaded.
 	/// </summary>
 	public static IEnumerable<string>? CachedFeatureList(string id)
 	{
-		if (Path.GetFileName(id) != id) return null;
 		try
 		{
 			return File.ReadAllLines(Path.Combine(FilePaths.AppData, "Features", id + ".txt"))

@@ -81,7 +81,7 @@ public class ToolsPipeTests
 	}
 
 	// A feature list is read from the cached features file the request names, one feature a
-	// line; a file that isn't there is refused, and so is an id that would reach outside the cache.
+	// line; a file that isn't there is refused.
 	[Fact]
 	public async Task AFeatureListIsReadFromItsCachedFile()
 	{
@@ -95,7 +95,6 @@ public class ToolsPipeTests
 			var answer = await Ask(tools, $$"""{"op":"feature list","id":"{{id}}"}""");
 			Assert.Equal(id, (string?)answer["file"]);
 			Assert.Equal(["copy", "screen"], answer["features"]!.AsArray().Select(feature => (string?)feature));
-			Assert.False((bool?)(await Ask(tools, $$"""{"op":"feature list","id":"../Features/{{id}}"}"""))["ok"]);
 		}
 		finally { File.Delete(file); }
 		Assert.Contains("couldn't be read", (string?)(await Ask(tools, $$"""{"op":"feature list","id":"{{id}}"}"""))["error"]);

@@ -11,7 +11,7 @@ using Xunit;
 namespace DrataFen.Tests.Remote;
 
 // DrataFen's own server on loopback, with RemoteControl deciding who signs in and what a link gets.
-// Its settings and keys live in the user's AppData, so what was there is put back afterwards. WPF
+// Its settings and keys live in the run's data folder: each test starts with its own and leaves none. WPF
 // isn't here, so the paths that ask the UI (admitting a computer) are left out, and the bulk channel
 // is tested on its own.
 public class RemoteControlTests : IDisposable
