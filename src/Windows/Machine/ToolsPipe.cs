@@ -292,7 +292,8 @@ internal sealed class ToolsPipe : IDisposable
                         return refused is null ? new JsonObject {["ok"] = true, ["action"] = verb} : new JsonObject {["ok"] = false, ["error"] = refused};
                 }
                 case "reinstall tools": return new JsonObject {["ok"] = true, ["action"] = MachineWindow.ReinstallToolsIn(machine)};
-                default: { var refused = MachineWindow.ReinstallToolsIn(machine);
+                // Answer sends only the ops above and this one here.
+                case "reinstall-tools": default: { var refused = MachineWindow.ReinstallToolsIn(machine);
                         return refused is null ? new JsonObject {["ok"] = true} : new JsonObject {["ok"] = false, ["error"] = refused};
                 }
             }
