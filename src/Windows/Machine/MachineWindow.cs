@@ -122,7 +122,7 @@ internal sealed partial class MachineWindow : ChromeWindow
 		else
 		{
 			desktop = new RemoteDesktop();
-			desktop.Configure();
+			desktop.Configure(MachineSound.Read(folder) ?? MachineSound.Default);
 			screen.Children.Add(new ControlHost(desktop.Control));
 			desktop.Disconnected += why => { if (why is not null) Log("The VM's screen disconnected: " + why); };
 			Loaded += (_, _) => Connect();

@@ -38,7 +38,7 @@ internal sealed class RemoteDesktop : IDisposable
     private const int PutContainerHandledFullScreen = 17, PutMinInputSendInterval = 76;
     private const int PutSmartSizing = 104, PutClearTextPassword = 112, PutGrabFocusOnConnect = 117;
     private const int PutConnectWithEndpoint = 135, PutEnableAutoReconnect = 139, PutAuthenticationLevel = 147;
-    private const int PutRedirectClipboard = 149;
+    private const int PutRedirectClipboard = 149, PutAudioRedirectionMode = 151, PutAudioCaptureRedirectionMode = 178;
 
     private const int PutPromptForCredentials = 19, PutNegotiateSecurityLayer = 21;
     private const int PutEnableCredSspSupport = 23, PutMarkRdpSettingsSecure = 39;
@@ -118,7 +118,7 @@ internal sealed class RemoteDesktop : IDisposable
     }
 
     // Before a connection, where a failed scriptable property is unrecoverable.
-    public void Configure()
+    public void Configure(MachineSound sound)
     {
         Check(ComCall.Invoke(settings, PutEnableAutoReconnect, ComCall.False));
         Check(ComCall.Invoke(settings, PutAuthenticationLevel, 0));
@@ -132,6 +132,9 @@ internal sealed class RemoteDesktop : IDisposable
         Check(ComCall.Invoke(settings, PutGrabFocusOnConnect, ComCall.False));
         Check(ComCall.Invoke(settings, PutMinInputSendInterval, 20));
         Check(ComCall.Invoke(settings, PutSmartSizing, ComCall.True));
+        // The VM's sound plays here (0) or nowhere (2); the PC's microphone is the VM's or not.
+        Check(ComCall.Invoke(settings, PutAudioRedirectionMode, sound.Speakers ? 0 : 2));
+        Check(ComCall.Invoke(settings, PutAudioCaptureRedirectionMode, sound.Microphone ? ComCall.True : ComCall.False));
 
         var secured = ComCall.GetPointer(client, GetSecuredSettings2);
         try { Check(ComCall.Invoke(secured, PutKeyboardHookMode, 1)); }
