@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using DrataFen.Source.Machines;
 
 namespace DrataFen.Source.Windows.Machine;
 
@@ -39,6 +40,31 @@ internal static class GpuDriver
             // A failed read still caches its result, including null, so nothing retries until the
             // process restarts.
             return reading ??= Task.Run(ReadNow);
+        }
+    }
+
+    /// <summary>
+    /// Puts the PC's GPU driver in a VM whose DrataFen Tools connected, once a run of DrataFen: the
+    /// driver store folders it lacks go in, and those the PC no longer keeps go.
+    /// </summary>
+    public static async Task Put(Guid machine, GuestTools tools, bool linux, Action<string> log)
+    {
+        lock (Gate) if (!Checked.Add(machine)) return;
+        try
+        {
+            if (await Read() is not { } driver || await tools.HostDrivers() is not { } held) return;
+            var kept = driver.Folders.Select(folder => Path.GetFileName(folder)).ToList();
+            if (!kept.All(held.Contains))
+            {
+                await tools.PutDrivers(driver.Folders, linux ? driver.LinuxFiles : driver.WindowsFiles, (_, _) => { }, CancellationToken.None);
+                log("The PC's GPU driver went into the VM.");
+            }
+            await tools.PruneHostDrivers(kept);
+        }
+        catch (IOException failed)
+        {
+            lock (Gate) Checked.Remove(machine);
+            log("The PC's GPU driver didn't go into the VM: " + failed.Message);
         }
     }
 

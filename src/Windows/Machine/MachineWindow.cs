@@ -43,6 +43,7 @@ internal sealed partial class MachineWindow : ChromeWindow
 	private readonly DispatcherTimer passwordCheck;
 	private WriteableBitmap? picture;
 	private readonly Image pictureView = new() { Stretch = Stretch.Uniform };
+	private bool atConsole;
 
 	/// <summary>Opens the machine's window, or brings it forward when it's open.</summary>
 	public static void Open(string folder)
@@ -87,7 +88,8 @@ internal sealed partial class MachineWindow : ChromeWindow
 		// The mask is a band above the screen, which a disabled screen leaves to the agent: the
 		// Remote Desktop control is a window of its own, which nothing of WPF can cover.
 		DockPanel.SetDock(mask, Dock.Top);
-		Content = new DockPanel { Margin = new Thickness(0, Theme.LayoutMetrics.TitleBarHeight, 0, 0), Children = { mask, screen } };
+		var layout = new DockPanel { Margin = new Thickness(0, Theme.LayoutMetrics.TitleBarHeight, 0, 0), Children = { mask, screen } };
+		Content = layout;
 
 		tools = new GuestTools(settings.Id, Log, linux);
 		files = new FileSharing(settings.Id, Log);
@@ -98,8 +100,10 @@ internal sealed partial class MachineWindow : ChromeWindow
 		passwordCheck.Tick += async (_, _) => { if (tools.IsConnected) await CheckPassword(); };
 		passwordCheck.Start();
 		tools.Disconnected += () => Dispatcher.InvokeAsync(() => files.Connect(null));
-		tools.CopiedFiles += offer => Dispatcher.InvokeAsync(() => files.CopiedInVm(tools, offer));
-		tools.CopiedText += text => Dispatcher.InvokeAsync(() => { try { Clipboard.SetText(text); } catch (COMException) { } });
+		layout.Children.Insert(1, ShareClipboard());
+		FileSharing.CleanUp();
+		// The PC's GPU driver goes into a VM that has the GPU, as its DrataFen Tools connect.
+		tools.Connected += () => { if (settings.Gpu) _ = GpuDriver.Put(settings.Id, tools, linux, Log); };
 		try { tools.Start(); }
 		catch (SocketException failed) { Log("DrataFen Tools' connection couldn't be listened for: " + failed.Message); }
 		pipe = new ToolsPipe(settings.Id, tools, Log);
@@ -127,22 +131,36 @@ internal sealed partial class MachineWindow : ChromeWindow
 			desktop.Disconnected += why => { if (why is not null) Log("The VM's screen disconnected: " + why); };
 			Loaded += (_, _) => Connect();
 		}
-		// The VM's screen follows the window's size, in the PC's pixels.
-		screen.SizeChanged += (_, sized) =>
-		{
-			var dpi = VisualTreeHelper.GetDpi(this);
-			int width = (int)(sized.NewSize.Width * dpi.DpiScaleX), height = (int)(sized.NewSize.Height * dpi.DpiScaleY);
-			if (display is not null) display.RequestSize(width, height);
-			else desktop!.Resize(width, height, (int)(dpi.DpiScaleX * 100));
-		};
+		screen.SizeChanged += (_, _) => Fit();
+		tools.Connected += () => Dispatcher.InvokeAsync(Fit);
+		tools.SessionChanged += started => { if (started) Dispatcher.InvokeAsync(Fit); };
 		folders = new SharedFolderServer(folder, Log);
 		devicesListener = ListenForDevices();
+	}
+
+	/// <summary>The VM's screen follows the window's size, in the PC's pixels.</summary>
+	private void Fit()
+	{
+		var dpi = VisualTreeHelper.GetDpi(this);
+		int width = (int)(screen.ActualWidth * dpi.DpiScaleX), height = (int)(screen.ActualHeight * dpi.DpiScaleY), scale = (int)(dpi.DpiScaleX * 100);
+		if (width == 0 || height == 0) return;
+		if (display is not null)
+		{
+			display.RequestSize(width, height);
+			tools.SetSessionDisplay(width, height, scale);
+		}
+		else
+		{
+			desktop!.Resize(width, height, scale);
+			// At its console the VM's display keeps its own size, which DrataFen Tools in it set.
+			if (atConsole) tools.SetDisplay(width, height, scale);
+		}
 	}
 
 	/// <summary>Connects the screen: signed in with the account DrataFen keeps, unless the VM signs in at its console.</summary>
 	private void Connect()
 	{
-		var atConsole = MachineSignIn.AtConsole(folder);
+		atConsole = MachineSignIn.AtConsole(folder);
 		RemoteDesktop.Session? session = null;
 		if (!atConsole && MachineAccount.Load(settings.Id) is { } account)
 			session = new(settings.Width, settings.Height, 100, account.User, account.Password,
