@@ -122,6 +122,7 @@ internal sealed partial class MachineWindow : ChromeWindow
 			display = new GuestDisplay(Log);
 			screen.Children.Add(pictureView);
 			display.FrameCame += () => Dispatcher.InvokeAsync(Paint);
+			TakeInput();
 		}
 		else
 		{

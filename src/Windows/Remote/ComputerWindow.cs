@@ -195,7 +195,7 @@ public sealed class ComputerWindow : ChromeWindow
     {
         try
         {
-            using var stream = new MemoryStream(CursorFile(pointer));
+            using var stream = new MemoryStream(CursorFile(pointer.Png, pointer.Width, pointer.Height, pointer.HotX, pointer.HotY));
             picture.Cursor = new Cursor(stream);
         }
         catch (Exception error) when (error is ArgumentException or IOException or NotSupportedException) { }
@@ -203,22 +203,22 @@ public sealed class ComputerWindow : ChromeWindow
 
     // A .cur file holding the PNG: Windows takes PNG entries in cursor files, with the hot spot in
     // the directory entry.
-    static byte[] CursorFile(ScreenEvent.Pointer pointer)
+    internal static byte[] CursorFile(byte[] png, double width, double height, double hotX, double hotY)
     {
         var file = new MemoryStream();
         var writer = new BinaryWriter(file);
         writer.Write((ushort)0);
         writer.Write((ushort)2);
         writer.Write((ushort)1);
-        writer.Write((byte)(pointer.Width >= 256 ? 0 : pointer.Width));
-        writer.Write((byte)(pointer.Height >= 256 ? 0 : pointer.Height));
+        writer.Write((byte)(width >= 256 ? 0 : width));
+        writer.Write((byte)(height >= 256 ? 0 : height));
         writer.Write((byte)0);
         writer.Write((byte)0);
-        writer.Write((ushort)pointer.HotX);
-        writer.Write((ushort)pointer.HotY);
-        writer.Write(pointer.Png.Length);
+        writer.Write((ushort)hotX);
+        writer.Write((ushort)hotY);
+        writer.Write(png.Length);
         writer.Write(22);
-        writer.Write(pointer.Png);
+        writer.Write(png);
         return file.ToArray();
     }
 
