@@ -130,6 +130,8 @@ internal sealed partial class MachineWindow : ChromeWindow
 			desktop.Configure(MachineSound.Read(folder) ?? MachineSound.Default);
 			screen.Children.Add(new ControlHost(desktop.Control));
 			desktop.Disconnected += why => { if (why is not null) Log("The VM's screen disconnected: " + why); };
+			// Remote Desktop takes a size only once it's connected.
+			desktop.Connected += () => Dispatcher.InvokeAsync(Fit);
 			Loaded += (_, _) => Connect();
 		}
 		screen.SizeChanged += (_, _) => Fit();
