@@ -26,8 +26,8 @@ internal sealed partial class MachineWindow
 	/// </summary>
 	private DockPanel ShareClipboard()
 	{
-		tools.CopiedText += text => FromVm(() => Clipboard.SetText(text));
-		tools.CopiedImage += png => FromVm(() => Clipboard.SetImage(BitmapFrame.Create(new MemoryStream(png))));
+		tools.CopiedText += text => Dispatcher.InvokeAsync(() => FromVm(() => Clipboard.SetText(text)));
+		tools.CopiedImage += png => Dispatcher.InvokeAsync(() => FromVm(() => Clipboard.SetImage(BitmapFrame.Create(new MemoryStream(png)))));
 		tools.CopiedFiles += offer => Dispatcher.InvokeAsync(() => { if (SharesClipboard) files.CopiedInVm(tools, offer); });
 		files.Arrived = (_, arrived) =>
 		{
@@ -63,11 +63,6 @@ internal sealed partial class MachineWindow
 	private bool FromVm(Action put)
 	{
 		if (!SharesClipboard) return false;
-		if (!Dispatcher.CheckAccess())
-		{
-			Dispatcher.InvokeAsync(() => FromVm(put));
-			return false;
-		}
 		try { put(); }
 		catch (ExternalException) { return false; }
 		pasted = GetClipboardSequenceNumber();
@@ -82,16 +77,19 @@ internal sealed partial class MachineWindow
 		try
 		{
 			if (Clipboard.ContainsText()) tools.Paste(Clipboard.GetText());
-			else if (!Clipboard.ContainsFileDropList() && Clipboard.GetImage() is { } image)
-			{
-				var encoder = new PngBitmapEncoder { Frames = { BitmapFrame.Create(image) } };
-				using var png = new MemoryStream();
-				encoder.Save(png);
-				tools.Paste(png.ToArray());
-			}
+			else if (!Clipboard.ContainsFileDropList() && Clipboard.GetImage() is { } image) tools.Paste(Png(image));
 			pasted = sequence;
 		}
 		catch (ExternalException) { }
+	}
+
+	/// <summary>A picture as the bytes of a PNG file.</summary>
+	private static byte[] Png(BitmapSource picture)
+	{
+		var encoder = new PngBitmapEncoder { Frames = { BitmapFrame.Create(picture) } };
+		using var png = new MemoryStream();
+		encoder.Save(png);
+		return png.ToArray();
 	}
 
 	/// <summary>The PC's clipboard changed: files on it wait for the VM, and anything else makes those copied before stale.</summary>

@@ -28,10 +28,8 @@ internal sealed partial class MachineWindow
 		display!.PointerChanged += pointer => Dispatcher.InvokeAsync(() =>
 		{
 			if (!pointer.Shows) { pictureView.Cursor = Cursors.None; return; }
-			var encoder = new PngBitmapEncoder { Frames = { BitmapFrame.Create(BitmapSource.Create(pointer.Width, pointer.Height, 96, 96, PixelFormats.Bgra32, null, pointer.Pixels, pointer.Width * 4)) } };
-			using var png = new MemoryStream();
-			encoder.Save(png);
-			using var file = new MemoryStream(ComputerWindow.CursorFile(png.ToArray(), pointer.Width, pointer.Height, pointer.HotX, pointer.HotY));
+			var png = Png(BitmapSource.Create(pointer.Width, pointer.Height, 96, 96, PixelFormats.Bgra32, null, pointer.Pixels, pointer.Width * 4));
+			using var file = new MemoryStream(ComputerWindow.CursorFile(png, pointer.Width, pointer.Height, pointer.HotX, pointer.HotY));
 			try { pictureView.Cursor = new Cursor(file); }
 			catch (Exception error) when (error is ArgumentException or IOException or NotSupportedException) { }
 		});
