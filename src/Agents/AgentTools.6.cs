@@ -59,13 +59,19 @@ internal static partial class AgentTools
         new([.. Enumerable.Range(0, 20).Select(_ => "ABCDEFGHJKLMNPQRSTUVWXYZabcdefghijkmnopqrstuvwxyz23456789"[RandomNumberGenerator.GetInt32("ABCDEFGHJKLMNPQRSTUVWXYZabcdefghijkmnopqrstuvwxyz23456789".Length)])]);
 
     /// <summary>Asks to make a VM: returns at once, names where it is, says what to do while.</summary>
-    static async Task<JsonObject> Create(JsonObject arguments)
+    static Task<JsonObject> Create(JsonObject arguments)
     {
         // Checked first, since nothing can be made without a matching service and no argument
         // should be judged before that.
         if (!MachineService.IsCurrent)
             throw new AgentException(
                 "DrataFen Service isn't installed, or is from another DrataFen: start or make a VM in DrataFen once, and approve Windows' prompt, so DrataFen installs it.");
+        return Create(arguments, SendToDrataFen);
+    }
+
+    /// <summary>Create's arguments made into the "new" message that <paramref name="send"/> hands DrataFen.</summary>
+    internal static async Task<JsonObject> Create(JsonObject arguments, Func<string, Task> send)
+    {
         // A given file decides the system: the system argument is then overridden, whatever it
         // said.
         string? path = (string?)arguments["file"];
@@ -161,7 +167,7 @@ internal static partial class AgentTools
         };
         // Base64 keeps the JSON, names with spaces or quotes included, as one token after the "new
         // " verb.
-        await SendToDrataFen("new " + Convert.ToBase64String(Encoding.UTF8.GetBytes(details.ToJsonString())));
+        await send("new " + Convert.ToBase64String(Encoding.UTF8.GetBytes(details.ToJsonString())));
         return new JsonObject
         {
             ["id"] = id.ToString(),

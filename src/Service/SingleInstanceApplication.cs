@@ -21,8 +21,11 @@ namespace DrataFen.Source.Service {
 
         private static readonly UTF8Encoding Utf8 = new(false);
 
-        /// <summary>One name per user of this PC, so two users' copies never meet.</summary>
-        private static string Name => "DrataFen-" + Environment.UserName;
+        /// <summary>
+        /// One name per user of this PC, so two users' copies never meet. Tests give it one of
+        /// their own, so that a copy running beside them isn't met either.
+        /// </summary>
+        internal static string Name { get; set; } = "DrataFen-" + Environment.UserName;
 
         private readonly Mutex mutex;
         private readonly CancellationTokenSource stop = new();

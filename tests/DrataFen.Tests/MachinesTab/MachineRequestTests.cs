@@ -1,6 +1,7 @@
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using DrataFen.Source.Agents;
 using DrataFen.Source.Windows.Library.Machines;
 using Xunit;
 
@@ -9,36 +10,29 @@ namespace DrataFen.Tests.MachinesTab;
 // The "new" message create_vm sends the window, read as MakeAsked reads it.
 public class MachineRequestTests
 {
-	// As AgentTools.Create builds it: JSON, then base64 so that it stays one token after "new ".
+	// A message as MachineRequest reads it: JSON, then base64.
 	static string Message(JsonObject details) => Convert.ToBase64String(Encoding.UTF8.GetBytes(details.ToJsonString()));
 
+	// create_vm's arguments, past its DrataFen Service check (which reads Windows' services), make the message that App
+	// hands the Machines tab after "new ", and that is the VM asked for, with the id and password the tool answered.
 	[Fact]
-	public void CreateVmsRequestBecomesTheVmItAskedFor()
+	public async Task CreateVmsRequestBecomesTheVmItAskedFor()
 	{
-		var id = Guid.NewGuid();
-		var request = MachineRequest.Read(Message(new JsonObject
+		string location = Directory.CreateTempSubdirectory("vms-").FullName;
+		string? sent = null;
+		var answer = await AgentTools.Create(new JsonObject
 		{
-			["id"] = id.ToString(),
-			["name"] = "Build “box” 2",
-			["system"] = "ubuntu",
-			["file"] = null,
-			["ubuntuEdition"] = "server",
-			["ubuntuVersion"] = null,
-			["edition"] = null,
-			["location"] = "/vms",
-			["user"] = "ada",
-			["password"] = "Xy3pQ",
-			["processors"] = 6,
-			["memoryGB"] = 12,
-			["diskGB"] = 64,
-			["gpu"] = false,
-			["agentControl"] = true,
-		}));
+			["name"] = " Build “box” 2 ", ["system"] = "ubuntu-server", ["location"] = location, ["userName"] = "ada",
+			["cpuCount"] = 1, ["memoryGB"] = 2, ["diskGB"] = 32, ["gpu"] = false, ["agentControl"] = true,
+		}, message => { sent = message; return Task.CompletedTask; });
 
-		Assert.Equal(new MachineRequest(id, "Build “box” 2", true, null, UbuntuEdition.Server, null, null, "/vms", "ada", "Xy3pQ",
-			6, 12, 64, false, true), request);
+		Assert.StartsWith("new ", sent);
+		var request = MachineRequest.Read(sent![4..]);
+		var id = Guid.Parse((string)answer["id"]!);
+		Assert.Equal(new MachineRequest(id, "Build “box” 2", true, null, UbuntuEdition.Server, null, null, location, "ada",
+			(string)answer["password"]!, 1, 2, 32, false, true), request);
 		var settings = request.Settings();
-		Assert.Equal((id, "Build “box” 2", 6, 12 * 1024, false), (settings.Id, settings.Name, settings.Processors, settings.MemoryMB, settings.Gpu));
+		Assert.Equal((id, "Build “box” 2", 1, 2 * 1024, false), (settings.Id, settings.Name, settings.Processors, settings.MemoryMB, settings.Gpu));
 	}
 
 	[Fact]

@@ -3,9 +3,12 @@ using Xunit;
 
 namespace DrataFen.Tests.Service;
 
-// The pipe and mutex run here as on Windows; IsCurrentUser reads a Windows identity and isn't tested.
+// The pipe and mutex run here as on Windows; IsCurrentUser reads a Windows identity and isn't tested. Each test takes a
+// name of its own, so a DrataFen or another test run beside it is neither met nor disturbed.
 public class SingleInstanceTests
 {
+	public SingleInstanceTests() => SingleInstanceApplication.Name = "DrataFen-test-" + Guid.NewGuid().ToString("N");
+
 	// The first copy listens; a second copy is not primary, and a message sent reaches the first copy's handler.
 	[Fact]
 	public async Task MessageReachesTheFirstCopy()
