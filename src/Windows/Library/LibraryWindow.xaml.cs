@@ -27,6 +27,7 @@ public partial class LibraryWindow : ChromeWindow
 
 		foreach ((var button, var section) in Segments)
 		{
+			button.Content = section.Title();
 			button.IsEnabled = section.IsAvailable();
 			button.ToolTip = section.IsAvailable() ? section.Title() : string.Format(Locale.Localized("ComingSoon"), section.Title());
 		}

@@ -69,7 +69,8 @@ public sealed class ComputerWindow : ChromeWindow
         card.Child = stack;
         card.SetResourceReference(Border.BackgroundProperty, "WindowBackgroundBrush");
         notice.SetResourceReference(TextBlock.BackgroundProperty, "WindowBackgroundBrush");
-        var grid = new Grid { Background = Brushes.Black, ClipToBounds = true };
+        // The screen starts below the title band, which drags the window.
+        var grid = new Grid { Background = Brushes.Black, ClipToBounds = true, Margin = Theme.LayoutMetrics.TitleBarTopInset };
         grid.Children.Add(picture);
         grid.Children.Add(card);
         grid.Children.Add(notice);
