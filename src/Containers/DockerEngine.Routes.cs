@@ -713,7 +713,7 @@ internal sealed partial class DockerEngine
             {
                 throw new ContainerError($"network with name {name} already exists", 409);
             }
-            all = [.. Networks.Values];
+            all = [.. DockerNetwork.Predefined.Concat(Networks.Values)];
         }
         network.AssignAddresses(Fabric.TakenSubnets(all), NetworkFabric.HostSubnets(), Fabric.Uplink().network);
         lock (Lock)

@@ -195,7 +195,14 @@ internal sealed partial class DockerEngine
             catch (ContainerError error) { EngineLog.Write($"{container.LogName} didn't stop: {error.Message}"); }
         }
         SaveState();
+        // The last disk measurement, so the figures stay exact while the VM is stopped; the meter
+        // keeps them in VmStopped, which runs after StopAndWait returns, so the quit waits for it.
+        int? boot = meter.MeasureBeforeQuit(last: true, TimeSpan.FromSeconds(10));
         Vm.StopAndWait(TimeSpan.FromSeconds(30));
+        if (boot is { } stopped)
+        {
+            meter.WaitForStop(stopped, TimeSpan.FromSeconds(5));
+        }
     }
 
     /// <summary>Whether containers keep the VM up.</summary>

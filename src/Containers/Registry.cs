@@ -170,8 +170,16 @@ internal sealed partial class Registry
 		finally { ImageFiles.TryDelete(temporary); }
 	}
 
-	/// <summary>Put the account to work without asking for a manifest: the registry checks both at once.</summary>
-	public void Login() => _ = Get("manifests/latest", Accept);
+	/// <summary>Put the account to work without asking for a manifest: the registry checks both at once.
+	/// A 401 to the account sent as basic authentication is the account refused, with the registry's
+	/// reason; a bearer token's realm has judged the account already (Authenticate).</summary>
+	public void Login()
+	{
+		(byte[]? data, Answer answer) = Send<byte[]>("manifests/latest", DataTask, accept: Accept, allow: [401]);
+		if (answer.StatusCode != 401 || authorization?.StartsWith("Basic ", StringComparison.Ordinal) != true) return;
+		JsonObject? reason = ImageJson.Objects((Json.Parse(data!) as JsonObject)?["errors"]).FirstOrDefault();
+		throw new ContainerError("unauthorized: " + (ImageJson.String(reason?["message"]) ?? "incorrect username or password"), 401);
+	}
 
 	/// <summary>Whether a blob is already here, so that pushing it needn't happen again.</summary>
 	public bool HasBlob(string digest) => Send<byte[]>("blobs/" + digest, DataTask, method: "HEAD", allow: [404]).answer.StatusCode == 200;

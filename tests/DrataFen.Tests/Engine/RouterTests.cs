@@ -1,9 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json.Nodes;
 using DrataFen.Source.Containers;
+using DrataFen.Tests.Images;
 using Xunit;
 
 namespace DrataFen.Tests.Engine;
@@ -21,7 +21,7 @@ public sealed class RouterTests : IDisposable
 	{
 		var paths = new ContainerPaths(root.FullName);
 		Directory.CreateDirectory(paths.Logs);
-		engine = new DockerEngine(paths, (ContainerVM)RuntimeHelpers.GetUninitializedObject(typeof(ContainerVM)));
+		engine = new DockerEngine(paths, new ContainerVM(paths, () => ContainerSettings.Load(paths), _ => { }));
 	}
 
 	public void Dispose() => root.Delete(true);
@@ -151,6 +151,35 @@ public sealed class RouterTests : IDisposable
 		Assert.Equal((409, "network with name bridge already exists"), (answers[2].Status, Message(answers[2].Body)));
 		Assert.Equal(403, answers[3].Status);
 		Assert.Equal(404, answers[4].Status);
+	}
+
+	// The predefined bridge's 172.17.0.0/16 is taken: a new network gets another pool, and a
+	// subnet inside it is refused.
+	[Fact]
+	public void NewNetworksKeepOffTheDefaultBridgesSubnet()
+	{
+		var answers = Send(
+			Post("/networks/create", "{\"Name\":\"front\",\"IPAM\":{\"Config\":[{\"Subnet\":\"172.17.5.0/24\"}]}}"),
+			Post("/networks/create", "{\"Name\":\"backend\"}"),
+			Get("/networks/backend"));
+
+		Assert.Equal((403, "invalid pool request: Pool overlaps with other one on this address space (172.17.0.0/16)"), (answers[0].Status, Message(answers[0].Body)));
+		Assert.Equal(201, answers[1].Status);
+		Assert.NotEqual("172.17.0.0/16", JsonNode.Parse(answers[2].Body)!["IPAM"]!["Config"]![0]!["Subnet"]!.GetValue<string>());
+	}
+
+	// docker login to a registry that wants an account: a wrong password is refused with the
+	// registry's reason, the right one is taken.
+	[Fact]
+	public void LoginRefusesAWrongPasswordAndTakesTheRightOne()
+	{
+		using var registry = new RegistryStub("robin:secret");
+		string Account(string password) => $"{{\"username\":\"robin\",\"password\":\"{password}\",\"serveraddress\":\"{registry.Address}\"}}";
+
+		var answers = Send(Post("/auth", Account("nope")), Post("/auth", Account("secret")));
+
+		Assert.Equal((401, "unauthorized: authentication required"), (answers[0].Status, Message(answers[0].Body)));
+		Assert.Equal((200, "Login Succeeded"), (answers[1].Status, JsonNode.Parse(answers[1].Body)!["Status"]!.GetValue<string>()));
 	}
 
 	[Fact]
