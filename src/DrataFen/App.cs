@@ -28,6 +28,8 @@ public partial class App : Application
 		string service = e.Args.FirstOrDefault(a => a.StartsWith("--", StringComparison.Ordinal))
 			?.TrimStart('-') ?? nameof(DrataFen);
 		Diagnostics.WatchCrashes(service, Dispatcher);
+		// The user's language comes first: the agents' modes, the command line and the admin service speak it too.
+		Locale.Load();
 		// Each helper mode handles its arguments and exits before the single-instance check, so
 		// helpers can run beside the main app.
 		if (WindowsFirewall.AddRuleIfAsked(e.Args, out bool allow))
@@ -64,7 +66,6 @@ public partial class App : Application
 			return;
 		}
 
-		Locale.Load();
 		_instance = new SingleInstanceApplication();
 		// A second copy forwards its request to the running copy and quits; a failed forward is
 		// ignored so the second copy still exits.

@@ -44,6 +44,8 @@ internal sealed partial class MachineWindow : ChromeWindow
 	private WriteableBitmap? picture;
 	private readonly Image pictureView = new() { Stretch = Stretch.Uniform };
 	private bool atConsole;
+	/// <summary>Why the screen last disconnected, until it connects again.</summary>
+	private string? screenLost;
 
 	/// <summary>Opens the machine's window, or brings it forward when it's open.</summary>
 	public static void Open(string folder)
@@ -129,9 +131,17 @@ internal sealed partial class MachineWindow : ChromeWindow
 			desktop = new RemoteDesktop();
 			desktop.Configure(MachineSound.Read(folder) ?? MachineSound.Default);
 			screen.Children.Add(new ControlHost(desktop.Control));
-			desktop.Disconnected += why => { if (why is not null) Log("The VM's screen disconnected: " + why); };
+			desktop.Disconnected += why =>
+			{
+				if (why is null) return;
+				// Said once, not again for each try while the VM is off.
+				if (why != screenLost) Log("The VM's screen disconnected: " + why);
+				screenLost = why;
+				// Restarted, reverted or snapshotted live, the VM runs again: the screen connects again once it does.
+				Task.Delay(TimeSpan.FromSeconds(2)).ContinueWith(_ => Dispatcher.InvokeAsync(Connect));
+			};
 			// Remote Desktop takes a size only once it's connected.
-			desktop.Connected += () => Dispatcher.InvokeAsync(Fit);
+			desktop.Connected += () => { screenLost = null; Dispatcher.InvokeAsync(Fit); };
 			Loaded += (_, _) => Connect();
 		}
 		screen.SizeChanged += (_, _) => Fit();

@@ -182,27 +182,9 @@ public partial class ContainersSettingsPane : UserControl
 		{
 			if (System.Windows.MessageBox.Show(Owner, Locale.Localized("PlatformMessage"),
 				Locale.Localized("PlatformTitle"), System.Windows.MessageBoxButton.OKCancel,
-				System.Windows.MessageBoxImage.Information) != System.Windows.MessageBoxResult.OK)
+				System.Windows.MessageBoxImage.Information) != System.Windows.MessageBoxResult.OK
+				|| !await TurnOnPlatform(Owner))
 				return false;
-			var result = await Task.Run(Service.VirtualMachinePlatform.TurnOn);
-			if (result.Declined) return false;
-			if (!result.Done)
-			{
-				System.Windows.MessageBox.Show(Owner, string.Format(Locale.Localized("PlatformFailed"), result.Code),
-					Locale.Localized("PlatformTitle"), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
-				return false;
-			}
-			if (result.Restart)
-			{
-				if (System.Windows.MessageBox.Show(Owner, Locale.Localized("PlatformRestart"),
-					Locale.Localized("PlatformTitle"), System.Windows.MessageBoxButton.YesNo,
-					System.Windows.MessageBoxImage.Question) == System.Windows.MessageBoxResult.Yes)
-					System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("shutdown.exe", "/r /t 0")
-						{ UseShellExecute = false, CreateNoWindow = true });
-				// A restart is needed before the platform works, so the switch stays off even if
-				// the restart was started.
-				return false;
-			}
 		}
 		if (Machines.MachineService.IsCurrent) return true;
 		var reinstall = Machines.MachineService.IsInstalled;
@@ -217,6 +199,32 @@ public partial class ContainersSettingsPane : UserControl
 		System.Windows.MessageBox.Show(Owner, Locale.Localized("InstallServiceFailed"), "DrataFen",
 			System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
 		return false;
+	}
+
+	// Turns Virtual Machine Platform on with Windows' approval, for the containers' VM and for starting a VM: whether it
+	// works now. A failure is shown; a restart it needs first is offered.
+	internal static async Task<bool> TurnOnPlatform(System.Windows.Window? owner)
+	{
+		var result = await Task.Run(Service.VirtualMachinePlatform.TurnOn);
+		if (result.Declined) return false;
+		if (!result.Done)
+		{
+			System.Windows.MessageBox.Show(owner, string.Format(Locale.Localized("PlatformFailed"), result.Code),
+				Locale.Localized("PlatformTitle"), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+			return false;
+		}
+		if (result.Restart)
+		{
+			if (System.Windows.MessageBox.Show(owner, Locale.Localized("PlatformRestart"),
+				Locale.Localized("PlatformTitle"), System.Windows.MessageBoxButton.YesNo,
+				System.Windows.MessageBoxImage.Question) == System.Windows.MessageBoxResult.Yes)
+				System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("shutdown.exe", "/r /t 0")
+					{ UseShellExecute = false, CreateNoWindow = true });
+			// A restart is needed before the platform works, so the switch (or the VM) stays off even
+			// if the restart was started.
+			return false;
+		}
+		return true;
 	}
 
 	private async void SwitchClicked(object sender, System.Windows.RoutedEventArgs e)

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace DrataFen.Tests.MachinesTab;
 
-// The rules a folder must meet to be a location VMs are made in, listed or moved to.
+// The rules a folder must meet to be a location VMs are made in, listed or moved to, and the VMs' folders listed there.
 public sealed class MachineFoldersTests : IDisposable
 {
 	readonly string folder = Directory.CreateTempSubdirectory("dratafen-locations-").FullName;
@@ -38,5 +38,21 @@ public sealed class MachineFoldersTests : IDisposable
 
 		// Base OS's folders are images, not VMs.
 		Assert.NotNull(MachineFolders.LocationProblem(Path.Combine(FilePaths.BaseOS, "VMs")));
+	}
+
+	// What the Machines tab lists, and how its poll sees a VM come or go: a folder in a location is listed once it holds
+	// New.json (being made), then Machine.json (made), and not once it's gone.
+	[Fact]
+	public void AVmsFolderThatComesOrGoesIsPickedUp()
+	{
+		var vm = Path.Combine(FilePaths.Machines, "VM " + Guid.NewGuid());
+		Directory.CreateDirectory(vm);
+		Assert.DoesNotContain(MachineFolders.Machines(), machine => machine.Folder == vm);
+		File.WriteAllText(Path.Combine(vm, MachineFolders.NewFile), "{}");
+		Assert.Contains((vm, false), MachineFolders.Machines());
+		File.WriteAllText(Path.Combine(vm, "Machine.json"), "{}");
+		Assert.Contains((vm, true), MachineFolders.Machines());
+		Directory.Delete(vm, true);
+		Assert.DoesNotContain(MachineFolders.Machines(), machine => machine.Folder == vm);
 	}
 }

@@ -61,6 +61,15 @@ internal static class MachineFolders
         File.WriteAllText(LocationsFile, new JsonArray([.. kept.Select(path => (JsonNode?)path)]).ToJsonString());
     }
 
+    /// The VMs' folders in every location there is, each location's by name, and whether each is made (a Machine.json)
+    /// or one a session started making (a New.json only): what the Machines tab lists, and how it sees one come or go.
+    public static List<(string Folder, bool Made)> Machines() =>
+        // A location on a drive that isn't there has no VMs to show now.
+        [.. Locations().Where(Directory.Exists)
+            .SelectMany(location => Directory.GetDirectories(location).Order(StringComparer.CurrentCultureIgnoreCase))
+            .Select(folder => (Folder: folder, Made: File.Exists(Path.Combine(folder, "Machine.json"))))
+            .Where(machine => machine.Made || File.Exists(Path.Combine(machine.Folder, NewFile)))];
+
     /// Why a folder can't hold VMs, or null when it can: it needn't exist yet, since it's made when used.
     public static string? LocationProblem(string location)
     {

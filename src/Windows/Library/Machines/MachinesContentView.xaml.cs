@@ -12,6 +12,7 @@ using DrataFen.Source.Machines;
 using DrataFen.Source.Remote;
 using DrataFen.Source.Service;
 using DrataFen.Source.Windows.Machine;
+using DrataFen.Source.Windows.Settings;
 
 namespace DrataFen.Source.Windows.Library.Machines;
 
@@ -25,6 +26,8 @@ public partial class MachinesContentView : UserControl
 	readonly ObservableCollection<MachineRowModel> rows = [];
 	readonly DispatcherTimer poll = new() { Interval = TimeSpan.FromSeconds(2) };
 	bool polling;
+	// The VMs' folders as Reload last found them.
+	List<(string Folder, bool Made)> listed = [];
 
 	public MachinesContentView()
 	{
@@ -42,40 +45,37 @@ public partial class MachinesContentView : UserControl
 	// Whether this process is making a VM, whose base image mustn't go meanwhile.
 	public static bool IsMaking => Making.Count > 0;
 
-	// The rows again from the locations' folders; the rows of VMs being made here, or busy, stay as they are.
+	// The rows again from the locations' folders; the rows of VMs being made here, or busy, stay as they are. One that
+	// another process is making is read again, to be listed as a VM once it's made.
 	void Reload()
 	{
-		var kept = rows.Where(row => Making.ContainsKey(row.Id) || row.IsBusy).ToList();
+		var kept = rows.Where(row => Making.ContainsKey(row.Id) || row.IsBusy && !row.IsUnmade).ToList();
 		rows.Clear();
-		foreach (var location in MachineFolders.Locations())
+		listed = MachineFolders.Machines();
+		foreach (var (folder, made) in listed)
 		{
-			// A location on a drive that isn't there has no VMs to show now.
-			if (!Directory.Exists(location)) continue;
-			foreach (var folder in Directory.GetDirectories(location).Order(StringComparer.CurrentCultureIgnoreCase))
+			if (kept.FirstOrDefault(row => string.Equals(row.Folder, folder, StringComparison.OrdinalIgnoreCase)) is { } making)
 			{
-				if (kept.FirstOrDefault(row => string.Equals(row.Folder, folder, StringComparison.OrdinalIgnoreCase)) is { } making)
+				rows.Add(making);
+				continue;
+			}
+			try
+			{
+				if (MachineFolders.ReadNew(folder) is { } settings)
 				{
-					rows.Add(making);
-					continue;
+					// Made by another process (a clone), or left behind by a make that stopped: its status says which.
+					var row = MachineRowModel.Unmade(folder, settings);
+					var status = MachineFolders.ReadStatus(folder);
+					if (MachineFolders.IsBeingMade(folder)) row.Say(status?.Step ?? Locale.Localized("MakingPreparing"));
+					else row.End(status is { Failed: true } ? status.Value.Step : Locale.Localized("MakingStopped"));
+					rows.Add(row);
 				}
-				try
-				{
-					if (MachineFolders.ReadNew(folder) is { } settings)
-					{
-						// Made by another process (a clone), or left behind by a make that stopped: its status says which.
-						var row = MachineRowModel.Unmade(folder, settings);
-						var status = MachineFolders.ReadStatus(folder);
-						if (MachineFolders.IsBeingMade(folder)) row.Say(status?.Step ?? Locale.Localized("MakingPreparing"));
-						else row.End(status is { Failed: true } ? status.Value.Step : Locale.Localized("MakingStopped"));
-						rows.Add(row);
-					}
-					else if (File.Exists(Path.Combine(folder, "Machine.json")))
-						rows.Add(new MachineRowModel(folder, HyperVMachineSettings.Load(folder)));
-				}
-				catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException or InvalidDataException)
-				{
-					Log.Error(e);
-				}
+				else if (made)
+					rows.Add(new MachineRowModel(folder, HyperVMachineSettings.Load(folder)));
+			}
+			catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException or InvalidDataException)
+			{
+				Log.Error(e);
 			}
 		}
 		_ = Poll();
@@ -88,6 +88,8 @@ public partial class MachinesContentView : UserControl
 		polling = true;
 		try
 		{
+			// VMs that the agents or the command line made, cloned, moved or deleted come or go.
+			if (!(await Task.Run(MachineFolders.Machines)).SequenceEqual(listed)) Reload();
 			var started = await Task.Run(MachineService.List);
 			foreach (var row in rows.Where(row => !row.IsUnmade).ToList())
 			{
@@ -97,7 +99,7 @@ public partial class MachinesContentView : UserControl
 				if (was && !row.IsRunning && !row.IsBusy && LinuxMachine.InstallFinished(row.Folder)) _ = Start(row);
 			}
 		}
-		catch (Exception e) when (e is IOException or MachineServiceException or TimeoutException) { }
+		catch (Exception e) when (e is IOException or UnauthorizedAccessException or MachineServiceException or TimeoutException) { }
 		finally { polling = false; }
 	}
 
@@ -105,9 +107,10 @@ public partial class MachinesContentView : UserControl
 
 	MachineRowModel? Find(Guid id) => rows.FirstOrDefault(row => row.Id == id);
 
-	// Opens the VM's window, starting the VM first when it's off.
+	// Opens the VM's window, starting the VM first when it's off; one the list doesn't have yet is looked for in the folders.
 	public async void OpenMachine(Guid machine)
 	{
+		if (Find(machine) is null) Reload();
 		if (Find(machine) is not { IsUnmade: false } row) return;
 		if (!row.IsRunning && !await Start(row)) return;
 		ShowWindow(row);
@@ -195,6 +198,14 @@ public partial class MachinesContentView : UserControl
 		var lines = new List<string>();
 		try
 		{
+			if (!VirtualMachinePlatform.IsOn)
+			{
+				// Hyper-V runs VMs on Windows' Virtual Machine Platform, turned on as for containers; it works once Windows restarts.
+				row.Begin(MachineActivity.Starting);
+				var on = await ContainersSettingsPane.TurnOnPlatform(Window.GetWindow(this));
+				row.End();
+				if (!on) return false;
+			}
 			if (!MachineService.IsCurrent)
 			{
 				row.Begin(MachineActivity.Installing);
@@ -311,8 +322,9 @@ public partial class MachinesContentView : UserControl
 		Add(row.PrimaryToolTip, !row.IsBusy, () => Primary(row));
 		Add(Locale.Localized("MachineSuspend"), row.CanSuspend, () => _ = Suspend(row));
 		menu.Items.Add(new Separator());
+		// A live snapshot starts the VM again itself: the row only follows it (its window connects again by itself).
 		Add(Locale.Localized("MachineSnapshots"), !row.IsBusy, () => SnapshotsWindow.Open(Window.GetWindow(this), row,
-			() => row.Reload(HyperVMachineSettings.Load(row.Folder)), () => _ = Start(row)));
+			() => row.Reload(HyperVMachineSettings.Load(row.Folder)), () => _ = Poll()));
 		Add(Locale.Localized("MachineClone"), idle && !row.IsSuspended, () => Clone(row));
 		Add(Locale.Localized("MachineMoveTo"), idle && !row.IsSuspended, () => _ = Move(row));
 		menu.Items.Add(new Separator());
