@@ -325,23 +325,33 @@ internal static partial class CommandLine
             void Deliver(byte[] data) { foreach (var piece in decoder.Append(data)) { if (piece.Stream == DockerLogDecoder.Stream.Stderr) WriteAll(errors, piece.Data); else if (console is not null) console.Write(piece.Data); else WriteAll(output, piece.Data); } }
             // Bytes the engine sent along with the upgraded response were already read, so they
             // are delivered before anything read from the connection.
-            Deliver(buffered);
-            // 64 * 1024 = 65536 bytes are read per call. A frame larger than that is put back
-            // together by the decoder across calls.
-            var chunk = new byte[64 * 1024];
-            while (true)
+            try
             {
-                var count = connection.Read(chunk, 0, chunk.Length);
-                // A read of zero or fewer bytes is the end of the container's output.
-                if (count <= 0)
-                    break;
-                // The range copies only the bytes actually read, so the decoder never sees
-                // leftovers from an earlier, longer read.
-                Deliver(chunk[..count]);
+                Deliver(buffered);
+                // 64 * 1024 = 65536 bytes are read per call. A frame larger than that is put back
+                // together by the decoder across calls.
+                var chunk = new byte[64 * 1024];
+                while (true)
+                {
+                    var count = connection.Read(chunk, 0, chunk.Length);
+                    // A read of zero or fewer bytes is the end of the container's output.
+                    if (count <= 0)
+                        break;
+                    // The range copies only the bytes actually read, so the decoder never sees
+                    // leftovers from an earlier, longer read.
+                    Deliver(chunk[..count]);
+                }
             }
-            // The end is signalled only after the last piece is delivered, so End never restores
-            // the console while output is still being written.
-            ended.Set();
+            catch (IOException)
+            {
+                // A dropped connection or a failed write ends the container's output here.
+            }
+            finally
+            {
+                // The end is signalled only after the last piece is delivered, so End never restores
+                // the console while output is still being written.
+                ended.Set();
+            }
         }
         /// <summary>
         ///     Passes Ctrl+C to the container: stdin is its own stream, so Ctrl+C would kill only dratafen.
