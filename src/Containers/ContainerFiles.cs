@@ -72,6 +72,7 @@ static class ContainerFiles
         }, cancel);
         // The version folder appears whole or not at all, so a cancelled or failed unpack never
         // leaves a folder that passes the file check.
+        if (Directory.Exists(ready)) Directory.Delete(ready, true);
         Directory.Move(partial, ready);                 // `1` appears whole or not at all: a half-unpacked folder never carries the files
         // Deleted only after the move, so a failure before it leaves the zip behind.
         File.Delete(zip);
