@@ -309,10 +309,10 @@ internal static class ContainerRegistry
         if (link is null || !link.Contains("rel=\"next\"", System.StringComparison.Ordinal))
             return null;
 
-        // Only the first angle-bracketed target is read, so a header with several links follows
-        // whichever comes first.
-        var start = link.IndexOf('<');
-        var end = link.IndexOf('>');
+        // The angle-bracketed target read is the one that comes just before the next relation, so
+        // a header with several links follows only the next one.
+        var start = link.LastIndexOf('<', link.IndexOf("rel=\"next\"", System.StringComparison.Ordinal));
+        var end = start < 0 ? -1 : link.IndexOf('>', start);
         if (start < 0 || end < 0 || start >= end)
             return null;
 

@@ -149,4 +149,12 @@ public sealed class ImageStoreTests(Registries registries) : IClassFixture<Regis
 		foreach (string bad in new[] { "Alpine", "alpine:", "alpine@sha256:abc", "a//b", "" })
 			Assert.Equal(400, Assert.Throws<ContainerError>(() => ImageName.Parse(bad)).Status);
 	}
+
+	// A tag page's Link header that names the previous page first is followed to the next one.
+	[Fact]
+	public void TagListingFollowsTheNextLinkOnly()
+	{
+		Assert.Equal("/v2/app/tags/list?last=c&n=2", ContainerRegistry.NextPath(
+			"</v2/app/tags/list?last=a&n=2>; rel=\"prev\", </v2/app/tags/list?last=c&n=2>; rel=\"next\""));
+	}
 }
