@@ -458,6 +458,33 @@ internal sealed class ContainerVM
         }
         if (!IsCurrent(which))
         {
+            bool late;
+            lock (gate)
+            {
+                // A machine launched after a stop already turned the VM off is turned off here.
+                while (generation == which && state == VmState.Stopping)
+                {
+                    Monitor.Wait(gate);
+                }
+                late = generation == which && state == VmState.Stopped;
+                if (late)
+                {
+                    state = VmState.Stopping;
+                }
+            }
+            if (late)
+            {
+                TurnOff();
+                dockerListener?.Dispose();
+                foldersListener?.Dispose();
+                dockerListener = (foldersListener = null);
+                lock (gate)
+                {
+                    state = VmState.Stopped;
+                    resources = null;
+                    Monitor.PulseAll(gate);
+                }
+            }
             return;
         }
         log(error.Message);
@@ -874,10 +901,10 @@ internal sealed class ContainerVM
     private GuestSocket ConnectNow(uint port, TimeSpan timeout, bool isUse = true)
     {
         Socket socket = new Socket(HyperV, SocketType.Stream, Raw);
-        // This socket option slot carries the connect timeout in milliseconds, from 1 to 300000.
-        socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Debug, (int)Math.Clamp(timeout.TotalMilliseconds, 1.0, 300000.0));
         try
         {
+            // This socket option slot carries the connect timeout in milliseconds, from 1 to 300000.
+            socket.SetSocketOption((SocketOptionLevel)Raw, SocketOptionName.Debug, (int)Math.Clamp(timeout.TotalMilliseconds, 1.0, 300000.0));
             socket.Connect(new HyperVEndPoint(runtimeId, DrataFen.Source.Machines.ContainerMachine.Service(port)));
         }
         catch (SocketException ex)
