@@ -412,7 +412,8 @@ sealed partial class DockerContainer
 			List<string> add = (Texts(host["CapAdd"]) ?? new List<string>()).Select(Normal).ToList();
 			List<string> drop = (Texts(host["CapDrop"]) ?? new List<string>()).Select(Normal).ToList();
 			// CapAdd "ALL" replaces the defaults with every capability, then CapDrop is still
-			// applied; CapDrop "ALL" empties the set even after an added ALL.
+			// applied; CapDrop "ALL" leaves only the capabilities CapAdd names, and empties the set
+			// after an added ALL.
 			if (add.Contains("CAP_ALL"))
 			{
 				var all = new HashSet<string>();
@@ -429,6 +430,10 @@ sealed partial class DockerContainer
 			if (drop.Contains("CAP_ALL"))
 			{
 				caps.Clear();
+				if (!add.Contains("CAP_ALL"))
+				{
+					caps.UnionWith(add);
+				}
 			}
 			else
 			{

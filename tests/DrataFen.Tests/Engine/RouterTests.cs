@@ -78,6 +78,19 @@ public sealed class RouterTests : IDisposable
 		Assert.Contains("GET /nothing/here", File.ReadAllText(engine.Paths.Unsupported));
 	}
 
+	// Dropping every capability keeps the ones added back by name, as docker does.
+	[Fact]
+	public void DroppingAllKeepsTheCapabilitiesAddedBack()
+	{
+		var container = DockerContainer.FromRecord(new JsonObject
+		{
+			["Id"] = DockerID.Make(), ["Name"] = "net", ["Image"] = "alpine", ["ImageID"] = "sha256:" + DockerID.Make(),
+			["HostConfig"] = new JsonObject { ["CapDrop"] = new JsonArray("ALL"), ["CapAdd"] = new JsonArray("net_admin") },
+		}, engine)!;
+
+		Assert.Equal(["CAP_NET_ADMIN"], container.Capabilities);
+	}
+
 	[Fact]
 	public void ContainerRoutesFindByNameAndPrefixAndRefuseWhatTheyCant()
 	{
