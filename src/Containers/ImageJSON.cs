@@ -235,6 +235,8 @@ static class ImageFiles
         string prefix = root + Path.DirectorySeparatorChar;
         // The separator appended to the root stops "/data" from matching "/data2". The length test
         // rejects the folder itself, so only entries strictly inside it count.
-        return full.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) && full.Length > prefix.Length;
+        StringComparison comparison = OperatingSystem.IsWindows() || OperatingSystem.IsMacOS()
+            ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+        return full.StartsWith(prefix, comparison) && full.Length > prefix.Length;
     }
 }
