@@ -197,7 +197,8 @@ internal sealed class PublishedPort
 
                 // The endpoint is reset before each receive because ReceiveFrom replaces it with
                 // the sender's address, which then keys the peer map.
-                EndPoint address = new IPEndPoint(IPAddress.Any, 0);
+                EndPoint address = new IPEndPoint(
+                    socket.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0);
                 int length;
                 try { length = socket.ReceiveFrom(buffer, ref address); }
                 catch (Exception e) when (e is SocketException or ObjectDisposedException) { continue; }
