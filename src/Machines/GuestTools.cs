@@ -172,7 +172,13 @@ sealed partial class GuestTools : IDisposable
 		var running = new RunningCommand();
 		// The command is registered before it is sent, so an answer arriving at once still finds
 		// it.
-		lock (gate) connection.Commands[job] = running;
+		lock (gate)
+		{
+			// A connection that has already ended gets no more commands, since nothing would
+			// finish them.
+			if (!connection.Ready) throw new IOException(NotConnected);
+			connection.Commands[job] = running;
+		}
 		// The request travels as Base64 JSON so arguments holding spaces or newlines stay on one
 		// line.
 		connection.Send($"{(administrator ? "exec-admin" : "exec")} {job} {Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(request))}");
@@ -536,6 +542,9 @@ sealed partial class GuestTools : IDisposable
 		catch (Exception e) when (e is IOException or SocketException or ObjectDisposedException) { reason = e.Message; }
 	
 		bool wasCurrent;
+		RunningCommand[] commands;
+		TaskCompletionSource<JsonObject>[] requests;
+		TreeParts[] trees;
 		lock (gate)
 		{
 			// Ready records whether this connection had been announced as connected, so
@@ -543,15 +552,18 @@ sealed partial class GuestTools : IDisposable
 			wasCurrent = connection.Ready;
 			connection.Ready = false;
 			if (current == connection) current = null;
+			commands = connection.Commands.Values.ToArray();
+			requests = connection.Requests.Values.ToArray();
+			trees = connection.Trees.Values.ToArray();
 		}
 		connection.Close();
 		// Each kind of waiting request fails with the reason, so no caller waits forever after a
 		// disconnect.
-		foreach (var job in connection.Commands.Values)
+		foreach (var job in commands)
 			job.Result.TrySetException(new IOException("DrataFen Tools disconnected: " + reason));
-		foreach (var request in connection.Requests.Values)
+		foreach (var request in requests)
 			request.TrySetException(new IOException("DrataFen Tools disconnected: " + reason));
-		foreach (var parts in connection.Trees.Values)
+		foreach (var parts in trees)
 			parts.Answer.TrySetException(new IOException("DrataFen Tools disconnected before they answered: " + reason));
 		// EndAsking also stops later Ask calls on this connection from queueing.
 		connection.EndAsking(new IOException("DrataFen Tools disconnected: " + reason));
