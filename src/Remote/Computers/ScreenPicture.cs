@@ -52,6 +52,7 @@ internal sealed class ScreenPicture
     public void Blank(int newWidth, int newHeight)
     {
         if (!Sized(newWidth, newHeight)) return;
+        Array.Clear(back);
         changed.Clear();
         changed.Add(Whole);
     }
@@ -71,9 +72,9 @@ internal sealed class ScreenPicture
     {
         if (width == 0 || Decode(encoded) is not { } image) return;
         foreach (var place in places)
-            if (Draw(image, new System.Windows.Int32Rect(place.X, place.Y,
+            if (Draw(image, new System.Windows.Int32Rect(place.From.X, place.From.Y,
                                                          place.From.Width, place.From.Height),
-                     place.From.X, place.From.Y) is { } hit)
+                     place.X, place.Y) is { } hit)
                 changed.Add(hit);
     }
 
