@@ -68,7 +68,15 @@ internal sealed class SshServer : IDisposable
 			}
 			catch (Exception ex) when (ex is SocketException or ObjectDisposedException or InvalidOperationException)
 			{
-				return; // Dispose has stopped it
+				lock (connections)
+				{
+					if (stopped || ex is not SocketException)
+					{
+						return; // Dispose has stopped it
+					}
+				}
+
+				continue; // one accept failed, the listener is still open
 			}
 
 			// Turns off Nagle so that small SSH packets are not held back.
