@@ -70,6 +70,7 @@ public sealed class Tunnels : INotifyPropertyChanged
     private void Reapply()
     {
         JsonObject tailscale, cloudflare;
+        var tokenMissing = false;
         lock (sync)
         {
             // Tailscale runs when the setting asks for it or any part of DrataFen has claimed it with
@@ -97,6 +98,7 @@ public sealed class Tunnels : INotifyPropertyChanged
                     {
                         // Connecting with nothing goes nowhere and looks like a network problem.
                         cloudflare = new() { ["do"] = "cloudflare", ["on"] = false };
+                        tokenMissing = true;
                         // The shown failure tells the user to paste a token, while the helper is
                         // told to keep the route off.
                         Cloudflare = new(TunnelPhase.Failed, null, 0, null, Locale.Localized("TunnelPasteToken"));
@@ -105,7 +107,12 @@ public sealed class Tunnels : INotifyPropertyChanged
             }
         }
         // With neither route wanted the helper is stopped rather than sent two "off" commands.
-        if (!((bool)tailscale["on"]! || (bool)cloudflare["on"]!)) { StopHelper(); return; }
+        if (!((bool)tailscale["on"]! || (bool)cloudflare["on"]!))
+        {
+            StopHelper();
+            if (tokenMissing) { Cloudflare = new(TunnelPhase.Failed, null, 0, null, Locale.Localized("TunnelPasteToken")); Changed(); }
+            return;
+        }
         // When the helper is missing or fails to start, the problem is already shown and no
         // command is sent.
         if (!StartHelper()) return;
@@ -117,7 +124,7 @@ public sealed class Tunnels : INotifyPropertyChanged
             else if (Tailscale.Phase == TunnelPhase.Off) Tailscale = new(TunnelPhase.Starting, null, null, null, null, null);
         });
         Send(cloudflare, ref sentCloudflare, () => Cloudflare = cloudflare["on"]!.GetValue<bool>()
-            ? new(TunnelPhase.Starting, null, 0, null, null) : new(TunnelPhase.Off, null, 0, null, null));
+            ? new(TunnelPhase.Starting, null, 0, null, null) : tokenMissing ? Cloudflare : new(TunnelPhase.Off, null, 0, null, null));
         Changed();
     }
 
