@@ -296,7 +296,7 @@ internal sealed class SharedFolderServer
         var path = FinalPath(Absolute(directory)) ?? throw new Fuse(ENOENT);
         // Resolving the directory's final path catches a link or junction inside a share that
         // leads out of it. Anything not equal to the share root or under "root\" is refused.
-        if (!path.Equals(share.Path, StringComparison.OrdinalIgnoreCase) && !path.StartsWith(share.Path + "\\", StringComparison.OrdinalIgnoreCase)) throw new Fuse(EACCES);
+        if (!path.Equals(share.Path, StringComparison.OrdinalIgnoreCase) && !path.StartsWith(Path.EndsInDirectorySeparator(share.Path) ? share.Path : share.Path + "\\", StringComparison.OrdinalIgnoreCase)) throw new Fuse(EACCES);
         return directory + "/" + name;
     }
 
