@@ -205,6 +205,9 @@ internal static partial class PortForwarding
 				}
 				catch (Exception exception) when (exception is SocketException or OperationCanceledException or ObjectDisposedException)
 				{
+					// One accept that fails, such as a client that reset first, leaves the listener
+					// open: only a stop ends the loop.
+					if (exception is SocketException && !stopping.IsCancellationRequested) continue;
 					break;
 				}
 
