@@ -42,7 +42,7 @@ internal sealed class ContainerHeadingModel : INotifyPropertyChanged
     public static void Group(IEnumerable<ContainersStore.Container> all, List<string> collapsed, List<object> items, List<string> ids,
         Func<string, string, string?, bool, int, object> heading, Func<ContainersStore.Container, string?, object> row)
     {
-        // Running ones first and separated, then what's stopped (#11.6).
+        // Running ones first and separated, then what's stopped.
         foreach (var (key, title, containers) in new[]
         {
             ("running", Locale.Localized("ContainersHeadingRunning"), all.Where(container => container.IsRunning).ToList()),

@@ -88,7 +88,7 @@ public partial class ContainersContentView : UserControl
     double listWidth;
     EmptyContent emptyContent;
 
-    public static bool CanCreate => false; // #13.3
+    public static bool CanCreate => false;
 
     public ContainersContentView()
     {
@@ -122,7 +122,7 @@ public partial class ContainersContentView : UserControl
         IsVisibleChanged += (_, _) => VisibilityChanged();
     }
 
-    // #13.9: being on screen is enough to (re)load and to keep polling, whether the
+    // Being on screen is enough to (re)load and to keep polling, whether the
     // window is open or not. Leaving the screen, or closing the window, stops it.
     void VisibilityChanged()
     {
@@ -181,7 +181,7 @@ public partial class ContainersContentView : UserControl
         // case may show "nothing" during the settle window.
         var warming = phase is ContainerPhase.Starting || phase is ContainerPhase.Running && !store.IsLoaded;
 
-        // #14.3: only engine trouble is forgiven during the settle window. A failure to
+        // Only engine trouble is forgiven during the settle window. A failure to
         // list containers of a machine that looked perfectly healthy is reported now.
         string show;
         EmptyContent content = null;
@@ -456,7 +456,7 @@ public partial class ContainersContentView : UserControl
         if (shownNow.Count > 0) shownOrder = shownNow;
     }
 
-    // Selection doubles as what the delete shortcut removes (#13.9), so the pane is
+    // Selection doubles as what the delete shortcut removes, so the pane is
     // updated before the list is told.
     void Select(string id)
     {
@@ -552,7 +552,7 @@ public partial class ContainersContentView : UserControl
     void PopoverClosed(object sender, EventArgs e) => PopoverDetails.ContainerID = null;
 
     // The narrow arrangement keeps row presses for the popover, so list ●/| buttons
-    // get their own handling (#13.9).
+    // get their own handling.
     static bool IsOnButton(object source)
     {
         // Walks up from the pressed element. Content elements without a visual parent are followed
@@ -677,7 +677,7 @@ public partial class ContainersContentView : UserControl
     }
 
     // Per the container's state: running opens a terminal into it and anything
-    // stopped starts it, the same as the ● button (#13.9). Paused, restarting and
+    // stopped starts it, the same as the ● button. Paused, restarting and
     // shutting down aren't things this offers to meddle with.
     void Open(string id)
     {
@@ -702,7 +702,7 @@ public partial class ContainersContentView : UserControl
     string NameOf(string id) => store.Find(id)?.Name ?? DockerText.ShortID(id);
     Window Owner => Window.GetWindow(this);
 
-    // Reports a failure in an alert rather than vanishing (#13.9).
+    // Reports a failure in an alert rather than vanishing.
     async void Change(string id, string failureTitle, Func<ContainersStore, Task> change)
     {
         Select(id);
@@ -717,7 +717,7 @@ public partial class ContainersContentView : UserControl
     }
 
     // A shell into a running container. The container already has the tools it needs;
-    // making DrataFen host them would defeat the point of containers (#13.9).
+    // making DrataFen host them would defeat the point of containers.
     void OpenTerminal(string id)
     {
         Select(id);
@@ -728,7 +728,7 @@ public partial class ContainersContentView : UserControl
         if (!File.Exists(hosts))
         {
             // The offer says "whenever it's available", so an install that somehow
-            // lost it says so rather than doing nothing (#14.3).
+            // lost it says so rather than doing nothing.
             AlertWindow.ShowError(Owner, Locale.Localized("ContainerTerminalUnavailable"),
                 string.Format(Locale.Localized("ContainerTerminalUnavailableMessage"), name));
             return;
@@ -737,7 +737,7 @@ public partial class ContainersContentView : UserControl
         // Only simple names go into the cmd line. Anything else uses the id, so no cmd
         // metacharacters reach the command.
         var target = System.Text.RegularExpressions.Regex.IsMatch(name, "^[A-Za-z0-9][A-Za-z0-9_.-]*$") ? name : id;
-        // The title is what tells two such windows apart (#13.9).
+        // The title is what tells two such windows apart.
         var command = $"title {target} & \"{hosts}\" containers exec {target} --pipe {service.Paths.PipeName} || pause";
         try
         {
@@ -797,7 +797,7 @@ public partial class ContainersContentView : UserControl
 
     // Most containers leave nothing else of note behind, so the plain asking and the
     // same dialog as a running container are what most people see; cleaning up the
-    // rest is one choice beside Cancel, not a second dialog to get through (#13.9).
+    // rest is one choice beside Cancel, not a second dialog to get through.
     void AskToRemove(string id)
     {
         Select(id);
@@ -907,7 +907,7 @@ public partial class ContainersContentView : UserControl
     }
 
     // Below the threshold the pane hasn't room to be on screen, so the container's
-    // info is reached as a popover from the list (#13.9).
+    // info is reached as a popover from the list.
     void LaidOut(object sender, SizeChangedEventArgs e)
     {
         var width = e.NewSize.Width;
