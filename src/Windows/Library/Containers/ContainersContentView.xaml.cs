@@ -722,10 +722,10 @@ public partial class ContainersContentView : UserControl
     {
         Select(id);
         var name = NameOf(id);
-        var hosts = CodingAgent.Command;
+        var shim = CodingAgent.Command;
         // The exec goes through the CodingAgent command, so its absence is reported instead of
         // opening a shell that fails.
-        if (!File.Exists(hosts))
+        if (!File.Exists(shim))
         {
             // The offer says "whenever it's available", so an install that somehow
             // lost it says so rather than doing nothing.
@@ -738,7 +738,7 @@ public partial class ContainersContentView : UserControl
         // metacharacters reach the command.
         var target = System.Text.RegularExpressions.Regex.IsMatch(name, "^[A-Za-z0-9][A-Za-z0-9_.-]*$") ? name : id;
         // The title is what tells two such windows apart.
-        var command = $"title {target} & \"{hosts}\" containers exec {target} --pipe {service.Paths.PipeName} || pause";
+        var command = $"title {target} & \"{shim}\" containers exec {target} --pipe {service.Paths.PipeName} || pause";
         try
         {
             // The started process isn't tracked. Its handle is disposed right away.
