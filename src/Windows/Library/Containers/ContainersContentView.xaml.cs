@@ -911,14 +911,14 @@ public partial class ContainersContentView : UserControl
     void LaidOut(object sender, SizeChangedEventArgs e)
     {
         var width = e.NewSize.Width;
-        // Despite its name, true here means wide enough for the pane, at 560 or wider.
-        var narrow = width >= PaneThreshold;
-        if (narrow != showsPane)
+        // True here means wide enough for the pane, at 560 or wider.
+        var wide = width >= PaneThreshold;
+        if (wide != showsPane)
         {
-            showsPane = narrow;
-            Pane.Visibility = narrow ? Visibility.Visible : Visibility.Collapsed;
+            showsPane = wide;
+            Pane.Visibility = wide ? Visibility.Visible : Visibility.Collapsed;
             Splitter.Visibility = Pane.Visibility;
-            if (narrow)
+            if (wide)
             {
                 Popover.IsOpen = false;
                 // Restores the XAML limits, which the narrow arrangement had lifted.
@@ -938,7 +938,7 @@ public partial class ContainersContentView : UserControl
             }
         }
 
-        ListColumn.Width = narrow
+        ListColumn.Width = wide
             ? new GridLength(Math.Max(Math.Min(listWidth, width - 6 - 240), MinimumListWidth))
             : new GridLength(1, GridUnitType.Star);
     }
