@@ -242,10 +242,10 @@ namespace DrataFen.Source.Windows.Library.Containers {
 			string id = container.Id;
 			// Starting is the one busy state in which stop and remove stay pressable, so a start
 			// can be called off.
-			bool isAbleAndMidStarting = busy == Busy.Starting;
+			bool isStarting = busy == Busy.Starting;
 			bool isReady = busy == null;
-			if (container.IsRunning || isAbleAndMidStarting) {
-				Buttons.Children.Add(PaneButton("ContainerStop", isReady| isAbleAndMidStarting, () => actions.Stop(id)));
+			if (container.IsRunning || isStarting) {
+				Buttons.Children.Add(PaneButton("ContainerStop", isReady| isStarting, () => actions.Stop(id)));
 				if (container.IsRunning) {
 					Buttons.Children.Add(PaneButton("ContainerRestart", isReady, () => actions.Restart(id)));
 				}
@@ -260,7 +260,7 @@ namespace DrataFen.Source.Windows.Library.Containers {
 			}
 			// Settings stay enabled in every state, including while an action is under way.
 			Buttons.Children.Add(PaneButton("ContainerSettingsEllipsis", true, () => actions.Settings(id)));
-			Buttons.Children.Add(PaneButton("ContainerRemoveEllipsis", isReady | isAbleAndMidStarting, () => actions.Remove(id)));
+			Buttons.Children.Add(PaneButton("ContainerRemoveEllipsis", isReady | isStarting, () => actions.Remove(id)));
 		}
 
 		/// <summary>A button of the pane, enabled or not; <paramref name="action"/> runs when it is pressed.</summary>
@@ -308,10 +308,10 @@ namespace DrataFen.Source.Windows.Library.Containers {
 					LastChildFill = true };
 				Uri url = link.Url;
 				if (url != null) {
-					Button open_button = PaneButton("ContainerOpen", true, () => actions.OpenPort(url)); open_button.Margin = new Thickness(8, 0, 0, 0);
-					open_button.ToolTip = url.AbsoluteUri;
-					DockPanel.SetDock(open_button, Dock.Right);
-					row.Children.Add(open_button);
+					Button openButton = PaneButton("ContainerOpen", true, () => actions.OpenPort(url)); openButton.Margin = new Thickness(8, 0, 0, 0);
+					openButton.ToolTip = url.AbsoluteUri;
+					DockPanel.SetDock(openButton, Dock.Right);
+					row.Children.Add(openButton);
 				}
 				TextBlock text = new TextBlock { Text = link.Title,
 					FontFamily = new FontFamily("Consolas"),
@@ -441,16 +441,16 @@ namespace DrataFen.Source.Windows.Library.Containers {
 		private sealed record Snapshot(Container Container, Busy? Busy, DockerContainerDetails? Details);
 		private sealed class LogFollower
 		{
-			public LogFollower(ContainerDetailsView view, string containerID) { dvu = view; lines = new LinkedList<string>(); ContainerID = containerID; }
+			public LogFollower(ContainerDetailsView view, string containerID) { pane = view; lines = new LinkedList<string>(); ContainerID = containerID; }
 
 			public string ContainerID { get; }
 
-			private TextBox Box => dvu.LogBox;
+			private TextBox Box => pane.LogBox;
 
 			private const int LineLimit = 500;      // the lines asked for and kept in the box
 
 			private const int ByteLimit = 1024 * 1024;
-			private readonly ContainerDetailsView dvu;
+			private readonly ContainerDetailsView pane;
 			private readonly LinkedList<string> lines;
 			private int bytes;
 			private DockerStreamHandle? stream;
@@ -467,7 +467,7 @@ namespace DrataFen.Source.Windows.Library.Containers {
 				stream?.Cancel();
 				Clear();
 				follows = isRunning;
-				stream = dvu.store.Logs(ContainerID, LineLimit, isRunning, Append, failure => {
+				stream = pane.store.Logs(ContainerID, LineLimit, isRunning, Append, failure => {
 					// Once the stream ends or fails, the next Follow of a running container reads
 					// again.
 					follows = false;
@@ -477,7 +477,7 @@ namespace DrataFen.Source.Windows.Library.Containers {
 					}
 
 					if (failure != null) {
-						dvu.LogPlaceholder.Text = failure.Message;
+						pane.LogPlaceholder.Text = failure.Message;
 					}
 					ShowPlaceholder();
 				});
@@ -497,9 +497,9 @@ namespace DrataFen.Source.Windows.Library.Containers {
 				lines.Clear();
 				bytes = 0;
 				Box.Clear();
-				dvu.logFollowsEnd = true; // back to the end
-				dvu.LogPlaceholder.Visibility = Visibility.Collapsed;
-				dvu.LogPlaceholder.Text = Locale.Localized("ContainerNoOutput");
+				pane.logFollowsEnd = true; // back to the end
+				pane.LogPlaceholder.Visibility = Visibility.Collapsed;
+				pane.LogPlaceholder.Text = Locale.Localized("ContainerNoOutput");
 				placeholderTimer?.Stop();
 				placeholderTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(600) };
 				placeholderTimer.Tick += (_, _) => {
@@ -514,7 +514,7 @@ namespace DrataFen.Source.Windows.Library.Containers {
 
 			private void ShowPlaceholder() {
 				placeholderTimer?.Stop();
-				dvu.LogPlaceholder.Visibility = Visibility.Visible;
+				pane.LogPlaceholder.Visibility = Visibility.Visible;
 			}
 
 			/// <summary>Adds the lines read, keeping the length and the size of the box in mind.</summary>
@@ -553,9 +553,9 @@ namespace DrataFen.Source.Windows.Library.Containers {
 					Box.AppendText(added.ToString());
 				}
 				// Lines have arrived, so the pending "no output" note is called off.
-				dvu.LogPlaceholder.Visibility = Visibility.Collapsed;
+				pane.LogPlaceholder.Visibility = Visibility.Collapsed;
 				placeholderTimer?.Stop();
-				if (dvu.logFollowsEnd) {
+				if (pane.logFollowsEnd) {
 					Box.ScrollToEnd();
 				}
 			}
