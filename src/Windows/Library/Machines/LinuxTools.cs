@@ -47,7 +47,6 @@ internal static class LinuxTools
         var directory = Path.Combine(folder, "gpu");
         try
         {
-            byte[] done;
             using var output = new MemoryStream();
             // The gzip and tar streams leave the memory stream open, and the using block closes
             // them before ToArray so the gzip footer and tar end marker are in the bytes.
@@ -72,8 +71,7 @@ internal static class LinuxTools
                         });
                 }
             }
-            done = output.ToArray();
-            return done;
+            return output.ToArray();
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
