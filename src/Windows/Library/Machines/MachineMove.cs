@@ -58,11 +58,11 @@ internal static class MachineMove
          throw new IOException(plan.Folder + " is there already.");
       // Waits for any compaction of the disk, so a disk being rewritten isn't renamed or copied.
       DiskCompaction.Wait(plan.Source, plan.Settings.Disk);
-      var renumbers = Path.GetDirectoryName(plan.Folder);
+      var location = Path.GetDirectoryName(plan.Folder);
       // A destination other than the default machines folder is recorded as a location before the
       // move, so the machine can be found there afterwards.
-      if (!string.Equals(renumbers, FilePaths.Machines, StringComparison.OrdinalIgnoreCase))
-         MachineFolders.AddLocation(renumbers);
+      if (!string.Equals(location, FilePaths.Machines, StringComparison.OrdinalIgnoreCase))
+         MachineFolders.AddLocation(location);
       if (plan.SameDisk)
       {
          // A rename fails while a file is held open, and nothing has moved when it throws.
