@@ -55,7 +55,7 @@ public partial class AddComputerWindow : ChromeWindow
         ShowRoute();
         Tunnels.Shared.PropertyChanged += TunnelsChanged;
         // A new computer starts at the host box; an edited one starts at its label.
-        Loaded += (_, _) => (editing is null ? (UIElement)HostBox : LabelBox).Focus();
+        Loaded += (_, _) => (editing is null ? HostBox : LabelBox).Focus();
         Closed += (_, _) =>
         {
             work?.Cancel();
