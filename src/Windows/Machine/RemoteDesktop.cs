@@ -350,7 +350,7 @@ internal sealed class RemoteDesktop : IDisposable
     private void EndConnector()
     {
         if (connector == 0) return;
-        ComCall.Invoke(connector, 4);
+        ComCall.Invoke(connector, ConnectorTerminate);
         Marshal.Release(connector);
         connector = 0;
     }
