@@ -355,10 +355,10 @@ internal sealed class FileSharing
         {
             // Only the per-copy folders one level under each machine folder are aged; the machine
             // folders themselves stay.
-            foreach (string machine in Directory.EnumerateDirectories(Root).SelectMany(Directory.EnumerateDirectories))
+            foreach (string copy in Directory.EnumerateDirectories(Root).SelectMany(Directory.EnumerateDirectories))
             {
                 // Going by creation time, a copy still being written is never this old.
-                if (Directory.GetCreationTimeUtc(machine) < DateTime.UtcNow.AddDays(-1)) Remove(machine);
+                if (Directory.GetCreationTimeUtc(copy) < DateTime.UtcNow.AddDays(-1)) Remove(copy);
             }
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
