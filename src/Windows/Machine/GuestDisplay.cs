@@ -169,17 +169,17 @@ internal sealed class GuestDisplay : IDisposable
             }
             finally
             {
-                bool translated;
+                bool current;
                 lock (gate)
                 {
                     // Disconnected is raised only when this socket is still the current one, so a
                     // connection that was replaced ends quietly.
-                    translated = ReferenceEquals(connection, socket);
-                    if (translated)
+                    current = ReferenceEquals(connection, socket);
+                    if (current)
                         connection = null;
                 }
                 socket.Dispose();
-                if (!disposed && translated)
+                if (!disposed && current)
                     Disconnected?.Invoke();
             }
         }
