@@ -346,12 +346,12 @@ internal sealed class SharedFolderServer
 
     private byte[] Entry(string relative)
     {
-        var annotation = Attributes(relative);
+        var attributes = Attributes(relative);
         var reply = new byte[128];
         Put64(reply, 0, Remember(relative));
         Put64(reply, 16, Validity);
         Put64(reply, 24, Validity);
-        annotation.CopyTo(reply, 40);
+        attributes.CopyTo(reply, 40);
         return reply;
     }
 
