@@ -684,20 +684,20 @@ internal sealed class SharedFolderServer
         {
             var (name, inode, type) = entries[index];
             var text = System.Text.Encoding.UTF8.GetBytes(name);
-            var annotation = Array.Empty<byte>();
+            var entry = Array.Empty<byte>();
             if (plus)
             {
                 var relative = parent.Length == 0 ? name : parent + "/" + name;
                 byte[] attributes;
                 try { attributes = Attributes(relative); }
                 catch (Exception exception) when (exception is Fuse or IOException or UnauthorizedAccessException) { continue; }
-                annotation = new byte[128];
-                Put64(annotation, 16, Validity); Put64(annotation, 24, Validity);
-                attributes.CopyTo(annotation, 40);
+                entry = new byte[128];
+                Put64(entry, 16, Validity); Put64(entry, 24, Validity);
+                attributes.CopyTo(entry, 40);
                 // Checks room before Remember: an entry that won't fit must not bump a lookup
                 // count the guest will never learn about.
-                if (reply.Count + annotation.Length + ((24 + text.Length + 7) & ~7) > size) break;
-                Put64(annotation, 0, Remember(relative));
+                if (reply.Count + entry.Length + ((24 + text.Length + 7) & ~7) > size) break;
+                Put64(entry, 0, Remember(relative));
             }
             // Each record is a 24-byte header plus the name, padded to 8 bytes. For example, a
             // 5-byte name gives a 32-byte record.
@@ -705,16 +705,16 @@ internal sealed class SharedFolderServer
             Put64(record, 0, inode); Put64(record, 8, (ulong)(index + 1));
             Put32(record, 16, (uint)text.Length);
             Put32(record, 20, type); text.CopyTo(record, 24);
-            if (reply.Count + annotation.Length + record.Length > size)
+            if (reply.Count + entry.Length + record.Length > size)
             {
                 // A "plus" entry is only remembered after its size check passes, so an entry
                 // dropped here for lack of room must give back that one lookup, or the node would
                 // never be forgotten.
-                if (!plus || annotation.Length == 0 || U64(annotation, 0) == 0) break;
-                DropLookups(U64(annotation, 0), 1);
+                if (!plus || entry.Length == 0 || U64(entry, 0) == 0) break;
+                DropLookups(U64(entry, 0), 1);
                 break;
             }
-            reply.AddRange(annotation); reply.AddRange(record);
+            reply.AddRange(entry); reply.AddRange(record);
         }
         return [.. reply];
     }
