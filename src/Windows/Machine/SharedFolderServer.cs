@@ -550,12 +550,12 @@ internal sealed class SharedFolderServer
         return [];
     }
 
-    private ulong Opened(string relative, uint linux, bool create)
+    private ulong Opened(string relative, uint flags, bool create)
     {
-        var access = ((int)linux & 3) switch { 0 => FileAccess.Read, 1 => FileAccess.Write, _ => FileAccess.ReadWrite };
-        var creating = create || (linux & 0x40) != 0;
-        var exclusive = (linux & 0x80) != 0;
-        var truncating = (linux & 0x200) != 0;
+        var access = ((int)flags & 3) switch { 0 => FileAccess.Read, 1 => FileAccess.Write, _ => FileAccess.ReadWrite };
+        var creating = create || (flags & 0x40) != 0;
+        var exclusive = (flags & 0x80) != 0;
+        var truncating = (flags & 0x200) != 0;
         if (IsReadOnly(relative) && (access != FileAccess.Read || creating || truncating)) throw new Fuse(EACCES);
         if (relative.Length == 0) throw new Fuse(EISDIR);
         var path = Absolute(relative);
