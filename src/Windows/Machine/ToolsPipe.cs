@@ -285,7 +285,7 @@ internal sealed class ToolsPipe : IDisposable
                 case "check-password": return await MachineWindow.CheckPasswordIn(machine);
                 case "sign-in": return await MachineWindow.SignInIn(machine);
                 // A missing or non-integer idleSeconds becomes 0.
-                case "mask": return new JsonObject {["ok"] = true, ["state"] = MachineWindow.MaskIn(machine, body["on"] is JsonValue toggle && toggle.TryGetValue<bool>(out var went) && went, body["message"]?.GetValue<string>(), body["idleSeconds"] is JsonValue grace && grace.TryGetValue<int>(out var idle) ? idle : 0)};
+                case "mask": return new JsonObject {["ok"] = true, ["state"] = MachineWindow.MaskIn(machine, body["on"] is JsonValue toggle && toggle.TryGetValue<bool>(out var on) && on, body["message"]?.GetValue<string>(), body["idleSeconds"] is JsonValue grace && grace.TryGetValue<int>(out var idle) ? idle : 0)};
                 case "mask-touched": return new JsonObject {["ok"] = true, ["action"] = MachineWindow.MaskTouched(machine)};
                 case "window": { var verb = body["action"]?.GetValue<string>();
                         var refused = string.IsNullOrEmpty(verb) ? $"Unknown window action \"{verb}\"" : MachineWindow.WindowAction(machine, verb);
