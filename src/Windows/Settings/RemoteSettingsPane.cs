@@ -688,10 +688,10 @@ public partial class RemoteSettingsPane : UserControl {
             text.Children.Add(Styled(new TextBlock { Text = detail }, "SettingsDetail"));
         }
         row.Children.Add(text);
-        var button_ = Styled(new Button { Content = button, VerticalAlignment = VerticalAlignment.Center }, "SmallPushButtonStyle");
-        button_.Click += (_, _) => action();
-        Grid.SetColumn(button_, 1);
-        row.Children.Add(button_);
+        var control = Styled(new Button { Content = button, VerticalAlignment = VerticalAlignment.Center }, "SmallPushButtonStyle");
+        control.Click += (_, _) => action();
+        Grid.SetColumn(control, 1);
+        row.Children.Add(control);
         return row;
     }
 
