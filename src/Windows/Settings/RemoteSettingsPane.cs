@@ -925,15 +925,15 @@ public partial class RemoteSettingsPane : UserControl {
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         // The column counter also picks the colour: the third column, the text, uses the primary
         // brush, and time and computer use the secondary one.
-        var key = 0;
+        var column = 0;
         foreach (var cell in new[] { time, computer, text }) {
             var block = new TextBlock { Text = cell, FontSize = 12, Margin = new Thickness(0,0,10,0), TextWrapping = TextWrapping.Wrap };
             if (isHeading) {
                 block.FontWeight = FontWeights.SemiBold;
             }
             block.SetResourceReference(TextBlock.ForegroundProperty,
-                                       isHeading || key == 2 ? "PrimaryTextBrush" : "SecondaryTextBrush");
-            Grid.SetColumn(block, key++);
+                                       isHeading || column == 2 ? "PrimaryTextBrush" : "SecondaryTextBrush");
+            Grid.SetColumn(block, column++);
             row.Children.Add(block);
         }
         return row;
