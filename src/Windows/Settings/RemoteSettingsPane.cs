@@ -623,10 +623,10 @@ public partial class RemoteSettingsPane : UserControl {
             actions.Children.Add(create);
         } else {
             var glyph = new CopyGlyph("PrimaryTextBrush", 14) { Margin = new Thickness(0, 0, 6, 0) };
-            var copyButton = new StackPanel { Orientation = Orientation.Horizontal };
-            copyButton.Children.Add(glyph);
-            copyButton.Children.Add(new TextBlock { Text = Locale.Localized("CopyPrivateKey"), VerticalAlignment = VerticalAlignment.Center });
-            var copy = Styled(new Button { Content = copyButton }, "SmallPushButtonStyle");
+            var copyContent = new StackPanel { Orientation = Orientation.Horizontal };
+            copyContent.Children.Add(glyph);
+            copyContent.Children.Add(new TextBlock { Text = Locale.Localized("CopyPrivateKey"), VerticalAlignment = VerticalAlignment.Center });
+            var copy = Styled(new Button { Content = copyContent }, "SmallPushButtonStyle");
             copy.Click += (_, _) => {
                 var privateKey = RemoteKey.PrivateKeyText();
                 // With no private key text there is nothing to copy and the glyph stays unchanged.
