@@ -536,14 +536,14 @@ public partial class ContainersSettingsPane : UserControl
 			Text = title, FontSize = 13, VerticalAlignment = System.Windows.VerticalAlignment.Center,
 			TextTrimming = System.Windows.TextTrimming.CharacterEllipsis, ToolTip = title,
 		});
-		var size = new TextBlock
+		var detailText = new TextBlock
 		{
 			Text = detail, FontSize = 12, Margin = new System.Windows.Thickness(12, 0, 0, 0),
 			VerticalAlignment = System.Windows.VerticalAlignment.Center,
 		};
-		size.SetResourceReference(TextBlock.ForegroundProperty, "SecondaryTextBrush");
-		System.Windows.Controls.Grid.SetColumn(size, 1);
-		row.Children.Add(size);
+		detailText.SetResourceReference(TextBlock.ForegroundProperty, "SecondaryTextBrush");
+		System.Windows.Controls.Grid.SetColumn(detailText, 1);
+		row.Children.Add(detailText);
 		var button = new Button { Content = Locale.Localized("Remove"), Margin = new System.Windows.Thickness(12, 0, 0, 0) };
 		button.SetResourceReference(System.Windows.FrameworkElement.StyleProperty, "SmallPushButtonStyle");
 		button.Click += (_, _) => remove();
