@@ -37,7 +37,7 @@ public partial class RemoteSettingsWindow : ChromeWindow {
     // What kind of tunnel the dropdown is offering, even before either one has been turned on.
     string cloudflareChoice = RemoteControl.Shared.Settings.Cloudflare ?? "quick";
     // "Quick" or "Own" as the menu shows it.
-    internal static string art(string kind) => Locale.Localized(kind == "own" ? "YourTunnel" : "QuickTunnel");
+    internal static string TunnelKindName(string kind) => Locale.Localized(kind == "own" ? "YourTunnel" : "QuickTunnel");
     // A problem with the chosen Cloudflare tunnel right now (a token that isn't a tunnel), nothing saved wrong yet.
     string? tokenProblem;
     // Which one Refresh is for. RefreshState runs off the thread, and one that comes back late
@@ -264,7 +264,7 @@ public partial class RemoteSettingsWindow : ChromeWindow {
                 break;
         }
         // The tunnel's own problem first, then a sign-in that failed, then the helper's.
-        if ((state.Problem ?? tunnels.SignInProblem ?? tunnels.HelperProblem) is {} signedOut) TailscaleRows.Children.Add(ProblemText(signedOut));
+        if ((state.Problem ?? tunnels.SignInProblem ?? tunnels.HelperProblem) is {} problem) TailscaleRows.Children.Add(ProblemText(problem));
     }
 
     void ShowCloudflare(RemoteSettings settings) {
@@ -298,11 +298,11 @@ public partial class RemoteSettingsWindow : ChromeWindow {
         }));
         // The tunnel picks its own address, or uses one of yours that stays the same from one start to
         // the next; the dropdown is which, and Own needs a token below it.
-        Button choice = Styled(new Button { Content = art(cloudflareChoice), Width = 180, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 10, 0, 0) }, "Chooser");
+        Button choice = Styled(new Button { Content = TunnelKindName(cloudflareChoice), Width = 180, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 10, 0, 0) }, "Chooser");
         choice.Click += (_, _) => {
             ContextMenu menu = new() { PlacementTarget = choice, Placement = PlacementMode.Bottom, MinWidth = choice.ActualWidth };
             foreach (var kind in new[] { "quick", "own" }) {
-                MenuItem item = new() { Header = art(kind), IsChecked = kind == cloudflareChoice };
+                MenuItem item = new() { Header = TunnelKindName(kind), IsChecked = kind == cloudflareChoice };
                 item.Click += (_, _) => {
                     cloudflareChoice = kind;
                     tokenProblem = null;
