@@ -623,10 +623,10 @@ public partial class RemoteSettingsPane : UserControl {
             actions.Children.Add(create);
         } else {
             var glyph = new CopyGlyph("PrimaryTextBrush", 14) { Margin = new Thickness(0, 0, 6, 0) };
-            var copyButton = new StackPanel { Orientation = Orientation.Horizontal };
-            copyButton.Children.Add(glyph);
-            copyButton.Children.Add(new TextBlock { Text = Locale.Localized("CopyPrivateKey"), VerticalAlignment = VerticalAlignment.Center });
-            var copy = Styled(new Button { Content = copyButton }, "SmallPushButtonStyle");
+            var copyContent = new StackPanel { Orientation = Orientation.Horizontal };
+            copyContent.Children.Add(glyph);
+            copyContent.Children.Add(new TextBlock { Text = Locale.Localized("CopyPrivateKey"), VerticalAlignment = VerticalAlignment.Center });
+            var copy = Styled(new Button { Content = copyContent }, "SmallPushButtonStyle");
             copy.Click += (_, _) => {
                 var privateKey = RemoteKey.PrivateKeyText();
                 // With no private key text there is nothing to copy and the glyph stays unchanged.
@@ -688,10 +688,10 @@ public partial class RemoteSettingsPane : UserControl {
             text.Children.Add(Styled(new TextBlock { Text = detail }, "SettingsDetail"));
         }
         row.Children.Add(text);
-        var button_ = Styled(new Button { Content = button, VerticalAlignment = VerticalAlignment.Center }, "SmallPushButtonStyle");
-        button_.Click += (_, _) => action();
-        Grid.SetColumn(button_, 1);
-        row.Children.Add(button_);
+        var control = Styled(new Button { Content = button, VerticalAlignment = VerticalAlignment.Center }, "SmallPushButtonStyle");
+        control.Click += (_, _) => action();
+        Grid.SetColumn(control, 1);
+        row.Children.Add(control);
         return row;
     }
 
@@ -925,15 +925,15 @@ public partial class RemoteSettingsPane : UserControl {
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         // The column counter also picks the colour: the third column, the text, uses the primary
         // brush, and time and computer use the secondary one.
-        var key = 0;
+        var column = 0;
         foreach (var cell in new[] { time, computer, text }) {
             var block = new TextBlock { Text = cell, FontSize = 12, Margin = new Thickness(0,0,10,0), TextWrapping = TextWrapping.Wrap };
             if (isHeading) {
                 block.FontWeight = FontWeights.SemiBold;
             }
             block.SetResourceReference(TextBlock.ForegroundProperty,
-                                       isHeading || key == 2 ? "PrimaryTextBrush" : "SecondaryTextBrush");
-            Grid.SetColumn(block, key++);
+                                       isHeading || column == 2 ? "PrimaryTextBrush" : "SecondaryTextBrush");
+            Grid.SetColumn(block, column++);
             row.Children.Add(block);
         }
         return row;
