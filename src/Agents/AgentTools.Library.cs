@@ -207,7 +207,7 @@ internal static partial class AgentTools
 
         // Without a screen shown yet, the screen is measured first.
         bool known;
-        (int X, int Y, int Width, int Height) screen;
+        (int Width, int Height, int ScreenWidth, int ScreenHeight) screen;
 
         lock (Screens)
             known = Screens.TryGetValue(machine.Settings.Id, out screen);
@@ -225,10 +225,10 @@ internal static partial class AgentTools
         // Scaled to the last pixel index, not the width, so x = 1 lands on the screen's edge: 0.5
         // on a 1280-wide screen gives round(0.5 × 1279) = 640. Max(0, …) keeps a zero-sized screen
         // at 0 rather than -1.
-        var px = (int)Math.Round(x * Math.Max(0, screen.Width - 1));
-        var py = (int)Math.Round(y * Math.Max(0, screen.Height - 1));
+        var px = (int)Math.Round(x * Math.Max(0, screen.ScreenWidth - 1));
+        var py = (int)Math.Round(y * Math.Max(0, screen.ScreenHeight - 1));
         await Input(machine, [$"move {px} {py}"]);
-        return new JsonObject { ["moved"] = new JsonArray(px, py), ["screen"] = new JsonArray(screen.Width, screen.Height) };
+        return new JsonObject { ["moved"] = new JsonArray(px, py), ["screen"] = new JsonArray(screen.ScreenWidth, screen.ScreenHeight) };
     }
 
     /// <summary>Presses or releases a mouse button at the pointer's last moved-to spot.</summary>

@@ -13,13 +13,13 @@ internal static partial class AgentTools
         int pcWidth = (int?) (tree["screen"] as JsonArray)?[0] ?? 0, pcHeight = (int?) (tree["screen"] as JsonArray)?[1] ?? 0;
         Guid id = machine.Settings.Id;
         int treeWidth = pcWidth;
-        (int Width, int Height, int TreeWidth, int Height2) screen;
+        (int Width, int Height, int TreeWidth, int TreeHeight) screen;
         lock (Screens)
         {
             bool known = Screens.TryGetValue(id, out screen);
             // The stored size changes only when the tree reports a real size that differs from the
             // stored one. A tree with no "screen" gives 0 and leaves the stored entry as it was.
-            if (treeWidth > 0 && pcHeight > 0 && (!known || screen.TreeWidth != treeWidth || screen.Height2 != pcHeight))
+            if (treeWidth > 0 && pcHeight > 0 && (!known || screen.TreeWidth != treeWidth || screen.TreeHeight != pcHeight))
             {
                 // The screenshot width never exceeds the tree width. A machine's first screen gets
                 // 1280, and later changes keep the earlier width, but no less than 320. For
@@ -219,7 +219,7 @@ internal static partial class AgentTools
         public bool Secure { get; set; } = secure;
     }
 
-    static string AimedAt(AgentTools.Machine machine, JsonObject action, (int Width, int Height, int TreeWidth, int Height2) screen)
+    static string AimedAt(AgentTools.Machine machine, JsonObject action, (int Width, int Height, int TreeWidth, int TreeHeight) screen)
     {
         if (action["target"] is JsonValue target && target.TryGetValue<string>(out var reference))
         {
@@ -239,12 +239,12 @@ internal static partial class AgentTools
         }
         throw new AgentException("target is a reference from dratafen_tree, such as \"e12\", or [x, y]: DrataFen for Windows doesn't aim at text on the screen.");
     }
-    static string Pixels(JsonArray point, ref (int Width, int Height, int TreeWidth, int Height2) screen)
+    static string Pixels(JsonArray point, ref (int Width, int Height, int TreeWidth, int TreeHeight) screen)
     {
         // Maps screenshot pixels back to guest pixels. With a 2560-wide tree and a 1280-wide
         // screenshot, x 640 becomes 1280. Math.Max(1, …) keeps a zero-sized screenshot from
         // dividing by zero.
-        double x = (double) point[0]! * screen.TreeWidth / Math.Max(1, screen.Width), y = (double) point[1]! * screen.Height2 / Math.Max(1, screen.Height);
+        double x = (double) point[0]! * screen.TreeWidth / Math.Max(1, screen.Width), y = (double) point[1]! * screen.TreeHeight / Math.Max(1, screen.Height);
         return $"{(int) Math.Round(x)} {(int) Math.Round(y)}";
     }
 }

@@ -52,7 +52,7 @@ internal static partial class AgentTools
     /// The screen DrataFen last screenshotted of each VM, its width, height and scale: dratafen_tree and
     /// dratafen_act give positions in the screenshot's pixels, which don't follow a window's DPI.
     /// </summary>
-    private static readonly Dictionary<Guid, (int width, int height, int scalePercent, int screenshot)> Screens = [];
+    private static readonly Dictionary<Guid, (int width, int height, int screenWidth, int screenHeight)> Screens = [];
 
     /// <summary>
     /// Windows' secure desktop takes over for a UAC prompt, and input from inside the VM can't reach it:
