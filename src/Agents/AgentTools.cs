@@ -66,7 +66,7 @@ internal static partial class AgentTools
     /// What each VM's current screenshot's elements are, by reference: dratafen_tree's (and act's) reference
     /// (eN) points name an element of it, by the number of the screenshot that numbered them.
     /// </summary>
-    private static readonly Dictionary<Guid, (Dictionary<int, Element> elements, int screenshot)> References = [];
+    private static readonly Dictionary<Guid, (Dictionary<int, Element> elements, int nextReference)> References = [];
 
     /// <summary>
     /// Keyed by VM id, holding a time and a text per VM.
