@@ -420,13 +420,13 @@ internal static partial class AgentTools
     // One screenshot: the picture, with what size its coordinates are in.
     static async Task<JsonArray> Screenshot(Machine machine, int maxWidth)
     {
-        (string png, int width, int height, int fullWidth, int fullHeight) = await TakeScreenshot(machine, maxWidth);
+        (string image, int width, int height, int fullWidth, int fullHeight) = await TakeScreenshot(machine, maxWidth);
         return
         [
             new JsonObject
             {
                 ["type"] = "image",
-                ["data"] = png,
+                ["data"] = image,
                 ["mimeType"] = "image/jpeg",
             },
             new JsonObject
