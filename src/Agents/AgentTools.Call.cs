@@ -38,12 +38,12 @@ internal static partial class AgentTools
             // tool, including listing, with the refusal as an error result.
             string? refusal = LicenseRefusal();
             if (refusal is not null) throw new AgentException(refusal);
-            string? one = (string?)arguments["vm"];
-            Models.Computer? several = one is null ? null : ComputerNamed(one);
+            string? vm = (string?)arguments["vm"];
+            Models.Computer? computer = vm is null ? null : ComputerNamed(vm);
             // When the vm argument names something ComputerNamed matches, the whole call goes to
             // CallComputer and the switch below is never reached, whatever the tool name.
-            if (several is not null)
-                return new JsonObject { ["content"] = await CallComputer(name, several, arguments) };
+            if (computer is not null)
+                return new JsonObject { ["content"] = await CallComputer(name, computer, arguments) };
             JsonArray content;
             switch (name)
             {
