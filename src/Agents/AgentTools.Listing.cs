@@ -176,18 +176,18 @@ internal static partial class AgentTools
             // Held keys can't be split into down and up through the window, so they are refused
             // too.
             if (lines.Any(line => line.StartsWith("keydown ", StringComparison.Ordinal) || line.StartsWith("keyup ", StringComparison.Ordinal))) throw new AgentException("User Account Control asks, and held keys don't go through the VM's window: press them (dratafen_key with action press, or dratafen_act key). Nothing was done.");
-            var brought = await AskWindow(machine, new JsonObject { ["op"] = "keys", ["lines"] = new JsonArray(lines.Select(line => (JsonNode?) line).ToArray()) }, true, TimeSpan.FromSeconds(30));
+            var answer = await AskWindow(machine, new JsonObject { ["op"] = "keys", ["lines"] = new JsonArray(lines.Select(line => (JsonNode?) line).ToArray()) }, true, TimeSpan.FromSeconds(30));
             // Keys may have answered the prompt, so the next call checks again instead of trusting
             // the cache.
             Forget(machine); // The prompt has been there.
-            if ((string?) brought["error"] is { } reached) throw new AgentException(reached);
+            if ((string?) answer["error"] is { } error) throw new AgentException(error);
             return;
         }
         // Moves, waits and scrolls don't change what Windows is asking, so they leave the cached
         // check in place.
         if (lines.Any(line => !line.StartsWith("move ", StringComparison.Ordinal) && !line.StartsWith("wait ", StringComparison.Ordinal) && !line.StartsWith("scroll ", StringComparison.Ordinal))) Forget(machine); // What was asking was acted on; what the agent sees next is checked afresh.
-        string? result = (string?) (await AskWindow(machine, new JsonObject { ["op"] = "input", ["lines"] = new JsonArray(lines.Select(line => (JsonNode?) line).ToArray()) }, true, TimeSpan.FromSeconds(30)))["error"];
-        if (result != null) throw new AgentException(result.Contains("secure desktop", StringComparison.Ordinal) ? result + " dratafen_tree shows what asks: keys go through the VM's window there." : result);
+        string? failure = (string?) (await AskWindow(machine, new JsonObject { ["op"] = "input", ["lines"] = new JsonArray(lines.Select(line => (JsonNode?) line).ToArray()) }, true, TimeSpan.FromSeconds(30)))["error"];
+        if (failure != null) throw new AgentException(failure.Contains("secure desktop", StringComparison.Ordinal) ? failure + " dratafen_tree shows what asks: keys go through the VM's window there." : failure);
     }
 
     internal static JsonObject Offer(string id, string name, BaseImage? kept, string download, bool gpu) => new()
