@@ -20,7 +20,7 @@ internal static partial class AgentTools
     {
         // The 30-second limit is fixed once here, so retries after opening DrataFen all count against
         // the same deadline.
-        var started = DateTime.UtcNow + TimeSpan.FromSeconds(30);
+        var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(30);
         var open = false;
         for (; ; )
         {
@@ -35,7 +35,7 @@ internal static partial class AgentTools
             catch (TimeoutException)
             {
                 if (!start) return null;
-                if (DateTime.UtcNow > started)
+                if (DateTime.UtcNow > deadline)
                 {
                     throw new AgentException("DrataFen didn't open within 30 seconds, which holds the connections to computers: ask the user to open DrataFen, then try again.");
                 }
