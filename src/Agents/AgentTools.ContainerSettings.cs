@@ -303,16 +303,16 @@ internal static partial class AgentTools
     private static JsonObject ContainerTool(string name, string description, JsonObject properties, string[] required,
         bool readOnly = false, bool? destructive = null, bool? openWorld = null)
     {
-        var create = Tool(name, description, properties, required);
+        var tool = Tool(name, description, properties, required);
         // When a hint isn't given, it follows readOnly: a read-only tool is marked neither
         // destructive nor open-world, and any other tool is marked both.
-        create["annotations"] = new JsonObject
+        tool["annotations"] = new JsonObject
         {
             ["readOnlyHint"] = readOnly,
             ["destructiveHint"] = destructive ?? !readOnly,
             ["openWorldHint"] = openWorld ?? !readOnly,
         };
-        return create;
+        return tool;
     }
 
     /// <summary>
