@@ -66,8 +66,7 @@ internal static partial class AgentTools
                         content = Json(await Details(Find(arguments)));
                     break;
                 case "dratafen_start_vm":
-                    var started = await Start(Find(arguments), (bool?)arguments["background"] ?? false);
-                    content = Json(started);
+                    content = Json(await Start(Find(arguments), (bool?)arguments["background"] ?? false));
                     break;
                 case "dratafen_stop_vm":
                     content = Json(await Stop(Find(arguments), (bool?)arguments["force"] ?? false));
@@ -97,12 +96,11 @@ internal static partial class AgentTools
                     content = Json(await Mask(Find(arguments), on: false, message: null, idleSeconds: 180));
                     break;
                 case "dratafen_cli_help":
-                    JsonNode settings = new JsonObject
+                    content = [new JsonObject
                     {
                         ["type"] = "text",
                         ["text"] = CommandLine.Help((string?)arguments["topic"]),
-                    };
-                    content = [settings];
+                    }];
                     break;
                 case "dratafen_check_password":
                     content = Json(await PasswordOp(Find(arguments),
@@ -216,12 +214,11 @@ internal static partial class AgentTools
 
     private static JsonArray Json(JsonNode value)
     {
-        JsonNode text = new JsonObject
+        return new JsonArray(new JsonObject
         {
             ["type"] = "text",
             ["text"] = value.ToJsonString(Pretty),
-        };
-        return new JsonArray(text);
+        });
     }
 
     // --- the machines ------------------------------------------------------------
