@@ -357,7 +357,7 @@ internal static partial class AgentTools
         JsonObject request = new()
         {
             ["command"] = (string?)arguments["command"] ?? throw new AgentException("Say what to run: command."),
-            ["args"] = (JsonNode?)arguments["args"]?.DeepClone() ?? new JsonArray(),
+            ["args"] = arguments["args"]?.DeepClone() ?? new JsonArray(),
             ["timeoutSeconds"] = timeout,
             ["administrator"] = administrator,
         };
