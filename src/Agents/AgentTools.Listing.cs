@@ -10,9 +10,8 @@ internal static partial class AgentTools
     private static List<string> Listing(Machine machine, JsonObject tree, string? query, int limit, bool shell)
     {
         // A missing or short "screen" array counts as 0, which skips the size update below.
-        int pcWidth = (int?) (tree["screen"] as JsonArray)?[0] ?? 0, pcHeight = (int?) (tree["screen"] as JsonArray)?[1] ?? 0;
+        int treeWidth = (int?) (tree["screen"] as JsonArray)?[0] ?? 0, pcHeight = (int?) (tree["screen"] as JsonArray)?[1] ?? 0;
         Guid id = machine.Settings.Id;
-        int treeWidth = pcWidth;
         (int Width, int Height, int TreeWidth, int TreeHeight) screen;
         lock (Screens)
         {
