@@ -51,7 +51,7 @@ internal static partial class AgentTools
     /// 52,993,998 / 1,000,000 is about 52.99, which rounds to "53 MB".
     /// </summary>
     private static string DownloadSize =>
-        $"{Math.Max(1, (int)Math.Round(52_993_998 / 1_000_000d))} MB";
+        $"{Math.Max(1, (int)Math.Round(ContainerFiles.VmBytes / 1_000_000d))} MB";
 
     /// <summary>
     /// Returns null for a name that isn't a container settings tool, so the caller can try other
