@@ -185,7 +185,7 @@ internal static partial class CommandLine
         if (value is not JsonValue number) return null;
         // Integers are read exactly first. A fractional number such as 12.9 becomes 12. A string
         // or bool gives null.
-        return number.TryGetValue<long>(out var exact) ? exact : number.TryGetValue<double>(out var seconds) ? (long)seconds : null;
+        return number.TryGetValue<long>(out var exact) ? exact : number.TryGetValue<double>(out var fraction) ? (long)fraction : null;
     }
 
     /// <summary>The words telling how to unset an environment variable in PowerShell.</summary>
