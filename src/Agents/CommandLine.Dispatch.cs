@@ -37,8 +37,8 @@ namespace DrataFen.Source.Agents
 
 					// The ui command needs at least one word after the machine. Without one it
 					// falls through to the unknown-command error and exits with 2.
-					case ["ui", var vm, .. var testing] when testing.Length > 0:
-						return await Ui(vm, testing);
+					case ["ui", var vm, .. var rest] when rest.Length > 0:
+						return await Ui(vm, rest);
 
 					case ["wait", var vm, .. var until]:
 						return await Wait(vm, until);
@@ -87,8 +87,8 @@ namespace DrataFen.Source.Agents
 						return await Print("dratafen_pause_vm", new JsonObject { ["vm"] = vm });
 					case ["show", var vm]:
 						return await Print("dratafen_show_vm", new JsonObject { ["vm"] = vm });
-					case ["create", .. var id]:
-						return await Print("dratafen_create_vm", Creation(id));
+					case ["create", .. var rest]:
+						return await Print("dratafen_create_vm", Creation(rest));
 					case ["delete", var vm, .. var flags]:
 						return await Print("dratafen_delete_vm", new JsonObject { ["vm"] = vm, ["force"] = flags.Contains("--force") });
 					case ["restart", var vm, .. var flags]:
@@ -99,13 +99,13 @@ namespace DrataFen.Source.Agents
 						return await Print("dratafen_list_systems", []);
 					case ["library"]:
 						return await Print("dratafen_get_library", []);
-					case ["diagnostics", .. var id]:
+					case ["diagnostics", .. var rest]:
 						var diagnosis = new JsonObject();
 						// The first word is the machine, and the remaining words are joined into
 						// the problem. For example, `diagnostics dev no network` sends vm "dev"
 						// and problem "no network".
-						if (id.Length > 0) diagnosis["vm"] = id[0];
-						if (id.Length > 1) diagnosis["problem"] = string.Join(' ', id[1..]);
+						if (rest.Length > 0) diagnosis["vm"] = rest[0];
+						if (rest.Length > 1) diagnosis["problem"] = string.Join(' ', rest[1..]);
 						return await Print("dratafen_collect_diagnostics", diagnosis);
 
 					case ["clone", var vm, .. var rest]:
@@ -134,20 +134,20 @@ namespace DrataFen.Source.Agents
 					case ["delete-snapshot", var vm, var snapshot]:
 						return await Print("dratafen_delete_snapshot", new JsonObject { ["vm"] = vm, ["snapshot"] = snapshot });
 
-					case ["exec", .. var id]:
-						return await Exec(id);
-					case ["cp", .. var id]:
-						return await Copy(id);
-					case ["run", .. var id]:
-						return await RunJob(id);
+					case ["exec", .. var rest]:
+						return await Exec(rest);
+					case ["cp", .. var rest]:
+						return await Copy(rest);
+					case ["run", .. var rest]:
+						return await RunJob(rest);
 
 					case ["screenshot", var vm, var destination, .. var rest]:
 						// The width falls back to 1920 when it is missing or isn't an integer.
 						int width = rest.Length > 0 && int.TryParse(rest[0], out int pixels) ? pixels : 1920;
 						return await Screenshot(vm, destination, width);
 
-					case ["containers", .. var id]:
-						return await Containers(id);
+					case ["containers", .. var rest]:
+						return await Containers(rest);
 
 					case ["tool", var name, .. var rest]:
 						// The words are joined with spaces and parsed as JSON. A valid value that
