@@ -107,8 +107,8 @@ internal static partial class CommandLine
         (string Name, string Path)? into = InVm(paths[0]) ?? InVm(paths[1]);
         // A name that matches a Remote computer is handled by CopyWithComputer before the VM
         // checks, with a default limit of an hour.
-        if (into is { } computer && AgentTools.ComputerNamed(computer.Name) is { } stopped)
-            return await CopyWithComputer(stopped, paths, administrator, timeout ?? 3600);
+        if (into is { } machine && AgentTools.ComputerNamed(machine.Name) is { } computer)
+            return await CopyWithComputer(computer, paths, administrator, timeout ?? 3600);
         (string Name, string Path)? outOf = InVm(paths[0]);
         (string Name, string Path)? toward = InVm(paths[1]);
         if (outOf is { } from)
@@ -119,11 +119,11 @@ internal static partial class CommandLine
             {
                 ["vm"] = from.Name, ["path"] = from.Path, ["to"] = Path.GetFullPath(paths[1]), ["admin"] = administrator });
         }
-        if (toward is not { } into2) throw new FormatException(
+        if (toward is not { } to) throw new FormatException(
             "dratafen cp copies between this PC and a VM: one of the two is <vm>:<path>, the other a path here.");
         return await Print("dratafen_copy_in", new JsonObject
         {
-            ["vm"] = into2.Name, ["from"] = Path.GetFullPath(paths[0]), ["path"] = into2.Path, ["admin"] = administrator });
+            ["vm"] = to.Name, ["from"] = Path.GetFullPath(paths[0]), ["path"] = to.Path, ["admin"] = administrator });
     }
 
     /// <summary>--timeout's duration: seconds by default, 90s, 10m, 2h, capped at a day.</summary>
@@ -322,14 +322,14 @@ internal static partial class CommandLine
             }
             if (stop.IsCancellationRequested) return 130;
             // The command itself runs through Exec, whose exit code is the run's.
-            List<string> gone =
+            List<string> execArguments =
             [
                 .. administrator ? ["--admin"] : Array.Empty<string>(), .. folder is null ? Array.Empty<string>() : ["--cwd", folder],
                 id, .. command
             ];
             // Passing the stop token makes Exec poll every 3 seconds instead of 30, so Ctrl+C is
             // noticed quickly.
-            int code = await Exec([.. gone], stop);
+            int code = await Exec([.. execArguments], stop);
             if (stop.IsCancellationRequested) return 130;
             foreach (var (path, to) in copyOut)
                 if (await Answer("dratafen_copy_out", new JsonObject
