@@ -122,7 +122,7 @@ internal static partial class CommandLine
     {
         public ConsoleText (bool error)
         {
-            ink = error;
+            isError = error;
             // The encoding has no byte order mark, so no marker is emitted for text that starts
             // with one.
             decoder = new UTF8Encoding(false).GetDecoder();
@@ -130,7 +130,7 @@ internal static partial class CommandLine
             chars = new char [4096];
         }
 
-        readonly bool ink;
+        readonly bool isError;
         readonly System.Text.Decoder decoder;
         readonly object gate;
         char [] chars;
@@ -167,7 +167,7 @@ internal static partial class CommandLine
                 var written = decoder.GetChars(buffer, chars, false);
                 // Writes that ended mid-sequence decode to nothing and skip the terminal. A
                 // refused write throws, so callers see a failed stream rather than lost text.
-                if (written > 0 && !TerminalConsole.Write(chars, written, ink))
+                if (written > 0 && !TerminalConsole.Write(chars, written, isError))
                     throw new IOException("The console can't be written to.");
             }
         }
