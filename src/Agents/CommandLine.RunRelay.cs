@@ -628,7 +628,7 @@ internal static partial class CommandLine
                     // Clearing processed, line and echo input hands each key over at once, with
                     // Ctrl+C read as a byte instead of a signal. Window and mouse events are left
                     // out.
-                    var line = savedInput & ~(uint)(ProcessedInput | LineInput | EchoInput | WindowInput |
+                    var line = savedInput & ~(ProcessedInput | LineInput | EchoInput | WindowInput |
                                                     MouseInput);
                     // ExtendedFlags is needed for the insert and quick edit bits to take effect.
                     var request = line | ExtendedFlags | InsertMode | QuickEditMode;
