@@ -209,7 +209,7 @@ internal static partial class CommandLine
       ContainerSpec spec = run.Spec with { Environment = [.. run.Spec.Environment], Labels = new Dictionary<string, string>(run.Spec.Labels) };
       // The console size is sent only for a TTY on a real console. Redirected input has no size to
       // give.
-      if (spec.Tty && TerminalConsole.InputIsConsole() && TerminalConsole.Size() is (int columns, int lines)) spec.ConsoleSize = new ContainerSpec.TerminalSize(columns, lines);
+      if (spec.Tty && TerminalConsole.InputIsConsole() && TerminalConsole.Size() is (int rows, int columns)) spec.ConsoleSize = new ContainerSpec.TerminalSize(rows, columns);
       // ToList takes the settings before the loop adds to spec.Environment, so the sequence isn't
       // read while the list it may use is changing.
       foreach (ContainerCreation.Variable generated in ContainerActions.GeneratedSettings(spec.Image, spec.Environment).ToList())
