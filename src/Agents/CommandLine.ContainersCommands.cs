@@ -177,7 +177,7 @@ internal static partial class CommandLine
               foreach (string volume in everything.VolumesRemoving) StillRemoving(volume, "volumes");
               if (everything.ImageRemoving is { } removing) StillRemoving(removing, "images");
               foreach ((string volume, IEnumerable<string> users) in everything.VolumesKept) Note($"The volume “{volume}” stays for {ContainerTools.Names(users)}.");
-              if (everything.ImageKept is (string image, IEnumerable<string> users2)) Note($"The image {image} stays for {ContainerTools.Names(users2)}.");
+              if (everything.ImageKept is (string image, IEnumerable<string> imageUsers)) Note($"The image {image} stays for {ContainerTools.Names(imageUsers)}.");
               foreach ((string what, ContainerActionError error) in everything.Failed) { Note($"“{what}” stays: {Words(error)}"); status = 1; }
               break;
             case "rm":
