@@ -72,8 +72,7 @@ internal static partial class CommandLine
         if (tags.Count == 0) Note($"No tags of {repository} are listed{wanted}.");
         else if (!saysMore)
         {
-          string[] names = new[] { "TAG" };
-          Say([Columns([names, .. tags.Select(tag => new[] { tag.Name })])]);
+          Say([Columns([new[] { "TAG" }, .. tags.Select(tag => new[] { tag.Name })])]);
           Note($"Without a tag, DrataFen's gallery creates {repository}:{defaultTag}.");
         }
         else
