@@ -530,7 +530,7 @@ internal static partial class CommandLine
 				return Unreachable(e);
 			}
 
-			(DockerUpgradedStream stream, byte[] received, int matched) opened;
+			(DockerUpgradedStream stream, byte[] received, int status) opened;
 			try
 			{
 				// Start must ask for the same Tty as the create call did, since the engine frames
