@@ -462,10 +462,9 @@ internal static partial class CommandLine
 			string id;
 			try
 			{
-				ContainerActions actions = new ContainerActions(pipe, paths, MadeBy.Agent, null);
 				// Looking the container up turns a name into its id; when the engine gives no id,
 				// the name as typed is used.
-				id = actions.Container(exec.Container).Id ?? exec.Container;
+				id = new ContainerActions(pipe, paths, MadeBy.Agent, null).Container(exec.Container).Id ?? exec.Container;
 			}
 			catch (ContainerActionError e)
 			{
@@ -552,8 +551,7 @@ internal static partial class CommandLine
 
 			// Bytes read past the upgrade response belong to the stream and are handed to the
 			// relay so no output is lost.
-			Shown shown = Relay(opened.stream, opened.received, execId, attached, size);
-			return Ended(execId, shown);
+			return Ended(execId, Relay(opened.stream, opened.received, execId, attached, size));
 		}
 	}
 }
