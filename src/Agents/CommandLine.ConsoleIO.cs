@@ -170,13 +170,13 @@ internal static partial class CommandLine
                 }
                 var source = text.ToCharArray();
                 var data = new byte[encoder.GetByteCount(source, 0, source.Length, flush: false)];
-                int just = encoder.GetBytes(source, 0, source.Length, data, 0, flush: false);
+                int produced = encoder.GetBytes(source, 0, source.Length, data, 0, flush: false);
                 // Zero bytes means the read held only a high surrogate that the encoder kept back,
                 // so read again for its partner.
-                if (just > 0)
+                if (produced > 0)
                 {
                     // The copy is skipped when every counted byte was produced.
-                    return just == data.Length ? data : data[..just];
+                    return produced == data.Length ? data : data[..produced];
                 }
             }
         }
