@@ -291,7 +291,7 @@ static partial class CommandLine
 			// parser's result follows from its arguments alone.
 			plan = ReadContainersPlan(arguments, Environment.CurrentDirectory, Source.Containers.DockerSetup.CurrentEnvironment(), DateTime.UtcNow);
 		}
-		catch (Source.Containers.ContainersEnginePlan.UsageError h) when (h.IsHelp)
+		catch (Source.Containers.ContainersEnginePlan.UsageError help) when (help.IsHelp)
 		{
 			// A bare "dratafen containers" is a usage error: usage goes to standard error with exit
 			// code 2. An explicit help request prints it to standard output and exits 0.
