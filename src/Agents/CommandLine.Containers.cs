@@ -434,10 +434,10 @@ static partial class CommandLine
 			// default case.
 			var option = argument.StartsWith('-') ? argument.Split('=')[0] : argument;
 			// null when no '=' came, so the value is read from the next word.
-			var target = option == argument ? null : argument[(option.Length + 1)..];
+			var value = option == argument ? null : argument[(option.Length + 1)..];
 			int Number()
 			{
-				var spoken = target;
+				var spoken = value;
 				if (spoken == null)
 				{
 					// The next word is taken even when it begins with '-', and the index moves
@@ -457,7 +457,7 @@ static partial class CommandLine
 				// picks the field.
 				case ("off", "--stop-running"):
 				case ("settings", "--json"):
-					if (target != null)
+					if (value != null)
 						throw new Source.Containers.ContainersEnginePlan.UsageError($"{option} takes no value.", false);
 					if (option == "--json")
 						asJson = true;
