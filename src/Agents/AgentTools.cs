@@ -52,7 +52,7 @@ internal static partial class AgentTools
     /// The screen DrataFen last screenshotted of each VM, its width, height and scale: dratafen_tree and
     /// dratafen_act give positions in the screenshot's pixels, which don't follow a window's DPI.
     /// </summary>
-    private static readonly Dictionary<Guid, (int width, int height, int scalePercent, int screenshot)> Screens = [];
+    private static readonly Dictionary<Guid, (int width, int height, int screenWidth, int screenHeight)> Screens = [];
 
     /// <summary>
     /// Windows' secure desktop takes over for a UAC prompt, and input from inside the VM can't reach it:
@@ -66,7 +66,7 @@ internal static partial class AgentTools
     /// What each VM's current screenshot's elements are, by reference: dratafen_tree's (and act's) reference
     /// (eN) points name an element of it, by the number of the screenshot that numbered them.
     /// </summary>
-    private static readonly Dictionary<Guid, (Dictionary<int, Element> elements, int screenshot)> References = [];
+    private static readonly Dictionary<Guid, (Dictionary<int, Element> elements, int nextReference)> References = [];
 
     /// <summary>
     /// Keyed by VM id, holding a time and a text per VM.

@@ -10,16 +10,15 @@ internal static partial class AgentTools
     private static List<string> Listing(Machine machine, JsonObject tree, string? query, int limit, bool shell)
     {
         // A missing or short "screen" array counts as 0, which skips the size update below.
-        int pcWidth = (int?) (tree["screen"] as JsonArray)?[0] ?? 0, pcHeight = (int?) (tree["screen"] as JsonArray)?[1] ?? 0;
+        int treeWidth = (int?) (tree["screen"] as JsonArray)?[0] ?? 0, pcHeight = (int?) (tree["screen"] as JsonArray)?[1] ?? 0;
         Guid id = machine.Settings.Id;
-        int treeWidth = pcWidth;
-        (int Width, int Height, int TreeWidth, int Height2) screen;
+        (int Width, int Height, int TreeWidth, int TreeHeight) screen;
         lock (Screens)
         {
             bool known = Screens.TryGetValue(id, out screen);
             // The stored size changes only when the tree reports a real size that differs from the
             // stored one. A tree with no "screen" gives 0 and leaves the stored entry as it was.
-            if (treeWidth > 0 && pcHeight > 0 && (!known || screen.TreeWidth != treeWidth || screen.Height2 != pcHeight))
+            if (treeWidth > 0 && pcHeight > 0 && (!known || screen.TreeWidth != treeWidth || screen.TreeHeight != pcHeight))
             {
                 // The screenshot width never exceeds the tree width. A machine's first screen gets
                 // 1280, and later changes keep the earlier width, but no less than 320. For
@@ -176,18 +175,18 @@ internal static partial class AgentTools
             // Held keys can't be split into down and up through the window, so they are refused
             // too.
             if (lines.Any(line => line.StartsWith("keydown ", StringComparison.Ordinal) || line.StartsWith("keyup ", StringComparison.Ordinal))) throw new AgentException("User Account Control asks, and held keys don't go through the VM's window: press them (dratafen_key with action press, or dratafen_act key). Nothing was done.");
-            var brought = await AskWindow(machine, new JsonObject { ["op"] = "keys", ["lines"] = new JsonArray(lines.Select(line => (JsonNode?) line).ToArray()) }, true, TimeSpan.FromSeconds(30));
+            var answer = await AskWindow(machine, new JsonObject { ["op"] = "keys", ["lines"] = new JsonArray(lines.Select(line => (JsonNode?) line).ToArray()) }, true, TimeSpan.FromSeconds(30));
             // Keys may have answered the prompt, so the next call checks again instead of trusting
             // the cache.
             Forget(machine); // The prompt has been there.
-            if ((string?) brought["error"] is { } reached) throw new AgentException(reached);
+            if ((string?) answer["error"] is { } error) throw new AgentException(error);
             return;
         }
         // Moves, waits and scrolls don't change what Windows is asking, so they leave the cached
         // check in place.
         if (lines.Any(line => !line.StartsWith("move ", StringComparison.Ordinal) && !line.StartsWith("wait ", StringComparison.Ordinal) && !line.StartsWith("scroll ", StringComparison.Ordinal))) Forget(machine); // What was asking was acted on; what the agent sees next is checked afresh.
-        string? result = (string?) (await AskWindow(machine, new JsonObject { ["op"] = "input", ["lines"] = new JsonArray(lines.Select(line => (JsonNode?) line).ToArray()) }, true, TimeSpan.FromSeconds(30)))["error"];
-        if (result != null) throw new AgentException(result.Contains("secure desktop", StringComparison.Ordinal) ? result + " dratafen_tree shows what asks: keys go through the VM's window there." : result);
+        string? failure = (string?) (await AskWindow(machine, new JsonObject { ["op"] = "input", ["lines"] = new JsonArray(lines.Select(line => (JsonNode?) line).ToArray()) }, true, TimeSpan.FromSeconds(30)))["error"];
+        if (failure != null) throw new AgentException(failure.Contains("secure desktop", StringComparison.Ordinal) ? failure + " dratafen_tree shows what asks: keys go through the VM's window there." : failure);
     }
 
     internal static JsonObject Offer(string id, string name, BaseImage? kept, string download, bool gpu) => new()
@@ -219,7 +218,7 @@ internal static partial class AgentTools
         public bool Secure { get; set; } = secure;
     }
 
-    static string AimedAt(AgentTools.Machine machine, JsonObject action, (int Width, int Height, int TreeWidth, int Height2) screen)
+    static string AimedAt(AgentTools.Machine machine, JsonObject action, (int Width, int Height, int TreeWidth, int TreeHeight) screen)
     {
         if (action["target"] is JsonValue target && target.TryGetValue<string>(out var reference))
         {
@@ -239,12 +238,12 @@ internal static partial class AgentTools
         }
         throw new AgentException("target is a reference from dratafen_tree, such as \"e12\", or [x, y]: DrataFen for Windows doesn't aim at text on the screen.");
     }
-    static string Pixels(JsonArray point, ref (int Width, int Height, int TreeWidth, int Height2) screen)
+    static string Pixels(JsonArray point, ref (int Width, int Height, int TreeWidth, int TreeHeight) screen)
     {
         // Maps screenshot pixels back to guest pixels. With a 2560-wide tree and a 1280-wide
         // screenshot, x 640 becomes 1280. Math.Max(1, …) keeps a zero-sized screenshot from
         // dividing by zero.
-        double x = (double) point[0]! * screen.TreeWidth / Math.Max(1, screen.Width), y = (double) point[1]! * screen.Height2 / Math.Max(1, screen.Height);
+        double x = (double) point[0]! * screen.TreeWidth / Math.Max(1, screen.Width), y = (double) point[1]! * screen.TreeHeight / Math.Max(1, screen.Height);
         return $"{(int) Math.Round(x)} {(int) Math.Round(y)}";
     }
 }

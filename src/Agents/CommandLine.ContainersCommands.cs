@@ -72,8 +72,7 @@ internal static partial class CommandLine
         if (tags.Count == 0) Note($"No tags of {repository} are listed{wanted}.");
         else if (!saysMore)
         {
-          string[] names = new[] { "TAG" };
-          Say([Columns([names, .. tags.Select(tag => new[] { tag.Name })])]);
+          Say([Columns([new[] { "TAG" }, .. tags.Select(tag => new[] { tag.Name })])]);
           Note($"Without a tag, DrataFen's gallery creates {repository}:{defaultTag}.");
         }
         else
@@ -177,7 +176,7 @@ internal static partial class CommandLine
               foreach (string volume in everything.VolumesRemoving) StillRemoving(volume, "volumes");
               if (everything.ImageRemoving is { } removing) StillRemoving(removing, "images");
               foreach ((string volume, IEnumerable<string> users) in everything.VolumesKept) Note($"The volume “{volume}” stays for {ContainerTools.Names(users)}.");
-              if (everything.ImageKept is (string image, IEnumerable<string> users2)) Note($"The image {image} stays for {ContainerTools.Names(users2)}.");
+              if (everything.ImageKept is (string image, IEnumerable<string> imageUsers)) Note($"The image {image} stays for {ContainerTools.Names(imageUsers)}.");
               foreach ((string what, ContainerActionError error) in everything.Failed) { Note($"“{what}” stays: {Words(error)}"); status = 1; }
               break;
             case "rm":
@@ -209,7 +208,7 @@ internal static partial class CommandLine
       ContainerSpec spec = run.Spec with { Environment = [.. run.Spec.Environment], Labels = new Dictionary<string, string>(run.Spec.Labels) };
       // The console size is sent only for a TTY on a real console. Redirected input has no size to
       // give.
-      if (spec.Tty && TerminalConsole.InputIsConsole() && TerminalConsole.Size() is (int columns, int lines)) spec.ConsoleSize = new ContainerSpec.TerminalSize(columns, lines);
+      if (spec.Tty && TerminalConsole.InputIsConsole() && TerminalConsole.Size() is (int rows, int columns)) spec.ConsoleSize = new ContainerSpec.TerminalSize(rows, columns);
       // ToList takes the settings before the loop adds to spec.Environment, so the sequence isn't
       // read while the list it may use is changing.
       foreach (ContainerCreation.Variable generated in ContainerActions.GeneratedSettings(spec.Image, spec.Environment).ToList())

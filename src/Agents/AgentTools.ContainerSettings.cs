@@ -51,7 +51,7 @@ internal static partial class AgentTools
     /// 52,993,998 / 1,000,000 is about 52.99, which rounds to "53 MB".
     /// </summary>
     private static string DownloadSize =>
-        $"{Math.Max(1, (int)Math.Round(52_993_998 / 1_000_000d))} MB";
+        $"{Math.Max(1, (int)Math.Round(ContainerFiles.VmBytes / 1_000_000d))} MB";
 
     /// <summary>
     /// Returns null for a name that isn't a container settings tool, so the caller can try other
@@ -303,16 +303,16 @@ internal static partial class AgentTools
     private static JsonObject ContainerTool(string name, string description, JsonObject properties, string[] required,
         bool readOnly = false, bool? destructive = null, bool? openWorld = null)
     {
-        var create = Tool(name, description, properties, required);
+        var tool = Tool(name, description, properties, required);
         // When a hint isn't given, it follows readOnly: a read-only tool is marked neither
         // destructive nor open-world, and any other tool is marked both.
-        create["annotations"] = new JsonObject
+        tool["annotations"] = new JsonObject
         {
             ["readOnlyHint"] = readOnly,
             ["destructiveHint"] = destructive ?? !readOnly,
             ["openWorldHint"] = openWorld ?? !readOnly,
         };
-        return create;
+        return tool;
     }
 
     /// <summary>

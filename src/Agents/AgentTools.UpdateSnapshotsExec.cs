@@ -357,7 +357,7 @@ internal static partial class AgentTools
         JsonObject request = new()
         {
             ["command"] = (string?)arguments["command"] ?? throw new AgentException("Say what to run: command."),
-            ["args"] = (JsonNode?)arguments["args"]?.DeepClone() ?? new JsonArray(),
+            ["args"] = arguments["args"]?.DeepClone() ?? new JsonArray(),
             ["timeoutSeconds"] = timeout,
             ["administrator"] = administrator,
         };
@@ -420,13 +420,13 @@ internal static partial class AgentTools
     // One screenshot: the picture, with what size its coordinates are in.
     static async Task<JsonArray> Screenshot(Machine machine, int maxWidth)
     {
-        (string png, int width, int height, int fullWidth, int fullHeight) = await TakeScreenshot(machine, maxWidth);
+        (string image, int width, int height, int fullWidth, int fullHeight) = await TakeScreenshot(machine, maxWidth);
         return
         [
             new JsonObject
             {
                 ["type"] = "image",
-                ["data"] = png,
+                ["data"] = image,
                 ["mimeType"] = "image/jpeg",
             },
             new JsonObject
