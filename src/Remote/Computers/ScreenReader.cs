@@ -16,9 +16,9 @@ internal static class ScreenReader
         var asks = false;
         // A line longer than 16384 is left to ReadLine; a null answer ends the loop and falls
         // through to End below.
-        while (screen.ReadLine(16384) is { } answer)
+        while (screen.ReadLine(16384) is { } line)
         {
-            var words = answer.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             // A blank or all-space line splits into nothing and is skipped rather than read as a
             // command.
             if (words.Length == 0) continue;
@@ -49,31 +49,31 @@ internal static class ScreenReader
                     // Once a line has named a byte count, those bytes must be read before the next
                     // line, or they would be taken for lines; a short read means the stream is
                     // gone.
-                    if (screen.Read(size) is not { } picked) { End(screen, report); return; }
-                    picture.Replace(picked);
+                    if (screen.Read(size) is not { } frame) { End(screen, report); return; }
+                    picture.Replace(frame);
                     break;
                 case "patch" when words.Length == 7 && int.TryParse(words[2], out var patchX) &&
-                                  int.TryParse(words[3], out var patchY) && Length(words[6]) is { } ground:
-                    if (screen.Read(ground) is not { } ags) { End(screen, report); return; }
-                    picture.Patch(ags, patchX, patchY);
+                                  int.TryParse(words[3], out var patchY) && Length(words[6]) is { } patchSize:
+                    if (screen.Read(patchSize) is not { } patch) { End(screen, report); return; }
+                    picture.Patch(patch, patchX, patchY);
                     break;
-                case "sheet" when words.Length >= 4 && Length(words[2]) is { } take:
-                    if (screen.Read(take) is not { } took) { End(screen, report); return; }
+                case "sheet" when words.Length >= 4 && Length(words[2]) is { } sheetSize:
+                    if (screen.Read(sheetSize) is not { } sheet) { End(screen, report); return; }
                     // The bytes are already read, so a sheet with bad places is dropped without
                     // losing step with the stream.
                     if (Places(words.Skip(3)) is not { } places) continue;
-                    picture.Sheet(took, places);
+                    picture.Sheet(sheet, places);
                     break;
-                case "move" when words.Length == 4 && Rect(words[2]) is { } from && int.TryParse(words[3], out var put):
-                    picture.Move(from, put);
+                case "move" when words.Length == 4 && Rect(words[2]) is { } from && int.TryParse(words[3], out var dy):
+                    picture.Move(from, dy);
                     break;
                 // Only the words from the third onward are triples; any that isn't exactly three
                 // numbers is passed over while the rest are still applied.
                 case "keep" or "tile" when words.Length >= 3:
                     foreach (var word in words.Skip(2))
                     {
-                        if (Numbers(word) is not [var x, var y, var size]) continue;
-                        if (words[0] == "keep") picture.KeepTile(x, y, size); else picture.DrawTile(x, y, size);
+                        if (Numbers(word) is not [var id, var x, var y]) continue;
+                        if (words[0] == "keep") picture.KeepTile(id, x, y); else picture.DrawTile(id, x, y);
                     }
                     break;
                 case "gen":
@@ -91,14 +91,14 @@ internal static class ScreenReader
                 case "refused":
                     // The reason is everything after "refused ", spaces kept; a bare "refused"
                     // gives an empty reason. Reading stops here without reporting Ended.
-                    report(new ScreenEvent.Refused(answer.Length > "refused ".Length ? answer["refused ".Length..] : ""));
+                    report(new ScreenEvent.Refused(line.Length > "refused ".Length ? line["refused ".Length..] : ""));
                     return;
                 case "video":
-                    if (words.Length >= 3 && Length(words[2]) is { } isSame)
+                    if (words.Length >= 3 && Length(words[2]) is { } videoSize)
                     {
                         // The video bytes are only read past to keep the stream in step, then a
                         // frame is asked for instead.
-                        if (screen.Read(isSame) is null) { End(screen, report); return; }
+                        if (screen.Read(videoSize) is null) { End(screen, report); return; }
                         screen.Send("frame");
                     }
 
