@@ -36,7 +36,7 @@ internal static class ScreenReader
                     screen.Send(words[0]);
                     break;
                 case "tiles" when words.Length == 1:
-                    screen.Send("tiles 2048 64");
+                    screen.Send($"tiles {ScreenPicture.TileCount} {ScreenPicture.TileSize}");
                     break;
                 case "autoretina" when words.Length == 1:
                     screen.Send("autoretina");
