@@ -88,7 +88,7 @@ internal static class ComputerCopies
                 {
                     if (line.StartsWith("ok ", StringComparison.Ordinal)) begun = true;
                     else if (line.StartsWith("got ", StringComparison.Ordinal) &&
-                             long.TryParse(line[4..], out long byte_)) acked = byte_;
+                             long.TryParse(line[4..], out long got)) acked = got;
                     else if (line.StartsWith("done ", StringComparison.Ordinal))
                     {
                         done = true;
@@ -145,11 +145,11 @@ internal static class ComputerCopies
                     channel.Send($"put-data {size}", buffer.AsSpan(0, size));
                     left -= size;
                     moved += size;
-                    long sent;
-                    lock (gate) sent = acked;
+                    long acknowledged;
+                    lock (gate) acknowledged = acked;
                     // Progress reports acknowledged bytes, not sent ones, so it stays behind
                     // what's actually in flight.
-                    progress(sent, total);
+                    progress(acknowledged, total);
                 }
             }
             channel.Send($"put-end {id}");
@@ -281,15 +281,15 @@ internal static class ComputerCopies
                             ? (long)seconds : 0;
                         break;
                     case "get-data":
-                        if (words.Length != 2 || !int.TryParse(words[1], out int take) || take is <= 0 or > LongestData) throw NotUnderstood(line);
+                        if (words.Length != 2 || !int.TryParse(words[1], out int length) || length is <= 0 or > LongestData) throw NotUnderstood(line);
                         // The data is read before being checked, so the channel stays in step even
                         // when the frame is rejected.
-                        byte[] bytes = channel.Read(take) ?? throw new ComputerCopyException(channel.Ended().Message);
-                        if (file is null || take > left)
+                        byte[] bytes = channel.Read(length) ?? throw new ComputerCopyException(channel.Ended().Message);
+                        if (file is null || length > left)
                             throw new ComputerCopyException("The computer sent more of a file than it said: update DrataFen there.");
                         file.Write(bytes);
-                        left -= take;
-                        moved += take;
+                        left -= length;
+                        moved += length;
                         progress(moved);
                         break;
                     case "get-end":
