@@ -75,7 +75,7 @@ internal sealed partial class ComputerLink(Models.Computer computer, SshCredenti
     {
         // The 20-second deadline is set once, before the loop, so time spent polling counts
         // against it.
-        DateTime wait = DateTime.UtcNow + TimeSpan.FromSeconds(20);
+        DateTime deadline = DateTime.UtcNow + TimeSpan.FromSeconds(20);
         while (true)
         {
             TunnelPhase phase = DrataFen.Source.Remote.Tunnels.Shared.Tailscale.Phase;
@@ -88,7 +88,7 @@ internal sealed partial class ComputerLink(Models.Computer computer, SshCredenti
 
             // NeedsApproval and Off are not in this list, so those phases keep being polled until
             // the deadline, and only then are reported as "approval" or "off".
-            if (phase is TunnelPhase.NeedsLogin or TunnelPhase.Failed || DateTime.UtcNow > wait ||
+            if (phase is TunnelPhase.NeedsLogin or TunnelPhase.Failed || DateTime.UtcNow > deadline ||
                 this.closing.IsCancellationRequested)
             {
                 throw new SshClientException(SshClientFailure.Tunnel, phase.ToString(), null, null,
@@ -148,9 +148,9 @@ internal sealed partial class ComputerLink(Models.Computer computer, SshCredenti
         {
             raw = line.Exec(RemoteLinkCommand.Command(name, ThisPc.LinkId, ThisPc.Name), ChannelTimeout);
         }
-        catch (SshClientException slipped)
+        catch (SshClientException failure)
         {
-            throw this.Failure(slipped);
+            throw this.Failure(failure);
         }
 
         // Close can run while Exec is in flight. The closed flag is checked again before the
@@ -210,7 +210,7 @@ internal sealed partial class ComputerLink(Models.Computer computer, SshCredenti
     public void Close()
     {
         SshClient? line;
-        List<LinkChannel> lines;
+        List<LinkChannel> toClose;
         lock (this.sync)
         {
             if (this.isClosed)
@@ -222,14 +222,14 @@ internal sealed partial class ComputerLink(Models.Computer computer, SshCredenti
             line = this.ssh;
             // The list is copied and cleared under the lock, then closed outside it, so channels
             // calling CloseChannel back cannot deadlock on sync.
-            lines = [.. this.channels];
+            toClose = [.. this.channels];
             this.channels.Clear();
         }
 
         // Cancelling first stops a tailnet wait or a cancellable connect before the channels and
         // the line go down.
         this.closing.Cancel();
-        foreach (LinkChannel channel in lines.AsEnumerable().Reverse())
+        foreach (LinkChannel channel in toClose.AsEnumerable().Reverse())
         {
             channel.Close();
         }
