@@ -19,8 +19,8 @@ internal static class Address
                 // "[::1]:" has nothing after the colon and gets 22, as do "[::1]x22" and a port
                 // out of range.
                 return trimmed.Length > close + 2 && trimmed[close + 1] == ':' &&
-                       int.TryParse(trimmed[(close + 2)..], out int inside) && inside is > 0 and < 65536
-                    ? (host, inside)
+                       int.TryParse(trimmed[(close + 2)..], out int ipv6Port) && ipv6Port is > 0 and < 65536
+                    ? (host, ipv6Port)
                     : (host, 22);
             }
         }

@@ -50,14 +50,14 @@ internal sealed class LinkChannel
         // A hint counts only if it comes before the link line; it turns a later refusal into
         // LoginWindow.
         var askedAtLoginWindow = false;
-        string at;
+        string line;
         while (true)
         {
-            at = lines.ReadLine() ?? throw Ended();
+            line = lines.ReadLine() ?? throw Ended();
             // Exact match, with no trimming; a link-line version other than 1 is skipped like any
             // other line.
-            if (at == "DRATAFEN-REMOTE-LINK 1") break;
-            if (at == "DRATAFEN-REMOTE-HINT login-window") askedAtLoginWindow = true;
+            if (line == "DRATAFEN-REMOTE-LINK 1") break;
+            if (line == "DRATAFEN-REMOTE-HINT login-window") askedAtLoginWindow = true;
             // After 1000 lines without the link line the channel is closed and the answer is taken
             // as not from DrataFen, so the wait doesn't go on forever.
             if (++skipped == 1000)

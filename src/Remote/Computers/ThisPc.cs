@@ -52,13 +52,13 @@ internal static class RemoteLinkCommand
     {
         // Base64 uses only letters, digits, '+', '/' and '=', so the name can sit unquoted in the
         // shell line whatever it contains.
-        var appName = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(name));
+        var encodedName = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(name));
         // exec, not a child process, so the link ends together with the launch.
         return
             "p=$(cat \"$HOME/Library/Application Support/DrataFen Remote/app-path\" 2>/dev/null); " +
             "for x in \"$p/Contents/MacOS/DrataFen\" \"$p/Contents/MacOS/DrataFen Remote\" " +
             "/Applications/DrataFen.app/Contents/MacOS/DrataFen; do " +
                 "[ -x \"$x\" ] && break; done; " +
-            $"exec \"$x\" --link {channel} {id} {appName}";
+            $"exec \"$x\" --link {channel} {id} {encodedName}";
     }
 }
