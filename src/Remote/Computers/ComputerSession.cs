@@ -269,7 +269,7 @@ internal sealed partial class ComputerSession : IDisposable
     /// the cure for a computer that was set up again and kept the address.
     public void UpdateHostKey()
     {
-        if ((Computer ?? null) is not { } computer) return;
+        if (Computer is not { } computer) return;
         store.Update(computer with { HostKey = "" });
         Start(watch);
     }
