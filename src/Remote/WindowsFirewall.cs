@@ -115,7 +115,7 @@ internal static partial class WindowsFirewall
         rule.Direction = 1; // inbound
         rule.Action = 1; // allow
         // The same bitmask as Networks: domain 1, private 2, public 4, which add up to 7.
-        rule.Profiles = 7; // domain, private, public
+        rule.Profiles = Networks; // domain, private, public
         rule.Enabled = true;
 
         return rule;
