@@ -400,16 +400,16 @@ public sealed class Tunnels : INotifyPropertyChanged
                 Changed();
                 break;
             case "cloudflare":
-                var cPhase = Phase((string?)message["state"]);
+                var cloudflarePhase = Phase((string?)message["state"]);
                 // The address comes from the message, then its first hostname; only in phases
                 // without a fresh address is the last known one kept, so a restart or failure
                 // never shows a stale one.
-                var address2 = (string?)message["address"] ?? (message["hostnames"] as JsonArray)?.FirstOrDefault()?.GetValue<string>()
-                    ?? (cPhase is TunnelPhase.Starting or TunnelPhase.Running || cPhase == TunnelPhase.Failed ? null : Cloudflare.Address);
+                var cloudflareAddress = (string?)message["address"] ?? (message["hostnames"] as JsonArray)?.FirstOrDefault()?.GetValue<string>()
+                    ?? (cloudflarePhase is TunnelPhase.Starting or TunnelPhase.Running || cloudflarePhase == TunnelPhase.Failed ? null : Cloudflare.Address);
                 // Off clears everything, including the version, while other phases keep the last
                 // version when none is reported.
-                Cloudflare = cPhase == TunnelPhase.Off ? new(TunnelPhase.Off, null, 0, null, null)
-                    : new(cPhase, address2, (int?)message["connections"] ?? 0,
+                Cloudflare = cloudflarePhase == TunnelPhase.Off ? new(TunnelPhase.Off, null, 0, null, null)
+                    : new(cloudflarePhase, cloudflareAddress, (int?)message["connections"] ?? 0,
                         (string?)message["version"] ?? Cloudflare.Version, (string?)message["problem"]);
                 Changed();
                 break;
