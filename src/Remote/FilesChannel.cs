@@ -489,17 +489,17 @@ internal sealed class FilesChannel(LinkLines lines, LinkRequest request, RemoteC
         /// </summary>
         public static string Place(string item, string destination, bool contents)
         {
-            var folder = Path.GetFullPath(destination);
-            if (!contents && Path.EndsInDirectorySeparator(destination) && !Directory.Exists(folder))
-                throw new FilesFailure("There's no folder at " + folder + " to copy into: make it first, or give another place.");
-            if (!contents && Directory.Exists(folder))
-                folder = Path.Combine(folder, Path.GetFileName(item));
-            folder = Path.TrimEndingDirectorySeparator(folder);
-            var parent = Path.GetDirectoryName(folder);
-            if (!File.Exists(folder) && !Directory.Exists(folder) && (parent is null || !Directory.Exists(parent)))
-                throw new FilesFailure("There's no folder at " + (parent ?? folder) + " to copy into: make it first, or give another place.");
-            Merge(item, folder);
-            return folder;
+            var target = Path.GetFullPath(destination);
+            if (!contents && Path.EndsInDirectorySeparator(destination) && !Directory.Exists(target))
+                throw new FilesFailure("There's no folder at " + target + " to copy into: make it first, or give another place.");
+            if (!contents && Directory.Exists(target))
+                target = Path.Combine(target, Path.GetFileName(item));
+            target = Path.TrimEndingDirectorySeparator(target);
+            var parent = Path.GetDirectoryName(target);
+            if (!File.Exists(target) && !Directory.Exists(target) && (parent is null || !Directory.Exists(parent)))
+                throw new FilesFailure("There's no folder at " + (parent ?? target) + " to copy into: make it first, or give another place.");
+            Merge(item, target);
+            return target;
         }
 
         private static void Merge(string source, string target)
