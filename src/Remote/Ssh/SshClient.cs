@@ -314,7 +314,7 @@ internal sealed class SshClient : ISshChannelOwner
         if (this.sessionId is null)
             exchanges.AddRange(["ext-info-c", StrictClient]);
 
-        return new SshWriter((byte)SshMessage.KexInit)
+        return new SshWriter(SshMessage.KexInit)
             .Raw(RandomNumberGenerator.GetBytes(16))
             .NameList(exchanges)
             .NameList(SshPublicKey.SignatureAlgorithms)
@@ -358,7 +358,7 @@ internal sealed class SshClient : ISshChannelOwner
 
         using var kex = SshClientKeyExchange.Create(kexName)!;
         byte[] clientValue = kex.ClientValue;
-        this.transport.Write(new SshWriter((byte)SshMessage.KexEcdhInit).String(clientValue).ToArray());
+        this.transport.Write(new SshWriter(SshMessage.KexEcdhInit).String(clientValue).ToArray());
 
         var reply = new SshReader(this.NextOf(SshMessage.KexEcdhReply), 1);
         byte[] blob = reply.String();
@@ -509,7 +509,7 @@ internal sealed class SshClient : ISshChannelOwner
             {
                 if (!this.serviceAccepted)
                 {
-                    this.Send(new SshWriter((byte)SshMessage.ServiceRequest).String("ssh-userauth").ToArray());
+                    this.Send(new SshWriter(SshMessage.ServiceRequest).String("ssh-userauth").ToArray());
                     this.NextOf(SshMessage.ServiceAccept);
                     this.serviceAccepted = true;
                 }
@@ -577,7 +577,7 @@ internal sealed class SshClient : ISshChannelOwner
     }
 
     private SshWriter Request(string account, string method) =>
-        new SshWriter((byte)SshMessage.UserAuthRequest).String(account).String("ssh-connection").String(method);
+        new SshWriter(SshMessage.UserAuthRequest).String(account).String("ssh-connection").String(method);
 
     // True on success; on failure, the methods the server would go on with.
 
@@ -619,7 +619,7 @@ internal sealed class SshClient : ISshChannelOwner
 
         try
         {
-            this.SendOrEnded(new SshWriter((byte)SshMessage.ChannelOpen)
+            this.SendOrEnded(new SshWriter(SshMessage.ChannelOpen)
                 .String("session")
                 .UInt32(id)
                 .UInt32(SshChannel.Window)
@@ -631,7 +631,7 @@ internal sealed class SshClient : ISshChannelOwner
                 throw new SshClientException(SshClientFailure.Protocol, refused);
 
             SshChannel channel = opening.Channel!;
-            this.SendOrEnded(new SshWriter((byte)SshMessage.ChannelRequest)
+            this.SendOrEnded(new SshWriter(SshMessage.ChannelRequest)
                 .UInt32(channel.PeerId)
                 .String("exec")
                 .Bool(true)
@@ -705,7 +705,7 @@ internal sealed class SshClient : ISshChannelOwner
 
         try
         {
-            this.Send(new SshWriter((byte)SshMessage.ChannelClose).UInt32(channel.PeerId).ToArray());
+            this.Send(new SshWriter(SshMessage.ChannelClose).UInt32(channel.PeerId).ToArray());
         }
         catch (IOException)
         {
@@ -774,7 +774,7 @@ internal sealed class SshClient : ISshChannelOwner
             // DrataFen opens its channels itself and takes none from the server.
 
             reader.Utf8();
-            this.Send(new SshWriter((byte)SshMessage.ChannelOpenFailure)
+            this.Send(new SshWriter(SshMessage.ChannelOpenFailure)
                 .UInt32(reader.UInt32())
                 .UInt32(1)
                 .String("DrataFen takes no channels from the server.")
@@ -785,7 +785,7 @@ internal sealed class SshClient : ISshChannelOwner
 
         if (type is < SshMessage.ChannelOpenConfirmation or > SshMessage.ChannelFailure)
         {
-            this.Send(new SshWriter((byte)SshMessage.Unimplemented).UInt32(this.transport.LastReadSequence).ToArray());
+            this.Send(new SshWriter(SshMessage.Unimplemented).UInt32(this.transport.LastReadSequence).ToArray());
             return;
         }
 
@@ -846,7 +846,7 @@ internal sealed class SshClient : ISshChannelOwner
                 }
 
                 if (answer)
-                    this.Send(new SshWriter((byte)SshMessage.ChannelClose).UInt32(channel.PeerId).ToArray());
+                    this.Send(new SshWriter(SshMessage.ChannelClose).UInt32(channel.PeerId).ToArray());
                 break;
             case SshMessage.ChannelRequest:
                 string name = reader.Utf8();
@@ -854,7 +854,7 @@ internal sealed class SshClient : ISshChannelOwner
                 if (name == "exit-status")
                     channel.ReceiveExitStatus((int)reader.UInt32());
                 else if (wantsReply)
-                    this.Send(new SshWriter((byte)SshMessage.ChannelFailure).UInt32(channel.PeerId).ToArray());
+                    this.Send(new SshWriter(SshMessage.ChannelFailure).UInt32(channel.PeerId).ToArray());
                 break;
         }
     }
@@ -944,7 +944,7 @@ internal sealed class SshClient : ISshChannelOwner
     {
         try
         {
-            this.transport.Write(new SshWriter((byte)SshMessage.Disconnect)
+            this.transport.Write(new SshWriter(SshMessage.Disconnect)
                 .UInt32((uint)reason)
                 .String(why)
                 .String("")

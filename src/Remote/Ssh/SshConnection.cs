@@ -160,11 +160,11 @@ internal sealed partial class SshConnection : ISshChannelOwner
         // Before the first keys: the key exchange's own messages, and, unless
         // strict, the transport's housekeeping once the client's KEXINIT is in.
 
-        if (!this.initialDone && type is not (byte)SshMessage.KexInit
-                                      and not (byte)SshMessage.NewKeys
-                                      and not (byte)SshMessage.KexEcdhInit
+        if (!this.initialDone && type is not SshMessage.KexInit
+                                      and not SshMessage.NewKeys
+                                      and not SshMessage.KexEcdhInit
                                       && (this.strict || this.clientKexInit.Length == 0
-                                                      || type >= (byte)SshMessage.ServiceRequest))
+                                                      || type >= SshMessage.ServiceRequest))
             throw new SshProtocolException("The key exchange has to come first.",
                                            SshDisconnectReason.ProtocolError);
 
@@ -172,9 +172,9 @@ internal sealed partial class SshConnection : ISshChannelOwner
         // and the transport's housekeeping.
 
         if (this.clientExchanging
-            && type >= (byte)SshMessage.ServiceRequest
-            && type is not (byte)SshMessage.NewKeys
-                    and not (byte)SshMessage.KexEcdhInit)
+            && type >= SshMessage.ServiceRequest
+            && type is not SshMessage.NewKeys
+                    and not SshMessage.KexEcdhInit)
             throw new SshProtocolException(
                 "A message came in the middle of a key exchange.",
                 SshDisconnectReason.ProtocolError);
@@ -183,28 +183,28 @@ internal sealed partial class SshConnection : ISshChannelOwner
 
         switch (type)
         {
-            case (byte)SshMessage.KexInit:
+            case SshMessage.KexInit:
                 // A client's KEXINIT may start an exchange before DrataFen has sent its own, so the
                 // handler has to answer with one before it can reply to KEX_ECDH_INIT.
                 this.HandleKexInit(payload);
                 break;
-            case (byte)SshMessage.KexEcdhInit:
+            case SshMessage.KexEcdhInit:
                 this.HandleKexReply(reader);
                 break;
-            case (byte)SshMessage.NewKeys:
+            case SshMessage.NewKeys:
                 this.HandleNewKeys();
                 break;
-            case (byte)SshMessage.Disconnect:
+            case SshMessage.Disconnect:
                 // The client's end.
 
                 throw new IOException("The client disconnected.");
-            case (byte)SshMessage.ServiceRequest:
+            case SshMessage.ServiceRequest:
                 this.HandleServiceRequest(reader);
                 break;
-            case (byte)SshMessage.UserAuthRequest:
+            case SshMessage.UserAuthRequest:
                 this.HandleSignIn(reader);
                 break;
-            case (byte)SshMessage.GlobalRequest:
+            case SshMessage.GlobalRequest:
                 // DrataFen takes no global requests; a keepalive wants a reply,
                 // and gets a failure.
 
@@ -212,15 +212,15 @@ internal sealed partial class SshConnection : ISshChannelOwner
                 bool wantsReply = reader.Bool();
 
                 if (wantsReply)
-                    this.Send([(byte)SshMessage.RequestFailure]);
+                    this.Send([SshMessage.RequestFailure]);
                 break;
-            case (byte)SshMessage.Ignore:
-            case (byte)SshMessage.Debug:
-            case (byte)SshMessage.Unimplemented:
+            case SshMessage.Ignore:
+            case SshMessage.Debug:
+            case SshMessage.Unimplemented:
                 // Nothing to do.
 
                 break;
-            case >= (byte)SshMessage.ChannelOpen and <= (byte)SshMessage.ChannelFailure:
+            case >= SshMessage.ChannelOpen and <= SshMessage.ChannelFailure:
                 // A channel message.
 
                 if (this.account is null)
@@ -232,7 +232,7 @@ internal sealed partial class SshConnection : ISshChannelOwner
             default:
                 // Anything not known is answered with UNIMPLEMENTED and the sequence number of the
                 // packet that was just read.
-                this.Send(new SshWriter((byte)SshMessage.Unimplemented)
+                this.Send(new SshWriter(SshMessage.Unimplemented)
                     .UInt32(this.transport.LastReadSequence)
                     .ToArray());
                 break;
@@ -249,7 +249,7 @@ internal sealed partial class SshConnection : ISshChannelOwner
         // first KEXINIT carries its own marker.
         names.Add(StrictServer);
 
-        return new SshWriter((byte)SshMessage.KexInit)
+        return new SshWriter(SshMessage.KexInit)
             .Raw(cookie)
             .NameList([.. names])
             .NameList(["ecdsa-sha2-nistp256"])
@@ -385,7 +385,7 @@ internal sealed partial class SshConnection : ISshChannelOwner
         // publickey sign-in signs over it.
         this.sessionId ??= hash;
 
-        this.transport.Write(new SshWriter((byte)SshMessage.KexEcdhReply)
+        this.transport.Write(new SshWriter(SshMessage.KexEcdhReply)
             .String(this.hostKey.Blob)
             .String(serverValue)
             .String(this.hostKey.Sign(hash))
@@ -482,7 +482,7 @@ internal sealed partial class SshConnection : ISshChannelOwner
                 $"DrataFen has no service “{name}”.",
                 SshDisconnectReason.ServiceNotAvailable);
 
-        this.Send(new SshWriter((byte)SshMessage.ServiceAccept).String(name).ToArray());
+        this.Send(new SshWriter(SshMessage.ServiceAccept).String(name).ToArray());
     }
 
     private void HandleSignIn(SshReader reader)
@@ -550,7 +550,7 @@ internal sealed partial class SshConnection : ISshChannelOwner
 
                 byte[] signable = new SshWriter()
                     .String(this.sessionId!)
-                    .Byte((byte)SshMessage.UserAuthRequest)
+                    .Byte(SshMessage.UserAuthRequest)
                     .String(user)
                     .String(service)
                     .String("publickey")
@@ -571,7 +571,7 @@ internal sealed partial class SshConnection : ISshChannelOwner
 
         // what is allowed to come next.
 
-        this.Send(new SshWriter((byte)SshMessage.UserAuthFailure)
+        this.Send(new SshWriter(SshMessage.UserAuthFailure)
             .NameList(["publickey", "password"])
             .Bool(false)
             .ToArray());
@@ -585,7 +585,7 @@ internal sealed partial class SshConnection : ISshChannelOwner
 
         // Once signed in, reads wait a minute at a time in place of ten seconds.
         this.socket.ReceiveTimeout = 60000;
-        this.Send([(byte)SshMessage.UserAuthSuccess]);
+        this.Send([SshMessage.UserAuthSuccess]);
     }
 
     private void Fail()
@@ -606,7 +606,7 @@ internal sealed partial class SshConnection : ISshChannelOwner
 
     private void HandleChannel(byte type, SshReader reader)
     {
-        if (type == (byte)SshMessage.ChannelOpen)
+        if (type == SshMessage.ChannelOpen)
         {
             string kind = reader.Utf8();
             uint peerId = reader.UInt32();
@@ -619,7 +619,7 @@ internal sealed partial class SshConnection : ISshChannelOwner
                 // closed id is dropped.
                 if (kind != "session" || this.channels.Count >= MostChannels)
                 {
-                    this.Send(new SshWriter((byte)SshMessage.ChannelOpenFailure)
+                    this.Send(new SshWriter(SshMessage.ChannelOpenFailure)
                         .UInt32(peerId)
                         .UInt32(1)
                         .String("DrataFen opens session channels only, for its link.")
@@ -631,7 +631,7 @@ internal sealed partial class SshConnection : ISshChannelOwner
                 var opened = new SshChannel(this, this.nextChannel++, peerId, peerWindow, peerMax);
                 this.channels[opened.Id] = opened;
 
-                this.Send(new SshWriter((byte)SshMessage.ChannelOpenConfirmation)
+                this.Send(new SshWriter(SshMessage.ChannelOpenConfirmation)
                     .UInt32(peerId)
                     .UInt32(opened.Id)
                     .UInt32(2097152)
@@ -651,16 +651,16 @@ internal sealed partial class SshConnection : ISshChannelOwner
 
         switch (type)
         {
-            case (byte)SshMessage.ChannelData:
+            case SshMessage.ChannelData:
                 channel.Receive(reader.String());
                 break;
-            case (byte)SshMessage.ChannelWindowAdjust:
+            case SshMessage.ChannelWindowAdjust:
                 channel.AddPeerWindow(reader.UInt32());
                 break;
-            case (byte)SshMessage.ChannelEof:
+            case SshMessage.ChannelEof:
                 channel.ReceiveEof();
                 break;
-            case (byte)SshMessage.ChannelClose:
+            case SshMessage.ChannelClose:
                 // this one at once, whether the client or we closed it.
 
                 channel.MarkClosed();
@@ -675,11 +675,11 @@ internal sealed partial class SshConnection : ISshChannelOwner
                 }
 
                 if (answer)
-                    this.Send(new SshWriter((byte)SshMessage.ChannelClose)
+                    this.Send(new SshWriter(SshMessage.ChannelClose)
                         .UInt32(channel.PeerId)
                         .ToArray());
                 break;
-            case (byte)SshMessage.ChannelRequest:
+            case SshMessage.ChannelRequest:
                 this.HandleRequest(channel, reader);
                 break;
         }
@@ -697,7 +697,7 @@ internal sealed partial class SshConnection : ISshChannelOwner
             channel.Command = reader.Utf8();
 
         if (wantsReply)
-            this.Send(new SshWriter(accept ? (byte)SshMessage.ChannelSuccess : (byte)SshMessage.ChannelFailure)
+            this.Send(new SshWriter(accept ? SshMessage.ChannelSuccess : SshMessage.ChannelFailure)
                 .UInt32(channel.PeerId).ToArray());
 
         if (!accept)
@@ -744,7 +744,7 @@ internal sealed partial class SshConnection : ISshChannelOwner
             this.closesSent.Add(channel.Id);
         }
 
-        this.Send(new SshWriter((byte)SshMessage.ChannelClose).UInt32(channel.PeerId).ToArray());
+        this.Send(new SshWriter(SshMessage.ChannelClose).UInt32(channel.PeerId).ToArray());
     }
 
     // --- Sending ----------------------------------------------------------
@@ -829,7 +829,7 @@ internal sealed partial class SshConnection : ISshChannelOwner
     {
         try
         {
-            this.transport.Write(new SshWriter((byte)SshMessage.Disconnect)
+            this.transport.Write(new SshWriter(SshMessage.Disconnect)
                 .UInt32((uint)reason)
                 .String(why)
                 .String("")

@@ -213,7 +213,7 @@ internal sealed class SshTransport
     {
         lock (this.writing)
         {
-            this.Write([(byte)SshMessage.NewKeys]);
+            this.Write([SshMessage.NewKeys]);
             this.writingKeys = new Keys(key, nonce);
             this.BytesWrittenSinceKeys = 0;
             if (strict)
