@@ -80,7 +80,7 @@ internal sealed class SshChannel : Stream
 		{
 			// Standard error is charged against the same window as ordinary data.
 			if (data.Length > windowLeft)
-				throw new SshProtocolException("The server sent more than its window.", 2);
+				throw new SshProtocolException("The server sent more than its window.", SshDisconnectReason.ProtocolError);
 			// Appending stops once 4096 characters are held, so a chatty command cannot eat
 			// memory.
 			if (errors.Length < 4096)
@@ -88,7 +88,7 @@ internal sealed class SshChannel : Stream
 		}
 		// Keep the window open so an erroring command cannot stall.
 		if (data.Length > 0)
-			connection.Send(new SshWriter(93).UInt32(PeerId).UInt32((uint)data.Length).ToArray());
+			connection.Send(new SshWriter(SshMessage.ChannelWindowAdjust).UInt32(PeerId).UInt32((uint)data.Length).ToArray());
 	}
 
 	public void ReceiveExitStatus(int status)
@@ -126,7 +126,7 @@ internal sealed class SshChannel : Stream
 		lock (sync)
 		{
 			if (data.Length > windowLeft)
-				throw new SshProtocolException("The client sent more than its window.", 2);
+				throw new SshProtocolException("The client sent more than its window.", SshDisconnectReason.ProtocolError);
 			// Charged even when the data is then dropped, because the peer already spent that
 			// window.
 			windowLeft -= (uint)data.Length;
@@ -216,7 +216,7 @@ internal sealed class SshChannel : Stream
 		}
 		// Sent outside the lock so a blocking send cannot hold up Receive on another thread.
 		if (adjust > 0)
-			connection.Send(new SshWriter(93).UInt32(PeerId).UInt32(adjust).ToArray());
+			connection.Send(new SshWriter(SshMessage.ChannelWindowAdjust).UInt32(PeerId).UInt32(adjust).ToArray());
 		return length;
 	}
 
@@ -245,7 +245,7 @@ internal sealed class SshChannel : Stream
 			}
 			// Only one thread writes at a time — the remote command's output — so the queue order is
 			// the order of the bytes on the wire.
-			connection.Send(new SshWriter(94).UInt32(PeerId).String(data[..length]).ToArray());
+			connection.Send(new SshWriter(SshMessage.ChannelData).UInt32(PeerId).String(data[..length]).ToArray());
 			data = data[length..];
 		}
 	}
@@ -263,8 +263,8 @@ internal sealed class SshChannel : Stream
 		try
 		{
 			// EOF, then exit status 0 without a reply requested, then close, in this order.
-			connection.Send(new SshWriter(96).UInt32(PeerId).ToArray());
-			connection.Send(new SshWriter(98).UInt32(PeerId).String("exit-status").Bool(false).UInt32(0).ToArray());
+			connection.Send(new SshWriter(SshMessage.ChannelEof).UInt32(PeerId).ToArray());
+			connection.Send(new SshWriter(SshMessage.ChannelRequest).UInt32(PeerId).String("exit-status").Bool(false).UInt32(0).ToArray());
 			connection.CloseChannel(this);
 		}
 		catch (IOException)
