@@ -634,8 +634,8 @@ internal sealed partial class SshConnection : ISshChannelOwner
                 this.Send(new SshWriter(SshMessage.ChannelOpenConfirmation)
                     .UInt32(peerId)
                     .UInt32(opened.Id)
-                    .UInt32(2097152)
-                    .UInt32(32768)
+                    .UInt32(SshChannel.Window)
+                    .UInt32(SshChannel.LongestData)
                     .ToArray());
             }
 
