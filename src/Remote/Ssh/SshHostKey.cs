@@ -22,13 +22,11 @@ internal sealed class SshHostKey : IDisposable
         // The key's public blob, as RFC 5656 writes it.
 
         ECPoint q = key.ExportParameters(false).Q;
-        var blob = new SshWriter()
+        this.Blob = new SshWriter()
             .String(Algorithm)
             .String("nistp256")
             .String([0x04, .. q.X!, .. q.Y!])
             .ToArray();
-
-        this.Blob = blob;
     }
 
     public byte[] Blob { get; }
