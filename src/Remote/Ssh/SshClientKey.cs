@@ -49,11 +49,11 @@ internal abstract class SshClientKey
     public string Algorithm(IReadOnlyCollection<string> serverTakes) {
         // KindOf returns an empty string for a blob it can't parse, so a malformed blob falls
         // through as its own kind rather than as `ssh-rsa`.
-        string KeyKind = KindOf(Blob);
+        string kind = KindOf(Blob);
         // The default is `rsa-sha2-512`, whether the server lists nothing, both, or neither.
         // `rsa-sha2-256` is chosen only when the server lists it and not 512.
-        return KeyKind != "ssh-rsa"
-            ? KeyKind
+        return kind != "ssh-rsa"
+            ? kind
             : serverTakes == null || serverTakes.Count == 0 || serverTakes.Contains("rsa-sha2-512") || !serverTakes.Contains("rsa-sha2-256")
                 ? "rsa-sha2-512"
                 : "rsa-sha2-256";
@@ -113,21 +113,21 @@ internal abstract class SshClientKey
             // decides which.
             if (text.Contains("BEGIN RSA PRIVATE KEY", StringComparison.Ordinal)
                 || (text.Contains("BEGIN PRIVATE KEY", StringComparison.Ordinal) && IsRsa(text))) {
-                RSA Rsa = RSA.Create();
-                Rsa.ImportFromPem(text);
-                return new RsaKey(file, Rsa);
+                RSA rsa = RSA.Create();
+                rsa.ImportFromPem(text);
+                return new RsaKey(file, rsa);
             }
             // A PKCS#8 block reaching this point failed the RSA import, so it is tried as EC.
             if (text.Contains("BEGIN EC PRIVATE KEY", StringComparison.Ordinal)
                 || text.Contains("BEGIN PRIVATE KEY", StringComparison.Ordinal)) {
-                ECDsa Key = ECDsa.Create();
-                Key.ImportFromPem(text);
+                ECDsa ecdsa = ECDsa.Create();
+                ecdsa.ImportFromPem(text);
                 // Only P-256 is accepted, to match `ecdsa-sha2-nistp256`. A P-384 key, for
                 // example, is reported as an unsupported kind.
-                if (Key.KeySize != 256) {
+                if (ecdsa.KeySize != 256) {
                     throw new SshKeyFileException(string.Format(Locale.Localized("SshKeyKind"), file));
                 }
-                return new EcdsaKey(file, Key);
+                return new EcdsaKey(file, ecdsa);
             }
         } catch (Exception caught) when (caught is CryptographicException or SshProtocolException or FormatException or ArgumentException) {
             throw new SshKeyFileException(string.Format(Locale.Localized("SshKeyNotKey"), file));
@@ -142,9 +142,9 @@ internal abstract class SshClientKey
     /// </summary>
     private static bool IsRsa(string pem) {
         try {
-            using RSA Rsa = RSA.Create();
+            using RSA rsa = RSA.Create();
             // The trial key is disposed. Load imports the text again into a key it keeps.
-            Rsa.ImportFromPem(pem);
+            rsa.ImportFromPem(pem);
             return true;
         } catch (Exception caught) when (caught is CryptographicException or ArgumentException) {
             return false;
@@ -156,69 +156,69 @@ internal abstract class SshClientKey
     private static SshClientKey FromOpenSsh(string file, string text) {
         // Armor lines start with "-----". Trim removes the '\r' left on CRLF files before the
         // base64 body is joined.
-        byte[] file_bytes = Convert.FromBase64String(string.Concat(
+        byte[] fileBytes = Convert.FromBase64String(string.Concat(
             text.Split('\n').Select(line => line.Trim()).Where(line => line.Length > 0 && !line.StartsWith("-----", StringComparison.Ordinal))));
-        byte[] word = System.Text.Encoding.ASCII.GetBytes("openssh-key-v1\0");
+        byte[] magic = System.Text.Encoding.ASCII.GetBytes("openssh-key-v1\0");
         // The file must begin with the 15-byte magic "openssh-key-v1" plus its NUL.
-        if (file_bytes.Length < word.Length || !file_bytes.AsSpan(0, word.Length).SequenceEqual(word)) {
+        if (fileBytes.Length < magic.Length || !fileBytes.AsSpan(0, magic.Length).SequenceEqual(magic)) {
             throw new SshKeyFileException(string.Format(Locale.Localized("SshKeyNotKey"), file));
         }
 
-        SshReader file_read = new(file_bytes, word.Length);
-        string cipher = file_read.Utf8(), kdf = file_read.Utf8();
-        _ = file_read.String();                              // the KDF's options
+        SshReader reader = new(fileBytes, magic.Length);
+        string cipher = reader.Utf8(), kdf = reader.Utf8();
+        _ = reader.String();                              // the KDF's options
         // Only the cipher decides whether the key is encrypted. The KDF name and its options are
         // read just to move past them.
         if (cipher != "none") {
             throw new SshKeyFileException(string.Format(Locale.Localized("SshKeyPassphrase"), file));
         }
         // A file with several keys is rejected, not read in part.
-        if (file_read.UInt32() != 1) {                       // how many keys - always one
+        if (reader.UInt32() != 1) {                       // how many keys - always one
             throw new SshKeyFileException(string.Format(Locale.Localized("SshKeyNotKey"), file));
         }
-        _ = file_read.String();                              // the public half, which the private half carries anyway
+        _ = reader.String();                              // the public half, which the private half carries anyway
 
-        SshReader private_read = new(file_read.String(), 0);
+        SshReader privateReader = new(reader.String(), 0);
         // The two check integers are equal when the section decodes correctly. A mismatch means a
         // corrupt file here.
-        if (private_read.UInt32() != private_read.UInt32()) {
+        if (privateReader.UInt32() != privateReader.UInt32()) {
             throw new SshKeyFileException(string.Format(Locale.Localized("SshKeyNotKey"), file));
         }
 
-        string KeyType = private_read.Utf8();
-        switch (KeyType) {
+        string keyType = privateReader.Utf8();
+        switch (keyType) {
             case "ssh-ed25519":
-                byte[] public_key = private_read.String();                       // 32
-                byte[] private_key = private_read.String();                      // 64: the seed, then the same public key again
-                if (public_key.Length != 32 || private_key.Length != 64) {
+                byte[] publicKey = privateReader.String();                       // 32
+                byte[] privateKey = privateReader.String();                      // 64: the seed, then the same public key again
+                if (publicKey.Length != 32 || privateKey.Length != 64) {
                     throw new SshKeyFileException(string.Format(Locale.Localized("SshKeyNotKey"), file));
                 }
                 // The first 32 bytes of the 64-byte private field are the seed.
-                return new Ed25519Key(file, private_key[..32], public_key);     // the signing side takes the seed
+                return new Ed25519Key(file, privateKey[..32], publicKey);     // the signing side takes the seed
             case "ecdsa-sha2-nistp256": {
-                private_read.Utf8();                                             // the curve's name again
-                byte[] point = private_read.String();                            // 65
+                privateReader.Utf8();                                            // the curve's name again
+                byte[] point = privateReader.String();                           // 65
                 // An mpint gets a leading zero byte when the top bit is set, so a 32-byte scalar
                 // can arrive as 33 bytes. A shorter one is left-padded with zeros to 32 below.
-                byte[] d = Unsigned(private_read.String());                      // an mpint, so possibly one byte over
+                byte[] d = Unsigned(privateReader.String());                     // an mpint, so possibly one byte over
                 if (point.Length != 65 || d.Length > 32) {
                     throw new SshKeyFileException(string.Format(Locale.Localized("SshKeyNotKey"), file));
                 }
-                ECParameters Parameters = new() {
+                ECParameters parameters = new() {
                     Curve = ECCurve.NamedCurves.nistP256,
                     Q = new ECPoint { X = point[1..33], Y = point[33..] },
                     D = [.. new byte[32 - d.Length], .. d],
                 };
-                return new EcdsaKey(file, ECDsa.Create(Parameters));
+                return new EcdsaKey(file, ECDsa.Create(parameters));
             }
             case "ssh-rsa": {
                 // OpenSSH stores these as n, e, d, iqmp, p, q, with iqmp ahead of the primes. The
                 // reads must keep that order.
-                byte[] n = Unsigned(private_read.String()), e = Unsigned(private_read.String()), d = Unsigned(private_read.String());
-                byte[] iqmp = Unsigned(private_read.String()), p = Unsigned(private_read.String()), q = Unsigned(private_read.String());
-                RSA Algorithm = RSA.Create();
-                Algorithm.ImportParameters(RsaParameters(n, e, d, p, q, iqmp));
-                return new RsaKey(file, Algorithm);
+                byte[] n = Unsigned(privateReader.String()), e = Unsigned(privateReader.String()), d = Unsigned(privateReader.String());
+                byte[] iqmp = Unsigned(privateReader.String()), p = Unsigned(privateReader.String()), q = Unsigned(privateReader.String());
+                RSA rsa = RSA.Create();
+                rsa.ImportParameters(RsaParameters(n, e, d, p, q, iqmp));
+                return new RsaKey(file, rsa);
             }
             default:
                 throw new SshKeyFileException(string.Format(Locale.Localized("SshKeyKind"), file));
@@ -285,10 +285,10 @@ internal abstract class SshClientKey
         public override string Source { get; }
 
         private static byte[] MakeBlob(ECDsa key) {
-            ECPoint Point = key.ExportParameters(false).Q;
+            ECPoint point = key.ExportParameters(false).Q;
             /* RFC 5656's point: `04`, then the two coordinates. */
             return new SshWriter().String("ecdsa-sha2-nistp256").String("nistp256")
-                .String([4, .. Point.X!, .. Point.Y!]).ToArray();
+                .String([4, .. point.X!, .. point.Y!]).ToArray();
         }
 
         public override byte[] Sign(byte[] data, string algorithm) {
@@ -313,9 +313,9 @@ internal abstract class SshClientKey
         public override string Source { get; }
 
         private static byte[] MakeBlob(RSA key) {
-            RSAParameters Parameters = key.ExportParameters(false);
+            RSAParameters parameters = key.ExportParameters(false);
             // The blob needs only the public parameters, so the export takes false.
-            return new SshWriter().String("ssh-rsa").MPInt(Parameters.Exponent!).MPInt(Parameters.Modulus!).ToArray();   /* e before n, as RFC 4253 §6.6 puts them */
+            return new SshWriter().String("ssh-rsa").MPInt(parameters.Exponent!).MPInt(parameters.Modulus!).ToArray();   /* e before n, as RFC 4253 §6.6 puts them */
         }
 
         public override byte[] Sign(byte[] data, string algorithm) {
@@ -323,9 +323,9 @@ internal abstract class SshClientKey
              * The hash is the one the passed algorithm names -
              * `Algorithm` only ever hands in one the server takes.
              */
-            HashAlgorithmName Hash = algorithm == "rsa-sha2-256" ? HashAlgorithmName.SHA256 : HashAlgorithmName.SHA512;
+            HashAlgorithmName hash = algorithm == "rsa-sha2-256" ? HashAlgorithmName.SHA256 : HashAlgorithmName.SHA512;
             return new SshWriter().String(algorithm)
-                .String(key.SignData(data, Hash, RSASignaturePadding.Pkcs1)).ToArray();
+                .String(key.SignData(data, hash, RSASignaturePadding.Pkcs1)).ToArray();
         }
     }
 
