@@ -41,7 +41,7 @@ internal abstract class SshClientKeyExchange : IDisposable {
      * with SSH_DISCONNECT_KEY_EXCHANGE_FAILED, 3, RFC 4253 §11.1.
      */
     private static SshProtocolException Problem(string message)
-        => new(message, 3);
+        => new(message, SshDisconnectReason.KeyExchangeFailed);
 
     /// <summary>
     /// `ecdh-sha2-nistp256`: the values are uncompressed point
