@@ -51,8 +51,8 @@ internal abstract class SshClientKeyExchange : IDisposable {
     private sealed class NistP256 : SshClientKeyExchange {
         public override byte[] ClientValue {
             get {
-                ECPoint Point = own.ExportParameters(false).Q;
-                return [4 /* uncompressed */, .. Point.X!, .. Point.Y!];
+                ECPoint point = own.ExportParameters(false).Q;
+                return [4 /* uncompressed */, .. point.X!, .. point.Y!];
             }
         }
 
