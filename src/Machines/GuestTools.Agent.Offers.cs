@@ -59,11 +59,9 @@ sealed partial class GuestTools
             lines.Add("update-file " + name + " " + Convert.ToBase64String(bytes));
         }
         // Made files go after the folder's, so one with the same name is sent later.
-        foreach (var made_ in made ?? [])
+        foreach (var file in made ?? [])
         {
-            var name = made_.Name;
-            var content = made_.Content;
-            lines.Add("update-file " + name + " " + Convert.ToBase64String(content));
+            lines.Add("update-file " + file.Name + " " + Convert.ToBase64String(file.Content));
         }
         lines.Add("update-end");
         // The flag only stops Poll; other callers' sends can still land between these lines.
