@@ -126,7 +126,7 @@ static class ContainerMachine
             log($@"A containers' VM was left under its ID: turning it off.");
             // A failed terminate is only logged; if the VM is still there, the Create below fails
             // instead.
-            try { leftover.Terminate(); } catch (HostComputeException occurrence) { log(occurrence.Message); }
+            try { leftover.Terminate(); } catch (HostComputeException error) { log(error.Message); }
         }
         // Access is granted under the VM's ID, so it has to happen before Create. Each of the
         // three files is granted once.
