@@ -39,8 +39,8 @@ internal sealed partial class ComputerLink(Models.Computer computer, SshCredenti
         SshClient line = this.Reach();
         if (line.HostKeyFingerprint != this.Computer.HostKey)
         {
-            // The line is closed here because it is not yet held in this.ssh, so Close on the link
-            // would not reach it.
+            // The line is closed at once, so one with a changed key ends before anything else is
+            // sent on it.
             line.Close();
             throw new ComputerLinkException(ComputerLinkException.Kinds.HostKeyChanged,
                 string.Format(this.Words("LinkHostKeyDifferent"),
