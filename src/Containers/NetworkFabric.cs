@@ -7,7 +7,7 @@ internal sealed class NetworkFabric(DockerEngine engine) {
   public static readonly Subnet VmNetwork = new(new(172u << 24 | 31u << 16 | 250u << 8), 24);
   public static readonly IPv4 VmGateway = new(172u << 24 | 31u << 16 | 250u << 8 | 1u);
 
-  private DockerEngine byg = engine;
+  private DockerEngine engine = engine;
   private readonly Dictionary<string, Dictionary<uint, string>> leases = [];
   private readonly Dictionary<string, uint> cursors = [];
   private int runs;
@@ -22,7 +22,7 @@ internal sealed class NetworkFabric(DockerEngine engine) {
 
   /// <summary>The VM is (or is about to be) a different machine: its leases belong to addresses it no longer holds</summary>
   public void VmStopped() {
-    lock(byg.Lock) {
+    lock(engine.Lock) {
       // Cursors are kept, so addressing resumes where it stopped. The uplink is read again on the
       // next boot.
       leases.Clear();
@@ -37,9 +37,9 @@ internal sealed class NetworkFabric(DockerEngine engine) {
     // anything.
     if(network.Subnet is not { } subnet || network.Gateway is not { } gateway)
       throw new ContainerError("network " + network.Name + " has no addresses", 400);
-    lock(byg.Lock) {
-      // Predefined networks aren't kept in byg.Networks, so they skip the existence check.
-      if(!network.IsPredefined && !byg.Networks.ContainsKey(network.Id))
+    lock(engine.Lock) {
+      // Predefined networks aren't kept in engine.Networks, so they skip the existence check.
+      if(!network.IsPredefined && !engine.Networks.ContainsKey(network.Id))
         throw new ContainerError("network " + network.Name + " not found", 404);
       if(!leases.TryGetValue(network.Id, out var held))
         leases[network.Id] = held = [];
@@ -89,14 +89,14 @@ internal sealed class NetworkFabric(DockerEngine engine) {
 
   /// <summary>Every address this container has on any bridge</summary>
   public void Release(string container) {
-    lock(byg.Lock)
+    lock(engine.Lock)
       foreach(var held in leases.Values)
         foreach(var address in held.Where(lease => lease.Value == container).Select(lease => lease.Key).ToList())
           held.Remove(address);
   }
 
   public void Release(string container, string network, IPv4 address) {
-    lock(byg.Lock)
+    lock(engine.Lock)
       if(leases.TryGetValue(network, out var held) && held.TryGetValue(address.Value, out var user)
         && user == container)
         held.Remove(address.Value);
@@ -104,15 +104,15 @@ internal sealed class NetworkFabric(DockerEngine engine) {
 
   /// <summary>Whether any container holds an address on the network</summary>
   public bool HasLeases(string network) {
-    lock(byg.Lock)
+    lock(engine.Lock)
       return leases.TryGetValue(network, out var held) && held.Count > 0;
   }
 
   /// <summary>A handle for a new run of a container</summary>
   public string NewRun(string container) {
-    // The run counter is shared by all containers under byg.Lock, so handles stay unique even when
+    // The run counter is shared by all containers under engine.Lock, so handles stay unique even when
     // containers have the same 12-character prefix.
-    lock(byg.Lock)
+    lock(engine.Lock)
       return "c" + container[..Math.Min(12, container.Length)] + "-" + (++runs).ToString("x");
   }
 
@@ -144,8 +144,8 @@ internal sealed class NetworkFabric(DockerEngine engine) {
       if(!bridges.Add(endpoint.Bridge))
         continue;
       DockerNetwork? network;
-      lock(byg.Lock)
-        network = byg.NetworkByID(endpoint.NetworkID);
+      lock(engine.Lock)
+        network = engine.NetworkByID(endpoint.NetworkID);
       if(network?.BridgeLine is { } line)
         lines.Add(line);
     }
@@ -166,7 +166,7 @@ internal sealed class NetworkFabric(DockerEngine engine) {
     lines.Add(gateway is { } address ? $"route {address}" : "noroute");
     if(dns is not null)
       lines.Add("dns " + dns);
-    var (response, status) = byg.Agent.Send("NET " + run,
+    var (response, status) = engine.Agent.Send("NET " + run,
       System.Text.Encoding.UTF8.GetBytes(string.Join('\n', lines) + "\n"), boot)
       ?? throw new ContainerError("The container VM stopped.", 409);
     if(status != 0) {
@@ -183,21 +183,21 @@ internal sealed class NetworkFabric(DockerEngine engine) {
     try {
       // This goes to the current boot. If the VM is gone the bridge is gone with it, which is why
       // the error is ignored.
-      byg.Agent.Send("NETDEL " + network.Bridge, [], byg.Vm.Boot);
+      engine.Agent.Send("NETDEL " + network.Bridge, [], engine.Vm.Boot);
     } catch(ContainerError) { }
   }
 
   /// <summary>The network DrataFen reaches the internet through</summary>
   public (Subnet network, IPv4 gateway) Uplink() {
     var fallback = (VmNetwork, VmGateway);
-    int boot = byg.Vm.Boot;
+    int boot = engine.Vm.Boot;
     // The cache is keyed by boot, so a restarted VM never returns the previous boot's uplink.
-    lock(byg.Lock)
+    lock(engine.Lock)
       if(uplinkCache is { boot: var cached } found && cached == boot)
         return (found.network, found.gateway);
     // If the VM isn't running, or the file can't be read, the fixed VM network is returned and
     // nothing is cached, so the next call tries again.
-    if(!byg.Vm.IsRunning || byg.Agent.ShellIfRunning("cat /run/dratafen/uplink 2>/dev/null", boot)
+    if(!engine.Vm.IsRunning || engine.Agent.ShellIfRunning("cat /run/dratafen/uplink 2>/dev/null", boot)
       is not (var output, 0))
       return fallback;
     Subnet? network = null;
@@ -214,7 +214,7 @@ internal sealed class NetworkFabric(DockerEngine engine) {
     }
     if(network is not { } yours || gateway is not { } yourGateway)
       return fallback;
-    lock(byg.Lock)
+    lock(engine.Lock)
       uplinkCache = (boot, yours, yourGateway);
     return (yours, yourGateway);
   }
@@ -275,9 +275,9 @@ internal sealed class NetworkFabric(DockerEngine engine) {
       }
       try {
         byte[] names = NamesTable();
-        if(byg.Vm.IsRunning) {
+        if(engine.Vm.IsRunning) {
           try {
-            byg.Agent.Send("WRITE /run/dratafen/dns", names, byg.Vm.Boot);
+            engine.Agent.Send("WRITE /run/dratafen/dns", names, engine.Vm.Boot);
           } catch(ContainerError) { }
         }
         UpdateHostPorts();
@@ -296,10 +296,10 @@ internal sealed class NetworkFabric(DockerEngine engine) {
   // Traffic in the VM to the host alias's address on a published port is redirected in the
   // nat table's PREROUTING chain to that port in the VM itself
   private void UpdateHostPorts() {
-    int boot = byg.Vm.Boot;
+    int boot = engine.Vm.Boot;
     List<DockerContainer> containers;
-    lock(byg.Lock)
-      containers = [.. byg.Containers.Values];
+    lock(engine.Lock)
+      containers = [.. engine.Containers.Values];
     SortedSet<string> rules = new(StringComparer.Ordinal);
     foreach(var container in containers) {
       Dictionary<string, List<DockerContainer.HostPort>> ports;
@@ -316,13 +316,13 @@ internal sealed class NetworkFabric(DockerEngine engine) {
     }
     var list = rules.ToList();
     (int boot, List<string> rules)? written;
-    lock(byg.Lock)
+    lock(engine.Lock)
       written = hostPortRules;
     // Skips the shell call when this boot already has exactly these rules. On a new boot with
     // nothing recorded, an empty rule set needs no write, because the VM starts without the chain.
     if((written is { } current && current.boot == boot
       ? current.rules.SequenceEqual(list)
-      : list.Count == 0) || !byg.Vm.IsRunning)
+      : list.Count == 0) || !engine.Vm.IsRunning)
       return;
     var uplink = Uplink();
     string text = string.Join(' ', new[] { "*nat", ":DRATAFEN-HOST - [0:0]" }.Concat(list)
@@ -334,12 +334,12 @@ internal sealed class NetworkFabric(DockerEngine engine) {
     // repeated writes don't stack duplicate hooks.
     string command = $"printf '%s\\n' {text} | iptables-restore --noflush"
       + $" && {{ iptables -t nat -C {hook} 2>/dev/null || iptables -t nat -A {hook}; }}";
-    if(byg.Agent.ShellIfRunning(command, boot) is not (var output, var status))
+    if(engine.Agent.ShellIfRunning(command, boot) is not (var output, var status))
       return;
     if(status == 0) {
       // The rules are recorded only on success, so a failed attempt is retried on the next table
       // update.
-      lock(byg.Lock)
+      lock(engine.Lock)
         hostPortRules = (boot, list);
     } else {
       string error = output[^Math.Min(300, output.Length)..];
@@ -351,8 +351,8 @@ internal sealed class NetworkFabric(DockerEngine engine) {
   /// <summary>The names the VM shows, and what each one should be answered with</summary>
   private byte[] NamesTable() {
     List<DockerContainer> containers;
-    lock(byg.Lock)
-      containers = [.. byg.Containers.Values];
+    lock(engine.Lock)
+      containers = [.. engine.Containers.Values];
     List<Member> members = [];
     foreach(var container in containers) {
       string name;
@@ -373,13 +373,13 @@ internal sealed class NetworkFabric(DockerEngine engine) {
     }
     HashSet<string> named;
     List<Subnet> subnets;
-    lock(byg.Lock) {
+    lock(engine.Lock) {
       named = [];
-      // Only networks in byg.Networks get names. Endpoints on predefined networks are left out of
+      // Only networks in engine.Networks get names. Endpoints on predefined networks are left out of
       // the name table.
-      foreach(var id in byg.Networks.Keys)
+      foreach(var id in engine.Networks.Keys)
         named.Add(id);
-      subnets = [.. byg.Networks.Values.Select(network => network.Subnet).OfType<Subnet>()];
+      subnets = [.. engine.Networks.Values.Select(network => network.Subnet).OfType<Subnet>()];
     }
     var uplink = Uplink();
     var lines = subnets.Select(subnet => $"subnet {subnet}").ToList();
