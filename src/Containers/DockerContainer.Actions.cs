@@ -526,7 +526,7 @@ internal sealed partial class DockerContainer
     }
 
     /// <summary>Every loopback<c> → </c>host port the client asked for, except the Docker API's own.</summary>
-    public static IEnumerable<(string Proto, int VM, int Host)> RelayedPorts(Dictionary<string, List<HostPort>> assigned)
+    public static IEnumerable<(string Proto, int VM, int Container)> RelayedPorts(Dictionary<string, List<HostPort>> assigned)
     {
         foreach ((string port, List<HostPort> hostPorts) in assigned)
         {

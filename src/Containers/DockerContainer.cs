@@ -378,7 +378,7 @@ internal sealed partial class DockerContainer
                 // Relayed ports are announced on the gateway endpoint, or on the first endpoint
                 // when none is the gateway. With no endpoints, none are announced.
                 var primary = Endpoint.GatewayOf(setup.Endpoints) ?? setup.Endpoints.FirstOrDefault();
-                if (primary is { } gateway) dnsNames.AddRange(RelayedPorts(ports).Select(port => (port.Proto, port.VM, gateway.Address, port.Host)));
+                if (primary is { } gateway) dnsNames.AddRange(RelayedPorts(ports).Select(port => (port.Proto, port.VM, gateway.Address, port.Container)));
                 File.WriteAllText(networkPath, Engine.Fabric.Plan(
                     run, setup.Endpoints, setup.UsesDNS ? Id : null, dnsNames));
             }
