@@ -57,7 +57,7 @@ internal sealed partial class DockerContainer
         }
         // After the grace period, KILL is sent up to 30 times, one second apart. The method
         // returns true even if the process is still alive after that.
-        for (int foil = 0; foil < 30; foil++)
+        for (int attempt = 0; attempt < 30; attempt++)
         {
             Quietly(() => Engine.Agent.Shell("crun kill " + Id + " KILL"));
             if (WaitForExit(1))
@@ -318,24 +318,24 @@ internal sealed partial class DockerContainer
                 var copy = new Dictionary<string, List<string>>(Networks);
                 copy.Remove(network.Name);
                 Networks = copy;
-                var log = new Dictionary<string, JsonObject>(EndpointConfigs);
-                log.Remove(network.Name);
-                EndpointConfigs = log;
+                var configs = new Dictionary<string, JsonObject>(EndpointConfigs);
+                configs.Remove(network.Name);
+                EndpointConfigs = configs;
             }
             throw;
         }
-        bool forTheRest;
+        bool sameRun;
         lock (Condition)
         {
             // The run may have ended or restarted while the fabric was changed outside the lock;
             // the endpoint joins Endpoints only if Run is the same run it was wired into.
-            forTheRest = Run == run;
-            if (forTheRest)
+            sameRun = Run == run;
+            if (sameRun)
             {
                 Endpoints = [.. Endpoints, added];
             }
         }
-        if (!forTheRest)
+        if (!sameRun)
         {
             // The run it was wired into is gone, so its address is released here; Networks and
             // EndpointConfigs keep the entry, so a later run can still pick up the connection.
@@ -371,9 +371,9 @@ internal sealed partial class DockerContainer
             var copy = new Dictionary<string, List<string>>(Networks);
             copy.Remove(network.Name);
             Networks = copy;
-            var log = new Dictionary<string, JsonObject>(EndpointConfigs);
-            log.Remove(network.Name);
-            EndpointConfigs = log;
+            var configs = new Dictionary<string, JsonObject>(EndpointConfigs);
+            configs.Remove(network.Name);
+            EndpointConfigs = configs;
             run = Run;
             boot = RunBoot;
             leaving = Endpoints.FirstOrDefault(each => each.NetworkID == network.Id);
@@ -418,16 +418,16 @@ internal sealed partial class DockerContainer
                 }
             }
         }
-        List<Attachment> notice;
+        List<Attachment> gone;
         bool registered;
         lock (Condition)
         {
             // Attachments whose clients have gone are pruned here; End is called after the lock is
             // released.
-            notice = attachments.Where(each => each.IsClientGone).ToList();
-            if (notice.Count > 0)
+            gone = attachments.Where(each => each.IsClientGone).ToList();
+            if (gone.Count > 0)
             {
-                attachments.RemoveAll(notice.Contains);
+                attachments.RemoveAll(gone.Contains);
             }
             // The attachment registers only while the run it saw, identified by exit count, is
             // still current. A restart or removal since then ends it at once.
@@ -437,7 +437,7 @@ internal sealed partial class DockerContainer
                 attachments.Add(attachment);
             }
         }
-        foreach (Attachment each in notice)
+        foreach (Attachment each in gone)
         {
             each.End();
         }
@@ -648,9 +648,9 @@ internal sealed partial class DockerContainer
         var merged = new Dictionary<string, string>();
         // The container's labels are applied last, so they override image labels that have the
         // same key.
-        if (Engine.Images.Lookup(ImageID)?.Labels is { } images)
+        if (Engine.Images.Lookup(ImageID)?.Labels is { } imageLabels)
         {
-            foreach ((string key, string value) in images)
+            foreach ((string key, string value) in imageLabels)
             {
                 merged[key] = value;
             }

@@ -167,8 +167,7 @@ sealed partial class DockerContainer
 						continue;  // Image never loaded or was deleted: no rootfs to mount.
 					}
 					var imageOptions = mount["ImageOptions"] as JsonObject;
-					JsonNode subpathValueNode = imageOptions is not null ? imageOptions["Subpath"] : null;
-					subpath = NonEmpty(Text(subpathValueNode));
+					subpath = NonEmpty(Text(imageOptions is not null ? imageOptions["Subpath"] : null));
 					path = $"/data/images/{image.Key}/rootfs" + (subpath == null ? "" : $"/{subpath}");
 					Append(new Mount { Kind = "image", Source = path, Target = target, ReadOnly = true, Given = given, Subpath = subpath });
 					break;
@@ -180,8 +179,7 @@ sealed partial class DockerContainer
 					var size = Integer(sizeNode);
 					if (size != null)
 					{
-						long sizeValue = size.Value;
-						options.Add($"size={sizeValue}");
+						options.Add($"size={size.Value}");
 					}
 					Append(new Mount { Kind = "tmpfs", Source = "tmpfs", Target = target, ReadOnly = readOnly, Options = options });
 					break;
@@ -354,7 +352,7 @@ sealed partial class DockerContainer
 		JsonObject host = this.HostConfig;
 		// Names in the anonymous map are the ones reported to the engine as belonging to this
 		// container; every other volume is passed as false.
-		HashSet<string> survivors = new((TextMap(host["DrataFenAnonymousVolumes"]) ?? new Dictionary<string, string>()).Values);
+		HashSet<string> anonymous = new((TextMap(host["DrataFenAnonymousVolumes"]) ?? new Dictionary<string, string>()).Values);
 		var labels = new Dictionary<string, Dictionary<string, string>>();
 		foreach (JsonObject mount in Objects(host["Mounts"]) ?? new List<JsonObject>())
 		{
@@ -381,7 +379,7 @@ sealed partial class DockerContainer
 				string name = mount.Name;
 				if (name != null)
 				{
-					this.Engine.Volume(name, labels.GetValueOrDefault(name) ?? new Dictionary<string, string>(), survivors.Contains(name));
+					this.Engine.Volume(name, labels.GetValueOrDefault(name) ?? new Dictionary<string, string>(), anonymous.Contains(name));
 				}
 			}
 		}
@@ -479,8 +477,7 @@ sealed partial class DockerContainer
 	public List<string> ProcessArguments(DockerImage image)
 	{
 		var (entrypoint, command) = this.MergedCommand(image);
-		IEnumerable<string> tail = (entrypoint ?? new List<string>()).Concat(command ?? new List<string>());
-		List<string> arguments = tail.ToList();
+		List<string> arguments = (entrypoint ?? new List<string>()).Concat(command ?? new List<string>()).ToList();
 		if (Flag(this.Host("Init")))
 		{
 			// docker-init runs first and "--" ends its own options, so the command's arguments

@@ -301,8 +301,8 @@ internal sealed partial class DockerContainer
             ["Pid"] = pidSnapshot,
             ["ExitCode"] = exitSnapshot,
             ["Error"] = errorSnapshot,
-            ["StartedAt"] = startedSnapshot is { } started ? DockerTime.String(started) : "0001-01-01T00:00:00Z",
-            ["FinishedAt"] = finishedSnapshot is { } finished ? DockerTime.String(finished) : "0001-01-01T00:00:00Z"
+            ["StartedAt"] = startedSnapshot is { } started ? DockerTime.String(started) : DockerTime.Zero,
+            ["FinishedAt"] = finishedSnapshot is { } finished ? DockerTime.String(finished) : DockerTime.Zero
         };
         if (Health.Json is { } health) stateJson["Health"] = health.DeepClone();
         return new JsonObject

@@ -17,7 +17,7 @@ internal sealed partial class DockerContainer
         var host = HostConfig;
         var privileged = Flag(host["Privileged"]);
 
-        var env = new List<JsonObject>
+        var rlimits = new List<JsonObject>
         {
             new JsonObject { ["type"] = "RLIMIT_NOFILE", ["hard"] = 1048576, ["soft"] = 1048576 }
         };
@@ -28,8 +28,8 @@ internal sealed partial class DockerContainer
                 var type = "RLIMIT_" + name.ToUpperInvariant();
                 // A later entry with the same name replaces an earlier one, so each rlimit type
                 // appears once; a missing Hard or Soft becomes 0.
-                env.RemoveAll(entry => Text(entry["type"]) == type);
-                env.Add(new JsonObject
+                rlimits.RemoveAll(entry => Text(entry["type"]) == type);
+                rlimits.Add(new JsonObject
                 {
                     ["type"] = type,
                     ["hard"] = ulimit["Hard"]?.DeepClone() ?? 0,
@@ -57,20 +57,20 @@ internal sealed partial class DockerContainer
                 ["effective"] = JsonArrayOf(caps),
                 ["permitted"] = JsonArrayOf(caps)
             },
-            ["rlimits"] = JsonArrayOf(env),
+            ["rlimits"] = JsonArrayOf(rlimits),
             ["noNewPrivileges"] = (Texts(host["SecurityOpt"]) ?? []).Contains("no-new-privileges")
         };
 
         // An ShmSize of 0 or absent gives /dev/shm the default 67108864 bytes.
-        var memory = Integer(host["ShmSize"]) ?? 0L;
-        var logs = Folder;
+        var shmSize = Integer(host["ShmSize"]) ?? 0L;
+        var etcFolder = Folder;
         var hostname = Hostname;
         // A container joining another's network namespace uses that owner's hosts, hostname and
         // resolv.conf files and its hostname.
-        if (network.Mode is NetworkSetup.NamespaceMode.Joined host1)
+        if (network.Mode is NetworkSetup.NamespaceMode.Joined joinedMode)
         {
-            logs = host1.Owner.Folder;
-            hostname = host1.Owner.Hostname;
+            etcFolder = joinedMode.Owner.Folder;
+            hostname = joinedMode.Owner.Hostname;
         }
         var sysRW = privileged ? "rw" : "ro";
 
@@ -82,14 +82,14 @@ internal sealed partial class DockerContainer
             SpecMount("/dev/pts", type: "devpts", source: "devpts", "nosuid", "noexec", "newinstance",
                 "ptmxmode=0666", "mode=0620", "gid=5"),
             SpecMount("/dev/shm", type: "tmpfs", source: "shm",
-                "nosuid", "noexec", "nodev", "mode=1777", "size=" + (memory > 0 ? memory : 67108864)),
+                "nosuid", "noexec", "nodev", "mode=1777", "size=" + (shmSize > 0 ? shmSize : 67108864)),
             SpecMount("/dev/mqueue", type: "mqueue", source: "mqueue", "nosuid", "noexec", "nodev"),
             SpecMount("/sys", type: "sysfs", source: "sysfs", "nosuid", "noexec", "nodev", sysRW),
             SpecMount("/sys/fs/cgroup", type: "cgroup", source: "cgroup", "nosuid", "noexec", "nodev",
                 "relatime", sysRW),
-            SpecMount("/etc/hosts", type: "bind", source: logs + "/hosts", "rbind", "rw"),
-            SpecMount("/etc/hostname", type: "bind", source: logs + "/hostname", "rbind", "rw"),
-            SpecMount("/etc/resolv.conf", type: "bind", source: logs + "/resolv.conf", "rbind", "rw")
+            SpecMount("/etc/hosts", type: "bind", source: etcFolder + "/hosts", "rbind", "rw"),
+            SpecMount("/etc/hostname", type: "bind", source: etcFolder + "/hostname", "rbind", "rw"),
+            SpecMount("/etc/resolv.conf", type: "bind", source: etcFolder + "/resolv.conf", "rbind", "rw")
         };
 
         if (Flag(host["Init"]))
@@ -227,9 +227,9 @@ internal sealed partial class DockerContainer
         try
         {
             // A profile rejected by SeccompProfile becomes a client error with status 400.
-            if (SeccompProfile.Spec(Texts(host["SecurityOpt"]) ?? [], privileged, caps) is { } seccomp2)
+            if (SeccompProfile.Spec(Texts(host["SecurityOpt"]) ?? [], privileged, caps) is { } seccomp)
             {
-                linux["seccomp"] = seccomp2;
+                linux["seccomp"] = seccomp;
             }
         }
         catch (SeccompProfile.Failure failure)
@@ -551,7 +551,7 @@ internal sealed partial class DockerContainer
 
     public void Kill(string signal = "KILL")
     {
-        string exec;
+        string signalName;
         Dictionary<string, string> attributes;
         lock (Condition)
         {
@@ -570,13 +570,13 @@ internal sealed partial class DockerContainer
         }
         // A SIG prefix in any case is dropped, so SIGTERM and term both become TERM forms; an
         // empty name sends KILL.
-        exec = signal.ToUpperInvariant().StartsWith("SIG", StringComparison.Ordinal)
+        signalName = signal.ToUpperInvariant().StartsWith("SIG", StringComparison.Ordinal)
             ? signal[3..] : signal;
         Engine.Agent.Run(
-            "crun kill " + Id + " " + Quote(exec.Length == 0 ? "KILL" : exec),
+            "crun kill " + Id + " " + Quote(signalName.Length == 0 ? "KILL" : signalName),
             "The signal couldn't be sent");
         attributes = EventAttributes;
-        attributes["signal"] = exec;
+        attributes["signal"] = signalName;
         Engine.Emit("container", "kill", Id, attributes);
     }
 }

@@ -245,10 +245,10 @@ internal sealed partial class DockerContainer
             JsonObject? image = Engine.Images.Lookup(link.Target.ImageID)?.Config;
 
             List<(int Port, string Protocol)> ports = [];
-            foreach (string get in Keys(link.Target.config["ExposedPorts"])
+            foreach (string exposed in Keys(link.Target.config["ExposedPorts"])
                 .Concat(Keys(image?["ExposedPorts"])).Distinct())
             {
-                var fields = get.Split('/', StringSplitOptions.RemoveEmptyEntries);
+                var fields = exposed.Split('/', StringSplitOptions.RemoveEmptyEntries);
                 if (fields.Length != 0 && ParseInt(fields[0]) is int port)
                 {
                     ports.Add((port, fields.Length > 1 ? fields[1].ToLowerInvariant() : "tcp"));
@@ -256,12 +256,12 @@ internal sealed partial class DockerContainer
             }
             // Ports are ordered by number, with tcp before other protocols for the same number.
             // The first one supplies <ALIAS>_PORT.
-            var endpoint = ports.OrderBy(port => port.Port).ThenBy(port => port.Protocol == "tcp" ? 0 : 1).ToList();
-            if (endpoint.Count > 0)
+            var ordered = ports.OrderBy(port => port.Port).ThenBy(port => port.Protocol == "tcp" ? 0 : 1).ToList();
+            if (ordered.Count > 0)
             {
-                environment.Add(prefix + "_PORT=" + endpoint[0].Protocol + "://" + link.Address + ":" + endpoint[0].Port);
+                environment.Add(prefix + "_PORT=" + ordered[0].Protocol + "://" + link.Address + ":" + ordered[0].Port);
             }
-            foreach (var (port, protocol) in endpoint)
+            foreach (var (port, protocol) in ordered)
             {
                 string stem = $"{prefix}_PORT_{port}_{protocol.ToUpperInvariant()}";
                 environment.AddRange([
@@ -272,9 +272,9 @@ internal sealed partial class DockerContainer
                 ]);
             }
             environment.Add($"{prefix}_NAME=/{Name}/{link.Alias}");
-            foreach (string get in (Texts(image?["Env"]) ?? []).Concat(Texts(link.Target.config["Env"]) ?? []))
+            foreach (string variable in (Texts(image?["Env"]) ?? []).Concat(Texts(link.Target.config["Env"]) ?? []))
             {
-                string[] assignment = get.Split('=', 2, StringSplitOptions.RemoveEmptyEntries);
+                string[] assignment = variable.Split('=', 2, StringSplitOptions.RemoveEmptyEntries);
                 // HOME and PATH of the target are not exported. Since empty parts are dropped,
                 // "X=" is skipped as well.
                 if (assignment.Length == 2 && assignment[0] != "HOME" && assignment[0] != "PATH")
@@ -318,9 +318,9 @@ internal sealed partial class DockerContainer
         string domain = Text(config["Domainname"]) ?? "";
         string full = domain.Length == 0 ? Hostname : $"{Hostname}.{domain}";
         int dot = full.IndexOf('.');
-        string discovered = dot >= 0 ? full[..dot] : full;
+        string shortName = dot >= 0 ? full[..dot] : full;
         // For "web.example" the names are "web.example web". A dotless hostname appears once.
-        string names = discovered.Length == 0 || discovered == full ? full : $"{full} {discovered}";
+        string names = shortName.Length == 0 || shortName == full ? full : $"{full} {shortName}";
         List<string> bridges = endpoints.Select(endpoint => $"{endpoint.Address}\t{names}").ToList();
         // Without endpoints the container's own names map to loopback.
         lines.AddRange(bridges.Count != 0 ? bridges : ["127.0.0.1\t" + names]);
@@ -360,11 +360,11 @@ internal sealed partial class DockerContainer
     private void RewriteHosts(bool resolver = false)
     {
         List<Endpoint> list;
-        int? run;
+        int? boot;
         lock (Condition)
         {
             list = Endpoints;
-            run = RunBoot;
+            boot = RunBoot;
         }
         string hosts;
         // Rewrites are non-strict so a stopped link target is skipped. Any remaining link error
@@ -374,7 +374,7 @@ internal sealed partial class DockerContainer
         string network = resolver ? "; d=" + Folder + "; " + ResolvCommand(true) : "";
         // The run captured under the lock ties the write to that run, so a write meant for an
         // older run is not applied to a newer one.
-        Engine.Agent.ShellIfRunning($"printf %s {Quote(hosts)} > {Folder}/hosts{network}", run);
+        Engine.Agent.ShellIfRunning($"printf %s {Quote(hosts)} > {Folder}/hosts{network}", boot);
     }
 
     /// The driver of an endpoint's network by id, bridge when it's gone.

@@ -137,7 +137,7 @@ internal sealed partial class DockerContainer
             lock (Condition)
             {
                 var networks = new JsonObject();
-                foreach (var (network, navs) in Networks) networks[network] = JsonArrayOf(navs);
+                foreach (var (network, aliases) in Networks) networks[network] = JsonArrayOf(aliases);
                 var endpoints = new JsonObject();
                 foreach (var (network, config) in EndpointConfigs) endpoints[network] = config.DeepClone();
                 var record = new JsonObject
@@ -231,10 +231,9 @@ internal sealed partial class DockerContainer
             var size = (Host("ConsoleSize") as JsonArray)?.Select(node => Integer(node)).ToList() ?? [];
             // A size is used only if it has exactly two entries, both in 1..int.MaxValue. [30,120]
             // gives (30,120); [0,80] or a single entry gives (24,80).
-            var (rows, cols) = size is { Count: 2 }
+            return size is { Count: 2 }
                                 && size[0] is > 0 and <= int.MaxValue
                                 && size[1] is > 0 and <= int.MaxValue ? ((int)size[0]!, (int)size[1]!) : (24, 80);
-            return (rows, cols);
         }
     }
 
@@ -367,8 +366,8 @@ internal sealed partial class DockerContainer
         try
         {
             var setup = SetUpNetwork();
-            var (memory, cpus, cgroup, limits) = Prepare(image, setup);
-            var spec = MakeSpec(image, (memory, cpus, cgroup), limits, setup);
+            var (uid, gid, groups, sources) = Prepare(image, setup);
+            var spec = MakeSpec(image, (uid, gid, groups), sources, setup);
             Directory.CreateDirectory(Bundle);
             File.WriteAllBytes(Path.Combine(Bundle, "config.json"), Json.Data(spec));
             var networkPath = Path.Combine(Bundle, "network");
@@ -443,7 +442,7 @@ internal sealed partial class DockerContainer
                 Engine.Emit("network", "connect", endpoint.NetworkID,
                     new Dictionary<string, string> { ["container"] = Id, ["name"] = endpoint.NetworkName, ["type"] = NetworkType(endpoint) });
             Health.Start(this);
-            var pump = frames; new Thread(() => Pump(stream, pump)) { IsBackground = true, Name = "container " + ShortId }.Start();
+            new Thread(() => Pump(stream, frames)) { IsBackground = true, Name = "container " + ShortId }.Start();
         }
         finally { if (!allocated) { PublishedPort.Close(listeners); AbandonRun(); } }
     }
