@@ -37,8 +37,8 @@ static class ContainerActionsJobs
                 var handle = new DockerStreamHandle();
                 // The job watches the handle so that cancelling the job can stop the pull stream.
                 context.Watch(handle);
-                var parts = actions.Pull(reference, platform, handle, context.SetPull);
-                return new ContainerJobs.Outcome.Pulled(parts);
+                var pulled = actions.Pull(reference, platform, handle, context.SetPull);
+                return new ContainerJobs.Outcome.Pulled(pulled);
             });
     }
 
@@ -84,7 +84,7 @@ static class ContainerActionsJobs
     static int? RunAttached(ContainerActions actions, CreatedContainer created, bool autoRemove, bool tty, ContainerJobContext context)
     {
         var segment = ContainerActions.Segment(created.Id);
-        ContainerExitWait? removalWatch = null;
+        ContainerExitWait? exitWait = null;
         // With auto-remove, the engine may delete the container as soon as it exits, so the
         // removal wait must be registered before start or its exit code could be lost.
         if (autoRemove)
@@ -98,7 +98,7 @@ static class ContainerActionsJobs
                 wait.Cancel();
                 throw wait.Failure ?? new ContainerActionError.TimedOut();
             }
-            removalWatch = wait;
+            exitWait = wait;
         }
 
         var query = new List<(string Key, string Value)>
@@ -119,7 +119,7 @@ static class ContainerActionsJobs
         if (!reader.WaitForHead(30))
         {
             reader.Cancel();
-            removalWatch?.Cancel();
+            exitWait?.Cancel();
             throw reader.Failure ?? new ContainerActionError.TimedOut();
         }
 
@@ -137,7 +137,7 @@ static class ContainerActionsJobs
             {
                 reader.Cancel();
             }
-            removalWatch?.Cancel();
+            exitWait?.Cancel();
             if (error is ContainerActionError.StartFailed startFailed)
             {
                 context.SetRemoved(startFailed.Removed);
@@ -148,16 +148,16 @@ static class ContainerActionsJobs
         context.SetPhase(ContainerJobPhase.Running);
         // Without auto-remove, a not-running wait supplies the exit code; it is skipped when the
         // engine reports the container still starting.
-        if (removalWatch is null && outcome != StartOutcome.StillStarting)
+        if (exitWait is null && outcome != StartOutcome.StillStarting)
         {
             var wait = new ContainerExitWait(created.Id, "not-running", actions);
             context.Watch(wait.Handle);
-            removalWatch = wait;
+            exitWait = wait;
         }
         // This waits with no timeout; the attach stream ends when the container's output closes.
         reader.Join();
-        var exit = removalWatch?.Result(30);
-        removalWatch?.Cancel();
+        var exit = exitWait?.Result(30);
+        exitWait?.Cancel();
 
         // A recorded exit from the removed wait means the engine removed the container.
         var removed = autoRemove && exit is not null;
@@ -196,8 +196,8 @@ static class ContainerActionsJobs
         // Room is checked and the exec is created before the job starts, so a full ledger or a bad
         // container throws to the caller.
         jobs.CheckRoom();
-        var (container_, exec) = actions.CreateExec(container, spec);
-        var name = container_.DisplayName;
+        var (found, exec) = actions.CreateExec(container, spec);
+        var name = found.DisplayName;
         // The grace is read now and captured for the job's closure.
         var grace = jobs.Grace;
         return jobs.Start(
@@ -216,8 +216,7 @@ static class ContainerActionsJobs
                 {
                     // The time limit starts only once the engine has begun the exec; one extra
                     // second is added on top of the limit.
-                    var wait = reader.WaitForHead(30);
-                    if (wait)
+                    if (reader.WaitForHead(30))
                     {
                         actions.LimitExec(exec, limit + 1, grace);
                     }
@@ -262,7 +261,7 @@ static class ContainerActionsJobs
                 context.SetStartFailure(ExecStartFailures.From(code, shownData, shownWhole));
                 return new ContainerJobs.Outcome.Exited(code);
             },
-            new ContainerRef(container_.Id ?? container, name),
+            new ContainerRef(found.Id ?? container, name),
             exec,
             timeout);
     }

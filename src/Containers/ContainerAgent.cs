@@ -22,14 +22,14 @@ internal sealed class ContainerAgent
         // The marker is searched from the end with its leading newline, so output that itself
         // contains "#EXIT " earlier doesn't end it; the newline is dropped from the output.
         var marker = Encoding.UTF8.GetBytes("\n#EXIT ");
-        var code = LastIndexOf(reply, marker);
-        if (code < 0) {
+        var markerAt = LastIndexOf(reply, marker);
+        if (markerAt < 0) {
             throw new ContainerError("The container VM's agent ended without an answer.", 500);
         }
 
-        var status = int.TryParse(Encoding.UTF8.GetString(reply, code + marker.Length, reply.Length - code - marker.Length).Trim(), out var parsed)
+        var status = int.TryParse(Encoding.UTF8.GetString(reply, markerAt + marker.Length, reply.Length - markerAt - marker.Length).Trim(), out var parsed)
             ? parsed : 1;
-        return (Encoding.UTF8.GetString(reply, 0, code), status);
+        return (Encoding.UTF8.GetString(reply, 0, markerAt), status);
     }
 
     public int Shell(string command, Func<string, bool> line)
@@ -169,14 +169,14 @@ internal sealed class ContainerAgent
         // Unlike Shell, this marker has no leading newline and the output is trimmed, so a
         // trailing newline before it disappears either way.
         var marker = "#EXIT "u8.ToArray();
-        var code = LastIndexOf(reply, marker);
-        if (code < 0) {
+        var markerAt = LastIndexOf(reply, marker);
+        if (markerAt < 0) {
             throw new ContainerError("The container VM's agent ended without an answer.", 500);
         }
 
-        var status = int.TryParse(Encoding.UTF8.GetString(reply, code + marker.Length, reply.Length - code - marker.Length).Trim(), out var parsed)
+        var status = int.TryParse(Encoding.UTF8.GetString(reply, markerAt + marker.Length, reply.Length - markerAt - marker.Length).Trim(), out var parsed)
             ? parsed : 1;
-        return (Encoding.UTF8.GetString(reply, 0, code).Trim(), status);
+        return (Encoding.UTF8.GetString(reply, 0, markerAt).Trim(), status);
     }
 
     public string Run(string command, string failure)
@@ -301,9 +301,8 @@ internal sealed class ContainerAgent
         // Scans from the end so the last marker wins; data shorter than the marker gives -1
         // without looping.
         for (var index = data.Length - marker.Length; index >= 0; index--) {
-            var start = index;
-            if (data.AsSpan(start, marker.Length).SequenceEqual(marker)) {
-                return start;
+            if (data.AsSpan(index, marker.Length).SequenceEqual(marker)) {
+                return index;
             }
         }
 

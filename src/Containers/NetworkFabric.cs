@@ -70,10 +70,10 @@ internal sealed class NetworkFabric(DockerEngine engine) {
       // ignored and the search starts again at the first host.
       uint start = cursors.TryGetValue(network.Id, out var cursor) && cursor >= first && cursor <= last
         ? cursor : first;
-      for(uint address = 0; address < hosts; address++) {
+      for(uint offset = 0; offset < hosts; offset++) {
         // Walks the range once, wrapping around. Example: first=2, last=5, start=4 visits 4, 5, 2,
         // 3.
-        uint value = first + (start - first + address)%hosts;
+        uint value = first + (start - first + offset)%hosts;
         if(reserved.Contains(value) || held.ContainsKey(value))
           continue;
         held[value] = container;
@@ -212,11 +212,11 @@ internal sealed class NetworkFabric(DockerEngine engine) {
       if(fields.Length > 0 && fields[0] == "default" && via >= 0 && via + 1 < fields.Length)
         gateway = IPv4.Parse(fields[via + 1]);
     }
-    if(network is not { } yours || gateway is not { } yourGateway)
+    if(network is not { } uplinkNetwork || gateway is not { } uplinkGateway)
       return fallback;
     lock(engine.Lock)
-      uplinkCache = (boot, yours, yourGateway);
-    return (yours, yourGateway);
+      uplinkCache = (boot, uplinkNetwork, uplinkGateway);
+    return (uplinkNetwork, uplinkGateway);
   }
 
   /// <summary>Every address already taken on the host, so new networks don't collide</summary>
@@ -260,7 +260,7 @@ internal sealed class NetworkFabric(DockerEngine engine) {
     lock(tableLock)
       wanted = ++tableWanted;
     while(true) {
-      int range;
+      int claimed;
       lock(tableLock) {
         // Waits while another writer is out and hasn't yet covered this request. If the write that
         // was in flight already covered it, the method returns without writing again.
@@ -271,7 +271,7 @@ internal sealed class NetworkFabric(DockerEngine engine) {
         tableWriting = true;
         // Claims every request numbered so far. One write then settles all the callers that queued
         // behind it, because the table is rebuilt from the current state.
-        range = tableWanted;
+        claimed = tableWanted;
       }
       try {
         byte[] names = NamesTable();
@@ -285,7 +285,7 @@ internal sealed class NetworkFabric(DockerEngine engine) {
         lock(tableLock) {
           // Max keeps tableWritten from moving backwards. It runs in finally, so a failed write
           // still wakes the waiters; the next caller's request then triggers a new write.
-          tableWritten = Math.Max(tableWritten, range);
+          tableWritten = Math.Max(tableWritten, claimed);
           tableWriting = false;
           Monitor.PulseAll(tableLock);
         }
