@@ -168,9 +168,9 @@ internal static class ContainerCreation
             // port in one request, since isFree only sees what is bound now.
             int? host = HostPort(container, udp, reserved, (candidate, isUdp) =>
                 !used.Contains(new PortChoice(candidate, isUdp).Key) && isFree(candidate, isUdp));
-            if (host is int host1)
+            if (host is int chosen)
             {
-                used.Add(new PortChoice(host1, udp).Key);
+                used.Add(new PortChoice(chosen, udp).Key);
             }
 
             published[key] = host;

@@ -50,11 +50,11 @@ internal sealed record ContainerDetails
 
 		RestartCount = details.RestartCount ?? 0;
 		var restartPolicy = details.HostConfig?.RestartPolicy;
-		var restartCount = restartPolicy?.MaximumRetryCount ?? 0;
+		var maximumRetries = restartPolicy?.MaximumRetryCount ?? 0;
 		// Policy text is "no" when unnamed, and "on-failure:3" when on-failure has a positive
 		// retry limit of 3; other policies drop the count.
 		RestartPolicy = (restartPolicy?.Name is { Length: > 0 } restartName ? restartName : "no")
-			+ (restartPolicy?.Name == "on-failure" && restartCount > 0 ? ":" + restartCount.ToString(CultureInfo.InvariantCulture) : "");
+			+ (restartPolicy?.Name == "on-failure" && maximumRetries > 0 ? ":" + maximumRetries.ToString(CultureInfo.InvariantCulture) : "");
 		AutoRemove = details.HostConfig?.AutoRemove == true;
 		Tty = config?.Tty == true;
 		Labels = config?.Labels ?? new Dictionary<string, string>();

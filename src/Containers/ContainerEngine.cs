@@ -109,10 +109,9 @@ internal static class ContainerEngine
     {
         get
         {
-            const long downloadBytes = 52_993_998;
             // 52,993,998 / 1,000,000 = 52.99, which rounds to 53 MB. Max keeps the text at least 1
             // MB.
-            var megabytes = Math.Max(1L, (long)Math.Round(downloadBytes / 1_000_000.0, MidpointRounding.AwayFromZero));
+            var megabytes = Math.Max(1L, (long)Math.Round(ContainerFiles.VmBytes / 1_000_000.0, MidpointRounding.AwayFromZero));
             return megabytes.ToString(CultureInfo.InvariantCulture) + " MB";
         }
     }

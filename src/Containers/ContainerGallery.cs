@@ -121,11 +121,11 @@ internal static class ContainerGallery
     public System.Windows.Media.Color Color(bool dark) {
       // Only the low 24 bits are read as red, green and blue, and the colour is always opaque; for
       // example 38457 is 0x009639, giving red 0x00, green 0x96 and blue 0x39.
-      var colorRGBA = dark ? Dark : Light;
+      var rgb = dark ? Dark : Light;
       return System.Windows.Media.Color.FromRgb(
-        (byte)((colorRGBA >> 16) & 0xFF),
-        (byte)((colorRGBA >> 8) & 0xFF),
-        (byte)((colorRGBA & 0xFF))
+        (byte)((rgb >> 16) & 0xFF),
+        (byte)((rgb >> 8) & 0xFF),
+        (byte)((rgb & 0xFF))
       );
     }
   };
@@ -177,14 +177,14 @@ internal static class ContainerGallery
     if (DockerHub.Repository(reference) is (var repository, var image)) {
       return repository != "library"
         ? null
-        : KnownImages.FirstOrDefault(image2 => image2.Reference == image);
+        : KnownImages.FirstOrDefault(known => known.Reference == image);
     }
     // Any other reference only matches when the strict parse yields an explicit registry, and it
     // is then compared by its full reference, as with the mssql entry.
     var link = ImageLink.FromReference(reference);
     return link?.Registry is null
       ? null
-      : KnownImages.FirstOrDefault(image2 => image2.Reference == link.Reference);
+      : KnownImages.FirstOrDefault(known => known.Reference == link.Reference);
   }
 
   /// Get gallery configuration for an image reference by object

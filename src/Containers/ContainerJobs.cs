@@ -369,10 +369,10 @@ internal sealed partial class ContainerJobs {
 
 	/// <summary>When an ended job may be discarded: its last read of output, or its finish when that was later, plus the time jobs are kept; never for a running one.</summary>
 	private DateTime Expiry(Job job) {
-		if (job.Finished is not { } start) return DateTime.MaxValue;
+		if (job.Finished is not { } finished) return DateTime.MaxValue;
 		// An ended job is kept for the keep time past whichever came later, its finish or its last
 		// read; 600 s by default.
-		return (job.LastRead is { } read && read > start ? read : start) + kept;
+		return (job.LastRead is { } read && read > finished ? read : finished) + kept;
 	}
 
 	private void Prune() {

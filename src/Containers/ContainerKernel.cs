@@ -16,11 +16,11 @@ internal sealed record ContainerKernel(string Version, DateTime? Built) {
             byte[] header = new byte[1024];
             // 528 bytes covers the magic at 514 and the two-byte offset at 526.
             if (stream.Read(header) < 528 || Encoding.ASCII.GetString(header, 514, 4) != "HdrS") return null;
-            ushort namesize = BitConverter.ToUInt16(header, 526);
-            if (namesize == 0) return null;
+            ushort versionOffset = BitConverter.ToUInt16(header, 526);
+            if (versionOffset == 0) return null;
             // The stored offset counts from byte 512, so a value of 100 means the banner starts at
             // byte 612.
-            stream.Position = namesize + 512;
+            stream.Position = versionOffset + 512;
             byte[] record = new byte[256];
             int read = stream.Read(record);
             int end = Array.IndexOf(record, (byte)0, 0, read);

@@ -33,10 +33,9 @@ sealed class ContainerOutputReader
     {
         var items = new List<(string Key, string Value)>();
         items.AddRange(query ?? Array.Empty<(string Key, string Value)>());
-        IReadOnlyList<(string Key, string Value)> parameters = items;
         // Reading runs off the caller's thread, so the constructor returns at once; the query is
         // copied first.
-        ContainerJobs.Detach(() => Read(method, path, subject, actions, onOutput, parameters, json, isFramed));
+        ContainerJobs.Detach(() => Read(method, path, subject, actions, onOutput, items, json, isFramed));
     }
 
     void Read(

@@ -169,7 +169,7 @@ sealed class ContainerProcess(ContainerPaths paths)
         { code = -1; }
         process = null;
         // It asked for a restart, so start a new engine at once
-        if (code == 75)
+        if (code == DockerEngine.RestartCode)
         { Restart(after: TimeSpan.Zero); return; }
         if (code == 0) { OnEnd?.Invoke(End.Stopped); return; }
 

@@ -71,9 +71,9 @@ internal static class ContainerRegistry
             var (data, link) = await Get(registry, repository, path!, null, repository, cancel);
             // A page that is no tag list fails the whole listing rather than returning a partial
             // one.
-            if (TagPage(data) is not { } page0)
+            if (TagPage(data) is not { } pageTags)
                 throw new RegistryError.NotRegistry(registry);
-            tags.AddRange(page0);
+            tags.AddRange(pageTags);
             // No Link header, or one without a next relation, ends the listing.
             if (NextPath(link) is not { } next)
                 break;
@@ -117,12 +117,12 @@ internal static class ContainerRegistry
 
         // The default is taken out once here and put back at the head, so it never appears twice.
         var kept = all.Where(tag => tag != defaultTag).ToList();
-        var versionish = kept.Where(tag => tag.Contains("latest", System.StringComparison.Ordinal));
+        var namingLatest = kept.Where(tag => tag.Contains("latest", System.StringComparison.Ordinal));
         var others = kept.Where(tag => !tag.Contains("latest", System.StringComparison.Ordinal)).ToList();
 
         List<string> result = [];
         result.AddRange(all.Where(tag => tag == defaultTag));
-        result.AddRange(versionish);
+        result.AddRange(namingLatest);
         result.AddRange(others.Where(tag => ContainerRegistry.IsVersionTag(tag)));
         result.AddRange(others.Where(tag => !ContainerRegistry.IsVersionTag(tag)));
 

@@ -18,7 +18,7 @@ internal sealed partial class DockerEngine
     private const string MinimumApiVersion = "1.24";
 
     /// <summary>Exit code that asks the app to start a new engine at once.</summary>
-    private const int RestartCode = 75;
+    internal const int RestartCode = 75;
 
     /// <summary>Where buildkitd listens in the VM.</summary>
     private const string BuildKitSocket = "/run/buildkit/buildkitd.sock";
