@@ -365,7 +365,7 @@ sealed class ContainerService : INotifyPropertyChanged
 		if (!ContainerFiles.IsInstalled(Paths))
 		{
 			isInstalling = true;
-			Phase = new ContainerPhase.Downloading(0, 52993998, 0);
+			Phase = new ContainerPhase.Downloading(0, ContainerFiles.VmBytes, 0);
 			try
 			{
 				await ContainerFiles.Install(
@@ -375,8 +375,8 @@ sealed class ContainerService : INotifyPropertyChanged
 					token,
 					unpacked => OnUi(() => Unpacked(unpacked)),
 					1,
-					"d1b9239a0c8bbac0c43ef45b0f8df218a07b9bbbe3527743de307d1c5695766f",
-					52993998);
+					ContainerFiles.VmSha256,
+					ContainerFiles.VmBytes);
 			}
 			catch (OperationCanceledException) { return; }
 			catch (Exception e) when (e is not OutOfMemoryException)
@@ -449,7 +449,7 @@ sealed class ContainerService : INotifyPropertyChanged
 		WaitsForNetwork = false;
 		// When the download reports no total, the fixed size passed to Install stands in, so the
 		// fraction stays defined.
-		Phase = new ContainerPhase.Downloading(received, total > 0 ? total : 52993998, speed);
+		Phase = new ContainerPhase.Downloading(received, total > 0 ? total : ContainerFiles.VmBytes, speed);
 		WriteState(force: false);
 	}
 

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace DrataFen.Source.Containers;
 
-/// <summary>The neutral container-creation description — CLSP §8.2.</summary>
+/// <summary>The neutral container-creation description.</summary>
 internal sealed record ContainerSpec
 {
     /// <summary>
@@ -55,7 +55,7 @@ internal sealed record ContainerSpec
 
     public TerminalSize? ConsoleSize { get; set; }
 
-    /// <summary>Inner terminal size (CLSP §8.2 `console_size`).</summary>
+    /// <summary>Inner terminal size (`console_size`).</summary>
     public readonly record struct TerminalSize(int Rows, int Columns);
 
     /// <summary>A published port; <see cref="HostPort"/> is null when the engine should choose (Podman).</summary>

@@ -70,9 +70,9 @@ internal sealed partial class ContainerTools
                         // counts as fromImage only when both its name and its value match the
                         // image's. If the image can't be read, the set is empty and every variable
                         // reads as not from the image.
-                        HashSet<string> image;
-                        try { image = [.. Actions.Image(details.ImageID).Config?.Env ?? []]; }
-                        catch (ContainerActionError) { image = []; }
+                        HashSet<string> imageVariables;
+                        try { imageVariables = [.. Actions.Image(details.ImageID).Config?.Env ?? []]; }
+                        catch (ContainerActionError) { imageVariables = []; }
                         value["variables"] = new JsonArray([.. details.Environment.Select(entry =>
                         {
                             // Splitting at the first '=' only keeps any '=' inside the value. An
@@ -82,7 +82,7 @@ internal sealed partial class ContainerTools
                             {
                                 ["name"] = pair[0],
                                 ["value"] = pair.Length > 1 ? pair[1] : "",
-                                ["fromImage"] = image.Contains(entry),
+                                ["fromImage"] = imageVariables.Contains(entry),
                             };
                         })]);
                         // Removes the placeholder that Json(details) sets, which says values
@@ -112,8 +112,8 @@ internal sealed partial class ContainerTools
                     string container = Container(given);
                     // The timeout may be left out, in which case Actions.Stop picks its own. A
                     // null wait on the command line means the call waits for the stop to end.
-                    int? request = given.Integer("timeout", 0, 10);
-                    (ContainerDetails details, StopOutcome outcome) = Actions.Stop(container, request,
+                    int? timeout = given.Integer("timeout", 0, 10);
+                    (ContainerDetails details, StopOutcome outcome) = Actions.Stop(container, timeout,
                         CommandLine ? null : 30);
                     // Power(details) reads the container as the stop left it, so a stop that is
                     // still going is flagged here rather than shown as stopped.
@@ -387,8 +387,8 @@ internal sealed partial class ContainerTools
             // A tag given with a plain Docker Hub name is dropped when the first result comes from
             // another registry, since that tag belongs to the query and not to the result.
             string? tag = link.Registry is null && first.Registry is not null ? null : link.Tag;
-            string word = tag is null ? first.Reference : ContainerCreation.Image(first.Reference, tag);
-            value["message"] = $"dratafen_run_container runs it as {word}," +
+            string reference = tag is null ? first.Reference : ContainerCreation.Image(first.Reference, tag);
+            value["message"] = $"dratafen_run_container runs it as {reference}," +
                 " and dratafen_get_image_tags lists its tags.";
         }
         else value["message"] =
@@ -671,7 +671,7 @@ internal sealed partial class ContainerTools
             switch (phase)
             {
                 case ContainerJobPhase.Pulling:
-                    value["layers"] = answer.Pull is { } run ? Layers(run) : new JsonArray();
+                    value["layers"] = answer.Pull is { } steps ? Layers(steps) : new JsonArray();
                     if (answer.Pull is { } readings && readings.TotalBytes is { } total)
                     {
                         value["totalBytes"] = total;
@@ -1197,10 +1197,10 @@ internal sealed partial class ContainerTools
             })]);
         var left = new List<string>();
         if (removal.VolumesLeft.Any()) value["volumesLeft"] = Strings(removal.VolumesLeft);
-        if (removal.ImageLeft is { } image2)
+        if (removal.ImageLeft is { } leftImage)
         {
-            value["imageLeft"] = image2;
-            left.Add($"dratafen_remove_image removes {image2}");
+            value["imageLeft"] = leftImage;
+            left.Add($"dratafen_remove_image removes {leftImage}");
         }
         if (removal.VolumesLeft.Any()) left.Add($"dratafen_remove_volume removes {string.Join(", ", removal.VolumesLeft)}");
         // The message lists what is left for the caller to remove once the container has gone.
