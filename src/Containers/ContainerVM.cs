@@ -336,7 +336,7 @@ internal sealed class ContainerVM
         {
             try
             {
-                using GuestSocket socket = ConnectNow(1024u, TimeSpan.FromMilliseconds(250.0), isUse: false);
+                using GuestSocket socket = ConnectNow(ContainerAgent.Port, TimeSpan.FromMilliseconds(250.0), isUse: false);
                 if (socket.Write("PING\n"))
                 {
                     byte[]? reply = socket.Read(16);
@@ -408,7 +408,7 @@ internal sealed class ContainerVM
                 string command = "mkdir -p /data/.trash; t=$(mktemp -d /data/.trash/XXXXXX) || t=; i=0; for p in " + string.Join(' ', chunk) + "; do i=$((i+1)); { [ -n \"$t\" ] && mv \"$p\" \"$t/$i\" 2>/dev/null; } || rm -rf \"$p\"; done; exit 0";
                 try
                 {
-                    using GuestSocket socket = ConnectNow(1024u, TimeSpan.FromSeconds(5.0), isUse: false);
+                    using GuestSocket socket = ConnectNow(ContainerAgent.Port, TimeSpan.FromSeconds(5.0), isUse: false);
                     if (ContainerAgent.Converse(socket, ContainerAgent.ShellLine(command)).Item2 != 0)
                     {
                         return false;
@@ -424,7 +424,7 @@ internal sealed class ContainerVM
             File.Delete(paths.PendingRemovals);
             try
             {
-                using GuestSocket socket = ConnectNow(1024u, TimeSpan.FromSeconds(5.0), isUse: false);
+                using GuestSocket socket = ConnectNow(ContainerAgent.Port, TimeSpan.FromSeconds(5.0), isUse: false);
                 // Emptying the trash and trimming run detached in the guest, so boot doesn't wait
                 // for them; failure here is ignored.
                 ContainerAgent.Converse(socket, ContainerAgent.ShellLine("[ -d /data/.trash ] && (setsid sh -c 'rm -rf /data/.trash; sync; fstrim /data' </dev/null >/dev/null 2>&1 &); exit 0"));
@@ -556,7 +556,7 @@ internal sealed class ContainerVM
     {
         try
         {
-            using GuestSocket socket = ConnectNow(1024u, TimeSpan.FromSeconds(2.0), isUse: false);
+            using GuestSocket socket = ConnectNow(ContainerAgent.Port, TimeSpan.FromSeconds(2.0), isUse: false);
             return socket.Write("PING\n") && socket.Read(16) != null;
         }
         catch (ContainerError)
@@ -648,7 +648,7 @@ internal sealed class ContainerVM
         GuestSocket guestSocket;
         try
         {
-            guestSocket = ConnectNow(1024u, TimeSpan.FromSeconds(5.0), isUse: false);
+            guestSocket = ConnectNow(ContainerAgent.Port, TimeSpan.FromSeconds(5.0), isUse: false);
         }
         catch (ContainerError ex)
         {
@@ -774,7 +774,7 @@ internal sealed class ContainerVM
     {
         dockerListener?.Dispose();
         foldersListener?.Dispose();
-        dockerListener = Listener(2376u, delegate (Socket socket)
+        dockerListener = Listener(DrataFen.Source.Machines.ContainerMachine.DockerPort, delegate (Socket socket)
         {
             Action<Stream>? onDockerSocketConnection = OnDockerSocketConnection;
             if (onDockerSocketConnection != null)
@@ -786,7 +786,7 @@ internal sealed class ContainerVM
                 socket.Dispose();
             }
         });
-        foldersListener = Listener(51785u, delegate (Socket socket)
+        foldersListener = Listener(DrataFen.Source.Machines.ContainerMachine.FoldersPort, delegate (Socket socket)
         {
             byte[] header = new byte[16];
             try
@@ -800,7 +800,7 @@ internal sealed class ContainerVM
             }
             // A folder connection must open with the expected magic and a zero second word;
             // anything else is closed.
-            if (BitConverter.ToUInt32(header, 0) != 1515212118u || BitConverter.ToUInt32(header, 4) != 0)
+            if (BitConverter.ToUInt32(header, 0) != SharedFolderServer.Hello || BitConverter.ToUInt32(header, 4) != 0)
             {
                 socket.Dispose();
             }
