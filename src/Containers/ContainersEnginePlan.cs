@@ -801,9 +801,9 @@ internal sealed record ContainersEnginePlan(
         }
         var (source, where) = (parts[0], parts[1]);
         // A source that's a path shares the folder; anything else is a volume's name.
-        var path = offset > 0 || source.Contains('/') || source.Contains('\\') || source is (".")
+        var isPath = offset > 0 || source.Contains('/') || source.Contains('\\') || source is (".")
                    || source is ".." or "~";
-        if (path)
+        if (isPath)
         {
             var absolute = Absolute(source, folder, home);
             // Only a drive path, one with ':' as its second character, is checked against the

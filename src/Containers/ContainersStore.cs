@@ -648,8 +648,8 @@ internal sealed class ContainersStore
             if (unfinished is not null) { deliver([LogLine(unfinished)]); }
             return error;
         }
-        var tail2 = lines.Finish();
-        if (tail2 is not null) { deliver([LogLine(tail2)]); }
+        var lastLine = lines.Finish();
+        if (lastLine is not null) { deliver([LogLine(lastLine)]); }
         return null;
     }
 

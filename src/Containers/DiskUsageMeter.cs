@@ -39,7 +39,7 @@ sealed class DiskUsageMeter
     {
         this.file = file; this.dataDisk = dataDisk; this.vm = vm; this.run = run; this.command = command;
         // A missing, unreadable or non-object file leaves the empty cache.
-        try { if (File.Exists(file) && Json.Parse(File.ReadAllBytes(file)) is JsonObject J) cache = new(J); }
+        try { if (File.Exists(file) && Json.Parse(File.ReadAllBytes(file)) is JsonObject json) cache = new(json); }
         catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
 
@@ -55,18 +55,18 @@ sealed class DiskUsageMeter
         if (running)
         {
             var m = Measure(kinds, false);
-            if (m is { Complete: true }) lock (condition) { var (@build, size) = cache.IdleBuildCache; return new()
+            if (m is { Complete: true }) lock (condition) { var (build, size) = cache.IdleBuildCache; return new()
             {
                 Containers = new(m.Containers), Volumes = new(m.Volumes), Exact = true,
                 // The VM's own cache, or what is still on disk if it could not be listed;
                 // served records are copies.
-                BuildCache = m.BuildCache?.Select(@record => (JsonObject)@record.DeepClone()).ToList() ?? build,
+                BuildCache = m.BuildCache?.Select(record => (JsonObject)record.DeepClone()).ToList() ?? build,
                 BuildCacheBytes = m.BuildCache is null ? size : null
             }; }
         }
         // The running state is read again, so figures from a VM that stopped during the
         // measurement can still count as exact.
-        var now = vm().Running; lock (condition) { var (@build, size) = cache.IdleBuildCache; return new()
+        var now = vm().Running; lock (condition) { var (build, size) = cache.IdleBuildCache; return new()
         {
             Containers = new(cache.Containers), Volumes = new(cache.Volumes),
             // Exact only while the disk really is the one these numbers describe.
@@ -177,11 +177,11 @@ sealed class DiskUsageMeter
     {
         lock (condition)
         {
-            var @done = idle;
+            var done = idle;
             // Exact needs a complete run of this same boot with no containers since, and either
             // taken as the last before quit or begun after the last use.
-            var exact = @done is not null && @done.Boot == boot && @done.Complete
-                && !containersRan && (@done.Last || @done.Began >= lastUse);
+            var exact = done is not null && done.Boot == boot && done.Complete
+                && !containersRan && (done.Last || done.Began >= lastUse);
             idle = null;
             // Clearing the attempt also stops a waiting caller from being handed a result of the
             // VM that has just stopped.
@@ -277,7 +277,7 @@ sealed class DiskUsageMeter
 
     public static string Stamp(string path)
     {
-        try { var I = new FileInfo(path); return I.Exists ? I.LastWriteTimeUtc.Ticks.ToString(CultureInfo.InvariantCulture) : null; }
+        try { var info = new FileInfo(path); return info.Exists ? info.LastWriteTimeUtc.Ticks.ToString(CultureInfo.InvariantCulture) : null; }
         catch (IOException) { return null; } catch (UnauthorizedAccessException) { return null; }
     }
 
