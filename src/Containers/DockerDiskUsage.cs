@@ -241,9 +241,9 @@ internal static class DockerDiskUsage
         var buildCacheItems = buildCache?.ToList();
         // Before 1.52, only the plain lists are returned. From 1.52, summaries are added, and the
         // plain lists are left out when verbose because the summaries then carry `Items`.
-        var detailed = IsBefore(apiVersion, "1.52");
+        var legacy = IsBefore(apiVersion, "1.52");
         var response = new System.Text.Json.Nodes.JsonObject();
-        if (detailed || !verbose)
+        if (legacy || !verbose)
         {
             if (imageItems != null)
             {
@@ -254,7 +254,7 @@ internal static class DockerDiskUsage
             if (volumeItems != null) response["Volumes"] = Array(volumeItems);
             if (buildCacheItems != null) response["BuildCache"] = Array(buildCacheItems);
         }
-        if (detailed) return response;
+        if (legacy) return response;
         if (imageItems != null)
         {
             var uniqueSize = 0L;
@@ -273,11 +273,11 @@ internal static class DockerDiskUsage
         }
         if (containerItems != null)
         {
-            var exclusiveItems = containerItems
+            var activeItems = containerItems
                 .Where(container => Text(container["State"]) is "running" or "paused" or "restarting").ToList();
             var size = containerItems.Sum(container => Number(container["SizeRw"]) ?? 0L);
-            var reclaimable = size - exclusiveItems.Sum(container => Number(container["SizeRw"]) ?? 0L);
-            response["ContainerUsage"] = Summary(containerItems, exclusiveItems.Count, size, reclaimable, verbose);
+            var reclaimable = size - activeItems.Sum(container => Number(container["SizeRw"]) ?? 0L);
+            response["ContainerUsage"] = Summary(containerItems, activeItems.Count, size, reclaimable, verbose);
         }
         if (volumeItems != null)
         {
