@@ -68,7 +68,7 @@ internal sealed class DockerExec
 		var engine = Container.Engine;
 		var image = engine.Images.Lookup(Container.ImageID)
 			?? throw new ContainerError("No such image: " + Container.Image, (int)System.Net.HttpStatusCode.NotFound);
-		var environmentList = ((Func<List<string>>)(() => { var __l = new List<string>(); if (ImageJson.Bool(Options["Tty"]) == true) __l.Add("TERM=xterm"); return __l; }))();
+		var environmentList = ((Func<List<string>>)(() => { var variables = new List<string>(); if (ImageJson.Bool(Options["Tty"]) == true) variables.Add("TERM=xterm"); return variables; }))();
 		environmentList.AddRange(Container.LinkEnvironment([.. Container.CurrentEndpoints]));
 		var environment = new List<string>(Container.Environment(image, [.. environmentList]));
 		foreach (var pair in ImageJson.Strings(Options["Env"]) ?? [])
@@ -84,10 +84,10 @@ internal sealed class DockerExec
 		long user = 0, group = 0;
 		// The exec's user wins over the container's, which wins over the image's; an empty string
 		// counts as unset.
-		var user_ = ImageJson.NonEmpty(ImageJson.String(Options["User"])) ?? ImageJson.NonEmpty(ImageJson.String(Container.Config["User"])) ?? ImageJson.NonEmpty(ImageJson.String(image.Config["User"]));
-		if (user_ != null)
+		var userText = ImageJson.NonEmpty(ImageJson.String(Options["User"])) ?? ImageJson.NonEmpty(ImageJson.String(Container.Config["User"])) ?? ImageJson.NonEmpty(ImageJson.String(image.Config["User"]));
+		if (userText != null)
 		{
-			var parts = user_.Split([':'], StringSplitOptions.RemoveEmptyEntries);
+			var parts = userText.Split([':'], StringSplitOptions.RemoveEmptyEntries);
 			if (parts.Length > 0)
 			{
 				if (ImageJson.Integer(parts[0]) is { } id)
@@ -105,8 +105,8 @@ internal sealed class DockerExec
 					group = ImageJson.Integer(entry[3]) ?? 0;
 				}
 				// An explicit numeric group overrides the one found in passwd.
-				if (parts.Length > 1 && ImageJson.Integer(parts[1]) is { } id2)
-					group = id2;
+				if (parts.Length > 1 && ImageJson.Integer(parts[1]) is { } groupId)
+					group = groupId;
 			}
 		}
 

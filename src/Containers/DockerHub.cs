@@ -131,8 +131,8 @@ internal static partial class DockerHub
 		{
 			if (item.ValueKind != JsonValueKind.Object || Text(item, "type") != "image") continue;
 			if (Text(item, "id") is not { } id || RepositoryOfId(id) is not { } parts) continue;
-			var name = Text(item, "short_description")?.Trim();
-			if (IsDeprecated(name)) continue;
+			var description = Text(item, "short_description")?.Trim();
+			if (IsDeprecated(description)) continue;
 			var badge = Text(item, "badge") is { } value ? DockerHubImage.BadgeOf(value) ?? DockerHubImage.BadgeInfo.None : DockerHubImage.BadgeInfo.None;
 
 			IReadOnlyList<string>? architectures = null;
@@ -152,7 +152,7 @@ internal static partial class DockerHub
 				logoText = Text(logo, "large") ?? Text(logo, "small");
 
 			images.Add(new DockerHubImage(
-				parts.Namespace, parts.Name, name ?? "", badge,
+				parts.Namespace, parts.Name, description ?? "", badge,
 				(int)(Integer(item, "star_count") ?? 0), Integer(item, "raw_pull_count") ?? 0,
 				architectures, LogoUrl(logoText), null));
 		}
@@ -177,11 +177,11 @@ internal static partial class DockerHub
 		{
 			if (item.ValueKind != JsonValueKind.Object) continue;
 			if (Text(item, "name") is not { } id || RepositoryOfId(id) is not { } parts) continue;
-			var name = Text(item, "description")?.Trim();
-			if (IsDeprecated(name)) continue;
+			var description = Text(item, "description")?.Trim();
+			if (IsDeprecated(description)) continue;
 			var official = item.TryGetProperty("is_official", out var value) && value.ValueKind == JsonValueKind.True;
 			images.Add(new DockerHubImage(
-				parts.Namespace, parts.Name, name ?? "", official ? DockerHubImage.BadgeInfo.Official : DockerHubImage.BadgeInfo.None,
+				parts.Namespace, parts.Name, description ?? "", official ? DockerHubImage.BadgeInfo.Official : DockerHubImage.BadgeInfo.None,
 				(int)(Integer(item, "star_count") ?? 0), Integer(item, "pull_count") ?? 0, null, null, null));
 		}
 		var total = (int)Math.Clamp(Integer(root, "num_results") ?? images.Count, 0, int.MaxValue);
@@ -324,12 +324,12 @@ internal static partial class DockerHub
 		if (kept.Count == 0) return tags.FirstOrDefault()?.Name;
 		kept.Sort((first, second) =>
 		{
-			var (newer, _) = first;
-			var (older, _) = second;
+			var (firstTag, _) = first;
+			var (secondTag, _) = second;
 			// Amd64 outranks everything else, so an amd64 "alpine" beats an arm-only "8.14.1".
-			if (newer.Amd64 != older.Amd64) return newer.Amd64 ? -1 : 1;
-			var left = Version(newer.Name);
-			var right = Version(older.Name);
+			if (firstTag.Amd64 != secondTag.Amd64) return firstTag.Amd64 ? -1 : 1;
+			var left = Version(firstTag.Name);
+			var right = Version(secondTag.Name);
 			if (left.AlmostEntirely != right.AlmostEntirely) return left.AlmostEntirely ? -1 : 1;
 			// A tag with a version number outranks one with none, so "1-slim" comes before "slim".
 			if ((left.Digits.Count == 0) != (right.Digits.Count == 0)) return left.Digits.Count > 0 ? -1 : 1;
@@ -386,17 +386,17 @@ internal static partial class DockerHub
 		var text = tag.ToLowerInvariant();
 		for (var index = 0; index < text.Length; index++)
 		{
-			var letter = text[index];
-			var isDigit = char.IsAsciiDigit(letter);
+			var character = text[index];
+			var isDigit = char.IsAsciiDigit(character);
 			// A new word starts at anything that is neither letter nor digit, and wherever letters
 			// and digits meet. "5.0-rc2" gives "5", "0", "rc", "2".
-			if ((!char.IsLetter(letter) && !isDigit)
+			if ((!char.IsLetter(character) && !isDigit)
 				|| (current.Length > 0 && char.IsAsciiDigit(current[^1]) == !isDigit))
 			{
 				if (current.Length > 0) words.Add(current.ToString());
 				current.Clear();
 			}
-			if (char.IsLetter(letter) || isDigit) current.Append(letter);
+			if (char.IsLetter(character) || isDigit) current.Append(character);
 		}
 		if (current.Length > 0) words.Add(current.ToString());
 
@@ -497,9 +497,9 @@ internal static partial class DockerHub
 			// Each UTF-8 byte is handled alone. Bytes of 128 and above are always percent-escaped,
 			// so casting one to char can never let a non-ASCII character through.
 			var character = (char)raw;
-			var reserved = character is (>= 'a' and <= 'z') or (>= 'A' and <= 'Z') or (>= '0' and <= '9')
+			var unreserved = character is (>= 'a' and <= 'z') or (>= 'A' and <= 'Z') or (>= '0' and <= '9')
 				or '-' or '.' or '_' or '~';
-			if (reserved || (raw < 128 && kept.Contains(character))) escaped.Append(character);
+			if (unreserved || (raw < 128 && kept.Contains(character))) escaped.Append(character);
 			else escaped.Append('%').Append(raw.ToString("X2", CultureInfo.InvariantCulture));
 		}
 		return escaped.ToString();
