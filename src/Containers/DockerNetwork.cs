@@ -299,10 +299,9 @@ internal sealed class DockerNetwork
         {
             members = [.. engine.Containers.Values];
         }
-        string ourselves = this.Id;
         foreach (DockerContainer container in members)
         {
-            if (container.CurrentEndpoints.FirstOrDefault(endpoint => endpoint.NetworkID == ourselves) is { } endpoint)
+            if (container.CurrentEndpoints.FirstOrDefault(endpoint => endpoint.NetworkID == this.Id) is { } endpoint)
             {
                 containers[container.Id] = new JsonObject
                 {

@@ -71,20 +71,20 @@ internal sealed class HttpBody(HttpConnection connection, Dictionary<string, str
             chunkLeft = size;
         }
 
-        byte[]? data2 = connection.Read(Math.Min(max, chunkLeft));
-        if (data2 == null)
+        byte[]? piece = connection.Read(Math.Min(max, chunkLeft));
+        if (piece == null)
         {
             IsDone = true;
             return null;
         }
-        chunkLeft -= data2.Length;
+        chunkLeft -= piece.Length;
         // The CRLF closing a chunk is consumed only once the chunk is fully read, so the next call
         // starts at a size line.
         if (chunkLeft == 0)
         {
             connection.ReadLine(1024 * 1024);    // the CRLF after the chunk
         }
-        return data2;
+        return piece;
     }
 
     /// <summary>The whole body (capped) — for the JSON bodies.</summary>
