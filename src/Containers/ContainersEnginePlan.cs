@@ -42,7 +42,7 @@ internal sealed record ContainersEnginePlan(
     /// <summary><c>rm -v</c>: remove the anonymous volumes a container made beside its disk.</summary>
     public bool Volumes { get; init; }
 
-    /// <summary><c>rmi --everything</c>: remove every image the machine has.</summary>
+    /// <summary><c>rm --everything</c>: remove the container's image and volumes too, those no other container uses.</summary>
     public bool Everything { get; init; }
 
     /// <summary><c>search --page</c>: which page of Docker Hub's results to list.</summary>
