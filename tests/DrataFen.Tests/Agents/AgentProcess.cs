@@ -121,17 +121,23 @@ namespace DrataFen.Tests.Agents
 		}
 
 		// Serves a pipe of the agent's (its pipes are under its Home: the test serves DrataFen's other end) one connection after another until stop.
+		// The next instance is made before this one takes a connection: on Linux the pipe's socket
+		// closes with its last instance, and resets a client that had just reached it.
 		public static async Task Serve(string path, Func<Stream, Task> each, CancellationToken stop)
 		{
+			var next = Listen(path);
 			while (!stop.IsCancellationRequested)
 			{
-				var pipe = new NamedPipeServerStream(path, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
-					PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+				var pipe = next;
+				next = Listen(path);
 				try { await pipe.WaitForConnectionAsync(stop); }
-				catch (OperationCanceledException) { pipe.Dispose(); return; }
+				catch (OperationCanceledException) { pipe.Dispose(); next.Dispose(); return; }
 				_ = Task.Run(async () => { using (pipe) await each(pipe); });
 			}
 		}
+
+		public static NamedPipeServerStream Listen(string path) => new(path, PipeDirection.InOut,
+			NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 
 		public void Dispose()
 		{

@@ -1,5 +1,5 @@
-using System.IO.Pipes;
 using DrataFen.Source.Containers;
+using DrataFen.Tests.Agents;
 using DrataFen.Tests.Images;
 using Xunit;
 
@@ -21,12 +21,15 @@ public class ContainerActionsTests : IDisposable
 		var engine = new DockerEngine(paths, new ContainerVM(paths, () => ContainerSettings.Load(paths), _ => { }));
 		new Thread(() =>
 		{
+			// The next instance is made before this one takes a connection: on Linux the pipe's
+			// socket closes with its last instance, and resets a client that had just reached it.
+			var next = AgentProcess.Listen(pipe);
 			while (!stop.IsCancellationRequested)
 			{
-				var server = new NamedPipeServerStream(pipe, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
-					PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+				var server = next;
+				next = AgentProcess.Listen(pipe);
 				try { server.WaitForConnectionAsync(stop.Token).GetAwaiter().GetResult(); }
-				catch (OperationCanceledException) { server.Dispose(); return; }
+				catch (OperationCanceledException) { server.Dispose(); next.Dispose(); return; }
 				new Thread(() => { using (server) engine.Serve(server, "tests"); }) { IsBackground = true }.Start();
 			}
 		}) { IsBackground = true }.Start();
