@@ -70,7 +70,7 @@ public sealed class Tunnels : INotifyPropertyChanged
     private void Reapply()
     {
         JsonObject tailscale, cloudflare;
-        var tokenMissing = false;
+        CloudflareState? tokenMissing = null;
         lock (sync)
         {
             // Tailscale runs when the setting asks for it or any part of DrataFen has claimed it with
@@ -98,10 +98,9 @@ public sealed class Tunnels : INotifyPropertyChanged
                     {
                         // Connecting with nothing goes nowhere and looks like a network problem.
                         cloudflare = new() { ["do"] = "cloudflare", ["on"] = false };
-                        tokenMissing = true;
                         // The shown failure tells the user to paste a token, while the helper is
                         // told to keep the route off.
-                        Cloudflare = new(TunnelPhase.Failed, null, 0, null, Locale.Localized("TunnelPasteToken"));
+                        Cloudflare = tokenMissing = new(TunnelPhase.Failed, null, 0, null, Locale.Localized("TunnelPasteToken"));
                     }
                 }
             }
@@ -110,7 +109,7 @@ public sealed class Tunnels : INotifyPropertyChanged
         if (!((bool)tailscale["on"]! || (bool)cloudflare["on"]!))
         {
             StopHelper();
-            if (tokenMissing) { Cloudflare = new(TunnelPhase.Failed, null, 0, null, Locale.Localized("TunnelPasteToken")); Changed(); }
+            if (tokenMissing is { } failure) { Cloudflare = failure; Changed(); }
             return;
         }
         // When the helper is missing or fails to start, the problem is already shown and no
@@ -124,7 +123,7 @@ public sealed class Tunnels : INotifyPropertyChanged
             else if (Tailscale.Phase == TunnelPhase.Off) Tailscale = new(TunnelPhase.Starting, null, null, null, null, null);
         });
         Send(cloudflare, ref sentCloudflare, () => Cloudflare = cloudflare["on"]!.GetValue<bool>()
-            ? new(TunnelPhase.Starting, null, 0, null, null) : tokenMissing ? Cloudflare : new(TunnelPhase.Off, null, 0, null, null));
+            ? new(TunnelPhase.Starting, null, 0, null, null) : tokenMissing ?? new(TunnelPhase.Off, null, 0, null, null));
         Changed();
     }
 
