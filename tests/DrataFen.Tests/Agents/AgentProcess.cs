@@ -136,7 +136,7 @@ namespace DrataFen.Tests.Agents
 			}
 		}
 
-		public static NamedPipeServerStream Listen(string path) => new(path, PipeDirection.InOut,
+		static NamedPipeServerStream Listen(string path) => new(path, PipeDirection.InOut,
 			NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 
 		public void Dispose()

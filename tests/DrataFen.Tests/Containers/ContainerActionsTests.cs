@@ -19,20 +19,7 @@ public class ContainerActionsTests : IDisposable
 		var paths = new ContainerPaths(root);
 		foreach (string folder in new[] { paths.Root, paths.Blobs, paths.Bundles, paths.Logs, paths.Transfers }) Directory.CreateDirectory(folder);
 		var engine = new DockerEngine(paths, new ContainerVM(paths, () => ContainerSettings.Load(paths), _ => { }));
-		new Thread(() =>
-		{
-			// The next instance is made before this one takes a connection: on Linux the pipe's
-			// socket closes with its last instance, and resets a client that had just reached it.
-			var next = AgentProcess.Listen(pipe);
-			while (!stop.IsCancellationRequested)
-			{
-				var server = next;
-				next = AgentProcess.Listen(pipe);
-				try { server.WaitForConnectionAsync(stop.Token).GetAwaiter().GetResult(); }
-				catch (OperationCanceledException) { server.Dispose(); next.Dispose(); return; }
-				new Thread(() => { using (server) engine.Serve(server, "tests"); }) { IsBackground = true }.Start();
-			}
-		}) { IsBackground = true }.Start();
+		_ = AgentProcess.Serve(pipe, stream => { engine.Serve(stream, "tests"); return Task.CompletedTask; }, stop.Token);
 		actions = new ContainerActions(pipe, paths, MadeBy.Dratafen, () => true);
 	}
 
