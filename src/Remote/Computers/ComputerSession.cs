@@ -465,10 +465,11 @@ internal sealed partial class ComputerSession : IDisposable
         control = screen = input = null;
         takesAwake = false;
         sharesClipboard = false;
+        // Closed off the UI thread, before the lock: a clipboard exchange blocked reading holds it
+        // until the link's close ends that read.
+        if (closing is not null) ThreadPool.QueueUserWorkItem(_ => closing.Close());
         lock (clipboardGate)
             bulk = null;
-        // Closed off the UI thread.
-        if (closing is not null) ThreadPool.QueueUserWorkItem(_ => closing.Close());
     }
 
     public void Dispose()
